@@ -1,0 +1,11 @@
+/*
+ * Kinds of cells the element editor's data grid distinguishes.
+ */
+namespace SOLRONIX.Features.ElementEditor.Models;
+
+public enum DataGridCellType {
+    LongDescription,
+    ComponentTypeButton,
+    ReadOnly,
+    ConnectionReference
+}
