@@ -1,3 +1,4 @@
 using System.Reflection;
 
 [assembly: AssemblyVersion("1.0.0.0")]
+[assembly: AssemblyMetadata("RevitYear", "2024")]
