@@ -67,7 +67,7 @@ namespace telretia.Modules.ScheduleExcel
         internal HashSet<int> HiddenColumns { get; } = new HashSet<int>();
         internal int FrozenRows { get; set; }
         internal bool Protected { get; set; }
-        internal (int Row, int FirstColumn, int LastColumn)? AutoFilter { get; set; }
+        internal (int FirstRow, int LastRow, int LastColumn)? AutoFilter { get; set; }
 
         /// <summary>
         /// Returns the existing row, or stores a new empty row under that number; the assignment
