@@ -1,0 +1,327 @@
+// Stand-in for Autodesk RevitAPI (host program, not served by any registry): schedules (definition,
+// fields, sort/group fields, table sections whose cell text a caller sets), units and format
+// options, rooms, spaces, family instances, floors and materials as far as the schedule export
+// reads them, and the checkout status of workshared elements.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+
+namespace Autodesk.Revit.DB
+{
+    public enum SectionType { None = -1, Header = 0, Body = 1, Summary = 2, Footer = 3 }
+    public enum ScheduleSortOrder { Ascending, Descending }
+    public enum ScheduleFieldDisplayType { Standard, Totals, MinMax, Max, Min }
+    public enum ScheduleFieldType
+    {
+        Instance, ElementType, Count, ViewBased, Formula, Percentage, Room, FromRoom, ToRoom, ProjectInfo, Material,
+        MaterialQuantity, RevitLinkInstance, RevitLinkType, StructuralMaterial, Space, Analytical
+    }
+
+    public partial class ViewSchedule : View
+    {
+        private readonly TableData _tableData = new TableData();
+        public ViewSchedule() { ViewType = ViewType.Schedule; }
+        public bool IsTitleblockRevisionSchedule { get; set; }
+        public bool IsInternalKeynoteSchedule { get; set; }
+        public ScheduleDefinition Definition { get; } = new ScheduleDefinition();
+        public TableData GetTableData() => _tableData;
+        public string GetCellText(SectionType sectionType, int row, int column) =>
+            _tableData.GetSectionData(sectionType)?.GetCellText(row, column) ?? string.Empty;
+    }
+
+    public partial class TableData
+    {
+        private readonly Dictionary<SectionType, TableSectionData> _sections = new Dictionary<SectionType, TableSectionData>
+        {
+            [SectionType.Header] = new TableSectionData(),
+            [SectionType.Body] = new TableSectionData(),
+        };
+        public TableSectionData GetSectionData(SectionType sectionType) => _sections.TryGetValue(sectionType, out var data) ? data : null;
+        public int NumberOfSections => _sections.Count;
+    }
+
+    public partial class TableSectionData
+    {
+        private readonly Dictionary<(int, int), string> _cells = new Dictionary<(int, int), string>();
+        public int NumberOfRows { get; private set; }
+        public int NumberOfColumns { get; private set; }
+        public int FirstRowNumber => 0;
+        public int LastRowNumber => NumberOfRows - 1;
+        public int FirstColumnNumber => 0;
+        public int LastColumnNumber => NumberOfColumns - 1;
+        public string GetCellText(int row, int column) => _cells.TryGetValue((row, column), out var text) ? text : string.Empty;
+        public void SetCellText(int row, int column, string text)
+        {
+            _cells[(row, column)] = text;
+            NumberOfRows = Math.Max(NumberOfRows, row + 1);
+            NumberOfColumns = Math.Max(NumberOfColumns, column + 1);
+        }
+    }
+
+    public partial class ScheduleDefinition
+    {
+        private readonly List<ScheduleField> _fields = new List<ScheduleField>();
+        private readonly List<ScheduleSortGroupField> _sortGroupFields = new List<ScheduleSortGroupField>();
+        private int _nextFieldId;
+
+        public bool IsItemized { get; set; } = true;
+        public bool ShowGrandTotal { get; set; }
+        public ElementId CategoryId { get; set; } = ElementId.InvalidElementId;
+
+        public int GetFieldCount() => _fields.Count;
+        public ScheduleField GetField(int index) => _fields[index];
+        public ScheduleField GetField(ScheduleFieldId fieldId) => _fields.FirstOrDefault(field => field.FieldId == fieldId);
+        public IList<ScheduleFieldId> GetFieldOrder() => _fields.Select(field => field.FieldId).ToList();
+        public ScheduleField AddField(ScheduleFieldType fieldType, ElementId parameterId)
+        {
+            var field = new ScheduleField(new ScheduleFieldId(_nextFieldId++), fieldType, parameterId);
+            _fields.Add(field);
+            return field;
+        }
+        public IList<ScheduleSortGroupField> GetSortGroupFields() => _sortGroupFields.ToList();
+        public void AddSortGroupField(ScheduleSortGroupField field) => _sortGroupFields.Add(field);
+        public int GetSortGroupFieldCount() => _sortGroupFields.Count;
+    }
+
+    public partial class ScheduleFieldId : IEquatable<ScheduleFieldId>
+    {
+        public ScheduleFieldId(int id) { IntegerValue = id; }
+        public int IntegerValue { get; }
+        public bool Equals(ScheduleFieldId other) => other is not null && other.IntegerValue == IntegerValue;
+        public override bool Equals(object obj) => Equals(obj as ScheduleFieldId);
+        public override int GetHashCode() => IntegerValue;
+        public static bool operator ==(ScheduleFieldId a, ScheduleFieldId b) => a is null ? b is null : a.Equals(b);
+        public static bool operator !=(ScheduleFieldId a, ScheduleFieldId b) => !(a == b);
+    }
+
+    public partial class ScheduleField
+    {
+        private FormatOptions _formatOptions = new FormatOptions();
+        internal ScheduleField(ScheduleFieldId fieldId, ScheduleFieldType fieldType, ElementId parameterId)
+        {
+            FieldId = fieldId; FieldType = fieldType; ParameterId = parameterId;
+        }
+        public ScheduleFieldId FieldId { get; }
+        public ScheduleFieldType FieldType { get; }
+        public ElementId ParameterId { get; }
+        public string Name { get; set; } = string.Empty;
+        public string ColumnHeading { get; set; } = string.Empty;
+        public bool IsHidden { get; set; }
+        public ScheduleFieldDisplayType DisplayType { get; set; }
+        public ForgeTypeId SpecTypeId { get; set; } = new ForgeTypeId();
+        public string GetName() => Name;
+        public ForgeTypeId GetSpecTypeId() => SpecTypeId;
+        public FormatOptions GetFormatOptions() => new FormatOptions(_formatOptions);
+        public void SetFormatOptions(FormatOptions options) { _formatOptions = new FormatOptions(options); }
+    }
+
+    public partial class ScheduleSortGroupField
+    {
+        public ScheduleSortGroupField(ScheduleFieldId fieldId, ScheduleSortOrder sortOrder) { FieldId = fieldId; SortOrder = sortOrder; }
+        public ScheduleFieldId FieldId { get; set; }
+        public ScheduleSortOrder SortOrder { get; set; }
+        public bool ShowFooter { get; set; }
+        public bool ShowHeader { get; set; }
+    }
+
+    public partial class ParameterElement : Element
+    {
+        public Definition Definition { get; set; }
+        public Definition GetDefinition() => Definition;
+    }
+
+    public partial class Phase : Element { }
+
+    public partial class Material : Element
+    {
+        public ElementId StructuralAssetId { get; set; } = ElementId.InvalidElementId;
+    }
+
+    public partial class FloorType : ElementType
+    {
+        public ElementId StructuralMaterialId { get; set; } = ElementId.InvalidElementId;
+    }
+
+    public partial class Floor : Element
+    {
+        public FloorType FloorType => Document?.GetElement(GetTypeId()) as FloorType;
+    }
+
+    public partial class FamilyInstance : Element
+    {
+        private readonly Dictionary<ElementId, (Architecture.Room Room, Architecture.Room From, Architecture.Room To, Mechanical.Space Space)> _byPhase =
+            new Dictionary<ElementId, (Architecture.Room, Architecture.Room, Architecture.Room, Mechanical.Space)>();
+        public ElementId StructuralMaterialId { get; set; } = ElementId.InvalidElementId;
+        public Architecture.Room Room { get; set; }
+        public Architecture.Room FromRoom { get; set; }
+        public Architecture.Room ToRoom { get; set; }
+        public Mechanical.Space Space { get; set; }
+        public void SetPhaseRooms(Phase phase, Architecture.Room room, Architecture.Room fromRoom, Architecture.Room toRoom, Mechanical.Space space) =>
+            _byPhase[phase.Id] = (room, fromRoom, toRoom, space);
+        public Architecture.Room get_Room(Phase phase) => _byPhase.TryGetValue(phase.Id, out var rooms) ? rooms.Room : null;
+        public Architecture.Room get_FromRoom(Phase phase) => _byPhase.TryGetValue(phase.Id, out var rooms) ? rooms.From : null;
+        public Architecture.Room get_ToRoom(Phase phase) => _byPhase.TryGetValue(phase.Id, out var rooms) ? rooms.To : null;
+        public Mechanical.Space get_Space(Phase phase) => _byPhase.TryGetValue(phase.Id, out var rooms) ? rooms.Space : null;
+    }
+
+    public partial class Element
+    {
+        /// <summary>Material quantities a caller assigns: material id to (area, volume, is paint).</summary>
+        public Dictionary<ElementId, (double Area, double Volume, bool Paint)> MaterialQuantities { get; } = new Dictionary<ElementId, (double, double, bool)>();
+        public ICollection<ElementId> GetMaterialIds(bool returnPaintMaterials) =>
+            MaterialQuantities.Where(pair => pair.Value.Paint == returnPaintMaterials).Select(pair => pair.Key).ToList();
+        public double GetMaterialArea(ElementId materialId, bool usePaintMaterial) =>
+            MaterialQuantities.TryGetValue(materialId, out var quantity) ? quantity.Area : 0;
+        public double GetMaterialVolume(ElementId materialId) =>
+            MaterialQuantities.TryGetValue(materialId, out var quantity) ? quantity.Volume : 0;
+    }
+
+    public partial class SpecTypeId
+    {
+        public static ForgeTypeId Area { get; } = new ForgeTypeId("autodesk.spec.aec:area-2.0.0");
+        public static ForgeTypeId Volume { get; } = new ForgeTypeId("autodesk.spec.aec:volume-2.0.0");
+        public static ForgeTypeId Number { get; } = new ForgeTypeId("autodesk.spec:number-2.0.0");
+
+        public static partial class Boolean
+        {
+            public static ForgeTypeId YesNo { get; } = new ForgeTypeId("autodesk.spec:spec.bool-1.0.0");
+        }
+
+        public static partial class String
+        {
+            public static ForgeTypeId Text { get; } = new ForgeTypeId("autodesk.spec:spec.string-2.0.0");
+        }
+    }
+
+    public partial class UnitTypeId
+    {
+        public static ForgeTypeId Meters { get; } = new ForgeTypeId("autodesk.unit.unit:meters-1.0.1");
+        public static ForgeTypeId SquareMeters { get; } = new ForgeTypeId("autodesk.unit.unit:squareMeters-1.0.1");
+        public static ForgeTypeId CubicMeters { get; } = new ForgeTypeId("autodesk.unit.unit:cubicMeters-1.0.1");
+        public static ForgeTypeId General { get; } = new ForgeTypeId("autodesk.unit.unit:general-1.0.1");
+    }
+
+    public static partial class UnitUtils
+    {
+        static UnitUtils()
+        {
+            FeetPerUnit[UnitTypeId.Meters.TypeId] = 1 / 0.3048;
+            FeetPerUnit[UnitTypeId.SquareMeters.TypeId] = 1 / (0.3048 * 0.3048);
+            FeetPerUnit[UnitTypeId.CubicMeters.TypeId] = 1 / (0.3048 * 0.3048 * 0.3048);
+            FeetPerUnit[UnitTypeId.General.TypeId] = 1.0;
+        }
+    }
+
+    public static partial class SpecUtils
+    {
+        public static bool IsSpec(ForgeTypeId typeId) => typeId != null && typeId.TypeId.StartsWith("autodesk.spec", StringComparison.Ordinal);
+    }
+
+    public static partial class LabelUtils
+    {
+        /// <summary>The label is the spec's name from its type id, e.g. "length" for the length spec.</summary>
+        public static string GetLabelForSpec(ForgeTypeId specTypeId)
+        {
+            var id = specTypeId.TypeId;
+            var start = id.LastIndexOf(':') + 1;
+            var end = id.IndexOf('-', start);
+            var name = end < 0 ? id.Substring(start) : id.Substring(start, end - start);
+            return name.Length == 0 ? name : char.ToUpperInvariant(name[0]) + name.Substring(1);
+        }
+    }
+
+    public partial class FormatOptions
+    {
+        public FormatOptions() { UseDefault = true; }
+        public FormatOptions(ForgeTypeId unitTypeId) { UnitTypeId = unitTypeId; }
+        public FormatOptions(FormatOptions other) { UseDefault = other.UseDefault; UnitTypeId = other.UnitTypeId; Accuracy = other.Accuracy; SymbolTypeId = other.SymbolTypeId; }
+        public bool UseDefault { get; set; }
+        public ForgeTypeId UnitTypeId { get; set; } = UnitTypeId_General;
+        public double Accuracy { get; set; } = 0.01;
+        public ForgeTypeId SymbolTypeId { get; set; } = new ForgeTypeId();
+        public ForgeTypeId GetUnitTypeId() => UnitTypeId;
+        public void SetUnitTypeId(ForgeTypeId unitTypeId) { UnitTypeId = unitTypeId; }
+        public ForgeTypeId GetSymbolTypeId() => SymbolTypeId;
+        public void SetSymbolTypeId(ForgeTypeId symbolTypeId) { SymbolTypeId = symbolTypeId; }
+        private static ForgeTypeId UnitTypeId_General => DB.UnitTypeId.General;
+    }
+
+    public partial class FormatValueOptions
+    {
+        public FormatOptions FormatOptions { get; private set; }
+        public void SetFormatOptions(FormatOptions options) { FormatOptions = new FormatOptions(options); }
+        public FormatOptions GetFormatOptions() => FormatOptions;
+    }
+
+    public partial class Units
+    {
+        private readonly Dictionary<ForgeTypeId, FormatOptions> _options = new Dictionary<ForgeTypeId, FormatOptions>();
+        /// <summary>Length, area, volume and number are the modifiable specs the stand-in knows.</summary>
+        public static bool IsModifiableSpec(ForgeTypeId specTypeId) =>
+            specTypeId == SpecTypeId.Length || specTypeId == SpecTypeId.Area || specTypeId == SpecTypeId.Volume || specTypeId == SpecTypeId.Number;
+        public FormatOptions GetFormatOptions(ForgeTypeId specTypeId) =>
+            new FormatOptions(_options.TryGetValue(specTypeId, out var options) ? options : new FormatOptions(UnitTypeId.General) { UseDefault = false });
+        public void SetFormatOptions(ForgeTypeId specTypeId, FormatOptions options) { _options[specTypeId] = new FormatOptions(options) { UseDefault = false }; }
+    }
+
+    public partial class Document
+    {
+        private Units _units;
+        public Units GetUnits() => _units ?? (_units = new Units());
+        public void SetUnits(Units units) { RequireTransaction(); _units = units; }
+    }
+
+    public static partial class UnitFormatUtils
+    {
+        /// <summary>Units symbols the stand-in writes after the number; other units have none.</summary>
+        internal static readonly Dictionary<string, string> Symbols = new Dictionary<string, string>
+        {
+            [UnitTypeId.Millimeters.TypeId] = "mm",
+            [UnitTypeId.Meters.TypeId] = "m",
+            [UnitTypeId.SquareMeters.TypeId] = "m²",
+            [UnitTypeId.CubicMeters.TypeId] = "m³",
+        };
+
+        /// <summary>
+        /// Converts the internal value to the options' unit, rounds it to the accuracy and adds the
+        /// unit symbol, e.g. 0 in millimetres with accuracy 0.1 gives "0.0 mm".
+        /// </summary>
+        public static string Format(Units units, ForgeTypeId specTypeId, double value, bool forEditing, FormatValueOptions formatValueOptions)
+        {
+            var options = formatValueOptions?.GetFormatOptions() ?? units.GetFormatOptions(specTypeId);
+            if (options.UseDefault) options = units.GetFormatOptions(specTypeId);
+            var unit = options.GetUnitTypeId();
+            var converted = UnitUtils.ConvertFromInternalUnits(value, unit);
+            var decimals = options.Accuracy >= 1 ? 0 : (int)Math.Round(-Math.Log10(options.Accuracy));
+            var text = converted.ToString("F" + decimals, CultureInfo.InvariantCulture);
+            return Symbols.TryGetValue(unit.TypeId, out var symbol) ? text + " " + symbol : text;
+        }
+    }
+
+    public static partial class WorksharingUtils
+    {
+        /// <summary>Checkout states a caller assigns per element; unlisted elements are not owned.</summary>
+        public static Dictionary<(Document, ElementId), CheckoutStatus> CheckoutStates { get; } = new Dictionary<(Document, ElementId), CheckoutStatus>();
+        public static CheckoutStatus GetCheckoutStatus(Document document, ElementId elementId) =>
+            CheckoutStates.TryGetValue((document, elementId), out var status) ? status : CheckoutStatus.NotOwned;
+    }
+}
+
+namespace Autodesk.Revit.DB.Architecture
+{
+    public partial class Room : SpatialElement { }
+}
+
+namespace Autodesk.Revit.DB.Mechanical
+{
+    public partial class Space : SpatialElement
+    {
+        public Architecture.Room Room { get; set; }
+    }
+}
+
+namespace Autodesk.Revit.DB
+{
+    public partial class SpatialElement : Element { }
+}
