@@ -21,9 +21,7 @@ using Autodesk.Revit.UI;
 using telretia.Core;
 using telretia.Core.Helper.Revit;
 using telretia.Core.Notifications;
-using telretia.Core.Settings.Settings;
-using telretia.Core.Unsupported;
-using telretia.Modules.Extension;
+using telretia.Core.Settings;
 using UIFramework;
 using static telretia.Core.StringTranslationExtensions;
 

@@ -1280,7 +1280,7 @@ namespace telretia.Modules.StartPage
             // keeps the same shape.
             add("StartPage_MenuOpen", () => Open(item), item.CanOpen);
             // The workset choices appear for projects only.
-            if (entry.Kind == StartPageEntry.EntryKind.Project)
+            if (entry.Kind == StartPageFileKind.Project)
             {
                 add("StartPage_MenuWorksetsAll", () => Open(item, StartPageOpenMode.AllWorksets), item.CanOpen);
                 add("StartPage_MenuWorksetsEditable", () => Open(item, StartPageOpenMode.EditableWorksets), item.CanOpen);
@@ -1291,7 +1291,7 @@ namespace telretia.Modules.StartPage
             // Workshared is a nullable flag. != false keeps the detach command for workshared
             // projects and for projects whose state is unknown, and hides it only when the project
             // is known not to be workshared.
-            if (entry.Kind == StartPageEntry.EntryKind.Project && entry.Workshared != false)
+            if (entry.Kind == StartPageFileKind.Project && entry.Workshared != false)
                 add("StartPage_MenuOpenDetached", () => Open(item, StartPageOpenMode.Detached), item.CanOpen);
             // Skipping links is offered for cloud models only. It is enabled only when both
             // CanOpen and OpenOptionsExtensions.CanSkipLinks are true.
