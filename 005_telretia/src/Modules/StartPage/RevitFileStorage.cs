@@ -17,6 +17,7 @@ namespace telretia.Modules.StartPage
     internal static class RevitFileStorage
     {
         private const string StreamName = "BasicFileInfo";
+        private const string PreviewStreamName = "RevitPreview4.0";
 
         /// <summary>
         /// Version 0 when the release cannot be found; Workshared null when the stream does not
@@ -85,10 +86,36 @@ namespace telretia.Modules.StartPage
             }
         }
 
-        private static byte[] ReadStream(RootStorage root)
+        /// <summary>
+        /// The PNG thumbnail in the "RevitPreview4.0" stream, or null when the file has none.
+        /// </summary>
+        internal static byte[] ReadPreview(string path)
         {
-            if (!root.TryOpenStream(StreamName, out var stream))
-                throw new InvalidDataException("The file has no " + StreamName + ".");
+            byte[] data;
+            try
+            {
+                using (var root = RootStorage.OpenRead(path))
+                {
+                    if (!root.ContainsEntry(PreviewStreamName))
+                        return null;
+                    data = ReadStream(root, PreviewStreamName);
+                }
+            }
+            catch (OpenMcdf.FileFormatException exception)
+            {
+                throw new InvalidDataException("The file is no Revit file: " + path, exception);
+            }
+            var png = new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A };
+            for (var i = 0; i <= data.Length - png.Length; i++)
+                if (Matches(data, i, png))
+                    return data.Skip(i).ToArray();
+            return null;
+        }
+
+        private static byte[] ReadStream(RootStorage root, string name = StreamName)
+        {
+            if (!root.TryOpenStream(name, out var stream))
+                throw new InvalidDataException("The file has no " + name + ".");
             using (stream)
             using (var buffer = new MemoryStream())
             {
@@ -108,7 +135,7 @@ namespace telretia.Modules.StartPage
                 coded = decoded.Length > 0;
                 return coded ? decoded : data;
             }
-            catch (InvalidDataException)
+            catch (Exception exception) when (exception is InvalidDataException || exception is ArgumentException || exception is IndexOutOfRangeException)
             {
                 coded = false;
                 return data;

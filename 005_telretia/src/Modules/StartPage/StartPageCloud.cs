@@ -30,7 +30,7 @@ namespace telretia.Modules.StartPage
 {
    internal static class StartPageCloud
    {
-      private const string BaseUrl = "https://developer.api.autodesk.com/";
+      internal static string BaseUrl { get; set; } = "https://developer.api.autodesk.com/";
       private const string CloudModelVersionType = "versions:autodesk.bim360:C4RModel";
       /// <summary>
       /// Caps how many pages GetPagesAsync reads for one request chain, so a next link that never
