@@ -63,12 +63,14 @@ namespace Autodesk.Revit.UI
         public int MinimumWidth { get; set; }
         public int MinimumHeight { get; set; }
         public DockablePaneId TabBehind { get; set; }
-        public System.Windows.Rect FloatingRectangle { get; set; }
+        private object _floatingRectangle; // object, so the class loads where WPF is absent (Mono)
+        public System.Windows.Rect FloatingRectangle { get => _floatingRectangle is System.Windows.Rect r ? r : default; set => _floatingRectangle = value; }
     }
 
     public partial class DockablePaneProviderData
     {
-        public System.Windows.FrameworkElement FrameworkElement { get; set; }
+        private object _frameworkElement; // object, so the class loads where WPF is absent (Mono)
+        public System.Windows.FrameworkElement FrameworkElement { get => (System.Windows.FrameworkElement)_frameworkElement; set => _frameworkElement = value; }
         public DockablePaneState InitialState { get; set; } = new DockablePaneState();
         public bool VisibleByDefault { get; set; } = true;
         public IFrameworkElementCreator FrameworkElementCreator { get; set; }

@@ -40,7 +40,9 @@ namespace Autodesk.Revit.UI
         public string Text { get; set; }
         public string ToolTip { get; set; }
         public string LongDescription { get; set; }
-        public ImageSource ToolTipImage { get; set; }
+        // Images are kept in object fields so the class loads where WPF is absent (Mono).
+        private object _toolTipImage;
+        public ImageSource ToolTipImage { get => (ImageSource)_toolTipImage; set => _toolTipImage = value; }
         public void SetContextualHelp(ContextualHelp help) { }
         internal abstract RibbonItem Create();
     }
@@ -53,8 +55,9 @@ namespace Autodesk.Revit.UI
         }
         public string AssemblyName { get; set; }
         public string ClassName { get; set; }
-        public ImageSource Image { get; set; }
-        public ImageSource LargeImage { get; set; }
+        private object _image, _largeImage;
+        public ImageSource Image { get => (ImageSource)_image; set => _image = value; }
+        public ImageSource LargeImage { get => (ImageSource)_largeImage; set => _largeImage = value; }
         internal override RibbonItem Create() => new PushButton(this);
     }
 
@@ -85,13 +88,14 @@ namespace Autodesk.Revit.UI
     {
         protected RibbonItem(RibbonItemData data)
         {
-            Name = data.Name; ItemText = data.Text; ToolTip = data.ToolTip; LongDescription = data.LongDescription; ToolTipImage = data.ToolTipImage;
+            Name = data.Name; ItemText = data.Text; ToolTip = data.ToolTip; LongDescription = data.LongDescription; _toolTipImage = data.ToolTipImage;
         }
         public string Name { get; }
         public string ItemText { get; set; }
         public string ToolTip { get; set; }
         public string LongDescription { get; set; }
-        public ImageSource ToolTipImage { get; set; }
+        private object _toolTipImage;
+        public ImageSource ToolTipImage { get => (ImageSource)_toolTipImage; set => _toolTipImage = value; }
         public bool Enabled { get; set; } = true;
         public bool Visible { get; set; } = true;
         public virtual RibbonItemType ItemType => RibbonItemType.PushButton;
@@ -101,8 +105,9 @@ namespace Autodesk.Revit.UI
     public partial class RibbonButton : RibbonItem
     {
         protected RibbonButton(ButtonData data) : base(data) { Image = data.Image; LargeImage = data.LargeImage; }
-        public ImageSource Image { get; set; }
-        public ImageSource LargeImage { get; set; }
+        private object _image, _largeImage;
+        public ImageSource Image { get => (ImageSource)_image; set => _image = value; }
+        public ImageSource LargeImage { get => (ImageSource)_largeImage; set => _largeImage = value; }
     }
 
     public partial class PushButton : RibbonButton
