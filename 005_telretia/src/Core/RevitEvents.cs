@@ -79,12 +79,13 @@ namespace telretia.Core
             application.ControlledApplication.DocumentPrinted += OnDocumentPrinted;
             application.ControlledApplication.FileExporting += OnFileExporting;
             application.ControlledApplication.FileExported += OnFileExported;
-            // These four subscriptions are on the UI-level application object rather than on
+            // These five subscriptions are on the UI-level application object rather than on
             // ControlledApplication, unlike the rest of the list.
             application.ViewActivated += OnViewActivated;
             application.ViewActivating += OnViewActivating;
             application.Idling += OnIdling;
             application.DialogBoxShowing += OnDialogBoxShowing;
+            application.SelectionChanged += OnSelectionChanged;
         }
 
         /// <summary>
@@ -128,6 +129,7 @@ namespace telretia.Core
             application.ViewActivating -= OnViewActivating;
             application.Idling -= OnIdling;
             application.DialogBoxShowing -= OnDialogBoxShowing;
+            application.SelectionChanged -= OnSelectionChanged;
 
             // Resetting the shared state lets a later Register start with no leftover open timing
             // and lets the log-failure toast be shown again.
@@ -672,6 +674,17 @@ namespace telretia.Core
             // Modules receive the dialog event arguments themselves, so any response they set is
             // applied to the dialog being shown.
             TelretiaModules.Invoke("OnDialogBoxShowing", module => module.OnDialogBoxShowing(e));
+        }
+
+        internal static void OnSelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            using var scope = TelretiaRuntime.EnterOperation();
+            if (scope is null)
+            {
+                return;
+            }
+
+            TelretiaModules.Invoke(nameof(TelretiaModule.OnSelectionChanged), module => module.OnSelectionChanged(e));
         }
 
         internal static void FailuresProcessing(

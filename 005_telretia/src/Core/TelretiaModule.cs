@@ -49,6 +49,7 @@ namespace telretia.Core
         internal virtual void OnCentralUpdateFinished(Document document, bool synchronized, bool succeeded) { }
         internal virtual void OnOutputSuppressed(Document document, bool suppressed) { }
         internal virtual void OnViewActivated(ViewActivatedEventArgs e) { }
+        internal virtual void OnSelectionChanged(SelectionChangedEventArgs e) { }
         internal virtual void OnDialogBoxShowing(DialogBoxShowingEventArgs e) { }
         internal virtual void OnFailuresProcessing(FailuresProcessingEventArgs e) { }
         internal virtual void OnSettingsChanged() { }

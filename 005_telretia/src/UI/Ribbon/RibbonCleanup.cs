@@ -12,6 +12,7 @@ using System.Linq;
 using System.Reflection;
 using Autodesk.Revit.UI;
 using Autodesk.Windows;
+using RibbonPanel = Autodesk.Revit.UI.RibbonPanel;
 using telretia.Core;
 
 namespace telretia.UI.Ribbon
