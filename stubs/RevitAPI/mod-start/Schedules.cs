@@ -325,3 +325,26 @@ namespace Autodesk.Revit.DB
 {
     public partial class SpatialElement : Element { }
 }
+
+namespace Autodesk.Revit.DB.Structure
+{
+    /// <summary>Pairs of analytical and physical elements of a document, as a caller adds them.</summary>
+    public partial class AnalyticalToPhysicalAssociationManager
+    {
+        private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<Document, AnalyticalToPhysicalAssociationManager> Managers =
+            new System.Runtime.CompilerServices.ConditionalWeakTable<Document, AnalyticalToPhysicalAssociationManager>();
+        private readonly Dictionary<ElementId, ElementId> _pairs = new Dictionary<ElementId, ElementId>();
+
+        public static AnalyticalToPhysicalAssociationManager GetAnalyticalToPhysicalAssociationManager(Document document) =>
+            Managers.GetValue(document, _ => new AnalyticalToPhysicalAssociationManager());
+
+        public void AddAssociation(ElementId analyticalElementId, ElementId physicalElementId)
+        {
+            _pairs[analyticalElementId] = physicalElementId;
+            _pairs[physicalElementId] = analyticalElementId;
+        }
+
+        public ElementId GetAssociatedElementId(ElementId elementId) => _pairs.TryGetValue(elementId, out var other) ? other : ElementId.InvalidElementId;
+        public bool HasAssociation(ElementId elementId) => _pairs.ContainsKey(elementId);
+    }
+}

@@ -203,3 +203,25 @@ namespace Autodesk.Revit.DB
             FeetPerUnit.TryGetValue(unitTypeId.TypeId, out var factor) ? factor : throw new Exceptions.ArgumentException("Unsupported unit " + unitTypeId.TypeId + ".");
     }
 }
+
+namespace Autodesk.Revit.DB
+{
+    public partial class ViewSheet : View
+    {
+        public ViewSheet() { ViewType = ViewType.DrawingSheet; }
+        public string SheetNumber { get; set; } = string.Empty;
+        public ICollection<ElementId> GetAllViewports() =>
+            Document == null ? new List<ElementId>() : new FilteredElementCollector(Document).OfClass(typeof(Viewport)).Cast<Viewport>().Where(viewport => viewport.SheetId == Id).Select(viewport => viewport.Id).ToList();
+    }
+
+    public partial class Viewport : Element
+    {
+        public ElementId SheetId { get; set; } = ElementId.InvalidElementId;
+        public ElementId ViewId { get; set; } = ElementId.InvalidElementId;
+        public static Viewport Create(Document document, ElementId viewSheetId, ElementId viewId, XYZ point)
+        {
+            document.RequireTransaction();
+            return document.AddElement(new Viewport { SheetId = viewSheetId, ViewId = viewId });
+        }
+    }
+}

@@ -13,8 +13,10 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Threading;
 using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Events;
 using telretia.Core;
 using telretia.Core.Settings;
+using Settings = telretia.Core.Settings.Settings;
 using telretia.Security;
 
 namespace telretia.Modules.SuggestionBox;

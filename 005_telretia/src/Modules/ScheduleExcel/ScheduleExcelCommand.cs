@@ -138,8 +138,7 @@ namespace telretia.Modules.ScheduleExcel
             var path = telretia.Core.Helper.FileDialogHelper.GetSaveFilePath(
                 "ScheduleExcel.Export",
                 telretia.Core.Helper.FileDialogType.ExcelFile,
-                suggestedFileName: suggestedName,
-                ownerHandle: owner);
+                string.Empty, suggestedName, owner);
             if (path == null) return Result.Cancelled;
             // The comparison ignores case, so "Report.XLSX" is kept as is, while "Report" becomes
             // "Report.xlsx" and "Report.csv" becomes "Report.csv.xlsx".
@@ -221,7 +220,7 @@ namespace telretia.Modules.ScheduleExcel
             var path = telretia.Core.Helper.FileDialogHelper.GetOpenFilePath(
                 "ScheduleExcel.Import",
                 telretia.Core.Helper.FileDialogType.ExcelFile,
-                ownerHandle: owner);
+                string.Empty, owner);
             if (path == null) return Result.Cancelled;
 
             var stopwatch = Stopwatch.StartNew();

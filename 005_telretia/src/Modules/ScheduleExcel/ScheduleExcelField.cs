@@ -274,7 +274,7 @@ internal sealed class ScheduleExcelField
         },
         _ => null,
     };
-    private Element? AnalyticalOf(Element element) => element.GetAnalyticalModel();
+    private Element? AnalyticalOf(Element element) => _document.GetElement(Autodesk.Revit.DB.Structure.AnalyticalToPhysicalAssociationManager.GetAnalyticalToPhysicalAssociationManager(_document)?.GetAssociatedElementId(element.Id) ?? ElementId.InvalidElementId);
     /// <summary>
     /// Tried in this order: the instance's own structural material, the floor type's material, the
     /// element's structural material parameter, and finally that parameter on the element's type.

@@ -21,7 +21,7 @@ using Autodesk.Revit.UI;
 using telretia.Core;
 using telretia.Core.Helper.Revit;
 using telretia.Core.Notifications;
-using telretia.Core.Settings;
+using Settings = telretia.Core.Settings.Settings;
 using UIFramework;
 using static telretia.Core.StringTranslationExtensions;
 

@@ -33,6 +33,7 @@ using Xceed.Wpf.AvalonDock.Layout;
 using telretia.Core;
 using telretia.Core.Helper.Revit;
 using telretia.Core.Settings;
+using Settings = telretia.Core.Settings.Settings;
 using Color = System.Windows.Media.Color;
 using Control = System.Windows.Controls.Control;
 using Panel = System.Windows.Controls.Panel;
