@@ -512,11 +512,12 @@ namespace telretia.Core
         #region Localization & status
 
         /// <summary>
-        /// Looks up a localized string.
+        /// Looks up a localized string; null for a key without text, so the loader uses its own.
         /// </summary>
         public string GetString(string key)
         {
-            return i18n.GetString(key);
+            string text = i18n.GetOptionalString(key);
+            return string.IsNullOrEmpty(text) ? null : text;
         }
 
         /// <summary>
