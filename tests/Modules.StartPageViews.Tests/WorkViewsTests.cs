@@ -59,7 +59,7 @@ namespace Modules.StartPageViews.Tests
             AssertBox(WorkViewService.GetVolumeCorners(section), min + XYZ.BasisZ - margin, max + XYZ.BasisZ + margin);
 
             Assert.Equal(Result.Succeeded, WorkViewCommands.Rotate(uiDocument, WorkViewAction.LookFromAbove));
-            Assert.Equal(-1, section.ViewDirection.Z, 9);
+            Assert.Equal(1, section.ViewDirection.Z, 9);
             AssertBox(WorkViewService.GetVolumeCorners(section), min + XYZ.BasisZ - margin, max + XYZ.BasisZ + margin);
             Assert.Equal(Result.Succeeded, WorkViewCommands.Rotate(uiDocument, WorkViewAction.RotateClockwise));
             AssertBox(WorkViewService.GetVolumeCorners(section), min + XYZ.BasisZ - margin, max + XYZ.BasisZ + margin);

@@ -12,7 +12,7 @@ namespace telretia.Modules.WorkViews
         LookFromLeft = 3,
         SwitchToSection = 4,
         LookFromRight = 5,
-        Settings = 6,
+        OpenSettings = 6,
         LookFromBelow = 7,
         RotateCounterclockwise = 8
     }
