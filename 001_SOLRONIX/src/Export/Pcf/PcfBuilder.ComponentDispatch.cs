@@ -462,7 +462,7 @@ namespace SOLRONIX.Export.Pcf
 
             if (needCentrePoint)
             {
-                stringBuilder.AppendLine(_points.Format(centrePoint, PcfPointType.CentrePoint, 0, isCentrePoint: true));
+                stringBuilder.AppendLine(_points.Format(centrePoint, PcfPointType.CentrePoint, 0, snapToExisting: false));
             }
 
             return parsingResults;
@@ -536,7 +536,7 @@ namespace SOLRONIX.Export.Pcf
             stringBuilder.AppendLine(_points.Format(connectors[runStart], PcfPointType.EndPoint, 1));
             stringBuilder.AppendLine(_points.Format(connectors[runEnd], PcfPointType.EndPoint, 1));
             stringBuilder.AppendLine(_points.Format(connectors[branch], PcfPointType.EndPoint, 1));
-            stringBuilder.AppendLine(_points.Format(centre, PcfPointType.CentrePoint, 0, isCentrePoint: true));
+            stringBuilder.AppendLine(_points.Format(centre, PcfPointType.CentrePoint, 0, snapToExisting: false));
 
             return new List<ParsingResult>();
         }
@@ -794,7 +794,7 @@ namespace SOLRONIX.Export.Pcf
             if (connectors[0].Origin.IsAlmostEqualTo(connectors[1].Origin))
             {
                 stringBuilder.AppendLine("ISO-SPLIT-POINT");
-                stringBuilder.AppendLine(_points.Format(connectors[0].Origin, PcfPointType.Coordinates, 0, isCentrePoint: true));
+                stringBuilder.AppendLine(_points.Format(connectors[0].Origin, PcfPointType.Coordinates, 0, snapToExisting: false));
             }
         }
 
@@ -856,7 +856,7 @@ namespace SOLRONIX.Export.Pcf
             if ((element.Location as LocationPoint) is LocationPoint locationPoint)
             {
                 XYZ centrePoint = new XYZ(locationPoint.Point.X, locationPoint.Point.Y, locationPoint.Point.Z);
-                stringBuilder.AppendLine(_points.Format(centrePoint, PcfPointType.CentrePoint, 0, isCentrePoint: true));
+                stringBuilder.AppendLine(_points.Format(centrePoint, PcfPointType.CentrePoint, 0, snapToExisting: false));
             }
 
             return parsingResults;
@@ -889,7 +889,7 @@ namespace SOLRONIX.Export.Pcf
 
                 LocationPoint locationPoint = element.Location as LocationPoint;
                 XYZ centrePoint = new XYZ(locationPoint.Point.X, locationPoint.Point.Y, locationPoint.Point.Z);
-                stringBuilder.AppendLine(_points.Format(centrePoint, PcfPointType.CentrePoint, 0, isCentrePoint: true));
+                stringBuilder.AppendLine(_points.Format(centrePoint, PcfPointType.CentrePoint, 0, snapToExisting: false));
             }
             else if (connectors.Count() == 1)
             {
@@ -901,11 +901,11 @@ namespace SOLRONIX.Export.Pcf
                     // Example: a face at (0,0,10) with axis (0,0,1) and height 2 gives a second
                     // point at (0,0,8).
                     XYZ capCenter = connectors.First().Origin - capHeight * capFaceDirection;
-                    stringBuilder.AppendLine(_points.Format(capCenter, PcfPointType.EndPoint, connectors.First().Radius, isCentrePoint: true));
+                    stringBuilder.AppendLine(_points.Format(capCenter, PcfPointType.EndPoint, connectors.First().Radius, snapToExisting: false));
                 }
                 else
                 {
-                    stringBuilder.AppendLine(_points.Format(connectors.First().Origin, PcfPointType.EndPoint, connectors.First().Radius, isCentrePoint: true));
+                    stringBuilder.AppendLine(_points.Format(connectors.First().Origin, PcfPointType.EndPoint, connectors.First().Radius, snapToExisting: false));
                 }
             }
 
@@ -941,7 +941,7 @@ namespace SOLRONIX.Export.Pcf
             stringBuilder.AppendLine(_points.Format(connectors.First(), PcfPointType.EndPoint, 1));
 
             // Schreibe Koordinaten-Punkt
-            stringBuilder.AppendLine(_points.Format(locationPoint.Point, PcfPointType.Coordinates, 0, isCentrePoint: true));
+            stringBuilder.AppendLine(_points.Format(locationPoint.Point, PcfPointType.Coordinates, 0, snapToExisting: false));
             return parsingResults;
         }
 

@@ -117,7 +117,7 @@ namespace SOLRONIX.Export.Pcf
         {
             // Add-in mode is established once by the outer facade; internal callers never
             // touch or have to restore the mode state.
-            using IDisposable integrationSession = SOLRONIXAccess.Enter(setAddinMode: true);
+            using IDisposable integrationSession = SOLRONIXAccess.Enter(userInitiated: true);
             // A null session means access was refused, and this is reported as an error without
             // touching any export state.
             if (integrationSession == null)
@@ -139,7 +139,7 @@ namespace SOLRONIX.Export.Pcf
             bool showValidationResult,
             out List<ParsingResult> parsingResults)
         {
-            using IDisposable integrationSession = SOLRONIXAccess.Enter(setAddinMode: false);
+            using IDisposable integrationSession = SOLRONIXAccess.Enter(userInitiated: false);
             parsingResults = new List<ParsingResult>();
             if (integrationSession == null)
             {
@@ -235,7 +235,7 @@ namespace SOLRONIX.Export.Pcf
                     result,
                     comparisonReferenceName,
                     pcfContent,
-                    writeLog: false,
+                    logCompletion: false,
                     timing: timing);
             }
             finally
@@ -252,7 +252,7 @@ namespace SOLRONIX.Export.Pcf
         /// </summary>
         public static ParsingErrorType BuildPcf(List<List<Element>> pipelines, string path = null, bool showFileDialog = false)
         {
-            using IDisposable integrationSession = SOLRONIXAccess.Enter(setAddinMode: true);
+            using IDisposable integrationSession = SOLRONIXAccess.Enter(userInitiated: true);
             if (integrationSession == null)
             {
                 return ParsingErrorType.Error;
@@ -272,7 +272,7 @@ namespace SOLRONIX.Export.Pcf
             bool showValidationResult,
             out List<ParsingResult> parsingResults)
         {
-            using IDisposable integrationSession = SOLRONIXAccess.Enter(setAddinMode: false);
+            using IDisposable integrationSession = SOLRONIXAccess.Enter(userInitiated: false);
             parsingResults = new List<ParsingResult>();
             if (integrationSession == null)
             {
@@ -460,7 +460,7 @@ namespace SOLRONIX.Export.Pcf
                     result,
                     headerPipelineReferenceName,
                     pcfContent,
-                    writeLog: true,
+                    logCompletion: true,
                     timing: timing);
                 totalTimer.Stop();
 

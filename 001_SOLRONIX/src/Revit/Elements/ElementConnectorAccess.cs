@@ -16,7 +16,7 @@ namespace SOLRONIX.Revit.Elements
         /// Builds a new set and never changes the input; null input gives null, and input without
         /// piping connectors gives an empty set.
         /// </summary>
-        internal static ConnectorSet? FilterPipingConnectors(ConnectorSet? connectors)
+        internal static ConnectorSet? FilterPipingConnectors(this ConnectorSet? connectors)
         {
             if (connectors == null)
                 return null;

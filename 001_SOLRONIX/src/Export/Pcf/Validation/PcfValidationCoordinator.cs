@@ -126,7 +126,7 @@ namespace SOLRONIX.Export.Pcf.Validation
                 default:
                     // Every result other than Okay and Error, such as a warning, goes to
                     // ModelCheckDialog without an element list.
-                    ModelCheckDialog.Show(worstResult, null, LocalizationService.GetString(worstResult == PcfBuilder.ParsingErrorType.Error ? "Pcf_BuildComponentsError" : "Pcf_BuildComponentsWarning"), false, url: "https://vendor.example/kontakt/");
+                    ModelCheckDialog.Show(worstResult, null, LocalizationService.GetString(worstResult == PcfBuilder.ParsingErrorType.Error ? "Pcf_BuildComponentsError" : "Pcf_BuildComponentsWarning"), false, footerUrl: "https://vendor.example/kontakt/");
                     break;
             }
         }

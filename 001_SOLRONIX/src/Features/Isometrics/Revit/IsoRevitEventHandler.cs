@@ -344,13 +344,13 @@ namespace SOLRONIX.Features.Isometrics.Revit
             if (request.ElementGroups.Count == 1)
             {
                 writeResult = PcfBuilder.BuildPcf(request.ElementGroups[0], request.PcfPath,
-                    writeDuplicates: false, saveHtmlCheckResults: false, out _);
+                    showFileDialog: false, showValidationResult: false, out _);
 
             }
             else
             {
                 writeResult = PcfBuilder.BuildPcf(request.ElementGroups, request.PcfPath,
-                    writeDuplicates: false, saveHtmlCheckResults: false, out _);
+                    showFileDialog: false, showValidationResult: false, out _);
             }
 
             request.PcfWriteFailed = writeResult == PcfBuilder.ParsingErrorType.Error;

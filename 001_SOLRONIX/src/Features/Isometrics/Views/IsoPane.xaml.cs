@@ -411,7 +411,7 @@ namespace SOLRONIX.Features.Isometrics.Views
         /// that will never come.
         /// </summary>
         internal void RejectRequest(IsoRevitEventHandler.Command command,
-            IsoExportRequest exportRequest)
+            IsoExportRequest exportRequest = null)
         {
             // Marking the list as loaded, though it failed, clears the reload lock so the Reload
             // button works again, and the failure text is shown.
@@ -491,8 +491,8 @@ namespace SOLRONIX.Features.Isometrics.Views
             {
                 ViewModel.SelectSpool(
                     restoredSpools[index],
-                    extendSelection: index > 0,
-                    extendRange: false,
+                    controlPressed: index > 0,
+                    shiftPressed: false,
                     GetVisibleSpools());
             }
 
@@ -802,7 +802,7 @@ namespace SOLRONIX.Features.Isometrics.Views
             }
             else if (e.NewValue is SpoolElement spool)
             {
-                ViewModel.SelectSpool(spool, extendSelection: false, extendRange: false, GetVisibleSpools());
+                ViewModel.SelectSpool(spool, controlPressed: false, shiftPressed: false, GetVisibleSpools());
                 VisualizeSelectionIfChanged(previousSelection);
                 UpdateSpoolEditorButtons();
             }
@@ -993,7 +993,7 @@ namespace SOLRONIX.Features.Isometrics.Views
                 // Starts in the remembered dialog folder or the configured project folder and
                 // takes the Revit main window as owner when one is known.
                 var projectPath = FileDialogHelper.OpenFile(
-                    FileDialogType.Plant3dProject,
+                    FileDialogType.Plant3DProjectFile,
                     FileDialogPathHistory.GetInitialDirectory(
                         FileDialogPurpose.Plant3DProject,
                         SettingsManager.Iso.ProjectFolder,
@@ -1530,8 +1530,8 @@ namespace SOLRONIX.Features.Isometrics.Views
             }
             else
             {
-                ViewModel.SelectSpool(pickedSpool, extendSelection: false,
-                    extendRange: false, GetVisibleSpools());
+                ViewModel.SelectSpool(pickedSpool, controlPressed: false,
+                    shiftPressed: false, GetVisibleSpools());
             }
             SelectTreeItem(pickedSpool, pickedItem as SubSpoolElement);
             // Highlights unconditionally, because a pick always replaces what the view shows.
@@ -2131,7 +2131,7 @@ namespace SOLRONIX.Features.Isometrics.Views
             try
             {
                 var path = FileDialogHelper.SaveFile(
-                    FileDialogType.Pcf,
+                    FileDialogType.PcfFile,
                     FileDialogPathHistory.GetInitialDirectory(
                         FileDialogPurpose.PcfExport,
                         PcfExportDialogState.LastSelectedPath,

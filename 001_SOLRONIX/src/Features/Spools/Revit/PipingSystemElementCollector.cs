@@ -24,7 +24,7 @@ namespace SOLRONIX.Features.Spools.Revit
     /// </summary>
     internal static class PipingSystemElementCollector
     {
-        public static List<Element> Collect(PipingSystem system, ISet<ElementId> allowedElementIds)
+        public static List<Element> Collect(PipingSystem system, ISet<ElementId> allowedElementIds = null)
         {
             Logger.Write("Collecting physical elements of a piping system.", LogLevel.Debug);
             var elements = new List<Element>();

@@ -306,7 +306,7 @@ namespace SOLRONIX.Features.Spools.Services
                 return;
             }
 
-            var state = WorkingViewStateStore.GetOrCreate(doc, key, createIfMissing: false);
+            var state = WorkingViewStateStore.GetOrCreate(doc, key, logCreation: false);
             foreach (var item in deviationStates)
             {
                 if (item.Value)
@@ -336,7 +336,7 @@ namespace SOLRONIX.Features.Spools.Services
                 return;
             }
 
-            var state = WorkingViewStateStore.GetOrCreate(doc, key, createIfMissing: false);
+            var state = WorkingViewStateStore.GetOrCreate(doc, key, logCreation: false);
             foreach (Element element in elementSet)
             {
                 if (element != null)

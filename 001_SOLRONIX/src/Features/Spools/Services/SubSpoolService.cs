@@ -177,7 +177,7 @@ namespace SOLRONIX.Features.Spools.Services
             using (PerformanceLog.MeasureDetail("Spool: analyze connector graph and deviations"))
             {
                 // The service cache is used only when no load context is supplied.
-                deviationAnalysis = ConnectorDeviationService.Analyze(spool.Elements, useCache: loadContext == null, loadContext: loadContext);
+                deviationAnalysis = ConnectorDeviationService.Analyze(spool.Elements, updateDocumentState: loadContext == null, loadContext: loadContext);
             }
 
             using (PerformanceLog.MeasureDetail("Spool: collect deviation states"))
