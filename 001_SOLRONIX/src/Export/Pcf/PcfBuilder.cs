@@ -146,6 +146,19 @@ namespace SOLRONIX.Export.Pcf
                 return ParsingErrorType.Error;
             }
 
+            return BuildPcfWithAccess(elements, path, showFileDialog, showValidationResult, out parsingResults);
+        }
+
+        /// <summary>
+        /// The part of the single-pipeline BuildPcf that runs once access was granted.
+        /// </summary>
+        internal static ParsingErrorType BuildPcfWithAccess(
+            List<Element> elements,
+            string path,
+            bool showFileDialog,
+            bool showValidationResult,
+            out List<ParsingResult> parsingResults)
+        {
             // The timing label says Check when there is neither a path nor a dialog, which is also
             // the case that returns before writing.
             var timing = new Infrastructure.Logging.PerformanceLog(
@@ -279,6 +292,20 @@ namespace SOLRONIX.Export.Pcf
                 return ParsingErrorType.Error;
             }
 
+            return BuildPcfWithAccess(pipelines, path, showFileDialog, showValidationResult, out parsingResults);
+        }
+
+        /// <summary>
+        /// The part of the multi-pipeline BuildPcf that runs once access was granted.
+        /// </summary>
+        internal static ParsingErrorType BuildPcfWithAccess(
+            List<List<Element>> pipelines,
+            string path,
+            bool showFileDialog,
+            bool showValidationResult,
+            out List<ParsingResult> parsingResults)
+        {
+            parsingResults = new List<ParsingResult>();
             var timing = new Infrastructure.Logging.PerformanceLog(
                 $"PCF {(path == null && !showFileDialog ? "Check" : "Export")} / Multi pipeline (Pipelines={pipelines?.Count ?? 0})");
             try

@@ -36,6 +36,16 @@ namespace SOLRONIX.Features.Isometrics.Services
                 if (access == null)
                     throw new OperationCanceledException();
 
+                return ExecuteWithAccess(request, operationId);
+            }
+        }
+
+        /// <summary>
+        /// The part of Execute that runs once access was granted.
+        /// </summary>
+        internal static IsoProcessResult ExecuteWithAccess(IsogenProcessRequest request, long operationId)
+        {
+            {
                 // Diagnostics run before the checks below, so a missing file is first logged as a
                 // warning and then raised.
                 LogInput(operationId, "PCF", request.PcfPath);
