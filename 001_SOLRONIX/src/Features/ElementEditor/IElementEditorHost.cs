@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using Autodesk.Revit.DB;
-using SOLRONIX.Features.ElementEditor.Revit.ElementSelector;
+using static SOLRONIX.Features.ElementEditor.Revit.ElementSelector;
 using SOLRONIX.Features.ElementEditor.ViewModels;
 
 namespace SOLRONIX.Features.ElementEditor;

@@ -24,5 +24,10 @@ internal enum LogLevel
     /// <summary>
     /// Write everything
     /// </summary>
-    Debug = 4
+    Debug = 4,
+
+    /// <summary>
+    /// A completed operation; written whenever Info is
+    /// </summary>
+    Success = 5
 }

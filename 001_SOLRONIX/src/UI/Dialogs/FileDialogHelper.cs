@@ -213,5 +213,15 @@ namespace SOLRONIX.UI.Dialogs
                 string.Empty,
                 IntPtr.Zero);
         }
+        /// <summary>
+        /// Throws the HRESULT of a failed shell dialog step as an exception naming the step.
+        /// </summary>
+        internal static void EnsureSuccess(int hr, string step)
+        {
+            if (hr != 0)
+            {
+                throw new System.ComponentModel.Win32Exception(hr, step + " failed (HRESULT 0x" + hr.ToString("X8") + ").");
+            }
+        }
     }
 }

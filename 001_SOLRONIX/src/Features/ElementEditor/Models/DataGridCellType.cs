@@ -4,6 +4,7 @@
 namespace SOLRONIX.Features.ElementEditor.Models;
 
 public enum DataGridCellType {
+    Undefined,
     LongDescription,
     ComponentTypeButton,
     ReadOnly,

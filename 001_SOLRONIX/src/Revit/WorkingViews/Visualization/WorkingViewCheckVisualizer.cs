@@ -9,7 +9,6 @@
  */
 using Autodesk.Revit.DB;
 using SOLRONIX.Export.Pcf;
-using SOLRONIX.Export.Pcf.Diagnostics;
 using SOLRONIX.Infrastructure.Logging;
 using SOLRONIX.Persistence;
 using SOLRONIX.Revit.Elements;

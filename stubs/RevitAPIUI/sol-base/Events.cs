@@ -1,0 +1,33 @@
+// Stand-in for Autodesk RevitAPIUI (host program, not served by any registry): the dockable-pane
+// visibility and theme events of the UI application, raised by a caller.
+using System;
+
+namespace Autodesk.Revit.UI
+{
+    public enum ThemeType { UITheme = 0, CanvasTheme = 1 }
+
+    public partial class UIControlledApplication
+    {
+        public event EventHandler<Events.DockableFrameVisibilityChangedEventArgs> DockableFrameVisibilityChanged;
+        public event EventHandler<Events.ThemeChangedEventArgs> ThemeChanged;
+
+        public void RaiseDockableFrameVisibilityChanged(UIApplication sender, Events.DockableFrameVisibilityChangedEventArgs args) => DockableFrameVisibilityChanged?.Invoke(sender, args);
+        public void RaiseThemeChanged(UIApplication sender, Events.ThemeChangedEventArgs args) => ThemeChanged?.Invoke(sender, args);
+    }
+}
+
+namespace Autodesk.Revit.UI.Events
+{
+    public partial class DockableFrameVisibilityChangedEventArgs : RevitAPISingleEventArgs
+    {
+        public DockableFrameVisibilityChangedEventArgs(DockablePaneId paneId, bool shown) { PaneId = paneId; DockableFrameShown = shown; }
+        public DockablePaneId PaneId { get; }
+        public bool DockableFrameShown { get; }
+    }
+
+    public partial class ThemeChangedEventArgs : RevitAPISingleEventArgs
+    {
+        public ThemeChangedEventArgs(ThemeType themeType) { ThemeType = themeType; }
+        public ThemeType ThemeType { get; }
+    }
+}
