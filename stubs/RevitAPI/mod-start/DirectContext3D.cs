@@ -5,24 +5,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-namespace Autodesk.Revit.DB
-{
-    public partial class Color
-    {
-        public Color(byte red, byte green, byte blue) { Red = red; Green = green; Blue = blue; }
-        public byte Red { get; }
-        public byte Green { get; }
-        public byte Blue { get; }
-        public bool IsValid => true;
-    }
-
-    public enum DisplayStyle
-    {
-        Undefined = -1, Wireframe = 0, HLR = 1, Shading = 2, ShadingWithEdges = 3, Rendering = 4, Realistic = 5,
-        FlatColors = 6, RealisticWithEdges = 7
-    }
-}
-
 namespace Autodesk.Revit.DB.ExternalService
 {
     public partial class ExternalServiceId

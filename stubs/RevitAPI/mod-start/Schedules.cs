@@ -148,7 +148,7 @@ namespace Autodesk.Revit.DB
         public FloorType FloorType => Document?.GetElement(GetTypeId()) as FloorType;
     }
 
-    public partial class FamilyInstance : Element
+    public partial class FamilyInstance
     {
         private readonly Dictionary<ElementId, (Architecture.Room Room, Architecture.Room From, Architecture.Room To, Mechanical.Space Space)> _byPhase =
             new Dictionary<ElementId, (Architecture.Room, Architecture.Room, Architecture.Room, Mechanical.Space)>();
@@ -194,23 +194,11 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public partial class UnitTypeId
+    public static partial class UnitTypeId
     {
-        public static ForgeTypeId Meters { get; } = new ForgeTypeId("autodesk.unit.unit:meters-1.0.1");
         public static ForgeTypeId SquareMeters { get; } = new ForgeTypeId("autodesk.unit.unit:squareMeters-1.0.1");
         public static ForgeTypeId CubicMeters { get; } = new ForgeTypeId("autodesk.unit.unit:cubicMeters-1.0.1");
         public static ForgeTypeId General { get; } = new ForgeTypeId("autodesk.unit.unit:general-1.0.1");
-    }
-
-    public static partial class UnitUtils
-    {
-        static UnitUtils()
-        {
-            FeetPerUnit[UnitTypeId.Meters.TypeId] = 1 / 0.3048;
-            FeetPerUnit[UnitTypeId.SquareMeters.TypeId] = 1 / (0.3048 * 0.3048);
-            FeetPerUnit[UnitTypeId.CubicMeters.TypeId] = 1 / (0.3048 * 0.3048 * 0.3048);
-            FeetPerUnit[UnitTypeId.General.TypeId] = 1.0;
-        }
     }
 
     public static partial class SpecUtils
@@ -260,8 +248,11 @@ namespace Autodesk.Revit.DB
         /// <summary>Length, area, volume and number are the modifiable specs the stand-in knows.</summary>
         public static bool IsModifiableSpec(ForgeTypeId specTypeId) =>
             specTypeId == SpecTypeId.Length || specTypeId == SpecTypeId.Area || specTypeId == SpecTypeId.Volume || specTypeId == SpecTypeId.Number;
+        /// <summary>A project's default units: millimetres, square and cubic metres; plain numbers have none.</summary>
         public FormatOptions GetFormatOptions(ForgeTypeId specTypeId) =>
-            new FormatOptions(_options.TryGetValue(specTypeId, out var options) ? options : new FormatOptions(UnitTypeId.General) { UseDefault = false });
+            new FormatOptions(_options.TryGetValue(specTypeId, out var options) ? options
+                : new FormatOptions(specTypeId == SpecTypeId.Length ? UnitTypeId.Millimeters : specTypeId == SpecTypeId.Area ? UnitTypeId.SquareMeters
+                    : specTypeId == SpecTypeId.Volume ? UnitTypeId.CubicMeters : UnitTypeId.General) { UseDefault = false });
         public void SetFormatOptions(ForgeTypeId specTypeId, FormatOptions options) { _options[specTypeId] = new FormatOptions(options) { UseDefault = false }; }
     }
 
@@ -292,7 +283,8 @@ namespace Autodesk.Revit.DB
             var options = formatValueOptions?.GetFormatOptions() ?? units.GetFormatOptions(specTypeId);
             if (options.UseDefault) options = units.GetFormatOptions(specTypeId);
             var unit = options.GetUnitTypeId();
-            var converted = UnitUtils.ConvertFromInternalUnits(value, unit);
+            // General numbers carry no unit and are shown as they are stored.
+            var converted = unit == UnitTypeId.General ? value : UnitUtils.ConvertFromInternalUnits(value, unit);
             var decimals = options.Accuracy >= 1 ? 0 : (int)Math.Round(-Math.Log10(options.Accuracy));
             var text = converted.ToString("F" + decimals, CultureInfo.InvariantCulture);
             return Symbols.TryGetValue(unit.TypeId, out var symbol) ? text + " " + symbol : text;

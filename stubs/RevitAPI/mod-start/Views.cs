@@ -1,6 +1,6 @@
 // Stand-in for Autodesk RevitAPI (host program, not served by any registry): section views and
-// their viewer markers, crop boxes, 3D section boxes, view family types, element moves and turns,
-// and the few geometry and unit types the work views use. A section is a frame (Origin,
+// their viewer markers, crop boxes, 3D section boxes, element moves and turns, outlines,
+// assemblies and the length spec the work views use. A section is a frame (Origin,
 // Right/Up/ViewDirection) with a crop rectangle in that frame; moving or turning its marker moves
 // or turns the frame.
 using System;
@@ -9,19 +9,6 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public enum ViewFamily
-    {
-        Invalid, ThreeDimensional, Walkthrough, ImageView, Schedule, CostReport, LoadsReport, PressureLossReport,
-        PanelSchedule, GraphicalColumnSchedule, StructuralPlan, Legend, FloorPlan, CeilingPlan, AreaPlan, Elevation,
-        Section, Detail, Drafting, Sheet, SystemsAnalysisReport
-    }
-
-    public partial class ViewFamilyType : ElementType
-    {
-        public ViewFamilyType() { }
-        public ViewFamily ViewFamily { get; set; }
-    }
-
     public partial class Element
     {
         /// <summary>Applies a move or turn made through ElementTransformUtils.</summary>
@@ -151,18 +138,6 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public abstract partial class Curve
-    {
-        public bool IsBound { get; protected set; }
-    }
-
-    public partial class Line : Curve
-    {
-        public XYZ Origin { get; private set; }
-        public XYZ Direction { get; private set; }
-        public static Line CreateUnbound(XYZ origin, XYZ direction) => new Line { Origin = origin, Direction = direction.Normalize(), IsBound = false };
-    }
-
     public partial class Outline
     {
         public Outline(XYZ minimumPoint, XYZ maximumPoint) { MinimumPoint = minimumPoint; MaximumPoint = maximumPoint; }
@@ -176,32 +151,11 @@ namespace Autodesk.Revit.DB
         public ICollection<ElementId> GetMemberIds() => MemberIds.ToList();
     }
 
-    public partial class UnitTypeId
-    {
-        public static ForgeTypeId Feet { get; } = new ForgeTypeId("autodesk.unit.unit:feetFractionalInches-1.0.1");
-        public static ForgeTypeId Millimeters { get; } = new ForgeTypeId("autodesk.unit.unit:millimeters-1.0.1");
-    }
-
     public partial class SpecTypeId
     {
         public static ForgeTypeId Length { get; } = new ForgeTypeId("autodesk.spec.aec:length-2.0.0");
     }
 
-    public static partial class UnitUtils
-    {
-        /// <summary>Feet per unit; internal units are feet.</summary>
-        internal static readonly Dictionary<string, double> FeetPerUnit = new Dictionary<string, double>
-        {
-            [UnitTypeId.Feet.TypeId] = 1.0,
-            [UnitTypeId.Millimeters.TypeId] = 1.0 / 304.8,
-        };
-
-        public static double ConvertToInternalUnits(double value, ForgeTypeId unitTypeId) => value * Factor(unitTypeId);
-        public static double ConvertFromInternalUnits(double value, ForgeTypeId unitTypeId) => value / Factor(unitTypeId);
-
-        private static double Factor(ForgeTypeId unitTypeId) =>
-            FeetPerUnit.TryGetValue(unitTypeId.TypeId, out var factor) ? factor : throw new Exceptions.ArgumentException("Unsupported unit " + unitTypeId.TypeId + ".");
-    }
 }
 
 namespace Autodesk.Revit.DB
