@@ -39,17 +39,17 @@ namespace telretia.Modules.StartPage
             var text = Text(Decode(data, out _));
 
             var version = 0;
-            var format = Regex.Match(text, @"Format:\s*(\d{4})");
+            var format = Regex.Match(text, @"Format:[ \t]*(\d{4})");
             var build = Regex.Match(text, @"Autodesk Revit (\d{4})");
             if (format.Success) version = int.Parse(format.Groups[1].Value);
             else if (build.Success) version = int.Parse(build.Groups[1].Value);
 
             bool? workshared = null;
-            var sharing = Regex.Match(text, @"Worksharing:\s*([^\r\n\0]*)");
+            var sharing = Regex.Match(text, @"Worksharing:[ \t]*([^\r\n\0]*)");
             if (sharing.Success)
                 workshared = !sharing.Groups[1].Value.Trim().StartsWith("Not enabled", StringComparison.OrdinalIgnoreCase);
 
-            var centralMatch = Regex.Match(text, @"Central Model Path:\s*([^\r\n\0]*)");
+            var centralMatch = Regex.Match(text, @"Central Model Path:[ \t]*([^\r\n\0]*)");
             var central = centralMatch.Success ? centralMatch.Groups[1].Value.Trim() : null;
             return (version, workshared, string.IsNullOrEmpty(central) ? null : central);
         }

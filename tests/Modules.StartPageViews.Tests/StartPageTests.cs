@@ -1,0 +1,158 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using System.Threading;
+using ApsDataApi;
+using OpenMcdf;
+using telretia.Core;
+using telretia.Modules.StartPage;
+using Xunit;
+
+namespace Modules.StartPageViews.Tests
+{
+    public class StartPageTests : IDisposable
+    {
+        private readonly string _folder = Path.Combine(Path.GetTempPath(), "startpage-" + Guid.NewGuid().ToString("N"));
+
+        public StartPageTests()
+        {
+            Directory.CreateDirectory(_folder);
+            // The start page keeps its files under the add-in's settings folder; Revit's start
+            // sets it, here it is a temporary folder.
+            SetGlobal(nameof(Globals.AddinSettingsDirectory), _folder);
+            SetGlobal(nameof(Globals.RevitVersionNumber), "2024");
+        }
+
+        public void Dispose()
+        {
+            StartPageCloud.BaseUrl = "https://developer.api.autodesk.com/";
+            Directory.Delete(_folder, true);
+        }
+
+        private static void SetGlobal(string name, object value) =>
+            typeof(Globals).GetProperty(name, BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, value);
+
+        private string File(string name)
+        {
+            var path = Path.Combine(_folder, name);
+            System.IO.File.WriteAllText(path, "x");
+            return path;
+        }
+
+        private static StartPageEntry Entry(string path) => new StartPageEntry
+        {
+            Key = StartPageEntry.FileKey(path), Name = Path.GetFileName(path), Location = Path.GetDirectoryName(path), Path = path, RevitVersion = 2024
+        };
+
+        [Fact]
+        public void RecentFilesKeepTheirOrderMoveUpWhenReopenedAndDropMissingFiles()
+        {
+            var a = File("A.rvt");
+            var b = File("B.rvt");
+            var c = File("C.rfa");
+            foreach (var path in new[] { a, b, c, a })
+                StartPageStore.AddRecent(Entry(path));
+            System.IO.File.Delete(b);
+
+            Assert.Equal(new[] { "A.rvt", "C.rfa", "B.rvt" }, StartPageStore.ReadRecent().Select(entry => entry.Name));
+            Assert.Equal(new[] { "A.rvt", "C.rfa" }, StartPageRecent.Load().Select(entry => entry.Name));
+            Assert.Equal(new[] { a, b, c, a }.Select(path => Entry(path).Key), StartPageStore.ReadHistory().Skip(1).Select(open => open.Key));
+
+            StartPageStore.RemoveRecent(Entry(c).Key);
+            Assert.Equal(new[] { "A.rvt" }, StartPageRecent.Load().Select(entry => entry.Name));
+            Assert.Equal(StartPageFileKind.Family, Entry(c).Kind);
+        }
+
+        [Fact]
+        public void CloudCatalogListsModelsWithFolderPathsAndPublishesThroughTheService()
+        {
+            using (var server = new ApsDataServer("token-1") { PageSize = 1 })
+            {
+                var modelGuid = Guid.NewGuid();
+                var hub = new Hub { Id = "h1", Name = "Plant hub", Region = "EMEA" };
+                var project = new Project { Id = "p1", Name = "Refinery" };
+                var top = new Folder { Id = "f1", Name = "Project Files" };
+                var piping = new Folder { Id = "f2", Name = "Piping" };
+                top.Folders.Add(piping);
+                top.Folders.Add(new Folder { Id = "f3", Name = "Hidden", Hidden = true });
+                piping.Models.Add(new CloudModel { ItemId = "i1", Name = "Unit 100.rvt", ProjectGuid = Guid.NewGuid(), ModelGuid = modelGuid, Versions = 3 });
+                top.Models.Add(new CloudModel { ItemId = "i2", Name = "Site.rvt", ProjectGuid = Guid.NewGuid(), ModelGuid = Guid.NewGuid(), Workshared = false });
+                project.TopFolders.Add(top);
+                hub.Projects.Add(project);
+                server.Hubs.Add(hub);
+                StartPageCloud.BaseUrl = server.BaseUrl;
+
+                var catalog = StartPageCloud.LoadAsync("token-1", CancellationToken.None).GetAwaiter().GetResult();
+
+                Assert.Equal("Refinery", catalog.Projects.Single().Name);
+                Assert.Equal("EMEA", catalog.Projects.Single().Region);
+                Assert.Equal(new[] { "Site.rvt", "Unit 100.rvt" }, catalog.Models.Select(model => model.Name));
+                var unit = catalog.Models[1];
+                Assert.Equal(modelGuid, unit.ModelGuid);
+                Assert.Equal("Project Files/Piping", unit.FolderPath);
+                Assert.Equal("Refinery / Project Files / Piping", unit.Location);
+                Assert.Equal(3, unit.CloudVersion);
+                Assert.True(unit.Workshared);
+                Assert.False(catalog.Models[0].Workshared);
+                Assert.Equal(2, StartPageCloud.ReadCache().Models.Count);
+
+                var subfolders = StartPageCloud.GetSubfoldersAsync("token-1", "p1", "f1", CancellationToken.None).GetAwaiter().GetResult();
+                Assert.Equal(new[] { "Piping" }, subfolders.Select(folder => folder.Name));
+
+                StartPageCloud.PublishAsync("token-1", unit, true, CancellationToken.None).GetAwaiter().GetResult();
+                var command = server.Commands.Single();
+                Assert.Equal("p1", command.ProjectId);
+                Assert.Equal("commands:autodesk.bim360:C4RPublishWithoutLinks", command.Type);
+                Assert.Equal(new[] { "i1" }, command.ItemIds);
+
+                // A refused sign-in gives an empty list, and a refused publish throws.
+                Assert.Empty(StartPageCloud.LoadAsync("wrong", CancellationToken.None).GetAwaiter().GetResult().Projects);
+                Assert.Throws<System.Net.Http.HttpRequestException>(() => StartPageCloud.PublishAsync("wrong", unit, false, CancellationToken.None).GetAwaiter().GetResult());
+            }
+        }
+
+        private static void WriteRevitFile(string path, string basicFileInfo, bool coded)
+        {
+            // A binary head, then the facts as UTF-16 text; the central path also appears as a
+            // length-prefixed string in the head, as Revit stores it.
+            var central = basicFileInfo.Split('\n').Select(line => line.Trim()).First(line => line.StartsWith("Central Model Path:")).Substring(19).Trim();
+            var data = new byte[] { 4, 0, 0, 0, 1 }
+                .Concat(BitConverter.GetBytes(central.Length)).Concat(Encoding.Unicode.GetBytes(central))
+                .Concat(Encoding.Unicode.GetBytes(basicFileInfo)).ToArray();
+            if (coded) data = RevitStreamCode.Encode(data);
+            using (var root = RootStorage.Create(path))
+            using (var stream = root.CreateStream("BasicFileInfo"))
+                stream.Write(data, 0, data.Length);
+        }
+
+        [Fact]
+        public void RevitFileFactsAreReadAndAMovedCentralPathIsRepaired()
+        {
+            var moved = Path.Combine(_folder, "Plant.rvt");
+            WriteRevitFile(moved, "Worksharing: Central\r\nCentral Model Path: \\\\old\\share\\Plant.rvt\r\nFormat: 2023\r\nBuild: 20220517\r\n", coded: true);
+
+            var (version, workshared, central) = RevitFileStorage.Read(moved);
+            Assert.Equal(2023, version);
+            Assert.True(workshared);
+            Assert.Equal(@"\\old\share\Plant.rvt", central);
+
+            var entry = StartPageIndex.ReadEntry(moved, new FileInfo(moved).Length, DateTime.UtcNow);
+            Assert.True(entry.IsCentralMoved);
+            Assert.Equal(StartPageVersionState.Older, entry.VersionState);
+
+            RevitFileStorage.WriteCentralPath(moved, central, StartPagePaths.Unc(moved));
+            Assert.Equal((2023, (bool?)true, moved), RevitFileStorage.Read(moved));
+            Assert.False(StartPageIndex.ReadEntry(moved, 0, DateTime.UtcNow).IsCentralMoved);
+
+            var single = Path.Combine(_folder, "Single.rvt");
+            WriteRevitFile(single, "Worksharing: Not enabled\r\nCentral Model Path: \r\nRevit Build: Autodesk Revit 2025 (Build: 25.0)\r\n", coded: false);
+            Assert.Equal((2025, (bool?)false, (string)null), RevitFileStorage.Read(single));
+            Assert.Throws<InvalidDataException>(() => RevitFileStorage.WriteCentralPath(single, @"\\x\y.rvt", single));
+            Assert.ThrowsAny<IOException>(() => RevitFileStorage.Read(File("notes.rvt")));
+            Assert.Equal(@"srv", StartPagePaths.Server(@"\\srv\share\a.rvt"));
+            Assert.Null(StartPagePaths.Server(moved));
+        }
+    }
+}
