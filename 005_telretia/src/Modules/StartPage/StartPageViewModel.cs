@@ -721,7 +721,7 @@ namespace telretia.Modules.StartPage
         private void UpdateCrumbs()
         {
             Crumbs.Clear();
-            var titles = new[] { "StartPage_NavStart", "StartPage_NavCloud", "StartPage_NavFolders" };
+            var titles = new[] { "StartPage_Overview", "StartPage_Cloud", "StartPage_Folders" };
             Crumbs.Add(new StartPageCrumb(titles[_section].Translate(), _section, null));
             var chain = new List<StartPageEntry>();
             for (var folder = _folder; folder != null; folder = Parent(folder))
