@@ -7,6 +7,7 @@ using System.Threading;
 using ApsDataApi;
 using OpenMcdf;
 using telretia.Core;
+using telretia.Core.Settings;
 using telretia.Modules.StartPage;
 using Xunit;
 
@@ -153,6 +154,40 @@ namespace Modules.StartPageViews.Tests
             Assert.ThrowsAny<IOException>(() => RevitFileStorage.Read(File("notes.rvt")));
             Assert.Equal(@"srv", StartPagePaths.Server(@"\\srv\share\a.rvt"));
             Assert.Null(StartPagePaths.Server(moved));
+        }
+
+        [Fact]
+        public void BackgroundIndexListsTheFoldersRevitFilesAndReadsTheirFacts()
+        {
+            var root = Path.Combine(_folder, "Projects");
+            Directory.CreateDirectory(Path.Combine(root, "Unit 100"));
+            var plant = Path.Combine(root, "Unit 100", "Plant.rvt");
+            WriteRevitFile(plant, "Worksharing: Central\r\nCentral Model Path: " + plant + "\r\nFormat: 2024\r\n", coded: false);
+            System.IO.File.WriteAllText(Path.Combine(root, "Valve.rfa"), "no compound file");
+            System.IO.File.WriteAllText(Path.Combine(root, "Plant.0001.rvt"), "backup");
+            System.IO.File.WriteAllText(Path.Combine(root, "notes.txt"), "other");
+            Settings.Initialize();
+            StartPageStore.ChangeFolders(folders => folders.Add(root));
+
+            StartPageIndex.IndexFile listed = null;
+            var read = new System.Collections.Concurrent.ConcurrentBag<StartPageEntry>();
+            using (var done = new ManualResetEventSlim())
+            using (var index = new StartPageIndex())
+            {
+                index.Updated += file => listed = listed ?? file;
+                index.InfoRead += entries => { foreach (var entry in entries) read.Add(entry); if (read.Count >= 2) done.Set(); };
+                index.Start();
+                Assert.True(done.Wait(TimeSpan.FromSeconds(30)));
+            }
+
+            Assert.Equal(new[] { "PLANT.RVT", "VALVE.RFA" }, listed.Entries.Select(entry => Path.GetFileName(entry.Path).ToUpperInvariant()).OrderBy(name => name));
+            Assert.All(listed.Entries, entry => Assert.Equal(StartPageEntry.VersionPending, entry.RevitVersion));
+            var facts = read.Single(entry => entry.Path == plant);
+            Assert.Equal(2024, facts.RevitVersion);
+            Assert.True(facts.Workshared);
+            Assert.False(facts.IsCentralMoved);
+            Assert.Equal(0, read.Single(entry => entry.Path != plant).RevitVersion);
+            Assert.True(System.IO.File.Exists(Path.Combine(_folder, "StartPage", "Index.json")));
         }
     }
 }

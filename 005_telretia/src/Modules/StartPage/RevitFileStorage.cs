@@ -22,7 +22,7 @@ namespace telretia.Modules.StartPage
         /// <summary>
         /// Version 0 when the release cannot be found; Workshared null when the stream does not
         /// say; Central null when there is none. A file that is no compound file, or has no
-        /// BasicFileInfo, throws InvalidDataException.
+        /// BasicFileInfo, throws an IOException, as an unreadable file does.
         /// </summary>
         internal static (int Version, bool? Workshared, string Central) Read(string path)
         {
@@ -34,7 +34,7 @@ namespace telretia.Modules.StartPage
             }
             catch (OpenMcdf.FileFormatException exception)
             {
-                throw new InvalidDataException("The file is no Revit file: " + path, exception);
+                throw new IOException("The file is no Revit file: " + path, exception);
             }
             var text = Text(Decode(data, out _));
 
@@ -82,7 +82,7 @@ namespace telretia.Modules.StartPage
             }
             catch (OpenMcdf.FileFormatException exception)
             {
-                throw new InvalidDataException("The file is no Revit file: " + path, exception);
+                throw new IOException("The file is no Revit file: " + path, exception);
             }
         }
 
@@ -103,7 +103,7 @@ namespace telretia.Modules.StartPage
             }
             catch (OpenMcdf.FileFormatException exception)
             {
-                throw new InvalidDataException("The file is no Revit file: " + path, exception);
+                throw new IOException("The file is no Revit file: " + path, exception);
             }
             var png = new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A };
             for (var i = 0; i <= data.Length - png.Length; i++)
@@ -115,7 +115,7 @@ namespace telretia.Modules.StartPage
         private static byte[] ReadStream(RootStorage root, string name = StreamName)
         {
             if (!root.TryOpenStream(name, out var stream))
-                throw new InvalidDataException("The file has no " + name + ".");
+                throw new IOException("The file has no " + name + ".");
             using (stream)
             using (var buffer = new MemoryStream())
             {
