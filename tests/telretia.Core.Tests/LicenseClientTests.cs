@@ -49,7 +49,7 @@ namespace telretia.Core.Tests
                 LicenseService.LicenseSnapshot snapshot = LicenseSnapshotFactory.CreateFromResponse(context, response, response.Token?.AccessToken);
                 Assert.Equal(LicenseService.LicenseState.Inactive, snapshot.Status);
                 Assert.False(snapshot.IsActive);
-                Assert.Empty(snapshot.Features.Where(feature => feature.Value));
+                Assert.DoesNotContain(snapshot.Features, feature => feature.Value);
             }
         }
 
