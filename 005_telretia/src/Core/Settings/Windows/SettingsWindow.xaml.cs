@@ -20,6 +20,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
+using TextBox = System.Windows.Controls.TextBox;
 
 namespace telretia.Core.Settings.Windows
 {
