@@ -86,7 +86,7 @@ namespace Autodesk.Revit.UI
 
     public partial class UIApplication
     {
-        public UIApplication(Application application) { Application = application; }
+        public UIApplication(Application application) { Application = application; Session = this; }
 
         public Application Application { get; }
         public UIDocument ActiveUIDocument { get; set; }

@@ -72,7 +72,7 @@ namespace Autodesk.Revit.UI.Events
 
     public partial class RibbonItemEventArgs : EventArgs
     {
-        public RibbonItemEventArgs() { }
+        public RibbonItemEventArgs() { Application = UIApplication.Session; }
         public UIApplication Application { get; set; }
     }
 }

@@ -31,3 +31,12 @@ namespace Autodesk.Revit.UI.Events
         public ThemeType ThemeType { get; }
     }
 }
+
+namespace Autodesk.Revit.UI
+{
+    public partial class UIApplication
+    {
+        /// <summary>Stand-in only: the session's UI application (the last one created), which Revit hands to a new RibbonItemEventArgs.</summary>
+        public static UIApplication Session { get; set; }
+    }
+}
