@@ -1,7 +1,8 @@
 /*
  * The element editor's whole-model actions, run from its pane inside the API context. AutoFill
  * gives every piping element of the active view that has no stored mapping the entry the family
- * cache holds for its family (or, for pipes, its type), at that same level. CheckModel runs the PCF
+ * cache holds for its family (or, for pipes, its type), stored for that element alone, so mappings
+ * already stored at any level stay as they are. CheckModel runs the PCF
  * check over the view's piping elements, colours them by result and shows the worst result.
  */
 using System;
@@ -61,14 +62,12 @@ namespace SOLRONIX.Commands
             {
                 int filled = 0;
                 int failed = 0;
-                var doneKeys = new HashSet<string>(StringComparer.Ordinal);
                 using (var transaction = new Transaction(document, "SOLRONIX - Auto Fill Model"))
                 {
                     transaction.Start();
                     foreach (Element element in ModelElements.Collect(uiApplication))
                     {
-                        string key = FamilyCacheHelper.GetCacheKey(element);
-                        if (string.IsNullOrWhiteSpace(key) || doneKeys.Contains(key) || !FamilyCacheHelper.ContainsCache(element)
+                        if (!FamilyCacheHelper.ContainsCache(element)
                             || DocumentDataStore.GetEffectiveElementMapping(element).Count > 0)
                         {
                             continue;
@@ -80,13 +79,10 @@ namespace SOLRONIX.Commands
                             continue;
                         }
 
-                        // The cache is keyed by family, or by type for MEP curves, so the entry is
-                        // stored at that level and reaches every element sharing it.
-                        MappingScope scope = element is MEPCurve ? MappingScope.Type : MappingScope.Family;
-                        if (DocumentDataStore.ApplyElementMapping(element, scope, values.ToDictionary(v => v.Key, v => v.Value)))
+                        // Element scope: a family or type write would drop the element entries below it.
+                        if (DocumentDataStore.ApplyElementMapping(element, MappingScope.Element, values.ToDictionary(v => v.Key, v => v.Value)))
                         {
                             filled++;
-                            doneKeys.Add(key);
                         }
                         else
                         {
