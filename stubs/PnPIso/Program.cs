@@ -19,7 +19,7 @@ internal static class Program
         foreach (var arg in args)
         {
             if (arg.StartsWith("/config:", StringComparison.OrdinalIgnoreCase)) config = arg.Substring(8).Trim('"');
-            else if (!arg.StartsWith("/", StringComparison.Ordinal)) positional.Add(arg.Trim('"'));
+            else if (!arg.StartsWith("/regroot:", StringComparison.OrdinalIgnoreCase)) positional.Add(arg.Trim('"'));
         }
 
         if (config == null || positional.Count < 2)

@@ -43,7 +43,14 @@ namespace Autodesk.Revit.DB
         public double Angle { get; set; }
         public string Description { get; set; } = string.Empty;
         public bool IsValidObject => Owner?.IsValidObject ?? false;
-        public MEPSystem MEPSystem => (Owner as MEPCurve)?.MEPSystem ?? Owner?.Document?.AllElements.OfType<MEPSystem>().FirstOrDefault(s => s.Contains(Owner));
+        private MEPSystem _mepSystem;
+
+        /// <summary>The system set for this connector, else the owner's system.</summary>
+        public MEPSystem MEPSystem
+        {
+            get => _mepSystem ?? (Owner as MEPCurve)?.MEPSystem ?? Owner?.Document?.AllElements.OfType<MEPSystem>().FirstOrDefault(s => s.Contains(Owner));
+            set => _mepSystem = value;
+        }
         public bool IsConnected => Joined.Any();
 
         /// <summary>The connectors this one is joined to (a deleted element's connectors drop out).</summary>

@@ -28,17 +28,18 @@ namespace SOLRONIX.Export.Pcf.Output
                     using (timing.Measure("PCF file dialog (including user wait time)"))
                     {
                         // The dialog opens in the folder of the last written file only if that
-                        // file still exists; otherwise a fixed start location is used.
+                        // file still exists; otherwise a fixed start location is used. A zero owner
+                        // handle gives the main window as owner, as a missing owner window does.
                         if (File.Exists(PcfExportDialogState.LastSelectedPath))
                         {
                             path = FileDialogHelper.SaveFile(FileDialogType.PcfFile,
                                 Path.GetDirectoryName(PcfExportDialogState.LastSelectedPath),
-                                pipelineReference + ".pcf");
+                                pipelineReference + ".pcf", IntPtr.Zero);
                         }
                         else
                             path = FileDialogHelper.SaveFile(FileDialogType.PcfFile,
                                 "::{20D04FE0-3AEA-1069-A2D8-08002B30309D}", // Pfad zu Arbeitsplatz
-                                pipelineReference + ".pcf");
+                                pipelineReference + ".pcf", IntPtr.Zero);
                     }
                     // A cancelled dialog leaves the path empty, so nothing is written and Okay is
                     // returned at the end.

@@ -1,0 +1,106 @@
+using System;
+using System.IO;
+using System.Linq;
+using SOLRONIX.Configuration;
+using SOLRONIX.Export.Pcf;
+using SOLRONIX.Features.Isometrics.Models;
+using SOLRONIX.Features.Isometrics.Services;
+using SOLRONIX.Infrastructure.Localization;
+using Xunit;
+
+namespace SOLRONIX.Export.Tests
+{
+    public class IsometricsTests
+    {
+        static IsometricsTests() => TestEnvironment.Root.ToString();
+
+        // The stand-in is built next to the test assembly (xunit may run a shadow copy, so CodeBase is used).
+        private static readonly string PnpIso = Path.Combine(Path.GetDirectoryName(new Uri(typeof(IsometricsTests).Assembly.CodeBase).LocalPath), "PnPIso.exe");
+
+        /// <summary>A Plant 3D project folder: Project.xml and one isometric template with its IsoConfig.xml.</summary>
+        private static string CreatePlantProject(string template = "Final_A3")
+        {
+            var project = TestEnvironment.NewFolder("plant3d");
+            File.WriteAllText(Path.Combine(project, "Project.xml"), "<Project Name=\"Cooling\"/>");
+            foreach (var name in new[] { template, "Live Preview" })
+                Directory.CreateDirectory(Path.Combine(project, "Isometric", name));
+            File.WriteAllText(Path.Combine(project, "Isometric", template, "IsoConfig.xml"),
+                "<IsoConfig><TitleBlock><Attributes>" +
+                "<Attribute Tag=\"ATTRIBUTE1\" Key=\"DRAWING-TITLE\"/>" +
+                "<Attribute Tag=\"ATTRIBUTE2\" Key=\"Index\"/>" +
+                "<Attribute Tag=\"ATTRIBUTE3\" Key=\"REVISION-DATE\"/>" +
+                "</Attributes></TitleBlock></IsoConfig>");
+            return project;
+        }
+
+        [Fact]
+        public void IsoExport_RunsPnPIsoOnTheWrittenPcfWithTheTemplateConfig()
+        {
+            var project = CreatePlantProject();
+            var run = PipeRun.Build();
+            var output = TestEnvironment.NewFolder("iso");
+            var pcf = Path.Combine(output, "pcf", "L-101.pcf");
+            Directory.CreateDirectory(Path.GetDirectoryName(pcf));
+            Assert.Equal(PcfBuilder.ParsingErrorType.Okay, PcfBuilder.BuildPcfWithAccess(run.Elements, pcf, false, false, out _));
+
+            var request = new IsogenProcessRequest(PnpIso, Path.Combine(project, "Isometric", "Final_A3", "IsoConfig.xml"),
+                pcf, Path.Combine(output, "L-101"), "/regroot:SOFTWARE\\Autodesk\\AutoCAD\\R24.3\\ACAD-7117:409");
+            var result = IsogenProcessRunner.ExecuteWithAccess(request, 1);
+
+            Assert.Equal(0, result.ExitCode);
+            var drawing = Assert.Single(Directory.GetFiles(Path.Combine(output, "L-101"), "*.dwg"));
+            Assert.StartsWith("ISOMETRIC L-101", File.ReadLines(drawing).First());
+        }
+
+        [Fact]
+        public void IsoExport_MissingConfigOrProfile_IsReportedBeforeAnyRun()
+        {
+            var output = TestEnvironment.NewFolder("iso-missing");
+            var pcf = Path.Combine(output, "a.pcf");
+            File.WriteAllText(pcf, "PIPELINE-REFERENCE   A\n");
+
+            var missingConfig = Assert.Throws<FileNotFoundException>(() => IsogenProcessRunner.ExecuteWithAccess(
+                new IsogenProcessRequest(PnpIso, Path.Combine(output, "IsoConfig.xml"), pcf, Path.Combine(output, "out"), "/regroot:x"), 2));
+            Assert.Equal(LocalizationService.GetString("Iso_ConfigMissing"), missingConfig.Message);
+
+            File.WriteAllText(Path.Combine(output, "IsoConfig.xml"), "<IsoConfig/>");
+            var noProfile = Assert.Throws<InvalidOperationException>(() => IsogenProcessRunner.ExecuteWithAccess(
+                new IsogenProcessRequest(PnpIso, Path.Combine(output, "IsoConfig.xml"), pcf, Path.Combine(output, "out"), null), 3));
+            Assert.Equal(LocalizationService.GetString("Iso_RegistryProfileMissing"), noProfile.Message);
+            Assert.False(Directory.Exists(Path.Combine(output, "out")));
+        }
+
+        [Fact]
+        public void IsoSettings_ProjectSelection_LoadsTemplatesAndTitleBlockFields()
+        {
+            var project = CreatePlantProject("Check_A4");
+            var settings = new IsoSettings();
+
+            settings.ProjectFolder = project;
+
+            Assert.Equal(new[] { "Check_A4" }, settings.Templates);
+            Assert.Equal("Check_A4", settings.ProjectTemplate);
+            Assert.Equal(new[] { "DRAWING-TITLE", "REVISION-DATE" }, settings.TitleBlockItems.Select(i => i.Key).ToArray());
+            Assert.Equal(new[] { "ATTRIBUTE1", "ATTRIBUTE3" }, settings.TitleBlockItems.Select(i => i.Tag).ToArray());
+        }
+
+        [Fact]
+        public void IsoSettings_AutoSave_WritesWhatWasChanged()
+        {
+            var settings = SettingsManager.Iso;
+            var path = settings.GetSettingsFilePath();
+            Assert.True(File.Exists(path));
+            var output = TestEnvironment.NewFolder("out");
+
+            using (new IsoSettingsAutoSave(settings))
+            {
+                settings.IsoOutputFolder = output;
+                settings.Tolerance = 3.5;
+            }
+
+            var saved = File.ReadAllText(path);
+            Assert.Contains("\"Tolerance\": 3.5", saved);
+            Assert.Contains(Newtonsoft.Json.JsonConvert.ToString(Path.Combine(output, "pcf")), saved);
+        }
+    }
+}
