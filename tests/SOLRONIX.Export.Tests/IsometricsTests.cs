@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using Autodesk.Revit.DB;
 using System.IO;
 using System.Linq;
 using SOLRONIX.Configuration;
@@ -41,15 +43,20 @@ namespace SOLRONIX.Export.Tests
             var output = TestEnvironment.NewFolder("iso");
             var pcf = Path.Combine(output, "pcf", "L-101.pcf");
             Directory.CreateDirectory(Path.GetDirectoryName(pcf));
-            Assert.Equal(PcfBuilder.ParsingErrorType.Okay, PcfBuilder.BuildPcfWithAccess(run.Elements, pcf, false, false, out _));
+            // Two spools of the run go into one PCF, as the pane exports a multi-spool selection.
+            var spools = new List<List<Element>> { new List<Element> { run.Pipe1, run.Elbow }, new List<Element> { run.Pipe2, run.Flange } };
+            Assert.Equal(PcfBuilder.ParsingErrorType.Okay, PcfBuilder.BuildPcfWithAccess(spools, pcf, false, false, out _));
+            Assert.Equal(2, File.ReadLines(pcf).Count(l => l.StartsWith("PIPELINE-REFERENCE")));
+            Assert.Equal(1, File.ReadLines(pcf).Count(l => l.StartsWith("UNITS-BORE")));
 
             var request = new IsogenProcessRequest(PnpIso, Path.Combine(project, "Isometric", "Final_A3", "IsoConfig.xml"),
                 pcf, Path.Combine(output, "L-101"), "/regroot:SOFTWARE\\Autodesk\\AutoCAD\\R24.3\\ACAD-7117:409");
             var result = IsogenProcessRunner.ExecuteWithAccess(request, 1);
 
             Assert.Equal(0, result.ExitCode);
-            var drawing = Assert.Single(Directory.GetFiles(Path.Combine(output, "L-101"), "*.dwg"));
-            Assert.StartsWith("ISOMETRIC L-101", File.ReadLines(drawing).First());
+            var drawings = Directory.GetFiles(Path.Combine(output, "L-101"), "*.dwg").OrderBy(f => f).ToList();
+            Assert.Equal(2, drawings.Count);
+            Assert.StartsWith("ISOMETRIC L-101", File.ReadLines(drawings[0]).First());
         }
 
         [Fact]

@@ -4,6 +4,7 @@ using Autodesk.Revit.DB;
 using SOLRONIX.Features.Spools.Revit;
 using SOLRONIX.Features.Spools.Services;
 using SOLRONIX.Persistence;
+using SOLRONIX.Revit.WorkingViews.State;
 using Xunit;
 
 namespace SOLRONIX.Export.Tests
@@ -91,6 +92,21 @@ namespace SOLRONIX.Export.Tests
 
             Assert.Null(SplitPointService.Place(run.UiApp, run.Doc, run.Elements));
             Assert.Equal(count, run.Doc.AllElements.Count());
+        }
+
+        [Fact]
+        public void HighlightSpool_FadesTheOtherVisibleElements_AndClearShowsAllAgain()
+        {
+            var run = PipeRun.Build();
+            WorkingViewStateStore.GetOrCreate(run.Doc);
+
+            SpoolSelectionService.VisualizeSelection(run.UiApp, new List<Element> { run.Pipe1, run.Elbow });
+
+            Assert.Equal(new[] { 0, 0, 85, 85 }, run.Elements.Select(e => run.View.GetElementOverrides(e.Id).Transparency).ToArray());
+
+            SpoolSelectionService.VisualizeSelection(run.UiApp, null);
+
+            Assert.All(run.Elements, e => Assert.Equal(0, run.View.GetElementOverrides(e.Id).Transparency));
         }
 
         [Fact]
