@@ -41,20 +41,24 @@ namespace SOLRONIX.Export.Tests
             var project = CreatePlantProject();
             var run = PipeRun.Build();
             var output = TestEnvironment.NewFolder("iso");
-            var pcf = Path.Combine(output, "pcf", "L-101.pcf");
-            Directory.CreateDirectory(Path.GetDirectoryName(pcf));
+            var settings = new IsoSettings { ProjectFolder = project, IsoOutputFolder = output };
             // Two spools of the run go into one PCF, as the pane exports a multi-spool selection.
             var spools = new List<List<Element>> { new List<Element> { run.Pipe1, run.Elbow }, new List<Element> { run.Pipe2, run.Flange } };
-            Assert.Equal(PcfBuilder.ParsingErrorType.Okay, PcfBuilder.BuildPcfWithAccess(spools, pcf, false, false, out _));
-            Assert.Equal(2, File.ReadLines(pcf).Count(l => l.StartsWith("PIPELINE-REFERENCE")));
-            Assert.Equal(1, File.ReadLines(pcf).Count(l => l.StartsWith("UNITS-BORE")));
 
-            var request = new IsogenProcessRequest(PnpIso, Path.Combine(project, "Isometric", "Final_A3", "IsoConfig.xml"),
-                pcf, Path.Combine(output, "L-101"), "/regroot:SOFTWARE\\Autodesk\\AutoCAD\\R24.3\\ACAD-7117:409");
-            var result = IsogenProcessRunner.ExecuteWithAccess(request, 1);
+            Assert.True(new IsoExportRequestFactory(settings).TryCreate(spools, new List<object> { "part 1", "part 2" }, true, false, out var request, out _));
+            Assert.Equal(Path.Combine(project, "Isometric", "Final_A3", "IsoConfig.xml"), request.IsoConfigPath);
+            Assert.Equal(Path.Combine(output, "pcf"), Path.GetDirectoryName(request.PcfPath));
+            Assert.Equal(PcfBuilder.ParsingErrorType.Okay, PcfBuilder.BuildPcfWithAccess(request.ElementGroups, request.PcfPath, false, false, out _));
+            Assert.Equal(2, File.ReadLines(request.PcfPath).Count(l => l.StartsWith("PIPELINE-REFERENCE")));
+            Assert.Equal(1, File.ReadLines(request.PcfPath).Count(l => l.StartsWith("UNITS-BORE")));
+
+            // No Plant 3D is installed here: the stand-in and a registry profile take the place of
+            // what the version setting would give.
+            var result = IsogenProcessRunner.ExecuteWithAccess(new IsogenProcessRequest(PnpIso, request.IsoConfigPath,
+                request.PcfPath, request.IsoOutputFolder, "/regroot:SOFTWARE\\Autodesk\\AutoCAD\\R24.3\\ACAD-7117:409"), 1);
 
             Assert.Equal(0, result.ExitCode);
-            var drawings = Directory.GetFiles(Path.Combine(output, "L-101"), "*.dwg").OrderBy(f => f).ToList();
+            var drawings = Directory.GetFiles(request.IsoOutputFolder, "*.dwg").OrderBy(f => f).ToList();
             Assert.Equal(2, drawings.Count);
             Assert.StartsWith("ISOMETRIC L-101", File.ReadLines(drawings[0]).First());
         }
