@@ -57,13 +57,25 @@ namespace Autodesk.Revit.DB
             return element;
         }
 
+        /// <summary>Deletes the element with what depends on it: elements owned by a deleted view and elements whose
+        /// stand-in DeletedWithId names it. Rollback restores them.</summary>
         public ICollection<ElementId> Delete(ElementId id)
         {
             RequireTransaction();
             var removed = new List<ElementId>();
-            if (id != null && _elements.Remove(id.Value)) { removed.Add(id); Deleted.Add(id); }
+            if (id != null && _elements.TryGetValue(id.Value, out var element))
+            {
+                _elements.Remove(id.Value); removed.Add(id); Deleted.Add(id);
+                if (!Added.Contains(id)) DeletedElements[id.Value] = element;
+                foreach (var dependent in _elements.Values.Where(e => e.OwnerViewId == id || e.DeletedWithId == id).Select(e => e.Id).ToList())
+                    removed.AddRange(Delete(dependent));
+            }
             return removed;
         }
+
+        /// <summary>Elements deleted in the running transaction (restored on rollback).</summary>
+        internal Dictionary<long, Element> DeletedElements { get; } = new Dictionary<long, Element>();
+        internal void RestoreDeleted() { foreach (var e in DeletedElements.Values) _elements[e.Id.Value] = e; DeletedElements.Clear(); }
 
         public ICollection<ElementId> Delete(ICollection<ElementId> ids) => ids.ToList().SelectMany(Delete).ToList();
 

@@ -8,7 +8,7 @@ namespace Autodesk.Revit.DB
 {
     public partial class Element : IDisposable
     {
-        private readonly List<Parameter> _parameters = new List<Parameter>();
+        private List<Parameter> _parameters = new List<Parameter>();
         private string _name = string.Empty;
 
         public Element() { }
@@ -30,9 +30,11 @@ namespace Autodesk.Revit.DB
         public bool ViewSpecific => OwnerViewId != ElementId.InvalidElementId;
         public ParameterSet Parameters { get { var set = new ParameterSet(); foreach (var p in _parameters) set.Insert(p); return set; } }
         public BoundingBoxXYZ StoredBoundingBox { get; set; }
+        /// <summary>Stand-in only: the element whose deletion deletes this one too (as Revit deletes dependents).</summary>
+        public ElementId DeletedWithId { get; set; } = ElementId.InvalidElementId;
 
         public ElementId GetTypeId() => TypeId;
-        public void ChangeTypeId(ElementId typeId) { TypeId = typeId; }
+        public ElementId ChangeTypeId(ElementId typeId) { Document?.RequireTransaction(); TypeId = typeId; Document?.NoteModified(Id); return ElementId.InvalidElementId; }
         public virtual BoundingBoxXYZ get_BoundingBox(View view) => StoredBoundingBox;
         public IList<Parameter> GetOrderedParameters() => _parameters.ToList();
         public IList<Parameter> GetParameters(string name) => _parameters.Where(p => p.Definition.Name == name).ToList();

@@ -13,6 +13,7 @@ namespace Autodesk.Revit.DB
         OST_Views = -2000279 - 1, OST_Sheets = -2003100, OST_Materials = -2000700, OST_PointClouds = -2008077,
         OST_Assemblies = -2000267, OST_DuctCurves = -2008000, OST_Conduit = -2008132, OST_CableTray = -2008130,
         OST_PipeSegments = -2008148, OST_PipingSystem = -2008043, OST_Tags = -2005050, OST_TextNotes = -2000300,
+        OST_Viewports = -2000510,
     }
 
     public enum BuiltInParameter : long

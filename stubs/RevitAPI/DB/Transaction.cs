@@ -35,7 +35,7 @@ namespace Autodesk.Revit.DB
             Document.ActiveTransaction = null;
             _status = TransactionStatus.Committed;
             var added = new List<ElementId>(Document.Added); var modified = new List<ElementId>(Document.Modified); var deleted = new List<ElementId>(Document.Deleted);
-            Document.Added.Clear(); Document.Modified.Clear(); Document.Deleted.Clear();
+            Document.Added.Clear(); Document.Modified.Clear(); Document.Deleted.Clear(); Document.DeletedElements.Clear();
             if (added.Count + modified.Count + deleted.Count > 0) Document.IsModified = true;
             Document.Application?.RaiseDocumentChanged(new Events.DocumentChangedEventArgs(Document, added, modified, deleted, new[] { Name }));
             return _status;
@@ -47,6 +47,7 @@ namespace Autodesk.Revit.DB
             if (_status != TransactionStatus.Started) throw new Exceptions.InvalidOperationException("The transaction has not been started.");
             Document.ActiveTransaction = null;
             foreach (var id in Document.Added) Document.RemoveAdded(id);
+            Document.RestoreDeleted();
             Document.Added.Clear(); Document.Modified.Clear(); Document.Deleted.Clear();
             _status = TransactionStatus.RolledBack;
             return _status;

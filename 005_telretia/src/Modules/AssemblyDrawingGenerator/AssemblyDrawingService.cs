@@ -18,6 +18,8 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using telretia.Modules.AssemblyEdit;
+using ArgumentOutOfRangeException = System.ArgumentOutOfRangeException;
+using InvalidOperationException = System.InvalidOperationException;
 
 namespace telretia.Modules.AssemblyDrawingGenerator
 {
@@ -2238,7 +2240,8 @@ namespace telretia.Modules.AssemblyDrawingGenerator
             internal bool Horizontal { get; set; }
             internal double Coordinate { get; set; }
             internal double Area { get; set; }
-            // 0 for faces, 1 for edges and 2 for edge end points; lower values are preferred.
+            // -1 for verified family planes, 0 for faces, 1 for edges and 2 for edge end points;
+            // lower values are preferred.
             internal int Priority { get; set; }
         }
 

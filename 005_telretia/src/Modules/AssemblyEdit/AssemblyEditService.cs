@@ -21,6 +21,7 @@ using telretia.Core;
 using telretia.Core.Helper.Revit;
 using telretia.Core.Notifications;
 using telretia.Core.Settings;
+using Settings = telretia.Core.Settings.Settings;
 
 namespace telretia.Modules.AssemblyEdit
 {

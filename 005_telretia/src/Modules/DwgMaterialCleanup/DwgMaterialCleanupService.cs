@@ -14,6 +14,7 @@ using Autodesk.Revit.UI;
 using telretia.Core;
 using telretia.Core.Notifications;
 using telretia.Core.Settings;
+using Settings = telretia.Core.Settings.Settings;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,0 +1,231 @@
+// Stand-in for Autodesk RevitAPI (host program, not served by any registry): geometry objects as
+// plain containers. A solid holds the faces and edges a caller gives it; nothing is computed
+// beyond point arithmetic (curve evaluation, box of given points).
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Autodesk.Revit.DB
+{
+    public enum Visibility { Visible = 0, Invisible = 1, BoundingBox = 2, Unknown = 3 }
+    public enum FindReferenceTarget { Element, Mesh, Edge, Curve, Face, All }
+    public enum ElementReferenceType { REFERENCE_TYPE_NONE, REFERENCE_TYPE_LINEAR, REFERENCE_TYPE_SURFACE, REFERENCE_TYPE_FOREIGN, REFERENCE_TYPE_INSTANCE, REFERENCE_TYPE_CUT_EDGE, REFERENCE_TYPE_MESH, REFERENCE_TYPE_SUBELEMENT }
+
+    public partial class GeometryObject
+    {
+        public Visibility Visibility { get; set; } = Visibility.Visible;
+        public ElementId GraphicsStyleId { get; set; } = ElementId.InvalidElementId;
+    }
+
+    public partial class GeometryElement : IEnumerable<GeometryObject>, IDisposable
+    {
+        private readonly List<GeometryObject> _objects = new List<GeometryObject>();
+        public GeometryElement() { }
+        public GeometryElement(IEnumerable<GeometryObject> objects) { _objects.AddRange(objects); }
+        public void Add(GeometryObject item) => _objects.Add(item);
+        public IEnumerator<GeometryObject> GetEnumerator() => _objects.GetEnumerator();
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+        public void Dispose() { }
+    }
+
+    public partial class GeometryInstance : GeometryObject
+    {
+        public GeometryInstance(GeometryElement symbolGeometry, Transform transform) { SymbolGeometry = symbolGeometry; Transform = transform; }
+        public GeometryElement SymbolGeometry { get; }
+        public Transform Transform { get; }
+        public GeometryElement GetSymbolGeometry() => SymbolGeometry;
+    }
+
+    public partial class Options : IDisposable
+    {
+        public View View { get; set; }
+        public bool ComputeReferences { get; set; }
+        public bool IncludeNonVisibleObjects { get; set; }
+        public ViewDetailLevel DetailLevel { get; set; } = ViewDetailLevel.Medium;
+        public void Dispose() { }
+    }
+
+    public partial class Element
+    {
+        /// <summary>Stand-in only: the geometry this element shows, as a caller built it.</summary>
+        public GeometryElement Geometry { get; set; }
+        public GeometryElement get_Geometry(Options options) => Geometry;
+        public Location Location { get; set; }
+    }
+
+    public partial class Location { }
+
+    public partial class LocationPoint : Location
+    {
+        public LocationPoint(XYZ point) { Point = point; }
+        public XYZ Point { get; set; }
+        public double Rotation { get; set; }
+    }
+
+    public partial class Solid
+    {
+        public FaceArray Faces { get; } = new FaceArray();
+        public EdgeArray Edges { get; } = new EdgeArray();
+        /// <summary>Stand-in only: the box the caller gives the solid.</summary>
+        public BoundingBoxXYZ BoundingBox { get; set; } = new BoundingBoxXYZ();
+        public BoundingBoxXYZ GetBoundingBox() => BoundingBox;
+        public double Volume { get; set; }
+    }
+
+    public partial class BoundingBoxXYZ : IDisposable { public void Dispose() { } }
+
+    public partial class Mesh
+    {
+        private readonly List<MeshTriangle> _triangles = new List<MeshTriangle>();
+        public Mesh() { }
+        public Mesh(IEnumerable<XYZ> vertices) { Vertices = vertices.ToList(); for (var i = 0; i + 2 < Vertices.Count; i += 3) _triangles.Add(new MeshTriangle(Vertices[i], Vertices[i + 1], Vertices[i + 2])); }
+        public IList<XYZ> Vertices { get; } = new List<XYZ>();
+        public int NumTriangles => _triangles.Count;
+        public MeshTriangle get_Triangle(int index) => _triangles[index];
+    }
+
+    public partial class MeshTriangle
+    {
+        private readonly XYZ[] _vertices;
+        public MeshTriangle(XYZ a, XYZ b, XYZ c) { _vertices = new[] { a, b, c }; }
+        public XYZ get_Vertex(int index) => _vertices[index];
+    }
+
+    public abstract partial class Face : GeometryObject
+    {
+        public Reference Reference { get; set; }
+        public double Area { get; set; }
+        /// <summary>Stand-in only: the triangulation the caller gives the face.</summary>
+        public Mesh Mesh { get; set; } = new Mesh();
+        public Mesh Triangulate() => Mesh;
+    }
+
+    public partial class PlanarFace : Face
+    {
+        public XYZ FaceNormal { get; set; } = XYZ.BasisZ;
+        public XYZ Origin { get; set; } = XYZ.Zero;
+    }
+
+    public partial class Edge : GeometryObject
+    {
+        private readonly Reference[] _endReferences = new Reference[2];
+        public Edge(Curve curve) { Curve = curve; }
+        public Curve Curve { get; }
+        public Reference Reference { get; set; }
+        public Curve AsCurve() => Curve;
+        public Reference GetEndPointReference(int index) => _endReferences[index];
+        public void SetEndPointReference(int index, Reference reference) => _endReferences[index] = reference;
+    }
+
+    public partial class FaceArray : System.Collections.IEnumerable
+    {
+        private readonly List<Face> _items = new List<Face>();
+        public int Size => _items.Count;
+        public bool IsEmpty => _items.Count == 0;
+        public void Append(Face face) => _items.Add(face);
+        public System.Collections.IEnumerator GetEnumerator() => _items.GetEnumerator();
+    }
+
+    public partial class EdgeArray : System.Collections.IEnumerable
+    {
+        private readonly List<Edge> _items = new List<Edge>();
+        public int Size => _items.Count;
+        public void Append(Edge edge) => _items.Add(edge);
+        public System.Collections.IEnumerator GetEnumerator() => _items.GetEnumerator();
+    }
+
+    public partial class Curve
+    {
+        public bool IsBound { get; protected set; } = true;
+        public abstract XYZ Evaluate(double parameter, bool normalized);
+        public virtual XYZ GetEndPoint(int index) => Evaluate(index, true);
+        public abstract double Length { get; }
+        public double GetEndParameter(int index) => index == 0 ? StartParameter : EndParameter;
+        protected double StartParameter { get; set; }
+        protected double EndParameter { get; set; } = 1;
+        public virtual IList<XYZ> Tessellate() => new List<XYZ> { GetEndPoint(0), GetEndPoint(1) };
+    }
+
+    public partial class Line
+    {
+        private XYZ _start, _end;
+        public static Line CreateBound(XYZ endpoint1, XYZ endpoint2)
+        {
+            if (endpoint1.DistanceTo(endpoint2) < 1e-9) throw new Exceptions.ArgumentsInconsistentException("Curve length is too small.");
+            return new Line { _start = endpoint1, _end = endpoint2, EndParameter = endpoint1.DistanceTo(endpoint2) };
+        }
+        public static Line CreateUnbound(XYZ origin, XYZ direction) => new Line { _start = origin, _end = origin + direction.Normalize(), IsBound = false };
+        public XYZ Origin => _start;
+        public XYZ Direction => (_end - _start).Normalize();
+        public override double Length => _start.DistanceTo(_end);
+        public override XYZ Evaluate(double parameter, bool normalized) => normalized ? _start + (_end - _start) * parameter : _start + Direction * parameter;
+    }
+
+    public partial class Arc
+    {
+        public XYZ Center { get; private set; }
+        public double Radius { get; private set; }
+        public XYZ XDirection { get; private set; }
+        public XYZ YDirection { get; private set; }
+        public XYZ Normal => XDirection.CrossProduct(YDirection);
+        public static Arc Create(XYZ center, double radius, double startAngle, double endAngle, XYZ xAxis, XYZ yAxis) =>
+            new Arc { Center = center, Radius = radius, StartParameter = startAngle, EndParameter = endAngle, XDirection = xAxis.Normalize(), YDirection = yAxis.Normalize() };
+        public override double Length => Radius * (EndParameter - StartParameter);
+        public override XYZ Evaluate(double parameter, bool normalized)
+        {
+            var angle = normalized ? StartParameter + (EndParameter - StartParameter) * parameter : parameter;
+            return Center + XDirection * (Radius * Math.Cos(angle)) + YDirection * (Radius * Math.Sin(angle));
+        }
+        public override IList<XYZ> Tessellate() => Enumerable.Range(0, 9).Select(i => Evaluate(i / 8.0, true)).ToList();
+    }
+
+    public partial class Reference
+    {
+        public ElementReferenceType ElementReferenceType { get; set; } = ElementReferenceType.REFERENCE_TYPE_NONE;
+        public string ConvertToStableRepresentation(Document document) => document.GetElement(ElementId)?.UniqueId + ":" + ElementReferenceType;
+    }
+
+    public partial class View3D
+    {
+        /// <summary>Stand-in only: surface hits as (point, reference) pairs a caller registered for ReferenceIntersector.</summary>
+        public List<(XYZ Point, Reference Reference)> RayHits { get; } = new List<(XYZ, Reference)>();
+    }
+
+    public partial class ReferenceWithContext : IDisposable
+    {
+        public ReferenceWithContext(Reference reference, double proximity) { _reference = reference; Proximity = proximity; }
+        private readonly Reference _reference;
+        public double Proximity { get; }
+        public Reference GetReference() => _reference;
+        public void Dispose() { }
+    }
+
+    /// <summary>Stand-in: finds the hits a caller registered on the ray's line (no ray casting).</summary>
+    public partial class ReferenceIntersector
+    {
+        public ReferenceIntersector(View3D view) { View = view; }
+        public View3D View { get; }
+        public FindReferenceTarget TargetType { get; set; } = FindReferenceTarget.Element;
+        public IList<ReferenceWithContext> Find(XYZ origin, XYZ direction)
+        {
+            var d = direction.Normalize();
+            return View.RayHits.Where(h => { var v = h.Point - origin; var t = v.DotProduct(d); return t >= 0 && (v - d * t).GetLength() < 1e-6; })
+                .Select(h => new ReferenceWithContext(h.Reference, (h.Point - origin).GetLength())).ToList();
+        }
+    }
+}
+
+namespace Autodesk.Revit.Exceptions
+{
+    public partial class ArgumentsInconsistentException : ArgumentException
+    {
+        public ArgumentsInconsistentException() { }
+        public ArgumentsInconsistentException(string message) : base(message) { }
+    }
+
+    public partial class RegenerationFailedException : ApplicationException
+    {
+        public RegenerationFailedException() { }
+        public RegenerationFailedException(string message) : base(message) { }
+    }
+}

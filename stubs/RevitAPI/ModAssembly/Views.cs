@@ -1,0 +1,351 @@
+// Stand-in for Autodesk RevitAPI (host program, not served by any registry): sheets, viewports,
+// schedules, tags and dimensions as the assembly drawing generator uses them. Everything is kept in
+// memory as set; outlines and cell texts are what a caller or the creation methods stored.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Autodesk.Revit.DB
+{
+    public enum ViewDetailLevel { Undefined, Coarse, Medium, Fine }
+    public enum ViewDuplicateOption { Duplicate, WithDetailing, AsDependent }
+    public enum ViewportRotation { None, Clockwise, Counterclockwise }
+    public enum SectionType { None = -1, Header = 0, Body = 1, Summary = 2, Footer = 3 }
+    public enum ScheduleFieldType { Instance, ElementType, Count, ViewBased, Formula, Percentage }
+    public enum TagOrientation { Horizontal, Vertical, AnyModelDirection }
+    public enum LeaderEndCondition { Attached, Free }
+    public enum DimensionStyleType { Linear, Angular, Radial, ArcLength, SpotElevation, SpotCoordinate, SpotSlope, Diameter, LinearFixed, DiameterLinked, Alignment }
+    public enum AssemblyDetailViewOrientation { ElevationTop, ElevationBottom, ElevationLeft, ElevationRight, ElevationFront, ElevationBack, DetailSectionA, DetailSectionB, HorizontalDetail }
+
+    public partial class View
+    {
+        private readonly HashSet<ElementId> _hiddenCategories = new HashSet<ElementId>();
+        public BoundingBoxXYZ CropBox { get; set; } = new BoundingBoxXYZ();
+        public bool CropBoxActive { get; set; }
+        public bool CropBoxVisible { get; set; } = true;
+        public bool AreAnnotationCategoriesHidden { get; set; }
+        public ViewDetailLevel DetailLevel { get; set; } = ViewDetailLevel.Coarse;
+        public bool CanCategoryBeHidden(ElementId categoryId) => true;
+        public void SetCategoryHidden(ElementId categoryId, bool hide) { if (hide) _hiddenCategories.Add(categoryId); else _hiddenCategories.Remove(categoryId); }
+        public bool GetCategoryHidden(ElementId categoryId) => _hiddenCategories.Contains(categoryId);
+        public bool IsValidViewTemplate(ElementId templateId) => Document?.GetElement(templateId) is View template && template.IsTemplate && template.ViewType == ViewType;
+        public void ApplyViewTemplateParameters(View template) { DetailLevel = template.DetailLevel; }
+
+        /// <summary>Elements owned by this view (annotations, viewports on a sheet) and elements whose stand-in owner is this view.</summary>
+        public IList<ElementId> GetDependentElements(ElementFilter filter) =>
+            Document.AllElements.Where(e => e.OwnerViewId == Id && (filter == null || filter.PassesFilter(e))).Select(e => e.Id).ToList();
+
+        public ElementId Duplicate(ViewDuplicateOption option)
+        {
+            Document.RequireTransaction();
+            var copy = (View)MemberwiseClone();
+            copy.Id = ElementId.InvalidElementId;
+            copy.UniqueId = Guid.NewGuid().ToString();
+            copy.Name = Name + " Copy 1";
+            Document.AddElement(copy);
+            return copy.Id;
+        }
+    }
+
+    public partial class View3D
+    {
+        public bool IsLocked { get; private set; }
+        public bool CanSaveOrientation() => !IsPerspective;
+        public void SaveOrientationAndLock() { IsLocked = true; }
+    }
+
+    public partial class ViewSheet
+    {
+        private readonly List<ElementId> _revisionIds = new List<ElementId>();
+        public ViewSheet() { ViewType = ViewType.DrawingSheet; }
+        public string SheetNumber { get; set; } = string.Empty;
+        public bool IsPlaceholder { get; set; }
+        public ICollection<ElementId> GetAdditionalRevisionIds() => _revisionIds.ToList();
+        public void SetAdditionalRevisionIds(ICollection<ElementId> ids) { _revisionIds.Clear(); _revisionIds.AddRange(ids); }
+        public ISet<ElementId> GetAllPlacedViews() => new HashSet<ElementId>(Document.AllElements.OfType<Viewport>().Where(v => v.SheetId == Id).Select(v => v.ViewId));
+
+        public static ViewSheet Create(Document document, ElementId titleBlockTypeId)
+        {
+            document.RequireTransaction();
+            return document.AddElement(new ViewSheet());
+        }
+    }
+
+    public partial class Viewport
+    {
+        public ElementId SheetId { get; private set; } = ElementId.InvalidElementId;
+        public ElementId ViewId { get; private set; } = ElementId.InvalidElementId;
+        public XYZ BoxCenter { get; private set; } = XYZ.Zero;
+        public ViewportRotation Rotation { get; set; }
+        public XYZ LabelOffset { get; set; } = XYZ.Zero;
+        /// <summary>Stand-in only: the size of the viewport box on the sheet, set by the caller.</summary>
+        public XYZ BoxSize { get; set; } = XYZ.Zero;
+        public Outline GetBoxOutline() => new Outline(BoxCenter - BoxSize / 2, BoxCenter + BoxSize / 2);
+        public XYZ GetBoxCenter() => BoxCenter;
+        public void SetBoxCenter(XYZ center) { BoxCenter = center; }
+        public ICollection<ElementId> GetValidTypes() => Document.AllElements.OfType<ElementType>().Where(t => t.Category?.Id.Value == (long)BuiltInCategory.OST_Viewports).Select(t => t.Id).ToList();
+
+        public static bool CanAddViewToSheet(Document document, ElementId sheetId, ElementId viewId) =>
+            document.GetElement(sheetId) is ViewSheet && document.GetElement(viewId) is View view && !(view is ViewSheet) &&
+            !document.AllElements.OfType<Viewport>().Any(v => v.ViewId == viewId);
+
+        public static Viewport Create(Document document, ElementId viewSheetId, ElementId viewId, XYZ point)
+        {
+            document.RequireTransaction();
+            return document.AddElement(new Viewport { SheetId = viewSheetId, ViewId = viewId, BoxCenter = point, OwnerViewId = viewSheetId, Category = new Category("Viewports", BuiltInCategory.OST_Viewports) });
+        }
+    }
+
+    public partial class Outline
+    {
+        public Outline(XYZ minimumPoint, XYZ maximumPoint) { MinimumPoint = minimumPoint; MaximumPoint = maximumPoint; }
+        public XYZ MinimumPoint { get; set; }
+        public XYZ MaximumPoint { get; set; }
+    }
+
+    public partial class ScheduleSheetInstance
+    {
+        public ElementId ScheduleId { get; private set; } = ElementId.InvalidElementId;
+        public XYZ Point { get; set; } = XYZ.Zero;
+        public static ScheduleSheetInstance Create(Document document, ElementId viewSheetId, ElementId scheduleId, XYZ origin)
+        {
+            document.RequireTransaction();
+            return document.AddElement(new ScheduleSheetInstance { ScheduleId = scheduleId, Point = origin, OwnerViewId = viewSheetId });
+        }
+    }
+
+    public partial class ViewSchedule
+    {
+        private readonly Dictionary<(SectionType, int, int), string> _cells = new Dictionary<(SectionType, int, int), string>();
+        public ViewSchedule() { ViewType = ViewType.Schedule; }
+        public ScheduleDefinition Definition { get; set; } = new ScheduleDefinition();
+        public void RefreshData() { }
+        public TableData GetTableData() => new TableData(this);
+        /// <summary>Stand-in only: the text shown in a cell, as a caller stored it.</summary>
+        public void SetCellText(SectionType section, int row, int column, string text) { _cells[(section, row, column)] = text; }
+        public string GetCellText(SectionType section, int row, int column) => _cells.TryGetValue((section, row, column), out var text) ? text : string.Empty;
+        internal int RowCount(SectionType section) => _cells.Keys.Where(k => k.Item1 == section).Select(k => k.Item2 + 1).DefaultIfEmpty(0).Max();
+    }
+
+    public partial class TableData : IDisposable
+    {
+        private readonly ViewSchedule _schedule;
+        internal TableData(ViewSchedule schedule) { _schedule = schedule; }
+        public TableSectionData GetSectionData(SectionType section) => new TableSectionData { NumberOfRows = _schedule.RowCount(section) };
+        public void Dispose() { }
+    }
+
+    public partial class TableSectionData : IDisposable
+    {
+        public int FirstRowNumber { get; set; }
+        public int FirstColumnNumber { get; set; }
+        public int NumberOfRows { get; set; }
+        public void Dispose() { }
+    }
+
+    public partial class ScheduleFieldId
+    {
+        public ScheduleFieldId(int id) { IntegerValue = id; }
+        public int IntegerValue { get; }
+        public override bool Equals(object obj) => obj is ScheduleFieldId o && o.IntegerValue == IntegerValue;
+        public override int GetHashCode() => IntegerValue;
+    }
+
+    public partial class ScheduleField
+    {
+        public ScheduleFieldId FieldId { get; internal set; }
+        public ElementId ParameterId { get; set; } = ElementId.InvalidElementId;
+        public ScheduleFieldType FieldType { get; set; }
+        public bool IsHidden { get; set; }
+        public string ColumnHeading { get; set; } = string.Empty;
+        public bool IsCombinedParameterField => _combined.Count > 0;
+        private readonly List<TableCellCombinedParameterData> _combined = new List<TableCellCombinedParameterData>();
+        public IList<TableCellCombinedParameterData> GetCombinedParameters() => _combined.ToList();
+    }
+
+    public partial class TableCellCombinedParameterData
+    {
+        public ElementId ParamId { get; set; } = ElementId.InvalidElementId;
+    }
+
+    public partial class ScheduleSortGroupField
+    {
+        public ScheduleSortGroupField(ScheduleFieldId fieldId) { FieldId = fieldId; }
+        public ScheduleFieldId FieldId { get; }
+    }
+
+    public partial class ScheduleDefinition
+    {
+        private readonly List<ScheduleField> _fields = new List<ScheduleField>();
+        private readonly List<ScheduleSortGroupField> _sortGroup = new List<ScheduleSortGroupField>();
+        private int _nextFieldId;
+        public ElementId CategoryId { get; set; } = ElementId.InvalidElementId;
+        public bool IsItemized { get; set; } = true;
+        /// <summary>Stand-in only: the fields the schedule could show, as a caller listed them.</summary>
+        public List<SchedulableField> SchedulableFields { get; } = new List<SchedulableField>();
+        public IList<SchedulableField> GetSchedulableFields() => SchedulableFields.ToList();
+        public IList<ScheduleFieldId> GetFieldOrder() => _fields.Select(f => f.FieldId).ToList();
+        public ScheduleField GetField(ScheduleFieldId id) => _fields.First(f => f.FieldId.Equals(id));
+        public ScheduleField AddField(SchedulableField field)
+        {
+            var added = new ScheduleField { FieldId = new ScheduleFieldId(_nextFieldId++), ParameterId = field.ParameterId, FieldType = field.FieldType };
+            _fields.Add(added);
+            return added;
+        }
+        public IList<ScheduleSortGroupField> GetSortGroupFields() => _sortGroup.ToList();
+        public void AddSortGroupField(ScheduleSortGroupField field) { _sortGroup.Add(field); }
+    }
+
+    public partial class SchedulableField
+    {
+        public SchedulableField() { }
+        public SchedulableField(ScheduleFieldType fieldType, ElementId parameterId) { FieldType = fieldType; ParameterId = parameterId; }
+        public ScheduleFieldType FieldType { get; set; }
+        public ElementId ParameterId { get; set; } = ElementId.InvalidElementId;
+    }
+
+    public partial class IndependentTag
+    {
+        private readonly Dictionary<Reference, XYZ> _leaderEnds = new Dictionary<Reference, XYZ>();
+        public XYZ TagHeadPosition { get; set; } = XYZ.Zero;
+        public bool HasLeader { get; set; }
+        public LeaderEndCondition LeaderEndCondition { get; set; }
+        public TagOrientation TagOrientation { get; set; }
+        public Reference TaggedReference { get; private set; }
+        public void SetLeaderEnd(Reference reference, XYZ point) { _leaderEnds[reference] = point; }
+        public XYZ GetLeaderEnd(Reference reference) => _leaderEnds.TryGetValue(reference, out var p) ? p : null;
+
+        public static IndependentTag Create(Document document, ElementId symbolId, ElementId ownerViewId, Reference referenceToTag, bool addLeader, TagOrientation tagOrientation, XYZ point)
+        {
+            document.RequireTransaction();
+            return document.AddElement(new IndependentTag { TypeId = symbolId, OwnerViewId = ownerViewId, TaggedReference = referenceToTag, HasLeader = addLeader, TagOrientation = tagOrientation, TagHeadPosition = point, Category = new Category("Tags", BuiltInCategory.OST_Tags) });
+        }
+    }
+
+    public partial class DimensionType
+    {
+        public DimensionStyleType StyleType { get; set; } = DimensionStyleType.Linear;
+    }
+
+    public partial class Dimension
+    {
+        public DimensionType DimensionType => Document?.GetElement(TypeId) as DimensionType;
+        public ReferenceArray References { get; internal set; } = new ReferenceArray();
+        public Curve Curve { get; set; }
+        public XYZ Origin { get; set; } = XYZ.Zero;
+        public double? Value { get; set; }
+        public DimensionSegmentArray Segments { get; } = new DimensionSegmentArray();
+        public View View => Document?.GetElement(OwnerViewId) as View;
+    }
+
+    public partial class DimensionSegment
+    {
+        public double? Value { get; set; }
+        public XYZ Origin { get; set; } = XYZ.Zero;
+    }
+
+    public partial class DimensionSegmentArray : System.Collections.IEnumerable
+    {
+        private readonly List<DimensionSegment> _items = new List<DimensionSegment>();
+        public int Size => _items.Count;
+        public void Append(DimensionSegment segment) => _items.Add(segment);
+        public System.Collections.IEnumerator GetEnumerator() => _items.GetEnumerator();
+    }
+
+    public partial class ReferenceArray : System.Collections.IEnumerable, IDisposable
+    {
+        private readonly List<Reference> _items = new List<Reference>();
+        public int Size => _items.Count;
+        public bool IsEmpty => _items.Count == 0;
+        public void Append(Reference reference) => _items.Add(reference);
+        public Reference get_Item(int index) => _items[index];
+        public System.Collections.IEnumerator GetEnumerator() => _items.GetEnumerator();
+        public void Dispose() { }
+    }
+
+    public partial class Revision
+    {
+        public string Description { get; set; } = string.Empty;
+        public int SequenceNumber { get; set; }
+    }
+}
+
+namespace Autodesk.Revit.Creation
+{
+    using Autodesk.Revit.DB;
+
+    /// <summary>Stand-in: document creation methods. NewDimension keeps the line and references; it measures nothing.</summary>
+    public partial class Document
+    {
+        private readonly Autodesk.Revit.DB.Document _document;
+        public Document(Autodesk.Revit.DB.Document document) { _document = document; }
+
+        public Dimension NewDimension(View view, Line line, ReferenceArray references, DimensionType dimensionType)
+        {
+            _document.RequireTransaction();
+            var dimension = new Dimension { OwnerViewId = view.Id, Curve = line, References = references, Origin = line.Evaluate(0.5, true), TypeId = dimensionType?.Id ?? ElementId.InvalidElementId, Category = new Category("Dimensions", BuiltInCategory.OST_Dimensions) };
+            return _document.AddElement(dimension);
+        }
+    }
+}
+
+namespace Autodesk.Revit.DB
+{
+    public partial class Document
+    {
+        private Autodesk.Revit.Creation.Document _create;
+        public Autodesk.Revit.Creation.Document Create => _create ??= new Autodesk.Revit.Creation.Document(this);
+    }
+
+    public static partial class AssemblyViewUtils
+    {
+        private static T Add<T>(Document document, ElementId assemblyInstanceId, T view, ElementId viewTemplateId, bool isAssigned) where T : View
+        {
+            document.RequireTransaction();
+            if (!(document.GetElement(assemblyInstanceId) is AssemblyInstance assembly) || !assembly.AllowsAssemblyViewCreation())
+                throw new Exceptions.ArgumentException("The assembly does not allow view creation.");
+            view.AssociatedAssemblyInstanceId = assemblyInstanceId;
+            view.Name = assembly.AssemblyTypeName + " - " + view.ViewType;
+            if (isAssigned && viewTemplateId != null && viewTemplateId != ElementId.InvalidElementId) view.ViewTemplateId = viewTemplateId;
+            return document.AddElement(view);
+        }
+
+        public static View3D Create3DOrthographic(Document document, ElementId assemblyInstanceId) => Create3DOrthographic(document, assemblyInstanceId, ElementId.InvalidElementId, false);
+        public static View3D Create3DOrthographic(Document document, ElementId assemblyInstanceId, ElementId viewTemplateId, bool isAssigned) =>
+            Add(document, assemblyInstanceId, new View3D(), viewTemplateId, isAssigned);
+
+        public static ViewSection CreateDetailSection(Document document, ElementId assemblyInstanceId, AssemblyDetailViewOrientation direction) =>
+            CreateDetailSection(document, assemblyInstanceId, direction, ElementId.InvalidElementId, false);
+
+        /// <summary>The section looks at the assembly from the given side of its own axes.</summary>
+        public static ViewSection CreateDetailSection(Document document, ElementId assemblyInstanceId, AssemblyDetailViewOrientation direction, ElementId viewTemplateId, bool isAssigned)
+        {
+            var assembly = document.GetElement(assemblyInstanceId) as AssemblyInstance;
+            var t = assembly?.GetTransform() ?? Transform.Identity;
+            XYZ viewDirection, up;
+            switch (direction)
+            {
+                case AssemblyDetailViewOrientation.ElevationTop: case AssemblyDetailViewOrientation.HorizontalDetail: viewDirection = t.BasisZ; up = t.BasisY; break;
+                case AssemblyDetailViewOrientation.ElevationBottom: viewDirection = -t.BasisZ; up = t.BasisY; break;
+                case AssemblyDetailViewOrientation.ElevationLeft: case AssemblyDetailViewOrientation.DetailSectionB: viewDirection = -t.BasisX; up = t.BasisZ; break;
+                case AssemblyDetailViewOrientation.ElevationRight: viewDirection = t.BasisX; up = t.BasisZ; break;
+                case AssemblyDetailViewOrientation.ElevationBack: viewDirection = t.BasisY; up = t.BasisZ; break;
+                default: viewDirection = -t.BasisY; up = t.BasisZ; break;
+            }
+            var section = new ViewSection { ViewDirection = viewDirection, UpDirection = up, RightDirection = up.CrossProduct(viewDirection), Origin = t.Origin };
+            section.CropBox = new BoundingBoxXYZ { Transform = new Transform { Origin = t.Origin, BasisX = section.RightDirection, BasisY = up, BasisZ = viewDirection } };
+            return Add(document, assemblyInstanceId, section, viewTemplateId, isAssigned);
+        }
+
+        public static ViewSchedule CreatePartList(Document document, ElementId assemblyInstanceId) => CreatePartList(document, assemblyInstanceId, ElementId.InvalidElementId, false);
+        public static ViewSchedule CreatePartList(Document document, ElementId assemblyInstanceId, ElementId viewTemplateId, bool isAssigned) =>
+            Add(document, assemblyInstanceId, new ViewSchedule(), viewTemplateId, isAssigned);
+
+        public static ViewSchedule CreateSingleCategorySchedule(Document document, ElementId assemblyInstanceId, ElementId scheduleCategoryId)
+        {
+            var schedule = Add(document, assemblyInstanceId, new ViewSchedule(), ElementId.InvalidElementId, false);
+            schedule.Definition.CategoryId = scheduleCategoryId;
+            return schedule;
+        }
+    }
+}
