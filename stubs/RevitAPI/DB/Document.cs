@@ -77,6 +77,9 @@ namespace Autodesk.Revit.DB
         internal Dictionary<long, Element> DeletedElements { get; } = new Dictionary<long, Element>();
         internal void RestoreDeleted() { foreach (var e in DeletedElements.Values) _elements[e.Id.Value] = e; DeletedElements.Clear(); }
 
+        /// <summary>Stand-in only: how to undo document state changed in the running transaction (run backwards on rollback).</summary>
+        internal List<Action> UndoActions { get; } = new List<Action>();
+
         public ICollection<ElementId> Delete(ICollection<ElementId> ids) => ids.ToList().SelectMany(Delete).ToList();
 
         public void Regenerate() { }

@@ -35,7 +35,7 @@ namespace Autodesk.Revit.DB
             Document.ActiveTransaction = null;
             _status = TransactionStatus.Committed;
             var added = new List<ElementId>(Document.Added); var modified = new List<ElementId>(Document.Modified); var deleted = new List<ElementId>(Document.Deleted);
-            Document.Added.Clear(); Document.Modified.Clear(); Document.Deleted.Clear(); Document.DeletedElements.Clear();
+            Document.Added.Clear(); Document.Modified.Clear(); Document.Deleted.Clear(); Document.DeletedElements.Clear(); Document.UndoActions.Clear();
             if (added.Count + modified.Count + deleted.Count > 0) Document.IsModified = true;
             Document.Application?.RaiseDocumentChanged(new Events.DocumentChangedEventArgs(Document, added, modified, deleted, new[] { Name }));
             return _status;
@@ -48,6 +48,8 @@ namespace Autodesk.Revit.DB
             Document.ActiveTransaction = null;
             foreach (var id in Document.Added) Document.RemoveAdded(id);
             Document.RestoreDeleted();
+            for (var i = Document.UndoActions.Count - 1; i >= 0; i--) Document.UndoActions[i]();
+            Document.UndoActions.Clear();
             Document.Added.Clear(); Document.Modified.Clear(); Document.Deleted.Clear();
             _status = TransactionStatus.RolledBack;
             return _status;

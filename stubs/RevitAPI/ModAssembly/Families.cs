@@ -88,7 +88,10 @@ namespace Autodesk.Revit.DB
         {
             _document.RequireTransaction();
             if (CurrentType == null || parameter.IsReadOnly || !string.IsNullOrEmpty(parameter.Formula)) throw new Exceptions.InvalidOperationException("The parameter cannot be set.");
-            CurrentType.Values[parameter] = value;
+            var type = CurrentType;
+            var had = type.Values.TryGetValue(parameter, out var previous);
+            type.Values[parameter] = value;
+            _document.UndoActions.Add(() => { if (had) type.Values[parameter] = previous; else type.Values.Remove(parameter); });
             SetHistory.Add((parameter, value));
         }
         /// <summary>Stand-in only: every value Set wrote, in order.</summary>
@@ -130,6 +133,7 @@ namespace Autodesk.Revit.DB
         {
             document.RequireTransaction();
             if (!document.IsFamilyDocument || document.OwnerFamily?.Id != familyId) return false;
+            if (!document.HasSizeTableManager) document.UndoActions.Add(() => document.HasSizeTableManager = false);
             document.HasSizeTableManager = true;
             return true;
         }
@@ -159,7 +163,10 @@ namespace Autodesk.Revit.DB
                 errorInfo.FamilySizeTableErrorType = FamilySizeTableErrorType.ColumnDefinitionsNotFound;
                 return false;
             }
-            document.SizeTables[Path.GetFileNameWithoutExtension(filePath)] = text;
+            var name = Path.GetFileNameWithoutExtension(filePath);
+            var had = document.SizeTables.TryGetValue(name, out var previous);
+            document.SizeTables[name] = text;
+            document.UndoActions.Add(() => { if (had) document.SizeTables[name] = previous; else document.SizeTables.Remove(name); });
             return true;
         }
     }

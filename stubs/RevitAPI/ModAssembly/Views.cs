@@ -267,6 +267,8 @@ namespace Autodesk.Revit.DB
     {
         public string Description { get; set; } = string.Empty;
         public int SequenceNumber { get; set; }
+        public static IList<ElementId> GetAllRevisionIds(Document document) =>
+            document.AllElements.OfType<Revision>().OrderBy(r => r.SequenceNumber).Select(r => r.Id).ToList();
     }
 }
 

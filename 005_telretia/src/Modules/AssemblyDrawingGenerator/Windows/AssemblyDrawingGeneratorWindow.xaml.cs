@@ -28,6 +28,7 @@ using telretia.Core;
 using telretia.Core.Helper.Revit;
 using telretia.Core.Notifications;
 using telretia.UI;
+using Visibility = System.Windows.Visibility;
 
 namespace telretia.Modules.AssemblyDrawingGenerator.Windows
 {
