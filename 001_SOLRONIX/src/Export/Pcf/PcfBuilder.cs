@@ -117,7 +117,7 @@ namespace SOLRONIX.Export.Pcf
         {
             // Add-in mode is established once by the outer facade; internal callers never
             // touch or have to restore the mode state.
-            using IDisposable integrationSession = SOLRONIXAccess.Enter(setAddinMode: true);
+            using IDisposable integrationSession = SOLRONIXAccess.Enter(userInitiated: true);
             // A null session means access was refused, and this is reported as an error without
             // touching any export state.
             if (integrationSession == null)
@@ -139,13 +139,26 @@ namespace SOLRONIX.Export.Pcf
             bool showValidationResult,
             out List<ParsingResult> parsingResults)
         {
-            using IDisposable integrationSession = SOLRONIXAccess.Enter(setAddinMode: false);
+            using IDisposable integrationSession = SOLRONIXAccess.Enter(userInitiated: false);
             parsingResults = new List<ParsingResult>();
             if (integrationSession == null)
             {
                 return ParsingErrorType.Error;
             }
 
+            return BuildPcfWithAccess(elements, path, showFileDialog, showValidationResult, out parsingResults);
+        }
+
+        /// <summary>
+        /// The part of the single-pipeline BuildPcf that runs once access was granted.
+        /// </summary>
+        internal static ParsingErrorType BuildPcfWithAccess(
+            List<Element> elements,
+            string path,
+            bool showFileDialog,
+            bool showValidationResult,
+            out List<ParsingResult> parsingResults)
+        {
             // The timing label says Check when there is neither a path nor a dialog, which is also
             // the case that returns before writing.
             var timing = new Infrastructure.Logging.PerformanceLog(
@@ -235,7 +248,7 @@ namespace SOLRONIX.Export.Pcf
                     result,
                     comparisonReferenceName,
                     pcfContent,
-                    writeLog: false,
+                    logCompletion: false,
                     timing: timing);
             }
             finally
@@ -252,7 +265,7 @@ namespace SOLRONIX.Export.Pcf
         /// </summary>
         public static ParsingErrorType BuildPcf(List<List<Element>> pipelines, string path = null, bool showFileDialog = false)
         {
-            using IDisposable integrationSession = SOLRONIXAccess.Enter(setAddinMode: true);
+            using IDisposable integrationSession = SOLRONIXAccess.Enter(userInitiated: true);
             if (integrationSession == null)
             {
                 return ParsingErrorType.Error;
@@ -272,13 +285,27 @@ namespace SOLRONIX.Export.Pcf
             bool showValidationResult,
             out List<ParsingResult> parsingResults)
         {
-            using IDisposable integrationSession = SOLRONIXAccess.Enter(setAddinMode: false);
+            using IDisposable integrationSession = SOLRONIXAccess.Enter(userInitiated: false);
             parsingResults = new List<ParsingResult>();
             if (integrationSession == null)
             {
                 return ParsingErrorType.Error;
             }
 
+            return BuildPcfWithAccess(pipelines, path, showFileDialog, showValidationResult, out parsingResults);
+        }
+
+        /// <summary>
+        /// The part of the multi-pipeline BuildPcf that runs once access was granted.
+        /// </summary>
+        internal static ParsingErrorType BuildPcfWithAccess(
+            List<List<Element>> pipelines,
+            string path,
+            bool showFileDialog,
+            bool showValidationResult,
+            out List<ParsingResult> parsingResults)
+        {
+            parsingResults = new List<ParsingResult>();
             var timing = new Infrastructure.Logging.PerformanceLog(
                 $"PCF {(path == null && !showFileDialog ? "Check" : "Export")} / Multi pipeline (Pipelines={pipelines?.Count ?? 0})");
             try
@@ -460,7 +487,7 @@ namespace SOLRONIX.Export.Pcf
                     result,
                     headerPipelineReferenceName,
                     pcfContent,
-                    writeLog: true,
+                    logCompletion: true,
                     timing: timing);
                 totalTimer.Stop();
 
