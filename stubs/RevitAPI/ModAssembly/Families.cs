@@ -14,12 +14,7 @@ namespace Autodesk.Revit.DB
     {
         internal List<ElementId> _subComponentIds = new List<ElementId>();
         private readonly Dictionary<FamilyInstanceReferenceType, List<Reference>> _references = new Dictionary<FamilyInstanceReferenceType, List<Reference>>();
-        public FamilySymbol Symbol => Document?.GetElement(TypeId) as FamilySymbol;
         public Element SuperComponent { get; set; }
-        public Element Host { get; set; }
-        /// <summary>Stand-in only: the placement of the instance.</summary>
-        public Transform Transform { get; set; } = Transform.Identity;
-        public Transform GetTransform() => new Transform(Transform);
         public ICollection<ElementId> GetSubComponentIds() => _subComponentIds.ToList();
         /// <summary>Stand-in only: nests a shared component inside this instance.</summary>
         public void AddSubComponent(FamilyInstance child) { _subComponentIds.Add(child.Id); child.SuperComponent = this; }
@@ -35,9 +30,6 @@ namespace Autodesk.Revit.DB
 
     public partial class FamilySymbol
     {
-        public Family Family { get; set; }
-        public bool IsActive { get; private set; }
-        public void Activate() { Document?.RequireTransaction(); IsActive = true; }
         public override string FamilyName { get => Family?.Name ?? base.FamilyName; set => base.FamilyName = value; }
     }
 

@@ -14,18 +14,11 @@ namespace Autodesk.Revit.DB
     public partial class GeometryObject
     {
         public Visibility Visibility { get; set; } = Visibility.Visible;
-        public ElementId GraphicsStyleId { get; set; } = ElementId.InvalidElementId;
     }
 
-    public partial class GeometryElement : IEnumerable<GeometryObject>, IDisposable
+    public partial class GeometryElement
     {
-        private readonly List<GeometryObject> _objects = new List<GeometryObject>();
-        public GeometryElement() { }
-        public GeometryElement(IEnumerable<GeometryObject> objects) { _objects.AddRange(objects); }
-        public void Add(GeometryObject item) => _objects.Add(item);
-        public IEnumerator<GeometryObject> GetEnumerator() => _objects.GetEnumerator();
-        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
-        public void Dispose() { }
+        public GeometryElement(IEnumerable<GeometryObject> objects) { foreach (var item in objects) Add(item); }
     }
 
     public partial class GeometryInstance : GeometryObject
@@ -38,10 +31,6 @@ namespace Autodesk.Revit.DB
 
     public partial class Options : IDisposable
     {
-        public View View { get; set; }
-        public bool ComputeReferences { get; set; }
-        public bool IncludeNonVisibleObjects { get; set; }
-        public ViewDetailLevel DetailLevel { get; set; } = ViewDetailLevel.Medium;
         public void Dispose() { }
     }
 
@@ -50,16 +39,6 @@ namespace Autodesk.Revit.DB
         /// <summary>Stand-in only: the geometry this element shows, as a caller built it.</summary>
         public GeometryElement Geometry { get; set; }
         public GeometryElement get_Geometry(Options options) => Geometry;
-        public Location Location { get; set; }
-    }
-
-    public partial class Location { }
-
-    public partial class LocationPoint : Location
-    {
-        public LocationPoint(XYZ point) { Point = point; }
-        public XYZ Point { get; set; }
-        public double Rotation { get; set; }
     }
 
     public partial class Solid
@@ -136,30 +115,12 @@ namespace Autodesk.Revit.DB
 
     public partial class Curve
     {
-        public bool IsBound { get; protected set; } = true;
-        public abstract XYZ Evaluate(double parameter, bool normalized);
-        public virtual XYZ GetEndPoint(int index) => Evaluate(index, true);
-        public abstract double Length { get; }
         public double GetEndParameter(int index) => index == 0 ? StartParameter : EndParameter;
         protected double StartParameter { get; set; }
         protected double EndParameter { get; set; } = 1;
         public virtual IList<XYZ> Tessellate() => new List<XYZ> { GetEndPoint(0), GetEndPoint(1) };
     }
 
-    public partial class Line
-    {
-        private XYZ _start, _end;
-        public static Line CreateBound(XYZ endpoint1, XYZ endpoint2)
-        {
-            if (endpoint1.DistanceTo(endpoint2) < 1e-9) throw new Exceptions.ArgumentsInconsistentException("Curve length is too small.");
-            return new Line { _start = endpoint1, _end = endpoint2, EndParameter = endpoint1.DistanceTo(endpoint2) };
-        }
-        public static Line CreateUnbound(XYZ origin, XYZ direction) => new Line { _start = origin, _end = origin + direction.Normalize(), IsBound = false };
-        public XYZ Origin => _start;
-        public XYZ Direction => (_end - _start).Normalize();
-        public override double Length => _start.DistanceTo(_end);
-        public override XYZ Evaluate(double parameter, bool normalized) => normalized ? _start + (_end - _start) * parameter : _start + Direction * parameter;
-    }
 
     public partial class Arc
     {
@@ -171,7 +132,10 @@ namespace Autodesk.Revit.DB
         public static Arc Create(XYZ center, double radius, double startAngle, double endAngle, XYZ xAxis, XYZ yAxis) =>
             new Arc { Center = center, Radius = radius, StartParameter = startAngle, EndParameter = endAngle, XDirection = xAxis.Normalize(), YDirection = yAxis.Normalize() };
         public override double Length => Radius * (EndParameter - StartParameter);
-        public override XYZ Evaluate(double parameter, bool normalized)
+        public override XYZ GetEndPoint(int index) => Evaluate(index, true);
+        public override Curve CreateTransformed(Transform transform) =>
+            new Arc { Center = transform.OfPoint(Center), Radius = Radius, StartParameter = StartParameter, EndParameter = EndParameter, XDirection = transform.OfVector(XDirection), YDirection = transform.OfVector(YDirection) };
+        public new XYZ Evaluate(double parameter, bool normalized)
         {
             var angle = normalized ? StartParameter + (EndParameter - StartParameter) * parameter : parameter;
             return Center + XDirection * (Radius * Math.Cos(angle)) + YDirection * (Radius * Math.Sin(angle));
@@ -217,12 +181,6 @@ namespace Autodesk.Revit.DB
 
 namespace Autodesk.Revit.Exceptions
 {
-    public partial class ArgumentsInconsistentException : ArgumentException
-    {
-        public ArgumentsInconsistentException() { }
-        public ArgumentsInconsistentException(string message) : base(message) { }
-    }
-
     public partial class RegenerationFailedException : ApplicationException
     {
         public RegenerationFailedException() { }

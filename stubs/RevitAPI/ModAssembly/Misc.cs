@@ -65,24 +65,10 @@ namespace Autodesk.Revit.DB
         public void DeleteAllWarnings() => _messages.RemoveAll(m => m.GetSeverity() == FailureSeverity.Warning);
     }
 
-    public static partial class UnitTypeId
-    {
-        public static ForgeTypeId Millimeters { get; } = new ForgeTypeId("autodesk.unit.unit:millimeters-1.0.1");
-        public static ForgeTypeId Feet { get; } = new ForgeTypeId("autodesk.unit.unit:feet-1.0.1");
-    }
-
     public static partial class SpecTypeId
     {
         public static ForgeTypeId Length { get; } = new ForgeTypeId("autodesk.spec.aec:length-2.0.0");
         public static ForgeTypeId Number { get; } = new ForgeTypeId("autodesk.spec:number-2.0.0");
-    }
-
-    /// <summary>Internal units are feet, as in Revit.</summary>
-    public static partial class UnitUtils
-    {
-        private static double FeetPer(ForgeTypeId unit) => unit == UnitTypeId.Millimeters ? 1.0 / 304.8 : 1.0;
-        public static double ConvertToInternalUnits(double value, ForgeTypeId unitTypeId) => value * FeetPer(unitTypeId);
-        public static double ConvertFromInternalUnits(double value, ForgeTypeId unitTypeId) => value / FeetPer(unitTypeId);
     }
 
     public partial class CopyPasteOptions : IDisposable
@@ -142,7 +128,6 @@ namespace Autodesk.Revit.DB
             copy.Document = null;
             copy._parameters = _parameters.Select(p => p.CopyFor(copy)).ToList();
             copy.AssemblyInstanceId = ElementId.InvalidElementId;
-            copy._entities = _entities.ToDictionary(p => p.Key, p => p.Value.Copy());
             copy.MoveBy(transform);
             if (copy is AssemblyInstance assembly) assembly._memberIds = new List<ElementId>();
             if (copy is FamilyInstance instance) { instance._subComponentIds = new List<ElementId>(); instance.SuperComponent = null; }

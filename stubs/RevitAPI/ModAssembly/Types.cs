@@ -12,17 +12,12 @@ namespace Autodesk.Revit.DB
     public partial class IndependentTag : Element { }
     public partial class Dimension : Element { }
     public partial class DimensionType : ElementType { }
-    public partial class FamilyInstance : Element { }
+    public partial class FamilyInstance { }
     public partial class FamilySymbol : ElementType { }
     public partial class Material : Element { }
     public partial class ImportInstance : Element { }
     public partial class SharedParameterElement : Element { }
     public partial class Revision : Element { }
-}
-
-namespace Autodesk.Revit.DB.ExtensibleStorage
-{
-    public partial class DataStorage : Element { }
 }
 
 namespace Autodesk.Revit.DB
@@ -31,16 +26,9 @@ namespace Autodesk.Revit.DB
     public partial class Solid : GeometryObject { }
     public partial class Mesh : GeometryObject { }
     public abstract partial class Curve : GeometryObject { }
-    public partial class Line : Curve { }
     public partial class Arc : Curve { }
     public partial class ScheduleDefinition : System.IDisposable { public void Dispose() { } }
     public partial class SchedulableField : System.IDisposable { public void Dispose() { } }
     public partial class ReferenceIntersector : System.IDisposable { public void Dispose() { } }
     public partial class FamilySizeTableManager : System.IDisposable { public void Dispose() { } }
-}
-
-namespace Autodesk.Revit.DB.ExtensibleStorage
-{
-    public partial class Schema { }
-    public partial class Field { }
 }

@@ -7,7 +7,6 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public enum ViewDetailLevel { Undefined, Coarse, Medium, Fine }
     public enum ViewDuplicateOption { Duplicate, WithDetailing, AsDependent }
     public enum ViewportRotation { None, Clockwise, Counterclockwise }
     public enum SectionType { None = -1, Header = 0, Body = 1, Summary = 2, Footer = 3 }
@@ -19,15 +18,9 @@ namespace Autodesk.Revit.DB
 
     public partial class View
     {
-        private readonly HashSet<ElementId> _hiddenCategories = new HashSet<ElementId>();
         public BoundingBoxXYZ CropBox { get; set; } = new BoundingBoxXYZ();
         public bool CropBoxActive { get; set; }
         public bool CropBoxVisible { get; set; } = true;
-        public bool AreAnnotationCategoriesHidden { get; set; }
-        public ViewDetailLevel DetailLevel { get; set; } = ViewDetailLevel.Coarse;
-        public bool CanCategoryBeHidden(ElementId categoryId) => true;
-        public void SetCategoryHidden(ElementId categoryId, bool hide) { if (hide) _hiddenCategories.Add(categoryId); else _hiddenCategories.Remove(categoryId); }
-        public bool GetCategoryHidden(ElementId categoryId) => _hiddenCategories.Contains(categoryId);
         public bool IsValidViewTemplate(ElementId templateId) => Document?.GetElement(templateId) is View template && template.IsTemplate && template.ViewType == ViewType;
         public void ApplyViewTemplateParameters(View template) { DetailLevel = template.DetailLevel; }
 
@@ -276,12 +269,9 @@ namespace Autodesk.Revit.Creation
 {
     using Autodesk.Revit.DB;
 
-    /// <summary>Stand-in: document creation methods. NewDimension keeps the line and references; it measures nothing.</summary>
+    /// <summary>Stand-in: NewDimension keeps the line and references; it measures nothing.</summary>
     public partial class Document
     {
-        private readonly Autodesk.Revit.DB.Document _document;
-        public Document(Autodesk.Revit.DB.Document document) { _document = document; }
-
         public Dimension NewDimension(View view, Line line, ReferenceArray references, DimensionType dimensionType)
         {
             _document.RequireTransaction();
@@ -293,12 +283,6 @@ namespace Autodesk.Revit.Creation
 
 namespace Autodesk.Revit.DB
 {
-    public partial class Document
-    {
-        private Autodesk.Revit.Creation.Document _create;
-        public Autodesk.Revit.Creation.Document Create => _create ??= new Autodesk.Revit.Creation.Document(this);
-    }
-
     public static partial class AssemblyViewUtils
     {
         private static T Add<T>(Document document, ElementId assemblyInstanceId, T view, ElementId viewTemplateId, bool isAssigned) where T : View

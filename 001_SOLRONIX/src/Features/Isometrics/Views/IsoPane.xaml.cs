@@ -46,6 +46,7 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using MessageBox = System.Windows.MessageBox;
 using Page = System.Windows.Controls.Page;
+using Visibility = System.Windows.Visibility;
 
 namespace SOLRONIX.Features.Isometrics.Views
 {

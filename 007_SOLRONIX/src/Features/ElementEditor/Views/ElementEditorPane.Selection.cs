@@ -22,6 +22,7 @@ using SOLRONIX.Features.ElementEditor.ViewModels;
 using SOLRONIX.Infrastructure.Localization;
 using SOLRONIX.Infrastructure.Logging;
 using SOLRONIX.Revit.Elements;
+using Visibility = System.Windows.Visibility;
 
 namespace SOLRONIX.Features.ElementEditor.Views
 {
