@@ -15,6 +15,8 @@ namespace Modules.Assembly.Tests
     /// </summary>
     public class AssemblyEditTests
     {
+        private static readonly AssemblyEditModule Module = new AssemblyEditModule();
+
         private static IDictionary PendingOf(Document document)
         {
             var pending = (IDictionary)typeof(AssemblyEditService).GetField("Pending", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
@@ -35,7 +37,7 @@ namespace Modules.Assembly.Tests
             }
             try
             {
-                AssemblyEditService.Refresh(document);
+                Module.InitializeDocument(document);
                 AssemblyType edited;
                 using (var transaction = new Transaction(document, "edit assembly"))
                 {
@@ -45,10 +47,10 @@ namespace Modules.Assembly.Tests
                     transaction.Commit();
                 }
                 // A change that touches no assembly queues nothing.
-                AssemblyEditService.HandleDocumentChanged(new DocumentChangedEventArgs(document, new ElementId[0], new ElementId[0], new ElementId[0], new[] { "x" }));
+                Module.OnDocumentChanged(new DocumentChangedEventArgs(document, new ElementId[0], new ElementId[0], new ElementId[0], new[] { "x" }));
                 Assert.Null(PendingOf(document));
 
-                AssemblyEditService.HandleDocumentChanged(new DocumentChangedEventArgs(document, new[] { edited.Id }, new[] { instances[0].Id }, new ElementId[0], new[] { "edit assembly" }));
+                Module.OnDocumentChanged(new DocumentChangedEventArgs(document, new[] { edited.Id }, new[] { instances[0].Id }, new ElementId[0], new[] { "edit assembly" }));
 
                 var edit = PendingOf(document)?[instances[0].Id.Value];
                 Assert.NotNull(edit);
@@ -56,13 +58,13 @@ namespace Modules.Assembly.Tests
                 Assert.Equal(new[] { instances[1].Id, instances[2].Id }, siblings.OrderBy(id => id.Value));
 
                 // The drawing generator pauses tracking; queued edits are dropped.
-                AssemblyEditService.BeginCentralUpdate(document);
+                Module.OnCentralUpdateStarting(document);
                 Assert.Null(PendingOf(document));
-                AssemblyEditService.EndCentralUpdate(document);
+                Module.OnCentralUpdateFinished(document, true, true);
             }
             finally
             {
-                AssemblyEditService.ClearAll();
+                Module.Shutdown();
             }
         }
     }
