@@ -97,7 +97,7 @@ namespace Modules.StartPageViews.Tests
                 transaction.Start();
                 Assert.Equal(ScheduleExcelWriteResult.Changed, width.Apply());
                 document.IsWorkshared = true;
-                WorksharingUtils.CheckoutStates[(document, door.Id)] = CheckoutStatus.OwnedByOtherUser;
+                door.CheckoutStatus = CheckoutStatus.OwnedByOtherUser;
                 Assert.Equal(ScheduleExcelWriteResult.Blocked, mark.Apply());
                 transaction.Commit();
             }

@@ -172,12 +172,16 @@ namespace Modules.StartPageViews.Tests
             StartPageIndex.IndexFile listed = null;
             var read = new System.Collections.Concurrent.ConcurrentBag<StartPageEntry>();
             using (var done = new ManualResetEventSlim())
+            using (var released = new ManualResetEventSlim())
             using (var index = new StartPageIndex())
             {
                 index.Updated += file => listed = listed ?? file;
                 index.InfoRead += entries => { foreach (var entry in entries) read.Add(entry); if (read.Count >= 2) done.Set(); };
+                index.ScanningChanged += scanning => { if (!scanning) released.Set(); };
                 index.Start();
                 Assert.True(done.Wait(TimeSpan.FromSeconds(30)));
+                // The scan ends by saving the index and releasing its claim file.
+                Assert.True(released.Wait(TimeSpan.FromSeconds(30)));
             }
 
             Assert.Equal(new[] { "PLANT.RVT", "VALVE.RFA" }, listed.Entries.Select(entry => Path.GetFileName(entry.Path).ToUpperInvariant()).OrderBy(name => name));

@@ -143,6 +143,7 @@ namespace Autodesk.Revit.DB
                 case Viewport viewport: viewport.SetBoxCenter(transform.OfPoint(viewport.BoxCenter)); break;
                 case ScheduleSheetInstance schedule: schedule.Point = transform.OfPoint(schedule.Point); break;
                 case IndependentTag tag: tag.TagHeadPosition = transform.OfPoint(tag.TagHeadPosition); break;
+                default: ApplyTransform(transform); break;
             }
             if (Location is LocationPoint point) Location = new LocationPoint(transform.OfPoint(point.Point)) { Rotation = point.Rotation };
         }

@@ -10,7 +10,7 @@ namespace Autodesk.Revit.DB
     public enum ViewDuplicateOption { Duplicate, WithDetailing, AsDependent }
     public enum ViewportRotation { None, Clockwise, Counterclockwise }
     public enum SectionType { None = -1, Header = 0, Body = 1, Summary = 2, Footer = 3 }
-    public enum ScheduleFieldType { Instance, ElementType, Count, ViewBased, Formula, Percentage }
+    public enum ScheduleFieldType { Instance, ElementType, Count, ViewBased, Formula, Percentage, Room, FromRoom, ToRoom, ProjectInfo, Material, MaterialQuantity, RevitLinkInstance, RevitLinkType, StructuralMaterial, Space, Analytical }
     public enum TagOrientation { Horizontal, Vertical, AnyModelDirection }
     public enum LeaderEndCondition { Attached, Free }
     public enum DimensionStyleType { Linear, Angular, Radial, ArcLength, SpotElevation, SpotCoordinate, SpotSlope, Diameter, LinearFixed, DiameterLinked, Alignment }
@@ -124,7 +124,7 @@ namespace Autodesk.Revit.DB
     {
         private readonly ViewSchedule _schedule;
         internal TableData(ViewSchedule schedule) { _schedule = schedule; }
-        public TableSectionData GetSectionData(SectionType section) => new TableSectionData { NumberOfRows = _schedule.RowCount(section) };
+        public TableSectionData GetSectionData(SectionType section) => new TableSectionData { NumberOfRows = _schedule.RowCount(section), NumberOfColumns = _schedule.ColumnCount(section) };
         public void Dispose() { }
     }
 

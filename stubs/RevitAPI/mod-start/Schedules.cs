@@ -1,7 +1,7 @@
-// Stand-in for Autodesk RevitAPI (host program, not served by any registry): schedules (definition,
-// fields, sort/group fields, table sections whose cell text a caller sets), units and format
-// options, rooms, spaces, family instances, floors and materials as far as the schedule export
-// reads them, and the checkout status of workshared elements.
+// Stand-in for Autodesk RevitAPI (host program, not served by any registry): what the schedule
+// export adds to the schedule stand-in (field names, specs, format options, sort order, footers and
+// totals, table columns), units and format options, rooms, spaces, family instances, floors and
+// materials as far as the export reads them, and analytical associations.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -9,88 +9,35 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public enum SectionType { None = -1, Header = 0, Body = 1, Summary = 2, Footer = 3 }
     public enum ScheduleSortOrder { Ascending, Descending }
     public enum ScheduleFieldDisplayType { Standard, Totals, MinMax, Max, Min }
-    public enum ScheduleFieldType
-    {
-        Instance, ElementType, Count, ViewBased, Formula, Percentage, Room, FromRoom, ToRoom, ProjectInfo, Material,
-        MaterialQuantity, RevitLinkInstance, RevitLinkType, StructuralMaterial, Space, Analytical
-    }
 
-    public partial class ViewSchedule : View
+    public partial class ViewSchedule
     {
-        private readonly TableData _tableData = new TableData();
-        public ViewSchedule() { ViewType = ViewType.Schedule; }
         public bool IsTitleblockRevisionSchedule { get; set; }
         public bool IsInternalKeynoteSchedule { get; set; }
-        public ScheduleDefinition Definition { get; } = new ScheduleDefinition();
-        public TableData GetTableData() => _tableData;
-        public string GetCellText(SectionType sectionType, int row, int column) =>
-            _tableData.GetSectionData(sectionType)?.GetCellText(row, column) ?? string.Empty;
-    }
-
-    public partial class TableData
-    {
-        private readonly Dictionary<SectionType, TableSectionData> _sections = new Dictionary<SectionType, TableSectionData>
-        {
-            [SectionType.Header] = new TableSectionData(),
-            [SectionType.Body] = new TableSectionData(),
-        };
-        public TableSectionData GetSectionData(SectionType sectionType) => _sections.TryGetValue(sectionType, out var data) ? data : null;
-        public int NumberOfSections => _sections.Count;
+        internal int ColumnCount(SectionType section) => _cells.Keys.Where(k => k.Item1 == section).Select(k => k.Item3 + 1).DefaultIfEmpty(0).Max();
     }
 
     public partial class TableSectionData
     {
-        private readonly Dictionary<(int, int), string> _cells = new Dictionary<(int, int), string>();
-        public int NumberOfRows { get; private set; }
-        public int NumberOfColumns { get; private set; }
-        public int FirstRowNumber => 0;
-        public int LastRowNumber => NumberOfRows - 1;
-        public int FirstColumnNumber => 0;
-        public int LastColumnNumber => NumberOfColumns - 1;
-        public string GetCellText(int row, int column) => _cells.TryGetValue((row, column), out var text) ? text : string.Empty;
-        public void SetCellText(int row, int column, string text)
-        {
-            _cells[(row, column)] = text;
-            NumberOfRows = Math.Max(NumberOfRows, row + 1);
-            NumberOfColumns = Math.Max(NumberOfColumns, column + 1);
-        }
+        public int NumberOfColumns { get; set; }
+        public int LastRowNumber => FirstRowNumber + NumberOfRows - 1;
+        public int LastColumnNumber => FirstColumnNumber + NumberOfColumns - 1;
     }
 
     public partial class ScheduleDefinition
     {
-        private readonly List<ScheduleField> _fields = new List<ScheduleField>();
-        private readonly List<ScheduleSortGroupField> _sortGroupFields = new List<ScheduleSortGroupField>();
-        private int _nextFieldId;
-
-        public bool IsItemized { get; set; } = true;
         public bool ShowGrandTotal { get; set; }
-        public ElementId CategoryId { get; set; } = ElementId.InvalidElementId;
-
         public int GetFieldCount() => _fields.Count;
         public ScheduleField GetField(int index) => _fields[index];
-        public ScheduleField GetField(ScheduleFieldId fieldId) => _fields.FirstOrDefault(field => field.FieldId == fieldId);
-        public IList<ScheduleFieldId> GetFieldOrder() => _fields.Select(field => field.FieldId).ToList();
-        public ScheduleField AddField(ScheduleFieldType fieldType, ElementId parameterId)
-        {
-            var field = new ScheduleField(new ScheduleFieldId(_nextFieldId++), fieldType, parameterId);
-            _fields.Add(field);
-            return field;
-        }
-        public IList<ScheduleSortGroupField> GetSortGroupFields() => _sortGroupFields.ToList();
-        public void AddSortGroupField(ScheduleSortGroupField field) => _sortGroupFields.Add(field);
-        public int GetSortGroupFieldCount() => _sortGroupFields.Count;
+        public ScheduleField AddField(ScheduleFieldType fieldType, ElementId parameterId) => AddField(new SchedulableField(fieldType, parameterId));
+        public int GetSortGroupFieldCount() => _sortGroup.Count;
     }
 
     public partial class ScheduleFieldId : IEquatable<ScheduleFieldId>
     {
-        public ScheduleFieldId(int id) { IntegerValue = id; }
-        public int IntegerValue { get; }
         public bool Equals(ScheduleFieldId other) => other is not null && other.IntegerValue == IntegerValue;
-        public override bool Equals(object obj) => Equals(obj as ScheduleFieldId);
-        public override int GetHashCode() => IntegerValue;
         public static bool operator ==(ScheduleFieldId a, ScheduleFieldId b) => a is null ? b is null : a.Equals(b);
         public static bool operator !=(ScheduleFieldId a, ScheduleFieldId b) => !(a == b);
     }
@@ -98,16 +45,7 @@ namespace Autodesk.Revit.DB
     public partial class ScheduleField
     {
         private FormatOptions _formatOptions = new FormatOptions();
-        internal ScheduleField(ScheduleFieldId fieldId, ScheduleFieldType fieldType, ElementId parameterId)
-        {
-            FieldId = fieldId; FieldType = fieldType; ParameterId = parameterId;
-        }
-        public ScheduleFieldId FieldId { get; }
-        public ScheduleFieldType FieldType { get; }
-        public ElementId ParameterId { get; }
         public string Name { get; set; } = string.Empty;
-        public string ColumnHeading { get; set; } = string.Empty;
-        public bool IsHidden { get; set; }
         public ScheduleFieldDisplayType DisplayType { get; set; }
         public ForgeTypeId SpecTypeId { get; set; } = new ForgeTypeId();
         public string GetName() => Name;
@@ -118,8 +56,7 @@ namespace Autodesk.Revit.DB
 
     public partial class ScheduleSortGroupField
     {
-        public ScheduleSortGroupField(ScheduleFieldId fieldId, ScheduleSortOrder sortOrder) { FieldId = fieldId; SortOrder = sortOrder; }
-        public ScheduleFieldId FieldId { get; set; }
+        public ScheduleSortGroupField(ScheduleFieldId fieldId, ScheduleSortOrder sortOrder) : this(fieldId) { SortOrder = sortOrder; }
         public ScheduleSortOrder SortOrder { get; set; }
         public bool ShowFooter { get; set; }
         public bool ShowHeader { get; set; }
@@ -133,7 +70,7 @@ namespace Autodesk.Revit.DB
 
     public partial class Phase : Element { }
 
-    public partial class Material : Element
+    public partial class Material
     {
         public ElementId StructuralAssetId { get; set; } = ElementId.InvalidElementId;
     }
@@ -177,11 +114,10 @@ namespace Autodesk.Revit.DB
             MaterialQuantities.TryGetValue(materialId, out var quantity) ? quantity.Volume : 0;
     }
 
-    public partial class SpecTypeId
+    public static partial class SpecTypeId
     {
         public static ForgeTypeId Area { get; } = new ForgeTypeId("autodesk.spec.aec:area-2.0.0");
         public static ForgeTypeId Volume { get; } = new ForgeTypeId("autodesk.spec.aec:volume-2.0.0");
-        public static ForgeTypeId Number { get; } = new ForgeTypeId("autodesk.spec:number-2.0.0");
 
         public static partial class Boolean
         {
@@ -291,13 +227,6 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public static partial class WorksharingUtils
-    {
-        /// <summary>Checkout states a caller assigns per element; unlisted elements are not owned.</summary>
-        public static Dictionary<(Document, ElementId), CheckoutStatus> CheckoutStates { get; } = new Dictionary<(Document, ElementId), CheckoutStatus>();
-        public static CheckoutStatus GetCheckoutStatus(Document document, ElementId elementId) =>
-            CheckoutStates.TryGetValue((document, elementId), out var status) ? status : CheckoutStatus.NotOwned;
-    }
 }
 
 namespace Autodesk.Revit.DB.Architecture

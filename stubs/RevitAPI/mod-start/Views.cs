@@ -1,8 +1,7 @@
 // Stand-in for Autodesk RevitAPI (host program, not served by any registry): section views and
-// their viewer markers, crop boxes, 3D section boxes, element moves and turns, outlines,
-// assemblies and the length spec the work views use. A section is a frame (Origin,
-// Right/Up/ViewDirection) with a crop rectangle in that frame; moving or turning its marker moves
-// or turns the frame.
+// their viewer markers, crop region shapes, 3D section boxes and element turns, as the work views
+// use them. A section is a frame (Origin, Right/Up/ViewDirection) whose crop box carries the same
+// frame; moving or turning its marker moves or turns both.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -11,36 +10,12 @@ namespace Autodesk.Revit.DB
 {
     public partial class Element
     {
-        /// <summary>Applies a move or turn made through ElementTransformUtils.</summary>
+        /// <summary>Stand-in only: applies a move or turn to an element kind without a placement of its own (section markers).</summary>
         internal virtual void ApplyTransform(Transform transform) { }
     }
 
     public partial class View
     {
-        internal XYZ _cropMin = new XYZ(-5, -5, -10);
-        internal XYZ _cropMax = new XYZ(5, 5, 0);
-
-        public bool CropBoxActive { get; set; }
-        public bool CropBoxVisible { get; set; } = true;
-
-        /// <summary>The crop box in the view's frame: origin at Origin, axes Right, Up and ViewDirection.</summary>
-        public BoundingBoxXYZ CropBox
-        {
-            get => new BoundingBoxXYZ
-            {
-                Min = _cropMin,
-                Max = _cropMax,
-                Transform = new Transform { Origin = Origin, BasisX = RightDirection, BasisY = UpDirection, BasisZ = ViewDirection }
-            };
-            set
-            {
-                Document?.RequireTransaction();
-                _cropMin = value.Min;
-                _cropMax = value.Max;
-                Document?.NoteModified(Id);
-            }
-        }
-
         private ViewCropRegionShapeManager _cropRegion;
         public ViewCropRegionShapeManager GetCropRegionShapeManager() => _cropRegion ?? (_cropRegion = new ViewCropRegionShapeManager(this));
     }
@@ -74,9 +49,13 @@ namespace Autodesk.Revit.DB
                 Origin = frame.OfPoint(new XYZ(0, 0, sectionBox.Max.Z)),
                 CropBoxActive = true
             };
+            section.CropBox = new BoundingBoxXYZ
+            {
+                Min = new XYZ(sectionBox.Min.X, sectionBox.Min.Y, sectionBox.Min.Z - sectionBox.Max.Z),
+                Max = new XYZ(sectionBox.Max.X, sectionBox.Max.Y, 0),
+                Transform = new Transform { Origin = section.Origin, BasisX = section.RightDirection, BasisY = section.UpDirection, BasisZ = section.ViewDirection }
+            };
             document.AddElement(section);
-            section._cropMin = new XYZ(sectionBox.Min.X, sectionBox.Min.Y, sectionBox.Min.Z - sectionBox.Max.Z);
-            section._cropMax = new XYZ(sectionBox.Max.X, sectionBox.Max.Y, 0);
             section.AddParameter(BuiltInParameter.VIEWER_BOUND_FAR_CLIPPING, StorageType.Integer).Store(1);
             section.AddParameter(BuiltInParameter.VIEWER_BOUND_OFFSET_FAR, StorageType.Double).Store(sectionBox.Max.Z - sectionBox.Min.Z);
             document.AddElement(new SectionViewer(section));
@@ -101,6 +80,15 @@ namespace Autodesk.Revit.DB
             _section.RightDirection = transform.OfVector(_section.RightDirection).Normalize();
             _section.UpDirection = transform.OfVector(_section.UpDirection).Normalize();
             _section.ViewDirection = transform.OfVector(_section.ViewDirection).Normalize();
+            var crop = _section.CropBox;
+            crop.Transform = new Transform
+            {
+                Origin = transform.OfPoint(crop.Transform.Origin),
+                BasisX = transform.OfVector(crop.Transform.BasisX).Normalize(),
+                BasisY = transform.OfVector(crop.Transform.BasisY).Normalize(),
+                BasisZ = transform.OfVector(crop.Transform.BasisZ).Normalize()
+            };
+            _section.CropBox = crop;
             Document?.NoteModified(_section.Id);
         }
     }
@@ -119,63 +107,12 @@ namespace Autodesk.Revit.DB
 
     public static partial class ElementTransformUtils
     {
-        public static void MoveElement(Document document, ElementId elementId, XYZ translation)
-        {
-            Transformed(document, elementId, Transform.CreateTranslation(translation));
-        }
-
         public static void RotateElement(Document document, ElementId elementId, Line axis, double angle)
-        {
-            Transformed(document, elementId, Transform.CreateRotationAtPoint(axis.Direction, angle, axis.Origin));
-        }
-
-        private static void Transformed(Document document, ElementId elementId, Transform transform)
         {
             document.RequireTransaction();
             Element element = document.GetElement(elementId) ?? throw new Exceptions.ArgumentException("The element does not exist in the document.");
-            element.ApplyTransform(transform);
+            element.MoveBy(Transform.CreateRotationAtPoint(axis.Direction, angle, axis.Origin));
             document.NoteModified(elementId);
-        }
-    }
-
-    public partial class Outline
-    {
-        public Outline(XYZ minimumPoint, XYZ maximumPoint) { MinimumPoint = minimumPoint; MaximumPoint = maximumPoint; }
-        public XYZ MinimumPoint { get; set; }
-        public XYZ MaximumPoint { get; set; }
-    }
-
-    public partial class AssemblyInstance : Element
-    {
-        public List<ElementId> MemberIds { get; } = new List<ElementId>();
-        public ICollection<ElementId> GetMemberIds() => MemberIds.ToList();
-    }
-
-    public partial class SpecTypeId
-    {
-        public static ForgeTypeId Length { get; } = new ForgeTypeId("autodesk.spec.aec:length-2.0.0");
-    }
-
-}
-
-namespace Autodesk.Revit.DB
-{
-    public partial class ViewSheet : View
-    {
-        public ViewSheet() { ViewType = ViewType.DrawingSheet; }
-        public string SheetNumber { get; set; } = string.Empty;
-        public ICollection<ElementId> GetAllViewports() =>
-            Document == null ? new List<ElementId>() : new FilteredElementCollector(Document).OfClass(typeof(Viewport)).Cast<Viewport>().Where(viewport => viewport.SheetId == Id).Select(viewport => viewport.Id).ToList();
-    }
-
-    public partial class Viewport : Element
-    {
-        public ElementId SheetId { get; set; } = ElementId.InvalidElementId;
-        public ElementId ViewId { get; set; } = ElementId.InvalidElementId;
-        public static Viewport Create(Document document, ElementId viewSheetId, ElementId viewId, XYZ point)
-        {
-            document.RequireTransaction();
-            return document.AddElement(new Viewport { SheetId = viewSheetId, ViewId = viewId });
         }
     }
 }

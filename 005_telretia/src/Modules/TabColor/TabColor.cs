@@ -40,6 +40,7 @@ using Panel = System.Windows.Controls.Panel;
 using Image = System.Windows.Controls.Image;
 using Point = System.Windows.Point;
 using View = Autodesk.Revit.DB.View;
+using Visibility = System.Windows.Visibility;
 
 namespace telretia.Modules.TabColor;
 
