@@ -60,11 +60,11 @@ namespace telretia.Modules.DocumentEditHistory
             catch (Exception ex)
             {
                 Logger.Write(
-                    Msg: "Document history snapshots could not be listed. Folder: '" + directory + "'.",
-                    LogLevel: LogLevel.Warning);
+                    message: "Document history snapshots could not be listed. Folder: '" + directory + "'.",
+                    level: LogLevel.Warning);
                 Logger.Write(
-                    ex: ex,
-                    LogLevel: LogLevel.Warning);
+                    message: ex,
+                    level: LogLevel.Warning);
                 return new List<DocumentEditHistorySnapshotInfo>();
             }
         }

@@ -69,11 +69,11 @@ namespace telretia.Modules.DocumentEditHistory
                     return;
 
                 Logger.Write(
-                    Msg: "Document history metadata capture was incomplete. Document: '" + _documentTitle + "'; operation: '" + _operation + "'; first failed step: '" + _firstStep + "'; failed reads: " + string.Join(", ", _failures.Select(item => item.Key + "=" + item.Value)) + ". Existing fallbacks were used for the affected metadata.",
-                    LogLevel: LogLevel.Warning);
+                    message: "Document history metadata capture was incomplete. Document: '" + _documentTitle + "'; operation: '" + _operation + "'; first failed step: '" + _firstStep + "'; failed reads: " + string.Join(", ", _failures.Select(item => item.Key + "=" + item.Value)) + ". Existing fallbacks were used for the affected metadata.",
+                    level: LogLevel.Warning);
                 Logger.Write(
-                    ex: _firstFailure,
-                    LogLevel: LogLevel.Warning);
+                    message: _firstFailure,
+                    level: LogLevel.Warning);
             }
         }
 
@@ -134,11 +134,11 @@ namespace telretia.Modules.DocumentEditHistory
             else
             {
                 Logger.Write(
-                    Msg: "Document history metadata read failed. Step: '" + step + "'. The affected metadata is unavailable; capture will continue with its existing fallback.",
-                    LogLevel: LogLevel.Warning);
+                    message: "Document history metadata read failed. Step: '" + step + "'. The affected metadata is unavailable; capture will continue with its existing fallback.",
+                    level: LogLevel.Warning);
                 Logger.Write(
-                    ex: exception,
-                    LogLevel: LogLevel.Warning);
+                    message: exception,
+                    level: LogLevel.Warning);
             }
         }
 
@@ -415,11 +415,11 @@ namespace telretia.Modules.DocumentEditHistory
                 return;
 
             Logger.Write(
-                Msg: "Document edit history element capture was incomplete. Document: '" + documentTitle + $"'; Failed: {failedCount}; First failed element: {firstElementId}. Failed captures were not applied to the inventory.",
-                LogLevel: LogLevel.Warning);
+                message: "Document edit history element capture was incomplete. Document: '" + documentTitle + $"'; Failed: {failedCount}; First failed element: {firstElementId}. Failed captures were not applied to the inventory.",
+                level: LogLevel.Warning);
             Logger.Write(
-                ex: firstFailure,
-                LogLevel: LogLevel.Warning);
+                message: firstFailure,
+                level: LogLevel.Warning);
         }
 
         private static DocumentEditHistoryXyzSnapshot CaptureXyz(XYZ value)

@@ -1423,7 +1423,7 @@ namespace telretia.Modules.DocumentEditHistory.Windows
             try
             {
                 var element = document.GetElement(selectedElementIds.First());
-                var current = DocumentEditHistoryService.CaptureElementSnapshot(document, element, includeGeometry: true);
+                var current = DocumentEditHistoryService.CaptureElementSnapshot(document, element, includeLocalChanges: true);
                 if (current == null) { ShowElementHistoryMessage(telretia.Core.i18n.GetString("DocumentEditHistoryCompare_ElementHistoryUnsupportedElement")); return; }
                 var tolerance = ReadTolerance(); ShowFreezeHistory(document, current, tolerance);
                 // The snapshot list is copied and control values read here on the UI thread; the
