@@ -27,6 +27,7 @@ using telretia.Core;
 using telretia.Core.Helper;
 using telretia.Core.Notifications;
 using telretia.Core.Settings;
+using Settings = telretia.Core.Settings.Settings;
 
 namespace telretia.Modules.DocumentEditHistory
 {

@@ -12,6 +12,7 @@ using Autodesk.Revit.DB;
 using telretia.Core;
 using telretia.Core.Helper.Revit;
 using telretia.Core.Settings;
+using Settings = telretia.Core.Settings.Settings;
 using telretia.Security;
 using System;
 using System.Collections.Generic;

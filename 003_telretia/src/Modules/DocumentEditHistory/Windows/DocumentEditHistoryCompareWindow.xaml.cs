@@ -13,6 +13,7 @@ using Autodesk.Revit.UI;
 using telretia.Core;
 using telretia.Core.Helper.Revit;
 using telretia.Core.Settings;
+using Settings = telretia.Core.Settings.Settings;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -1,0 +1,69 @@
+// Stand-in for Autodesk RevitAPI (host program, not served by any registry): worksets and the
+// worksharing creator/last editor of elements, kept in memory by the document as a caller sets them.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Autodesk.Revit.DB
+{
+    public enum WorksetKind { UserWorkset, FamilyWorkset, StandardWorkset, OtherWorkset, ViewWorkset }
+
+    public partial class Workset
+    {
+        public Workset(WorksetId id, string name, WorksetKind kind) { Id = id; Name = name; Kind = kind; }
+        public WorksetId Id { get; }
+        public string Name { get; set; }
+        public WorksetKind Kind { get; }
+    }
+
+    public partial class Document
+    {
+        internal List<Workset> Worksets { get; } = new List<Workset>();
+        internal Dictionary<long, (string Creator, string LastChangedBy, string Owner)> WorksharingInfo { get; } = new Dictionary<long, (string, string, string)>();
+
+        /// <summary>Stand-in only: adds a user workset (what Worksharing creation does in Revit).</summary>
+        public Workset AddWorkset(string name)
+        {
+            var workset = new Workset(new WorksetId(Worksets.Count + 1), name, WorksetKind.UserWorkset);
+            Worksets.Add(workset);
+            return workset;
+        }
+
+        /// <summary>Stand-in only: records who created and last changed an element (what synchronising does in Revit).</summary>
+        public void SetWorksharingInfo(ElementId id, string creator, string lastChangedBy, string owner = "")
+        {
+            WorksharingInfo[id.Value] = (creator, lastChangedBy, owner);
+        }
+    }
+
+    public partial class FilteredWorksetCollector : IEnumerable<Workset>
+    {
+        private IEnumerable<Workset> _worksets;
+        public FilteredWorksetCollector(Document document) { _worksets = document.Worksets.ToList(); }
+        public FilteredWorksetCollector OfKind(WorksetKind kind) { _worksets = _worksets.Where(w => w.Kind == kind).ToList(); return this; }
+        public IList<Workset> ToWorksets() => _worksets.ToList();
+        public IEnumerator<Workset> GetEnumerator() => _worksets.GetEnumerator();
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public partial class WorksharingTooltipInfo : IDisposable
+    {
+        internal WorksharingTooltipInfo(string creator, string lastChangedBy, string owner) { Creator = creator; LastChangedBy = lastChangedBy; Owner = owner; }
+        public string Creator { get; }
+        public string LastChangedBy { get; }
+        public string Owner { get; }
+        public bool IsValidObject => true;
+        public void Dispose() { }
+    }
+
+    public static partial class WorksharingUtils
+    {
+        public static WorksharingTooltipInfo GetWorksharingTooltipInfo(Document document, ElementId elementId)
+        {
+            if (!document.IsWorkshared) throw new Exceptions.ArgumentException("The document is not workshared.");
+            return document.WorksharingInfo.TryGetValue(elementId.Value, out var info)
+                ? new WorksharingTooltipInfo(info.Creator, info.LastChangedBy, info.Owner)
+                : new WorksharingTooltipInfo(string.Empty, string.Empty, string.Empty);
+        }
+    }
+}
