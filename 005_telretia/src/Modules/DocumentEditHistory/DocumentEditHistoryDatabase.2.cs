@@ -102,6 +102,8 @@ namespace telretia.Modules.DocumentEditHistory
             // would change their meaning.
             if (string.IsNullOrEmpty(path) || path == ":memory:" || path.StartsWith("file:", StringComparison.Ordinal))
             { return path; }
+            // Extended-length prefixes exist only on Windows; elsewhere the full path is used.
+            if (Path.DirectorySeparatorChar != '\\') return Path.GetFullPath(path);
             // An existing prefix is stripped first so that GetFullPath sees an ordinary path and
             // the prefix is never doubled.
             if (path.StartsWith("\\\\?\\UNC\\", StringComparison.OrdinalIgnoreCase))
