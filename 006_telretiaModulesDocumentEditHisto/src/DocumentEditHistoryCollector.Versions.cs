@@ -2,7 +2,7 @@
  * Handles one cloud version in the collector and worker roles: Revit downloads it into this
  * process's work folder, a worker then hands the file to the pool for its controller, while the
  * watching collector reads it at once into a snapshot. The step in progress is written to the work
- * folder's step file for the controller and published to the window.
+ * folder's step file for the controller.
  */
 using System;
 using System.Collections.Generic;
@@ -31,7 +31,7 @@ namespace telretia.Modules.DocumentEditHistory
             var result = new VersionResult { Version = entry.Version, Pooled = _role == Role.Worker };
             string path = ReadPath(job, entry.Version);
             string step = "download";
-            var windowsBefore = new HashSet<PresentationSource>(PresentationSource.CurrentSources.OfType<PresentationSource>());
+            object windowsBefore = TakeProgressWindows();
             try
             {
                 WriteStep(job, entry, StepDownloadKey);
@@ -45,7 +45,8 @@ namespace telretia.Modules.DocumentEditHistory
                 }
                 finally
                 {
-                    CloseDownloadProgressWindows(windowsBefore);
+                    if (windowsBefore != null)
+                        CloseProgressWindows(windowsBefore);
                 }
                 if (!File.Exists(path))
                     throw new FileNotFoundException("Revit created no file for the cloud version.", path);
@@ -100,8 +101,34 @@ namespace telretia.Modules.DocumentEditHistory
         }
 
         /// <summary>
-        /// The controller reads a worker's step file while its task file exists; the collector
-        /// shows the step in its own status.
+        /// Revit shows its own progress windows while it downloads; the windows open before the
+        /// download are taken so that only those left over afterwards are closed. Without WPF, as
+        /// when the collector's steps run in the tests under Mono, there are none.
+        /// </summary>
+        private static object TakeProgressWindows()
+        {
+            try
+            {
+                return OpenWindows();
+            }
+            catch (FileNotFoundException)
+            {
+                return null;
+            }
+        }
+
+        private static object OpenWindows()
+        {
+            return new HashSet<PresentationSource>(PresentationSource.CurrentSources.OfType<PresentationSource>());
+        }
+
+        private static void CloseProgressWindows(object windowsBefore)
+        {
+            CloseDownloadProgressWindows((HashSet<PresentationSource>)windowsBefore);
+        }
+
+        /// <summary>
+        /// The controller reads a worker's step file while its task file exists.
         /// </summary>
         private static void WriteStep(Job job, HistoryEntry entry, string stepKey)
         {
@@ -117,7 +144,6 @@ namespace telretia.Modules.DocumentEditHistory
                 };
                 TextFileHelper.WriteFileAtomically(Path.Combine(job.WorkFolder, StepFileName), JsonConvert.SerializeObject(progress), overwrite: true);
             }
-            Publish(status => { status.Version = entry.Version; status.StepKey = stepKey; status.StepStartedUtc = DateTime.UtcNow; });
         }
     }
 }
