@@ -21,5 +21,7 @@ namespace telretia.Core.Helper.Revit
         internal static long ToElementIdValue(this BuiltInParameter parameter) => new ElementId(parameter).Value;
 
         internal static bool IsInvalidElementIdValue(this long value) => value == InvalidElementIdValue;
+
+        internal static long GetInvalidElementIdValue() => InvalidElementIdValue;
     }
 }

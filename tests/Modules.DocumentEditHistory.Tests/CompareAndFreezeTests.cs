@@ -1,0 +1,140 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+using Autodesk.Revit.UI.Events;
+using telretia.Modules.DocumentEditHistory;
+using Xunit;
+
+namespace Modules.DocumentEditHistory.Tests
+{
+    /// <summary>
+    /// Compare, freezes and the selection that feeds the element history. No licence exists here, so
+    /// the element capture behind the licence gate is called directly.
+    /// </summary>
+    public sealed class CompareAndFreezeTests
+    {
+        private static readonly MethodInfo CaptureElement = typeof(DocumentEditHistoryService).GetMethod("CaptureElement", BindingFlags.NonPublic | BindingFlags.Static);
+        private static readonly MethodInfo ApplyOverrides = typeof(DocumentEditHistoryCompareService).GetMethod("ApplyOverrides", BindingFlags.NonPublic | BindingFlags.Static);
+
+        private static Document CloudDocument()
+        {
+            var document = new Document { Title = "Tower", IsWorkshared = true };
+            document.SetCloudModelPath(ModelPathUtils.ConvertCloudGUIDsToCloudPath("US", Guid.NewGuid(), Guid.NewGuid()));
+            return document;
+        }
+
+        private static Element Wall(Document document, double x) =>
+            document.AddElement(new Element { Category = new Category("Walls", BuiltInCategory.OST_Walls), Name = "W", Location = new LocationPoint(new XYZ(x, 0, 0)) });
+
+        private static DocumentEditHistoryElementSnapshot Capture(Document document, Element element) =>
+            (DocumentEditHistoryElementSnapshot)CaptureElement.Invoke(null, new object[] { document, element, element.VersionGuid.ToString("D"), null });
+
+        [Fact]
+        public void TheLicenceGateKeepsCaptureOff()
+        {
+            Document document = CloudDocument();
+            Element wall = Wall(document, 0);
+            Assert.False(DocumentEditHistoryService.IsEnabled);
+            Assert.Null(DocumentEditHistoryService.CaptureElementSnapshot(document, wall));
+            Assert.Empty(DocumentEditHistoryService.CaptureVisibleElementSnapshots(document, new View3D(), out List<ElementId> visible));
+        }
+
+        /// <summary>An element missing from the old snapshot is new; an edit or a move beyond the tolerance is a change, a move within it is not; the view gets the colours.</summary>
+        [Fact]
+        public void CompareMarksNewAndChangedElementsAndColoursTheView()
+        {
+            Document document = CloudDocument();
+            Element kept = Wall(document, 0), edited = Wall(document, 10), moved = Wall(document, 20);
+            var old = new[] { kept, edited, moved }.Select(x => Capture(document, x)).ToList();
+            Dictionary<string, DocumentEditHistoryElementSnapshot> oldByUniqueId = DocumentEditHistoryCompareService.CreateElementDictionary(old);
+            Element added = Wall(document, 30);
+            edited.VersionGuid = Guid.NewGuid();
+            double tolerance = 1.0 / 304.8;
+            kept.Location = new LocationPoint(new XYZ(0.5 / 304.8, 0, 0));
+            moved.Location = new LocationPoint(new XYZ(20 + 5 / 304.8, 0, 0));
+
+            DocumentEditHistoryElementSnapshot Current(Element e) => Capture(document, e);
+            Assert.Null(DocumentEditHistoryCompareService.FindMatchingElement(Current(added), oldByUniqueId));
+            Assert.False(DocumentEditHistoryCompareService.IsChanged(DocumentEditHistoryCompareService.FindMatchingElement(Current(kept), oldByUniqueId), Current(kept), tolerance));
+            Assert.True(DocumentEditHistoryCompareService.IsChanged(oldByUniqueId[edited.UniqueId], Current(edited), tolerance));
+            Assert.True(DocumentEditHistoryCompareService.IsChanged(oldByUniqueId[moved.UniqueId], Current(moved), tolerance));
+            Assert.False(DocumentEditHistoryCompareService.IsGeometryChanged(oldByUniqueId[edited.UniqueId], Current(edited), tolerance));
+
+            var view = document.AddElement(new View3D());
+            var red = new Color(255, 0, 0); var green = new Color(0, 255, 0); var blue = new Color(0, 0, 255);
+            var visible = new List<ElementId> { kept.Id, edited.Id, moved.Id, added.Id };
+            object[] arguments = { document, view, visible, new HashSet<long> { edited.Id.Value, moved.Id.Value }, new HashSet<long> { added.Id.Value },
+                new HashSet<long> { kept.Id.Value }, red, green, null, new HashSet<long>(), blue, 0 };
+            int reset = (int)ApplyOverrides.Invoke(null, arguments);
+            Assert.Equal(1, reset);
+            Assert.Equal(0, (int)arguments[11]);
+            Assert.Equal(255, view.GetElementOverrides(edited.Id).SurfaceForegroundPatternColor.Red);
+            Assert.Equal(255, view.GetElementOverrides(added.Id).SurfaceForegroundPatternColor.Green);
+            Assert.Null(view.GetElementOverrides(kept.Id).SurfaceForegroundPatternColor);
+        }
+
+        /// <summary>A freeze stored in the model reports its element once the element has moved beyond the tolerance.</summary>
+        [Fact]
+        public void AFreezeIsStoredAndReportsItsChangedElement()
+        {
+            Document document = CloudDocument();
+            Element wall = Wall(document, 0);
+            var freeze = new DocumentEditHistoryFreeze
+            {
+                FormatVersion = 1, Id = Guid.NewGuid().ToString("D"), Name = "Before review", CreatedUtc = DateTime.UtcNow, CreatedBy = "anna",
+                RootUniqueIds = new List<string> { wall.UniqueId },
+                Elements = new List<DocumentEditHistoryFrozenElement> { new DocumentEditHistoryFrozenElement { Name = wall.Name, Snapshot = Capture(document, wall) } }
+            };
+            using (var transaction = new Transaction(document, "freeze"))
+            {
+                transaction.Start();
+                DocumentEditHistoryFreezeStorage.Save(document, freeze);
+                transaction.Commit();
+            }
+            List<DocumentEditHistoryFreeze> stored = DocumentEditHistoryFreezeStorage.Load(document);
+            Assert.Equal("Before review", stored.Single().Name);
+
+            double tolerance = 1.0 / 304.8;
+            Assert.Empty(DocumentEditHistoryFreezeService.FindChangedElementIds(stored, new[] { Capture(document, wall) }, tolerance));
+            wall.Location = new LocationPoint(new XYZ(0.5, 0, 0));
+            Assert.Equal(new[] { wall.Id.Value }, DocumentEditHistoryFreezeService.FindChangedElementIds(stored, new[] { Capture(document, wall) }, tolerance));
+
+            using (var transaction = new Transaction(document, "delete"))
+            {
+                transaction.Start();
+                DocumentEditHistoryFreezeStorage.Delete(document, stored.Single());
+                transaction.Commit();
+            }
+            Assert.Empty(DocumentEditHistoryFreezeStorage.Load(document));
+        }
+
+        /// <summary>The selection reaches the element history panel at the next idle, once per change.</summary>
+        [Fact]
+        public void SelectionChangesReachTheHistoryPanelOnIdle()
+        {
+            Document document = CloudDocument();
+            Element wall = Wall(document, 0);
+            var application = new UIApplication(null) { ActiveUIDocument = new UIDocument(document) };
+            var received = new List<ISet<ElementId>>();
+            Action<Document, ISet<ElementId>> handler = (d, ids) => { if (d == document) received.Add(ids); };
+            DocumentEditHistorySelectionService.SelectionChanged += handler;
+            try
+            {
+                DocumentEditHistorySelectionService.HandleSelectionChanged(new SelectionChangedEventArgs(document, new[] { wall.Id }));
+                Assert.Empty(received);
+                DocumentEditHistorySelectionService.ProcessPendingSelection(application);
+                DocumentEditHistorySelectionService.ProcessPendingSelection(application);
+                Assert.Equal(new[] { wall.Id }, received.Single());
+
+                application.ActiveUIDocument.Selection.SetElementIds(new List<ElementId>());
+                DocumentEditHistorySelectionService.RequestRefresh(document);
+                DocumentEditHistorySelectionService.ProcessPendingSelection(application);
+                Assert.Empty(received[1]);
+            }
+            finally { DocumentEditHistorySelectionService.SelectionChanged -= handler; }
+        }
+    }
+}
