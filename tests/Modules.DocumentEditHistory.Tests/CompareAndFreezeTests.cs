@@ -73,7 +73,7 @@ namespace Modules.DocumentEditHistory.Tests
             Assert.Equal(0, (int)arguments[11]);
             Assert.Equal(255, view.GetElementOverrides(edited.Id).SurfaceForegroundPatternColor.Red);
             Assert.Equal(255, view.GetElementOverrides(added.Id).SurfaceForegroundPatternColor.Green);
-            Assert.Null(view.GetElementOverrides(kept.Id).SurfaceForegroundPatternColor);
+            Assert.False(view.GetElementOverrides(kept.Id).SurfaceForegroundPatternColor.IsValid);
         }
 
         /// <summary>A freeze stored in the model reports its element once the element has moved beyond the tolerance.</summary>

@@ -27,6 +27,7 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
 
         public static Schema Lookup(Guid guid) { lock (Registry) return Registry.TryGetValue(guid, out var s) ? s : null; }
         public static IList<Schema> ListSchemas() { lock (Registry) return Registry.Values.ToList(); }
+        public static void EraseSchemaAndAllEntities(Schema schema) { lock (Registry) Registry.Remove(schema.GUID); }
         public Field GetField(string fieldName) => _fields.FirstOrDefault(f => f.FieldName == fieldName);
         public IList<Field> ListFields() => _fields.ToList();
         public bool ReadAccessGranted() => true;
@@ -46,12 +47,15 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         }
     }
 
-    public partial class SchemaBuilder
+    public partial class SchemaBuilder : IDisposable
     {
         private readonly Schema _schema;
         private bool _finished;
 
         public SchemaBuilder(Guid guid) { _schema = new Schema(guid); }
+
+        public bool Ready() => !string.IsNullOrEmpty(_schema.SchemaName);
+        public void Dispose() { }
 
         public SchemaBuilder SetSchemaName(string name) { _schema.SchemaName = name; return this; }
         public SchemaBuilder SetVendorId(string vendorId) { _schema.VendorId = vendorId; return this; }
@@ -134,6 +138,8 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
             CheckedName(fieldName);
             _values[fieldName] = value;
         }
+
+        public void Clear(string fieldName) { CheckedName(fieldName); _values.Remove(fieldName); }
 
         internal Entity Copy()
         {
