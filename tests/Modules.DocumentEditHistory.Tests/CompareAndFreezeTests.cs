@@ -76,6 +76,38 @@ namespace Modules.DocumentEditHistory.Tests
             Assert.False(view.GetElementOverrides(kept.Id).SurfaceForegroundPatternColor.IsValid);
         }
 
+        /// <summary>The compare window's filters: the model's user worksets and the users the history database recorded.</summary>
+        [Fact]
+        public void FilterOptionsListTheWorksetsAndTheRecordedUsers()
+        {
+            PropertyInfo moduleDirectory = typeof(telretia.Core.Globals).GetProperty("ModuleDirectory_DocumentEditHistory", BindingFlags.NonPublic | BindingFlags.Static);
+            object previous = moduleDirectory.GetValue(null);
+            string root = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "deh-filter-" + Guid.NewGuid().ToString("N"));
+            moduleDirectory.SetValue(null, root);
+            try
+            {
+                Document document = CloudDocument();
+                document.AddWorkset("Structure");
+                document.AddWorkset("MEP");
+                string identity = DocumentEditHistoryService.GetDocumentIdentity(document);
+                DocumentEditHistoryDatabase.Store(DocumentEditHistoryService.GetSnapshotDirectoryForDocument(document),
+                    HistoryDatabaseTests.Snapshot(identity, "Tower", DateTime.UtcNow, 1, "ben", HistoryDatabaseTests.Element("A", 1, 0, "ben")), "v1");
+
+                var request = new DocumentEditHistoryCompareRequest { Action = DocumentEditHistoryCompareAction.LoadFilterOptions };
+                DocumentEditHistoryCompareResult result = DocumentEditHistoryCompareService.LoadFilterOptions(document, null, request);
+                Assert.True(result.Succeeded);
+                Assert.Equal(new[] { "Structure", "MEP" }, result.FilterWorksets.Values);
+                Assert.Equal(new[] { "anna", "ben" }, result.FilterUsers);
+                request.LoadUserFilterOptions = false;
+                Assert.Null(DocumentEditHistoryCompareService.LoadFilterOptions(document, null, request).FilterUsers);
+            }
+            finally
+            {
+                moduleDirectory.SetValue(null, previous);
+                if (System.IO.Directory.Exists(root)) System.IO.Directory.Delete(root, true);
+            }
+        }
+
         /// <summary>A freeze stored in the model reports its element once the element has moved beyond the tolerance.</summary>
         [Fact]
         public void AFreezeIsStoredAndReportsItsChangedElement()
