@@ -14,6 +14,7 @@ namespace Modules.DocumentEditHistory.Tests
     /// Compare, freezes and the selection that feeds the element history. No licence exists here, so
     /// the element capture behind the licence gate is called directly.
     /// </summary>
+    [Collection("SelectionService")]
     public sealed class CompareAndFreezeTests
     {
         private static readonly MethodInfo CaptureElement = typeof(DocumentEditHistoryService).GetMethod("CaptureElement", BindingFlags.NonPublic | BindingFlags.Static);

@@ -15,6 +15,7 @@ namespace Modules.DocumentEditHistory.Tests
     /// which under Mono stops at the first class with a WPF field); its hooks queue the selection, and
     /// only idling behind the licence gate would deliver it.
     /// </summary>
+    [Collection("SelectionService")]
     public sealed class ModuleTests
     {
         [Fact]
