@@ -62,6 +62,26 @@ namespace Modules.DocumentEditHistory.Tests
             Assert.Equal(new[] { "anna", "ben" }, DocumentEditHistoryDatabase.LoadRecordedUsers(_root));
         }
 
+        /// <summary>The element history panel's timeline of one element: created, moved, then edited by another user.</summary>
+        [Fact]
+        public void BuildsTheTimelineOfOneElement()
+        {
+            var t0 = new DateTime(2026, 3, 2, 8, 0, 0, DateTimeKind.Utc);
+            DocumentEditHistoryDatabase.Store(_root, Snapshot(Model, "Tower", t0, 1, "anna", Element("B", 2, 5, "anna")), "v1");
+            DocumentEditHistoryDatabase.Store(_root, Snapshot(Model, "Tower", t0.AddHours(1), 2, "anna", Element("A", 1, 0, "anna"), Element("B", 2, 5, "anna")), "v2");
+            DocumentEditHistoryDatabase.Store(_root, Snapshot(Model, "Tower", t0.AddHours(2), 3, "anna", Element("A", 1, 1, "anna"), Element("B", 2, 5, "anna")), "v3");
+            DocumentEditHistoryDatabase.Store(_root, Snapshot(Model, "Tower", t0.AddHours(3), 4, "ben", Element("A", 1, 1, "ben"), Element("B", 2, 5, "anna")), "v4");
+            IReadOnlyList<DocumentEditHistorySnapshotInfo> infos = DocumentEditHistoryDatabase.GetSnapshotInfos(_root, Model);
+
+            DocumentEditHistoryElementHistoryResult result = DocumentEditHistoryElementHistoryService.Build(infos, "A", 1, CancellationToken.None, infos[1].FilePath, infos[3].FilePath);
+            Assert.Equal("Created Moved Edited", string.Join(" ", result.Entries.Select(x => x.ChangeKind)));
+            Assert.Equal(new int?[] { 2, 3, 4 }, result.Entries.Select(x => x.CloudVersion));
+            Assert.Equal(304.8, result.TotalMovementMillimeters, 6);
+            Assert.Equal("ben", result.Entries[2].LastChangedBy);
+            Assert.Equal(DocumentEditHistoryElementHistoryComparisonKind.Modified, result.ComparisonKind);
+            Assert.False(result.HasReadFailures);
+        }
+
         /// <summary>Import keeps the windows' outcomes apart: same model, same name under another model (OtherModel), other name, earlier format.</summary>
         [Fact]
         public void ImportTellsTheOutcomes()
