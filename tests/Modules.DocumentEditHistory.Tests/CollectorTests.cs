@@ -105,6 +105,40 @@ namespace Modules.DocumentEditHistory.Tests
             Assert.Equal(t0.AddHours(150), (DateTime)Get(entries[0], "TimeUtc"));
         }
 
+        /// <summary>
+        /// The daily selection takes the versions nearest 07:00 and 14:00 of each past day; the scan
+        /// skips a version failed twice, delays one waiting for its retry and removes a claim left by
+        /// an ended process.
+        /// </summary>
+        [Fact]
+        public void SelectsDailyVersionsAndScansFailuresAndClaims()
+        {
+            DateTime day = DateTime.Now.Date.AddDays(-3);
+            object At(int version, DateTime local) => Entry(version, local.ToUniversalTime());
+            Type entryType = Collector.GetNestedType("HistoryEntry", BindingFlags.NonPublic);
+            System.Collections.IList entries = (System.Collections.IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(entryType));
+            foreach (object entry in new[] { At(5, day.AddHours(9)), At(6, day.AddHours(16)), At(7, day.AddDays(1).AddHours(12)), At(8, DateTime.Now) })
+                entries.Add(entry);
+            var daily = ((System.Collections.IEnumerable)Call("SelectDaily", entries)).Cast<object>().Select(x => (int)Get(x, "Version"));
+            Assert.Equal(new[] { 7, 6, 5 }, daily);
+
+            object job = NewJob();
+            string folder = Path.Combine(_root, _model.ToString("D"));
+            Directory.CreateDirectory(Path.Combine(folder, "snapshots"));
+            string stamp = (string)Collector.GetField("ReaderStamp", Private).GetValue(null);
+            File.WriteAllText(Path.Combine(folder, "v5.failed"), new JObject { ["Attempts"] = 2, ["Reader"] = stamp }.ToString());
+            File.WriteAllText(Path.Combine(folder, "v6.claim"), new JObject { ["ProcessId"] = int.MaxValue, ["ProcessStartUtc"] = DateTime.UtcNow, ["MachineName"] = Environment.MachineName }.ToString());
+            File.WriteAllText(Path.Combine(folder, "v7.failed"), new JObject { ["Attempts"] = 0, ["RetryUtc"] = DateTime.UtcNow.AddMinutes(10) }.ToString());
+            entries.RemoveAt(3);
+
+            object state = Call("Scan", job, entries);
+            FieldInfo Field(string name) => state.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance);
+            Assert.Equal(new[] { 6 }, ((System.Collections.IEnumerable)Field("Open").GetValue(state)).Cast<object>().Select(x => (int)Get(x, "Version")));
+            Assert.Equal(1, (int)Field("Skipped").GetValue(state));
+            Assert.Equal(1, (int)Field("Delayed").GetValue(state));
+            Assert.False(File.Exists(Path.Combine(folder, "v6.claim")));
+        }
+
         /// <summary>A worker downloads its version into the pool and releases the claim; a missing version fails, or waits when it is fresh.</summary>
         [Fact]
         public void AWorkerDownloadsIntoThePoolAndRecordsFailures()
