@@ -51,6 +51,35 @@ namespace SOLRONIX.Export.Tests
         }
 
         [Fact]
+        public void PcfExport_InSharedCoordinatesWithInchBores_MovesPointsAndConvertsBores()
+        {
+            var run = PipeRun.Build();
+            // The project's shared origin lies 10 ft east of the internal origin.
+            run.Doc.ActiveProjectLocation.Transform = Autodesk.Revit.DB.Transform.CreateTranslation(new Autodesk.Revit.DB.XYZ(10, 0, 0));
+            var path = Path.Combine(TestEnvironment.NewFolder("shared"), "L-101.pcf");
+            var iso = SettingsManager.Iso;
+            try
+            {
+                iso.InternalCoordinateSystem = false;
+                iso.SharedCoordinateSystem = true;
+                iso.UnitsBore = "INCH";
+
+                Assert.Equal(PcfBuilder.ParsingErrorType.Okay, PcfBuilder.BuildPcfWithAccess(run.Elements, path, false, false, out _));
+            }
+            finally
+            {
+                iso.SharedCoordinateSystem = false;
+                iso.InternalCoordinateSystem = true;
+                iso.UnitsBore = "MM";
+            }
+
+            var pcf = File.ReadAllLines(path).Select(l => l.TrimEnd()).ToList();
+            Assert.Contains("UNITS-BORE           INCH", pcf);
+            Assert.Contains(pcf, l => l.StartsWith("    END-POINT -3048.0000 0.0000 0.0000 4.5000"));
+            Assert.Contains("    CENTRE-POINT -2590.8000 0.0000 0.0000", pcf);
+        }
+
+        [Fact]
         public void PcfCheck_FailsAnElementWithoutMappingWithItsMessage()
         {
             var run = PipeRun.Build(map: false);
