@@ -87,8 +87,10 @@ namespace SOLRONIX.Export.Tests
 
             var results = PcfBuilder.CheckElements(new List<Autodesk.Revit.DB.Element> { run.Pipe1, run.Elbow });
 
-            Assert.Contains(results, r => r.Element?.Id == run.Elbow.Id && r.Type == PcfBuilder.ParsingErrorType.Error
-                && r.Message == LocalizationService.GetString("Error_Message_ElementValues"));
+            // An element without a stored mapping has no component type.
+            var message = LocalizationService.GetString("Error_Message_ComponentType");
+            Assert.NotEmpty(message);
+            Assert.Contains(results, r => r.Element?.Id == run.Elbow.Id && r.Type == PcfBuilder.ParsingErrorType.Error && r.Message == message);
             Assert.Equal(PcfBuilder.ParsingErrorType.Okay, results.Single(r => r.Element?.Id == run.Pipe1.Id).Type);
         }
 
