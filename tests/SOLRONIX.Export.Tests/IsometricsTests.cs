@@ -96,6 +96,23 @@ namespace SOLRONIX.Export.Tests
         }
 
         [Fact]
+        public void IsoSettings_MissingFile_IsCreatedFromTheEmbeddedDefault()
+        {
+            var path = Path.Combine(TestEnvironment.NewFolder("configs"), "IsoSettings.json");
+
+            var settings = SOLRONIX.Configuration.Storage.SettingsFileStore.Load<IsoSettings>(path);
+
+            Assert.False(settings.IsReadOnly);
+            // Defaults saved from code would hold the output folders; the embedded default does not.
+            var text = File.ReadAllText(path);
+            Assert.Contains("\"WeldSkey\": \"WW\"", text);
+            Assert.DoesNotContain("IsoOutputFolder", text);
+            Assert.True(settings.InternalCoordinateSystem && settings.ProjectNorth && settings.IncludeOpenEnds);
+            Assert.Equal(2.0, settings.Tolerance);
+            Assert.Equal("MM", settings.UnitsBore);
+        }
+
+        [Fact]
         public void IsoSettings_AutoSave_WritesWhatWasChanged()
         {
             var settings = SettingsManager.Iso;
