@@ -176,7 +176,8 @@ namespace SOLRONIX.Features.Spools.Services
             ConnectorDeviationResult deviationAnalysis;
             using (PerformanceLog.MeasureDetail("Spool: analyze connector graph and deviations"))
             {
-                // The service cache is used only when no load context is supplied.
+                // The document state is updated here only when no load context is supplied; a
+                // load context collects the states and the loader applies them after all spools.
                 deviationAnalysis = ConnectorDeviationService.Analyze(spool.Elements, updateDocumentState: loadContext == null, loadContext: loadContext);
             }
 
