@@ -74,6 +74,13 @@ namespace SOLRONIX.Export.Tests
             Assert.Contains(splitEnds, c => c.IsConnectedTo(pipeEnd) && c.CoordinateSystem.BasisZ.IsAlmostEqualTo(-XYZ.BasisX));
             Assert.Contains(splitEnds, c => c.IsConnectedTo(elbowEnd) && c.CoordinateSystem.BasisZ.IsAlmostEqualTo(XYZ.BasisX));
 
+            // The split point goes into the PCF as the place where Isogen splits the isometric.
+            var pcf = System.IO.Path.Combine(TestEnvironment.NewFolder("split"), "L-101.pcf");
+            Assert.NotEqual(Export.Pcf.PcfBuilder.ParsingErrorType.Error,
+                Export.Pcf.PcfBuilder.BuildPcfWithAccess(run.Elements.Concat(new[] { split }).ToList(), pcf, false, false, out _));
+            var lines = System.IO.File.ReadAllLines(pcf).Select(l => l.TrimEnd()).ToList();
+            Assert.Equal("    CO-ORDS 304.8000 0.0000 0.0000", lines[lines.IndexOf("ISO-SPLIT-POINT") + 1]);
+
             selection.PendingPicks.Enqueue(new Reference(split));
             SplitPointService.Remove(run.UiApp, new List<Element> { split });
 
