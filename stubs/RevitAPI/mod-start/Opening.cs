@@ -17,18 +17,12 @@ namespace Autodesk.Revit.DB
 
     public partial class ModelPath
     {
+        /// <summary>A local or server path; cloud paths come from ModelPathUtils.ConvertCloudGUIDsToCloudPath.</summary>
         internal ModelPath(string userVisiblePath) { UserVisiblePath = userVisiblePath; }
         internal string UserVisiblePath { get; }
-        public bool ServerPath { get; internal set; }
-        public bool CloudPath { get; internal set; }
-        public string Region { get; internal set; }
-        internal Guid ProjectGuid { get; set; }
-        internal Guid ModelGuid { get; set; }
-        public bool Empty => string.IsNullOrEmpty(UserVisiblePath);
-        public Guid GetModelGUID() => ModelGuid;
-        public Guid GetProjectGUID() => ProjectGuid;
-        public override bool Equals(object obj) => obj is ModelPath other && string.Equals(other.UserVisiblePath, UserVisiblePath, StringComparison.OrdinalIgnoreCase);
-        public override int GetHashCode() => (UserVisiblePath ?? string.Empty).ToUpperInvariant().GetHashCode();
+        public bool ServerPath => UserVisiblePath != null && UserVisiblePath.StartsWith("RSN://", StringComparison.OrdinalIgnoreCase);
+        public override bool Equals(object obj) => obj is ModelPath other && string.Equals(ModelPathUtils.ConvertModelPathToUserVisiblePath(other), ModelPathUtils.ConvertModelPathToUserVisiblePath(this), StringComparison.OrdinalIgnoreCase);
+        public override int GetHashCode() => ModelPathUtils.ConvertModelPathToUserVisiblePath(this).ToUpperInvariant().GetHashCode();
     }
 
     public partial class FilePath : ModelPath
@@ -39,16 +33,14 @@ namespace Autodesk.Revit.DB
     public static partial class ModelPathUtils
     {
         public static ModelPath ConvertUserVisiblePathToModelPath(string path) => new FilePath(path);
-        public static string ConvertModelPathToUserVisiblePath(ModelPath path) => path?.UserVisiblePath ?? string.Empty;
-        public static ModelPath ConvertCloudGUIDsToCloudPath(string region, Guid projectGuid, Guid modelGuid) =>
-            new ModelPath("Autodesk Docs://" + projectGuid.ToString("D") + "/" + modelGuid.ToString("D")) { CloudPath = true, Region = region, ProjectGuid = projectGuid, ModelGuid = modelGuid };
-        public static bool IsValidUserVisibleFullServerPath(string path) => path != null && path.StartsWith("RSN://", StringComparison.OrdinalIgnoreCase);
+        public static string ConvertModelPathToUserVisiblePath(ModelPath path) =>
+            path == null ? string.Empty
+            : path.CloudPath ? "Autodesk Docs://" + path.GetProjectGUID().ToString("D") + "/" + path.GetModelGUID().ToString("D")
+            : path.UserVisiblePath ?? string.Empty;
     }
 
     public partial class Document
     {
-        public ModelPath CloudModelPath { get; set; }
-        public ModelPath GetCloudModelPath() => IsModelInCloud ? CloudModelPath : throw new Exceptions.InvalidOperationException("The document is not a cloud model.");
         public string CentralModelPath { get; set; }
         public ModelPath GetWorksharingCentralModelPath() => IsWorkshared ? ModelPathUtils.ConvertUserVisiblePathToModelPath(CentralModelPath ?? PathName) : null;
     }

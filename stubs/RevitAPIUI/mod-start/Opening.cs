@@ -1,5 +1,5 @@
 // Stand-in for Autodesk RevitAPIUI (host program, not served by any registry): opening a model by
-// path with options, and posting Revit commands. Posted commands are kept in order for a caller.
+// path with options.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -7,29 +7,9 @@ using Autodesk.Revit.DB;
 
 namespace Autodesk.Revit.UI
 {
-    public partial class RevitCommandId
-    {
-        private RevitCommandId(string name) { Name = name; }
-        public string Name { get; }
-        public bool CanHaveBinding => true;
-        public static RevitCommandId LookupCommandId(string name) => string.IsNullOrEmpty(name) ? null : new RevitCommandId(name);
-        public static RevitCommandId LookupPostableCommandId(PostableCommand command) => new RevitCommandId(command.ToString());
-    }
-
-    public enum PostableCommand { OpenRevitFile, NewProject, NewFamily, Close }
-
     public partial class UIApplication
     {
-        public List<string> PostedCommands { get; } = new List<string>();
         public OpenOptions LastOpenOptions { get; private set; }
-
-        public void PostCommand(RevitCommandId commandId)
-        {
-            if (commandId == null) throw new Exceptions.ArgumentNullException("commandId");
-            PostedCommands.Add(commandId.Name);
-        }
-
-        public bool CanPostCommand(RevitCommandId commandId) => commandId != null;
 
         public UIDocument OpenAndActivateDocument(ModelPath modelPath, OpenOptions openOptions, bool detachAndPrompt)
         {
@@ -44,10 +24,7 @@ namespace Autodesk.Revit.UI
                 document.CentralModelPath = stored.CentralPath;
             }
             if (modelPath.CloudPath)
-            {
-                document.IsModelInCloud = true;
-                document.CloudModelPath = modelPath;
-            }
+                document.SetCloudModelPath(modelPath);
             return ActiveUIDocument;
         }
     }
