@@ -87,5 +87,23 @@ namespace SOLRONIX.Tests
             Assert.Equal("{ this is not json", File.ReadAllText(backup));
             Assert.Contains("default", File.ReadAllText(ToolSettings.Path));
         }
+        [Fact]
+        public void IsoSettingsRepairContradictoryFlagsAndSaveThem()
+        {
+            TestData.Ensure();
+            Directory.CreateDirectory(TestData.Configs);
+            string path = System.IO.Path.Combine(TestData.Configs, "IsoSettings.json");
+            File.WriteAllText(path, "{ \"InternalCoordinateSystem\": false, \"SharedCoordinateSystem\": false, \"ProjectNorth\": true, \"TrueNorth\": true }");
+
+            SettingsManager.Reload();
+
+            Assert.True(SettingsManager.Iso.InternalCoordinateSystem);
+            Assert.False(SettingsManager.Iso.SharedCoordinateSystem);
+            Assert.True(SettingsManager.Iso.ProjectNorth);
+            Assert.False(SettingsManager.Iso.TrueNorth);
+            var saved = Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(path));
+            Assert.True((bool)saved["InternalCoordinateSystem"]);
+            Assert.False((bool)saved["TrueNorth"]);
+        }
     }
 }
