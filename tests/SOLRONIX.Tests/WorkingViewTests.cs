@@ -91,5 +91,20 @@ namespace SOLRONIX.Tests
             Color flange = m.UiDoc.ActiveView.GetElementOverrides(m.Flange1.Id).SurfaceForegroundPatternColor;
             Assert.Equal((255, 128, 128), (flange.Red, flange.Green, flange.Blue));
         }
+        [Fact]
+        public void RibbonCommandsDoNothingOutsideAnOpenSession()
+        {
+            var m = new StandInModel();
+            Assert.True(DocumentDataStore.ApplyElementMapping(m.Pipe, SOLRONIX.Persistence.Models.MappingScope.Type, new System.Collections.Generic.Dictionary<string, string> { ["COMPONENTTYPE"] = "PIPE" }));
+            string message = null;
+            var data = new ExternalCommandData(m.UiApp);
+
+            Assert.Equal(Result.Cancelled, new GoToWorkingViewCommand().Execute(data, ref message, new ElementSet()));
+            Assert.Equal(Result.Cancelled, new ResetModelCommand().Execute(data, ref message, new ElementSet()));
+
+            Assert.Same(m.View, m.UiDoc.ActiveView);
+            Assert.NotEmpty(DocumentDataStore.GetEffectiveElementMapping(m.Pipe));
+            Assert.DoesNotContain(new FilteredElementCollector(m.Doc).OfClass(typeof(View3D)), v => v.Name == "SOLRONIX-3D-WORKING-VIEW");
+        }
     }
 }
