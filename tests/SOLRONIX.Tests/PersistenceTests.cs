@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.ExtensibleStorage;
+using Autodesk.Revit.DB.Plumbing;
 using SOLRONIX.Persistence;
 using SOLRONIX.Persistence.Models;
 using SOLRONIX.Persistence.Storage;
@@ -39,6 +40,10 @@ namespace SOLRONIX.Tests
             Assert.True(DocumentDataStore.ApplyElementMapping(m.Pipe, MappingScope.Type, Map("PIPE", "")));
             Assert.True(DocumentDataStore.SetWorkingView(m.Doc, m.View));
             Assert.True(DocumentDataStore.ApplyElementMapping(m.Flange1, MappingScope.Element, Map("FLANGE", "FLWN")));
+            PipingSystem system;
+            using (var t = new Transaction(m.Doc, "system")) { t.Start(); system = m.Doc.AddElement(new PipingSystem()); t.Commit(); }
+            Assert.True(DocumentDataStore.SetSpoolMappings(m.Doc, new Dictionary<string, Dictionary<string, string>>
+                { [system.UniqueId] = new Dictionary<string, string> { ["PIPELINE-REFERENCE"] = "L-101" } }));
 
             var storages = new FilteredElementCollector(m.Doc).OfClass(typeof(DataStorage)).Cast<DataStorage>().ToList();
             Assert.Single(storages);
@@ -51,6 +56,7 @@ namespace SOLRONIX.Tests
             Assert.Equal(m.View.UniqueId, read.WorkingViewUniqueId);
             Assert.Equal("FLWN", read.Mappings.Elements[m.Flange1.UniqueId]["SKEY"]);
             Assert.Equal("PIPE", DocumentDataStore.GetEffectiveElementMapping(m.Pipe)["COMPONENTTYPE"]);
+            Assert.Equal("L-101", DocumentDataStore.GetSpoolMapping(system)["PIPELINE-REFERENCE"]);
         }
 
         [Fact]
