@@ -1,6 +1,6 @@
-// Stand-in for Autodesk RevitAPI (host program, not served by any registry): element versions,
-// the sub-components of family instances, assemblies and groups with their members, kept in memory
-// (locations, lines and family instances themselves are in sol-export).
+// Stand-in for Autodesk RevitAPI (host program, not served by any registry): element versions and
+// groups with their members, kept in memory (assemblies and family sub-components are in
+// ModAssembly, locations in sol-export).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -11,21 +11,6 @@ namespace Autodesk.Revit.DB
     {
         /// <summary>Changes whenever the element is changed in a committed transaction; a caller sets it here.</summary>
         public Guid VersionGuid { get; set; } = Guid.NewGuid();
-    }
-
-    public partial class FamilyInstance
-    {
-        /// <summary>Stand-in only: the nested family instances of this instance.</summary>
-        public List<ElementId> SubComponentIds { get; } = new List<ElementId>();
-        public ICollection<ElementId> GetSubComponentIds() => SubComponentIds.ToList();
-    }
-
-    public partial class AssemblyInstance : Element
-    {
-        public AssemblyInstance() { }
-        /// <summary>Stand-in only: the members of the assembly.</summary>
-        public List<ElementId> MemberIds { get; } = new List<ElementId>();
-        public ICollection<ElementId> GetMemberIds() => MemberIds.ToList();
     }
 
     public partial class Group : Element

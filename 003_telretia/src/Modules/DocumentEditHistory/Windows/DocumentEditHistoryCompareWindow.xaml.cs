@@ -45,6 +45,7 @@ using WpfTextBlock = System.Windows.Controls.TextBlock;
 using WpfTextBox = System.Windows.Controls.TextBox;
 using WpfTreeView = System.Windows.Controls.TreeView;
 using WpfTreeViewItem = System.Windows.Controls.TreeViewItem;
+using Visibility = System.Windows.Visibility;
 namespace telretia.Modules.DocumentEditHistory.Windows
 {
     public partial class DocumentEditHistoryCompareWindow : Window
