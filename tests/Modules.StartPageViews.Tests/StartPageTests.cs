@@ -67,7 +67,7 @@ namespace Modules.StartPageViews.Tests
         }
 
         [Fact]
-        public void CloudCatalogListsModelsWithFolderPathsAndPublishesThroughTheService()
+        public async System.Threading.Tasks.Task CloudCatalogListsModelsWithFolderPathsAndPublishesThroughTheService()
         {
             using (var server = new ApsDataServer("token-1") { PageSize = 1 })
             {
@@ -85,7 +85,7 @@ namespace Modules.StartPageViews.Tests
                 server.Hubs.Add(hub);
                 StartPageCloud.BaseUrl = server.BaseUrl;
 
-                var catalog = StartPageCloud.LoadAsync("token-1", CancellationToken.None).GetAwaiter().GetResult();
+                var catalog = await StartPageCloud.LoadAsync("token-1", CancellationToken.None);
 
                 Assert.Equal("Refinery", catalog.Projects.Single().Name);
                 Assert.Equal("EMEA", catalog.Projects.Single().Region);
@@ -99,18 +99,18 @@ namespace Modules.StartPageViews.Tests
                 Assert.False(catalog.Models[0].Workshared);
                 Assert.Equal(2, StartPageCloud.ReadCache().Models.Count);
 
-                var subfolders = StartPageCloud.GetSubfoldersAsync("token-1", "p1", "f1", CancellationToken.None).GetAwaiter().GetResult();
+                var subfolders = await StartPageCloud.GetSubfoldersAsync("token-1", "p1", "f1", CancellationToken.None);
                 Assert.Equal(new[] { "Piping" }, subfolders.Select(folder => folder.Name));
 
-                StartPageCloud.PublishAsync("token-1", unit, true, CancellationToken.None).GetAwaiter().GetResult();
+                await StartPageCloud.PublishAsync("token-1", unit, true, CancellationToken.None);
                 var command = server.Commands.Single();
                 Assert.Equal("p1", command.ProjectId);
                 Assert.Equal("commands:autodesk.bim360:C4RPublishWithoutLinks", command.Type);
                 Assert.Equal(new[] { "i1" }, command.ItemIds);
 
                 // A refused sign-in gives an empty list, and a refused publish throws.
-                Assert.Empty(StartPageCloud.LoadAsync("wrong", CancellationToken.None).GetAwaiter().GetResult().Projects);
-                Assert.Throws<System.Net.Http.HttpRequestException>(() => StartPageCloud.PublishAsync("wrong", unit, false, CancellationToken.None).GetAwaiter().GetResult());
+                Assert.Empty((await StartPageCloud.LoadAsync("wrong", CancellationToken.None)).Projects);
+                await Assert.ThrowsAsync<System.Net.Http.HttpRequestException>(() => StartPageCloud.PublishAsync("wrong", unit, false, CancellationToken.None));
             }
         }
 

@@ -64,6 +64,19 @@ namespace Modules.StartPageViews.Tests
             Assert.Equal(Result.Succeeded, WorkViewCommands.Rotate(uiDocument, WorkViewAction.RotateClockwise));
             AssertBox(WorkViewService.GetVolumeCorners(section), min + XYZ.BasisZ - margin, max + XYZ.BasisZ + margin);
 
+            // The margin is the user's stored expansion.
+            using (var transaction = new Transaction(document, "settings"))
+            {
+                transaction.Start();
+                var settings = WorkViewStorage.Load(document);
+                settings.ExpansionMillimeters = 250;
+                WorkViewStorage.Save(document, settings);
+                transaction.Commit();
+            }
+            Assert.Equal(Result.Succeeded, WorkViewCommands.SwitchToSection(uiDocument));
+            var wide = new XYZ(250, 250, 250) * Millimeter;
+            AssertBox(WorkViewService.GetVolumeCorners(section), min + XYZ.BasisZ - wide, max + XYZ.BasisZ + wide);
+
             WorkViewCommands.ProcessPendingViewFit(application);
             Assert.Equal(1, uiDocument.GetOpenUIViews().Single(view => view.ViewId == section.Id).ZoomToFitCount);
             WorkViewCommands.ProcessPendingViewFit(application);
