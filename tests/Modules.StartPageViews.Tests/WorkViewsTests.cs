@@ -1,10 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.DirectContext3D;
 using Autodesk.Revit.DB.ExternalService;
 using Autodesk.Revit.UI;
+using telretia.Core;
 using telretia.Modules.WorkViews;
 using Xunit;
 
@@ -142,6 +144,36 @@ namespace Modules.StartPageViews.Tests
             Assert.False(WorkViewPreview.IsEnabled(document));
             WorkViewPreview.Shutdown();
             Assert.Empty(service.GetActiveServerIds());
+        }
+
+        [Fact]
+        public void TheRuntimeFindsTheModulesAndIdlingFitsTheSwitchedSectionUnlessItsDocumentCloses()
+        {
+            var orders = new Dictionary<string, int>
+            {
+                ["telretia.Modules.WorkViews.WorkViewsModule"] = 70,
+                ["telretia.Modules.SuggestionBox.SuggestionBoxModule"] = 120,
+                ["telretia.Modules.TabColor.TabColorModule"] = 130,
+                ["telretia.Modules.StartPage.StartPageModule"] = 140,
+            };
+            var modules = orders.ToDictionary(pair => pair.Key, pair =>
+            {
+                var type = typeof(TelretiaModule).Assembly.GetType(pair.Key);
+                Assert.True(typeof(TelretiaModule).IsAssignableFrom(type) && !type.IsAbstract);
+                return (TelretiaModule)Activator.CreateInstance(type, true);
+            });
+            Assert.All(orders, pair => Assert.Equal(pair.Value, modules[pair.Key].Order));
+
+            var workViews = modules["telretia.Modules.WorkViews.WorkViewsModule"];
+            var (application, uiDocument, _) = Model(new XYZ(0, 0, 0), new XYZ(1, 1, 1));
+            WorkViewCommands.SwitchToSection(uiDocument);
+            var section = uiDocument.ActiveView;
+            workViews.OnDocumentClosing(uiDocument.Document);
+            workViews.OnIdling(application);
+            Assert.Equal(0, uiDocument.GetOpenUIViews().Single(view => view.ViewId == section.Id).ZoomToFitCount);
+            WorkViewCommands.SwitchToSection(uiDocument);
+            workViews.OnIdling(application);
+            Assert.Equal(1, uiDocument.GetOpenUIViews().Single(view => view.ViewId == section.Id).ZoomToFitCount);
         }
     }
 }
