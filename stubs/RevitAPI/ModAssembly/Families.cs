@@ -28,11 +28,6 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public partial class FamilySymbol
-    {
-        public override string FamilyName { get => Family?.Name ?? base.FamilyName; set => base.FamilyName = value; }
-    }
-
     public partial class FamilyParameter
     {
         public FamilyParameter(Definition definition, StorageType storageType) { Definition = definition; StorageType = storageType; }
