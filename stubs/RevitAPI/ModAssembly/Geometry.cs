@@ -7,7 +7,7 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public enum Visibility { Visible = 0, Invisible = 1, BoundingBox = 2, Unknown = 3 }
+    public enum Visibility { Visible = 0, Highlight = 1, Contextual = 2, Invisible = 3 }
     public enum FindReferenceTarget { Element, Mesh, Edge, Curve, Face, All }
     public enum ElementReferenceType { REFERENCE_TYPE_NONE, REFERENCE_TYPE_LINEAR, REFERENCE_TYPE_SURFACE, REFERENCE_TYPE_FOREIGN, REFERENCE_TYPE_INSTANCE, REFERENCE_TYPE_CUT_EDGE, REFERENCE_TYPE_MESH, REFERENCE_TYPE_SUBELEMENT }
 
