@@ -24,6 +24,29 @@ namespace Modules.Assembly.Tests
             Assert.Empty(SheetNumbering.GetAvailableNumbers("**", new[] { "99" }, 1));
         }
 
+        [Fact]
+        public void Create_stops_before_any_change_when_the_pattern_has_no_free_number_for_every_assembly()
+        {
+            var document = new Document(new Application(), "Project");
+            using (var transaction = new Transaction(document, "sheets"))
+            {
+                transaction.Start();
+                document.AddElement(new ViewSheet { SheetNumber = "S-98" });
+                transaction.Commit();
+            }
+            var count = document.AllElements.Count();
+            var items = new[] { new AssemblyDrawingItem { Name = "A" }, new AssemblyDrawingItem { Name = "B" } };
+            var settings = new AssemblyDrawingSessionSettings { SheetNumberPattern = " S-** ", MaximumScaleText = "20" };
+
+            // Only S-99 is left for two assemblies.
+            var noNumber = Assert.Throws<AssemblyDrawingException>(() => AssemblyDrawingService.Create(document, items, settings, (done, total, text) => { }));
+            Assert.Equal(telretia.Core.i18n.GetString("AssemblyDrawingGenerator_NoFreeSheetNumber"), noNumber.Message);
+            settings.SheetNumberPattern = "S-*1*";
+            var invalid = Assert.Throws<AssemblyDrawingException>(() => AssemblyDrawingService.Create(document, items, settings, (done, total, text) => { }));
+            Assert.Equal(telretia.Core.i18n.GetString("AssemblyDrawingGenerator_InvalidNumberPattern"), invalid.Message);
+            Assert.Equal(count, document.AllElements.Count());
+        }
+
         private static FamilyInstance Member(Document document, XYZ minimum, XYZ maximum)
         {
             var solid = new Solid { BoundingBox = new BoundingBoxXYZ { Min = minimum, Max = maximum } };
