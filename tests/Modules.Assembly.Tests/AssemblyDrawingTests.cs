@@ -81,12 +81,16 @@ namespace Modules.Assembly.Tests
             var sectionA = Get<ViewSection>("SectionA");
             var sectionB = Get<ViewSection>("SectionB");
             var schedule = Get<ViewSchedule>("Schedule");
-            Assert.All(new View[] { threeD, sectionA, sectionB, schedule }, view =>
+            var named = new (View View, string Suffix)[]
             {
-                Assert.Equal(assembly.Id, view.AssociatedAssemblyInstanceId);
-                Assert.Contains("Frame", view.Name);
+                (threeD, "AssemblyDrawingGenerator_View3D"), (sectionA, "AssemblyDrawingGenerator_SectionA"),
+                (sectionB, "AssemblyDrawingGenerator_SectionB"), (schedule, "AssemblyDrawingGenerator_Schedule"),
+            };
+            Assert.All(named, entry =>
+            {
+                Assert.Equal(assembly.Id, entry.View.AssociatedAssemblyInstanceId);
+                Assert.Equal("Frame - " + telretia.Core.i18n.GetString(entry.Suffix), entry.View.Name);
             });
-            Assert.Equal(4, new View[] { threeD, sectionA, sectionB, schedule }.Select(v => v.Name).Distinct().Count());
             // Section A looks from the back, where the members are; the front section was dropped.
             Assert.True(sectionA.ViewDirection.IsAlmostEqualTo(XYZ.BasisY));
             Assert.True(sectionB.ViewDirection.IsAlmostEqualTo(XYZ.BasisX.Negate()) || sectionB.ViewDirection.IsAlmostEqualTo(XYZ.BasisX));

@@ -39,6 +39,7 @@ namespace Modules.Assembly.Tests
             var row = Assert.Single(rows);
             Assert.Equal("Phase", row.ParameterName);
             Assert.True(row.IsShared);
+            Assert.Equal(telretia.Core.i18n.GetString("AssemblyParameterSync_KindShared"), row.ParameterKind);
             Assert.False(row.IsChecked);
 
             Assert.True(AssemblyParameterSyncStorage.SaveUserSettings(document, true, new[] { row.ParameterKey }));
