@@ -47,6 +47,46 @@ namespace Modules.Assembly.Tests
             Assert.Equal(count, document.AllElements.Count());
         }
 
+        [Fact]
+        public void Preparation_adds_missing_nested_members_to_every_instance_of_the_type_and_reports_foreign_ones()
+        {
+            var document = new Document(new Application(), "Project");
+            AssemblyInstance first, second;
+            FamilyInstance nestedFirst, nestedSecond, foreign;
+            using (var transaction = new Transaction(document, "place"))
+            {
+                transaction.Start();
+                var type = document.AddElement(new AssemblyType { Name = "Frame" });
+                var other = document.AddElement(new AssemblyInstance { TypeId = document.AddElement(new AssemblyType { Name = "Other" }).Id });
+                (AssemblyInstance, FamilyInstance) Place()
+                {
+                    var parent = document.AddElement(new FamilyInstance());
+                    var child = document.AddElement(new FamilyInstance());
+                    parent.AddSubComponent(child);
+                    var instance = document.AddElement(new AssemblyInstance { TypeId = type.Id });
+                    instance.AddMemberIds(new[] { parent.Id });
+                    return (instance, child);
+                }
+                (first, nestedFirst) = Place();
+                (second, nestedSecond) = Place();
+                // A nested part that already belongs to another assembly is not taken over.
+                foreign = document.AddElement(new FamilyInstance());
+                other.AddMemberIds(new[] { foreign.Id });
+                ((FamilyInstance)document.GetElement(first.GetMemberIds().Single())).AddSubComponent(foreign);
+                transaction.Commit();
+            }
+            var skipped = new HashSet<string>();
+
+            var prepared = AssemblyDrawingPreparation.CompleteNestedMembers(document, new AssemblyDrawingItem { Name = "Frame", InstanceUniqueId = first.UniqueId }, skipped);
+
+            Assert.Same(first, prepared);
+            Assert.Contains(nestedFirst.Id, first.GetMemberIds());
+            Assert.Contains(nestedSecond.Id, second.GetMemberIds());
+            Assert.DoesNotContain(foreign.Id, first.GetMemberIds());
+            Assert.Single(skipped);
+            Assert.Equal("Frame", first.AssemblyTypeName);
+        }
+
         private static FamilyInstance Member(Document document, XYZ minimum, XYZ maximum)
         {
             var solid = new Solid { BoundingBox = new BoundingBoxXYZ { Min = minimum, Max = maximum } };
