@@ -1,6 +1,6 @@
-// Stand-in for Autodesk RevitAPI (host program, not served by any registry): element versions,
-// groups with their members, kept in memory
-// (locations, lines and family instances themselves are in sol-export).
+// Stand-in for Autodesk RevitAPI (host program, not served by any registry): element versions and
+// groups with their members, kept in memory (assemblies and family sub-components are in
+// ModAssembly, locations in sol-export).
 using System;
 using System.Collections.Generic;
 using System.Linq;
