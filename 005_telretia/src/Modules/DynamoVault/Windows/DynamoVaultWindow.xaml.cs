@@ -111,8 +111,8 @@ public partial class DynamoVaultWindow
                 ImportPathKey,
                 FileDialogType.DynFile,
                 initialDirectory: string.Empty,
-                parentWindow: this,
-                dialogTitle: "DynamoVault.ImportDialogTitle");
+                owner: this,
+                title: "DynamoVault.ImportDialogTitle");
         }
         catch (Exception ex)
         {
@@ -148,8 +148,8 @@ public partial class DynamoVaultWindow
                 FileDialogType.DynFile,
                 initialDirectory: string.Empty,
                 defaultFileName: GetDefaultExportFileName(graph),
-                parentWindow: Globals.MainWindowHandle,
-                dialogTitle: "DynamoVault.ExportDialogTitle");
+                owner: Globals.MainWindowHandle,
+                title: "DynamoVault.ExportDialogTitle");
         }
         catch (Exception ex)
         {
@@ -269,8 +269,8 @@ public partial class DynamoVaultWindow
                     InputFilePathKey,
                     FileDialogType.AllFiles,
                     initialDirectory: initialDirectory,
-                    parentWindow: this,
-                    dialogTitle: "DynamoVault.InputFilePathDialogTitle");
+                    owner: this,
+                    title: "DynamoVault.InputFilePathDialogTitle");
             }
             catch (Exception ex)
             {

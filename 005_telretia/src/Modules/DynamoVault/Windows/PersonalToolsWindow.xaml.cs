@@ -163,8 +163,8 @@ namespace telretia.Modules.DynamoVault.Windows
                     try { _icon = _store.Icon(_selected); }
                     catch (Exception exception)
                     {
-                        Logger.Write("Personal tool icon unavailable in editor; using the standard icon.", LogLevel.Warning, tag:"LoadSelection");
-                        Logger.Write(exception, LogLevel.Warning, tag:"LoadSelection");
+                        Logger.Write("Personal tool icon unavailable in editor; using the standard icon.", LogLevel.Warning, memberName:"LoadSelection");
+                        Logger.Write(exception, LogLevel.Warning, memberName:"LoadSelection");
                     }
                 }
                 IconPreview.Source = _icon == null ? null : PersonalToolIcons.Load(_icon);
@@ -400,7 +400,7 @@ namespace telretia.Modules.DynamoVault.Windows
                 var tools = _store.Read().Where(tool => selectedIds.Count == 0 || selectedIds.Contains(tool.Id)).ToList();
                 if (tools.Count == 0) throw new PersonalToolException("DynamoVault.Tools.Empty");
                 var path = FileDialogHelper.GetSaveFilePath("DynamoVault.Personal.Export", FileDialogType.ZipFile,
-                    fileName: PersonalToolPackage.SuggestFileName(tools[0].Name), owner: this);
+                    defaultFileName: PersonalToolPackage.SuggestFileName(tools[0].Name), owner: this);
                 if (string.IsNullOrWhiteSpace(path)) return;
                 ContentGrid.IsEnabled = false;
                 await TelretiaRuntime.Track(Task.Run(() => PersonalToolPackage.Export(path, tools, _user), TelretiaRuntime.Cancellation));
