@@ -10,7 +10,6 @@ using System.IO;
 using System.Reflection;
 using System.Text;
 using telretia.Core;
-using telretia.Core.Diagnostics;
 using telretia.Core.Helper;
 
 namespace telretia.Modules.DynamoVault
