@@ -1,14 +1,10 @@
-// Stand-in for Autodesk RevitAPI (host program, not served by any registry): sheets and view family
-// types as plain elements, and the exception Revit raises for an internal failure.
+// Stand-in for Autodesk RevitAPI (host program, not served by any registry): sheets as plain
+// elements, and the exception Revit raises for an internal failure.
 namespace Autodesk.Revit.DB
 {
     public partial class ViewSheet : View
     {
         public string SheetNumber { get; set; } = string.Empty;
-    }
-
-    public partial class ViewFamilyType : ElementType
-    {
     }
 }
 
