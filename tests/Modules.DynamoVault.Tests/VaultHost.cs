@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.IO;
 using System.Reflection;
 using Autodesk.Revit.ApplicationServices;
@@ -57,27 +59,47 @@ namespace telretia.Modules.DynamoVault.Tests
         }
 
         /// <summary>
-        /// A Dynamo 2.19 graph: a number input (id a…) wired to a watch named "Result" (id b…).
+        /// A Dynamo 2.19 graph with two inputs, a number "Count" (id a…) and an element selection
+        /// "Element" (id c…), each wired to a watch, "Result" (id b…) and "Picked" (id d…).
         /// </summary>
         internal static JObject Graph(string name)
         {
             return JObject.Parse(@"{
   'Uuid': '" + Guid.NewGuid() + @"', 'IsCustomNode': false, 'Name': '" + name + @"', 'Description': 'test graph',
-  'Inputs': [ { 'Id': 'aaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaa', 'Name': 'Count', 'Type': 'number', 'Value': '3' } ],
+  'Inputs': [ { 'Id': 'aaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaa', 'Name': 'Count', 'Type': 'number', 'Value': '3' },
+              { 'Id': 'cccccccccccccccccccccccccccccccc', 'Name': 'Element', 'Type': 'selection', 'Value': '' } ],
   'Outputs': [],
   'Nodes': [
     { 'ConcreteType': 'CoreNodeModels.Input.DoubleInput, CoreNodeModels', 'NodeType': 'NumberInputNode', 'NumberType': 'Double',
-      'InputValue': 3.0, 'Id': 'aaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaa', 'Inputs': [], 'Outputs': [ { 'Id': 'p1' } ] },
+      'MinimumValue': 0, 'MaximumValue': 10, 'InputValue': 3.0, 'Id': 'aaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaa', 'Inputs': [], 'Outputs': [ { 'Id': 'p1' } ] },
     { 'ConcreteType': 'CoreNodeModels.Watch, CoreNodeModels', 'NodeType': 'ExtensionNode',
-      'Id': 'bbbbbbbbbbbbbbbbbbbbbbbbbbbbbbbb', 'Inputs': [ { 'Id': 'p2' } ], 'Outputs': [ { 'Id': 'p3' } ] }
+      'Id': 'bbbbbbbbbbbbbbbbbbbbbbbbbbbbbbbb', 'Inputs': [ { 'Id': 'p2' } ], 'Outputs': [ { 'Id': 'p3' } ] },
+    { 'ConcreteType': 'Dynamo.Nodes.DSModelElementSelection, DSRevitNodesUI', 'NodeType': 'ExtensionNode', 'InstanceId': [],
+      'Id': 'cccccccccccccccccccccccccccccccc', 'Inputs': [], 'Outputs': [ { 'Id': 'p4' } ] },
+    { 'ConcreteType': 'CoreNodeModels.Watch, CoreNodeModels', 'NodeType': 'ExtensionNode',
+      'Id': 'dddddddddddddddddddddddddddddddd', 'Inputs': [ { 'Id': 'p5' } ], 'Outputs': [ { 'Id': 'p6' } ] }
   ],
-  'Connectors': [ { 'Start': 'p1', 'End': 'p2', 'Id': 'c1' } ],
+  'Connectors': [ { 'Start': 'p1', 'End': 'p2', 'Id': 'c1' }, { 'Start': 'p4', 'End': 'p5', 'Id': 'c2' } ],
   'Dependencies': [],
   'NodeLibraryDependencies': [],
   'View': { 'Dynamo': { 'Version': '2.19.3.6394', 'RunType': 'Manual' },
     'NodeViews': [ { 'Id': 'aaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaa', 'Name': 'Count', 'IsSetAsInput': true },
-                   { 'Id': 'bbbbbbbbbbbbbbbbbbbbbbbbbbbbbbbb', 'Name': 'Result', 'IsSetAsInput': false } ] }
+                   { 'Id': 'bbbbbbbbbbbbbbbbbbbbbbbbbbbbbbbb', 'Name': 'Result', 'IsSetAsInput': false },
+                   { 'Id': 'cccccccccccccccccccccccccccccccc', 'Name': 'Element', 'IsSetAsInput': true },
+                   { 'Id': 'dddddddddddddddddddddddddddddddd', 'Name': 'Picked', 'IsSetAsInput': false } ] }
 }");
+        }
+
+        /// <summary>
+        /// Writes the chosen element of each selection input into its node, as a run does, and
+        /// returns the graph's path.
+        /// </summary>
+        internal static string WriteWithSelections(string json, IEnumerable<DynamoInputDescriptor> inputs)
+        {
+            JObject graph = JObject.Parse(json);
+            foreach (DynamoInputDescriptor input in inputs.Where(input => DynamoInputValues.IsSelection(input.Kind)))
+                DynamoInputValues.ApplySelection(graph["Nodes"].OfType<JObject>().Single(node => (string)node["Id"] == input.NodeId), input);
+            return Write(Guid.NewGuid().ToString("N") + ".dyn", graph.ToString());
         }
     }
 }

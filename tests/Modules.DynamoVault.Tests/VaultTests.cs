@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using Autodesk.Revit.DB;
 using Newtonsoft.Json.Linq;
-using telretia.Modules.DynamoVault.Windows;
 using Xunit;
 
 namespace telretia.Modules.DynamoVault.Tests
@@ -29,16 +28,20 @@ namespace telretia.Modules.DynamoVault.Tests
             Assert.Equal("Counter", listed.Name);
             Assert.Equal(result.StorageId, listed.StorageId);
 
+            // The window's run: the element chosen for the selection input is checked against the
+            // open document and written into the graph, which the Dynamo stand-in evaluates.
+            var wall = document.AddElement(new Element { Name = "Wall 1" });
             DynamoVaultGraphRecord record = storage.Load(document, listed.StorageId);
             var inputs = JArray.Parse(record.InputSummaryJson).ToObject<List<DynamoInputDescriptor>>();
-            Assert.Equal(DynamoInputKind.Number, Assert.Single(inputs).Kind);
-            inputs[0].Value = "7.5";
-            string run = VaultHost.Write("run.dyn", DynamoVaultExternalEventHandler.ApplyInputsToDynJson(record.DynJson, inputs));
-            DynamoVaultExecutionReport report = new DynamoVaultExecutionService().Run(VaultHost.UiApplication, run);
+            Assert.Equal(new[] { DynamoInputKind.Number, DynamoInputKind.ModelElement }, inputs.Select(input => input.Kind).ToArray());
+            inputs[1].SelectionId = wall.UniqueId;
+            inputs[1].DocumentKey = DynamoInputContext.Key(document);
+            DynamoInputContext.Prepare(document, inputs);
+            DynamoVaultExecutionReport report = new DynamoVaultExecutionService().Run(
+                VaultHost.UiApplication, VaultHost.WriteWithSelections(record.DynJson, inputs));
 
-            DynamoVaultWatchResult watch = Assert.Single(report.WatchResults);
-            Assert.Equal("Result", watch.Title);
-            Assert.Equal(7.5.ToString(), watch.Value);
+            Assert.Equal(new[] { "Picked", "Result" }, report.WatchResults.Select(watch => watch.Title));
+            Assert.Equal(new[] { wall.UniqueId, 3.0.ToString() }, report.WatchResults.Select(watch => watch.Value));
 
             using (var transaction = new Transaction(document, "delete"))
             {

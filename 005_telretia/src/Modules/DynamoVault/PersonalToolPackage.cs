@@ -65,7 +65,7 @@ namespace telretia.Modules.DynamoVault
             PersonalToolPackage package;
             using (var zip = new ZipArchive(File.OpenRead(path), ZipArchiveMode.Read))
             {
-                var entry = zip.GetEntry(EntryName) ?? throw new PersonalToolException("DynamoVault.Tools.PackageInvalid");
+                var entry = zip.GetEntry(EntryName) ?? throw new PersonalToolException("DynamoVault.Tools.CatalogInvalid");
                 using (var stream = entry.Open())
                     package = JsonConvert.DeserializeObject<PersonalToolPackage>(TextFileHelper.ReadTextStrictly(stream));
             }
@@ -73,7 +73,7 @@ namespace telretia.Modules.DynamoVault
             if (package?.Tools == null || package.Version != 1 || package.Tools.Count == 0
                 || package.Tools.Any(entry => entry?.Tool == null || !PersonalToolStore.IsId(entry.Tool.Id) || entry.Graph == null)
                 || package.Tools.Select(entry => entry.Tool.Id).Distinct(StringComparer.OrdinalIgnoreCase).Count() != package.Tools.Count)
-                throw new PersonalToolException("DynamoVault.Tools.PackageInvalid");
+                throw new PersonalToolException("DynamoVault.Tools.CatalogInvalid");
             return package;
         }
 
