@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.UI;
 using Dynamo.Applications;
@@ -131,6 +132,11 @@ namespace telretia.Modules.DynamoVault.Tests
             string path = PersonalToolCommands.Create(id);
 
             Assert.Equal(path, PersonalToolCommands.Create(id));
+            // The copy names the runtime that wrote it, by full name and module version id.
+            Assembly runtime = typeof(PersonalToolCommands).Assembly;
+            string text = Encoding.Unicode.GetString(File.ReadAllBytes(path)) + Encoding.Unicode.GetString(File.ReadAllBytes(path).Skip(1).ToArray());
+            Assert.Contains(runtime.FullName.PadRight(256), text);
+            Assert.Contains(runtime.ManifestModule.ModuleVersionId.ToString("N"), text);
             AppDomain domain = AppDomain.CreateDomain("tool", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory });
             try
             {

@@ -57,7 +57,15 @@ namespace telretia.Modules.DynamoVault
                 foreach (var tool in tools)
                 {
                     var panelName = tool.PanelName ?? "";
-                    var button = GetButton(panelName, tool);
+                    Autodesk.Revit.UI.PushButton button;
+                    try { button = GetButton(panelName, tool); }
+                    catch (Exception exception)
+                    {
+                        // One tool whose command or panel cannot be made leaves the others shown.
+                        Logger.Write($"Personal Dynamo tool button unavailable. ToolId: {tool.Id}.", LogLevel.Warning);
+                        Logger.Write(exception, LogLevel.Warning);
+                        continue;
+                    }
                     shown.Add((panelName, tool.Id));
                     button.ItemText = tool.Name;
                     button.Visible = true;
@@ -146,7 +154,7 @@ namespace telretia.Modules.DynamoVault
                 var items = nativePanel.Source.Items;
                 var registered = Buttons.Where(entry => entry.Key.Panel == panelName)
                     .Select(entry => FindNativeItem(items, entry.Value.Name)).ToList();
-                var ordered = tools.Where(tool => (tool.PanelName ?? "") == panelName)
+                var ordered = tools.Where(tool => (tool.PanelName ?? "") == panelName && Buttons.ContainsKey((panelName, tool.Id)))
                     .Select(tool => FindNativeItem(items, ButtonPrefix + tool.Id)).ToList();
                 if (registered.Contains(null) || ordered.Contains(null)) return;
                 PersonalToolRibbonOrder.Apply(items, ordered, registered);
