@@ -21,6 +21,7 @@ using telretia.Core;
 using telretia.Core.Helper.Revit;
 using telretia.Core.Notifications;
 using telretia.Core.Settings;
+using Settings = telretia.Core.Settings.Settings;
 
 namespace telretia.Modules.AssemblyEdit
 {
@@ -964,8 +965,8 @@ namespace telretia.Modules.AssemblyEdit
             ToastService.Show(
                 "AssemblyEditTest_Title".Translate(),
                 key.Translate(),
-                durationSeconds: 6,
-                kind: key == "AssemblyEditTest_ViewConflict" ? ToastKind.Warning : ToastKind.Info);
+                6,
+                key == "AssemblyEditTest_ViewConflict" ? ToastKind.Warning : ToastKind.Info);
         }
 
         /// <summary>
