@@ -1,6 +1,7 @@
 /*
- * Registers the DynamoVault module with order 30, preheating Dynamo when a session starts and
- * processing pending personal Dynamo commands on every idle event.
+ * Registers the DynamoVault module with order 30, preheating Dynamo when a session starts,
+ * processing pending personal Dynamo commands on every idle event and dropping the ones still
+ * queued when the runtime shuts down.
  */
 using Autodesk.Revit.UI;
 using telretia.Core;
@@ -19,6 +20,11 @@ namespace telretia.Modules.DynamoVault
         internal override void OnIdling(UIApplication application)
         {
             PersonalDynamoCommand.ProcessPending(application);
+        }
+
+        internal override void Shutdown()
+        {
+            PersonalDynamoCommand.CancelPending();
         }
     }
 }
