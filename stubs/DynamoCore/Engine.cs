@@ -12,11 +12,9 @@ namespace Dynamo.Engine
     {
         public EngineController(LibraryServices libraryServices, string geometryFactoryFileName, bool verboseLogging)
         {
-            LibraryServices = libraryServices;
             GeometryFactoryFileName = geometryFactoryFileName;
         }
 
-        public LibraryServices LibraryServices { get; }
         internal string GeometryFactoryFileName { get; }
         public bool IsDisposed { get; private set; }
 

@@ -30,7 +30,7 @@ namespace Dynamo.Models
         public Exception Error { get; }
     }
 
-    public class DynamoModel : IDisposable
+    public class DynamoModel
     {
         private string geometryFactoryPath;
 
@@ -51,7 +51,6 @@ namespace Dynamo.Models
         public DynamoScheduler Scheduler { get; }
         public EngineController EngineController { get; private set; }
         public WorkspaceModel CurrentWorkspace { get; set; }
-        public bool IsShuttingDown { get; private set; }
 
         public void OpenFileFromPath(string filePath, bool forceManualExecutionMode = false)
         {
@@ -72,12 +71,9 @@ namespace Dynamo.Models
 
         public void ShutDown(bool shutdownHost)
         {
-            IsShuttingDown = true;
             CurrentWorkspace?.Dispose();
             EngineController?.Dispose();
             Scheduler.Shutdown();
         }
-
-        public void Dispose() => ShutDown(false);
     }
 }

@@ -30,7 +30,7 @@ namespace Dynamo.Scheduler
             _thread.Initialize(this);
         }
 
-        public TaskProcessMode ProcessMode { get; }
+        internal TaskProcessMode ProcessMode { get; }
 
         public bool HasPendingTasks { get { lock (_tasks) return _tasks.Count > 0; } }
 

@@ -21,8 +21,8 @@ namespace Dynamo.Graph.Workspaces
         /// <summary>Input port id to the output port id feeding it.</summary>
         internal Dictionary<string, string> Connections { get; } = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
-        public string Name { get; set; }
-        public string FileName { get; set; }
+        internal string Name { get; set; }
+        internal string FileName { get; set; }
         public IEnumerable<NodeModel> Nodes => _nodes;
 
         internal void AddNode(NodeModel node) => _nodes.Add(node);
@@ -102,7 +102,7 @@ namespace Dynamo.Graph.Workspaces
             Scheduler = scheduler;
         }
 
-        public EngineController EngineController { get; internal set; }
+        internal EngineController EngineController { get; }
         internal DynamoScheduler Scheduler { get; }
         public RunSettings RunSettings { get; } = new RunSettings();
 

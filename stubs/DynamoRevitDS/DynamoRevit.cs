@@ -4,7 +4,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Dynamo.Applications.Models;
 using Dynamo.Scheduler;
@@ -26,18 +25,13 @@ namespace Dynamo.Applications
             Path.GetDirectoryName(typeof(Dynamo.Models.DynamoModel).Assembly.Location);
     }
 
-    public class DynamoRevit : IExternalCommand
+    public class DynamoRevit
     {
         private static DynamoRevitCommandData extCommandData;
         private static bool coreInitialized;
 
         public static RevitDynamoModel RevitDynamoModel { get; set; }
         public static RevitDynamoModelState ModelState { get; private set; }
-
-        public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
-        {
-            return ExecuteCommand(new DynamoRevitCommandData { Application = commandData.Application, JournalData = commandData.JournalData });
-        }
 
         /// <summary>
         /// Shuts the kept model down when dynModelShutDown asks for it, starts a model when none is
