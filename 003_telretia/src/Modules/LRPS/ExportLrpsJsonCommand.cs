@@ -1,4 +1,6 @@
-#if LRPS_MODULE
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Text;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
@@ -155,4 +157,3 @@ namespace telretia.Modules.LRPS
         }
     }
 }
-#endif // LRPS_MODULE

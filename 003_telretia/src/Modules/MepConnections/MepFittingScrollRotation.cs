@@ -7,6 +7,7 @@
  * rebuilds the Target snapshot that the hook tests against. Initialize must run first, and
  * Shutdown removes the hook.
  */
+using System;
 using System.ComponentModel;
 using System.Linq;
 using System.Runtime.InteropServices;
@@ -75,14 +76,14 @@ internal static class MepFittingScrollRotation
     {
         // A second call does nothing while a hook is installed, and nothing is installed without a
         // main window.
-        if (_hook != nint.Zero || Globals.MainWindowHandle == nint.Zero)
+        if (_hook != IntPtr.Zero || Globals.MainWindowHandle == IntPtr.Zero)
             return;
         _rotateStatus = "MepConnections_RotateGripStatus".Translate();
 
         _externalEvent = ExternalEvent.Create(new RotationEventHandler());
         // The hook is bound to the current thread only, so the callback runs on this thread.
-        _hook = SetWindowsHookEx(mouseHook, Callback, nint.Zero, GetCurrentThreadId());
-        if (_hook == nint.Zero)
+        _hook = SetWindowsHookEx(mouseHook, Callback, IntPtr.Zero, GetCurrentThreadId());
+        if (_hook == IntPtr.Zero)
         {
             var error = new Win32Exception(Marshal.GetLastWin32Error());
             _externalEvent.Dispose();
@@ -100,10 +101,10 @@ internal static class MepFittingScrollRotation
         ClearGrip();
         // The handle is cleared before unhooking, so a failure still leaves the class inactive;
         // the exception is thrown after all state is reset.
-        var hook = _hook; _hook = _statusBar = nint.Zero;
+        var hook = _hook; _hook = _statusBar = IntPtr.Zero;
         _externalEvent?.Dispose();
         _externalEvent = null;
-        if (hook != nint.Zero && !UnhookWindowsHookEx(hook))
+        if (hook != IntPtr.Zero && !UnhookWindowsHookEx(hook))
             throw new Win32Exception(Marshal.GetLastWin32Error());
     }
 
@@ -113,7 +114,7 @@ internal static class MepFittingScrollRotation
     internal static void ProcessPending(UIApplication application)
     {
         // Without a hook nothing can queue input, and leaving _target null keeps the hook inert.
-        if (_hook == nint.Zero)
+        if (_hook == IntPtr.Zero)
             return;
         // Snapshot and reset of shared state: wheel input that arrives while this runs collects
         // fresh and is not lost or applied twice.
@@ -223,16 +224,16 @@ internal static class MepFittingScrollRotation
             // Grip tracking runs for every message, not only wheel messages, so any movement ends
             // a grip.
             if (code == 0 && _gripPoint.HasValue)
-                TrackGrip(message.ToInt64(), Marshal.PtrToStructure<NativePoint>(data));
+                TrackGrip(((long)message), Marshal.PtrToStructure<NativePoint>(data));
             // Acts only when Revit is the enabled foreground window, no window holds mouse
             // capture, no modifier key or mouse button is down, and the angle setting still equals
             // the target's step.
-            if (code == 0 && message.ToInt64() == wheelMessage && TelretiaRuntime.IsActive &&
+            if (code == 0 && ((long)message) == wheelMessage && TelretiaRuntime.IsActive &&
                 _target is not null && Settings.PipeFittingWheelRotationEnabled.Value &&
                 Settings.PipeFittingWheelRotationAngle.Value == _target.Step &&
                 GetForegroundWindow() == Globals.MainWindowHandle &&
                 IsWindowEnabled(Globals.MainWindowHandle) &&
-                GetCapture() == nint.Zero && !HasModifier())
+                GetCapture() == IntPtr.Zero && !HasModifier())
             {
                 var details = Marshal.PtrToStructure<MouseHookData>(data);
                 var target = WindowFromPoint(details.Point);
@@ -254,7 +255,7 @@ internal static class MepFittingScrollRotation
                 }
             }
             // Any wheel message that was not swallowed ends the grip.
-            if (code == 0 && message.ToInt64() == wheelMessage) ClearGrip();
+            if (code == 0 && ((long)message) == wheelMessage) ClearGrip();
         }
         catch (Exception exception)
         {
@@ -349,28 +350,28 @@ internal static class MepFittingScrollRotation
         // belongs to the main window.
         if (!IsWindow(_statusBar) || !IsChild(Globals.MainWindowHandle, _statusBar))
         {
-            _statusBar = nint.Zero;
+            _statusBar = IntPtr.Zero;
             // Returning false stops the enumeration at the first window whose class is
             // statusClass.
             EnumChildWindows(Globals.MainWindowHandle, static (window, _) =>
             {
                 if (GetWindowClass(window) != statusClass) return true;
                 _statusBar = window; return false;
-            }, nint.Zero);
+            }, IntPtr.Zero);
         }
         // Only a status bar owned by this thread is read.
-        if (_statusBar == nint.Zero || GetWindowThreadProcessId(_statusBar, out _) != GetCurrentThreadId())
+        if (_statusBar == IntPtr.Zero || GetWindowThreadProcessId(_statusBar, out _) != GetCurrentThreadId())
             return false;
         // A nonzero reply to statusBarItemHandleMessage selects the simplePartId part; otherwise
         // part zero is queried.
-        var itemHandle = SendMessage(_statusBar, statusBarItemHandleMessage, nint.Zero, nint.Zero) == nint.Zero
-            ? nint.Zero : new nint(simplePartId);
-        var value = SendMessage(_statusBar, statusBarItemValueMessage, itemHandle, nint.Zero).ToInt64();
+        var itemHandle = SendMessage(_statusBar, statusBarItemHandleMessage, IntPtr.Zero, IntPtr.Zero) == IntPtr.Zero
+            ? (nint)0 : (nint)simplePartId;
+        var value = (long)SendMessage(_statusBar, statusBarItemValueMessage, itemHandle, IntPtr.Zero);
         // For text flagged ownerDrawText, only part zero is compared, and the comparison uses the
         // window text.
         if ((value & ownerDrawText) != 0)
         {
-            if (itemHandle != nint.Zero) return false;
+            if (itemHandle != IntPtr.Zero) return false;
             // The buffer holds length + 2 characters, so a longer text is cut to length + 1 and
             // can never match by accident.
             var custom = new StringBuilder(_rotateStatus.Length + 2);

@@ -15,6 +15,10 @@ using System.Windows.Forms;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using telretia.Core;
+using Color = System.Drawing.Color;
+using Point = System.Drawing.Point;
+using Rectangle = System.Drawing.Rectangle;
+using View = Autodesk.Revit.DB.View;
 
 namespace telretia.Modules.MepConnections
 {
@@ -115,7 +119,7 @@ namespace telretia.Modules.MepConnections
                     return;
                 }
 
-                Rectangle rectangle = _uiView.GetWindowRectangle();
+                Autodesk.Revit.DB.Rectangle rectangle = _uiView.GetWindowRectangle();
                 Rectangle bounds = Rectangle.FromLTRB(rectangle.Left, rectangle.Top, rectangle.Right, rectangle.Bottom);
                 Point cursor = Cursor.Position;
                 // Also hides while the cursor is outside the view window or the main window is not
