@@ -9,6 +9,7 @@ using Xunit;
 
 namespace telretia.Core.Tests
 {
+    [Collection("Runtime statics")]
     public class LicenseClientTests
     {
         /// <summary>
@@ -50,6 +51,42 @@ namespace telretia.Core.Tests
                 Assert.Equal(LicenseService.LicenseState.Inactive, snapshot.Status);
                 Assert.False(snapshot.IsActive);
                 Assert.DoesNotContain(snapshot.Features, feature => feature.Value);
+            }
+        }
+
+        /// <summary>
+        /// A bug report is sent as multipart with the JSON payload and the log file, whose hash is
+        /// signed and sent as X-File-SHA256; an empty text is refused before anything is sent.
+        /// </summary>
+        [Fact]
+        public void BugReportCarriesTheLogAndIsRefused()
+        {
+            Assert.Equal("invalid_message", LicenseService.SendBugReportAsync("  ", true).GetAwaiter().GetResult().Code);
+
+            string log = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "telretia-test-" + Guid.NewGuid().ToString("N") + ".log");
+            System.IO.File.WriteAllText(log, "log line");
+            try
+            {
+                using (var server = new LicenseServerStandIn())
+                using (var client = new LicenseApiClient(new SecretService.CredsDto { Url = server.BaseUrl + "wp-json/aals/v1", ApiKey = "k", Secret = "s" }, TimeSpan.FromSeconds(20)))
+                {
+                    var context = new LicenseClientContext { UserIdentifier = "user-1" };
+                    ServerResponseBase response = client.PostMultipartHmacAsync<BugReportRequest, ServerResponseBase>(
+                        "bugreport", LicenseRequestFactory.CreateBugReportRequest(context, "It fails."), log, CancellationToken.None).GetAwaiter().GetResult();
+
+                    ReceivedRequest received = server.Requests.Single();
+                    Assert.Equal("/wp-json/aals/v1/bugreport", received.Path);
+                    Assert.StartsWith("multipart/form-data", received.Headers["Content-Type"]);
+                    Assert.Contains("It fails.", received.BodyText);
+                    Assert.Contains("log line", received.BodyText);
+                    Assert.Equal(Hex(SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes("log line"))), received.Headers["X-File-SHA256"]);
+                    Assert.False(response.Success);
+                    Assert.Equal("access_denied", response.Code);
+                }
+            }
+            finally
+            {
+                System.IO.File.Delete(log);
             }
         }
 
