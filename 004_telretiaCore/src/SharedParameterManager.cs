@@ -350,8 +350,8 @@ namespace telretia.Core
 
             try
             {
-                ParameterType targetParameterType = GetParameterType(targetDefinition);
-                if (currentDefinition.ParameterType != targetParameterType)
+                ForgeTypeId targetParameterType = GetParameterType(targetDefinition);
+                if (currentDefinition.GetDataType() != targetParameterType)
                     diagnostics.Record("Existing parameter data types retained", targetDefinition.Guid.ToString("D"));
             }
             catch (Exception exception)
@@ -396,49 +396,54 @@ namespace telretia.Core
             }
         }
 
-        private static ParameterType GetParameterType(SharedParameterDefinition definition)
+        private static ForgeTypeId GetParameterType(SharedParameterDefinition definition)
         {
-            if (TryGetParameterType(definition.Datatype, out ParameterType parameterType))
+            // A data type id (as LRPS exports it) names the spec directly.
+            if (!string.IsNullOrWhiteSpace(definition.DataTypeId))
+                return new ForgeTypeId(definition.DataTypeId.Trim());
+
+            if (TryGetParameterType(definition.Datatype, out ForgeTypeId parameterType))
                 return parameterType;
 
             throw new NotSupportedException("Unsupported shared parameter datatype: " + definition.Datatype);
         }
 
-        private static bool TryGetParameterType(string datatype, out ParameterType parameterType)
+        private static bool TryGetParameterType(string datatype, out ForgeTypeId parameterType)
         {
             switch (NormalizeLegacyName(datatype))
             {
                 case "TEXT":
-                    parameterType = ParameterType.Text;
+                    parameterType = SpecTypeId.String.Text;
                     return true;
                 case "YESNO":
                 case "YES_NO":
                 case "BOOLEAN":
-                    parameterType = ParameterType.YesNo;
+                    parameterType = SpecTypeId.Boolean.YesNo;
                     return true;
                 case "INTEGER":
-                    parameterType = ParameterType.Integer;
+                    parameterType = SpecTypeId.Int.Integer;
                     return true;
                 case "NUMBER":
-                    parameterType = ParameterType.Number;
+                    parameterType = SpecTypeId.Number;
                     return true;
                 case "LENGTH":
-                    parameterType = ParameterType.Length;
+                    parameterType = SpecTypeId.Length;
                     return true;
                 case "AREA":
-                    parameterType = ParameterType.Area;
+                    parameterType = SpecTypeId.Area;
                     return true;
                 case "VOLUME":
-                    parameterType = ParameterType.Volume;
+                    parameterType = SpecTypeId.Volume;
                     return true;
                 case "ANGLE":
-                    parameterType = ParameterType.Angle;
+                    parameterType = SpecTypeId.Angle;
                     return true;
                 case "MATERIAL":
-                    parameterType = ParameterType.Material;
+                    parameterType = SpecTypeId.Reference.Material;
                     return true;
                 default:
-                    return Enum.TryParse(datatype, ignoreCase: true, out parameterType);
+                    parameterType = null;
+                    return false;
             }
         }
 
@@ -464,15 +469,19 @@ namespace telretia.Core
             Definition definition,
             SharedParameterDefinition targetDefinition)
         {
-            return definition.ParameterGroup == GetParameterGroup(targetDefinition);
+            return definition.GetGroupTypeId() == GetParameterGroup(targetDefinition);
         }
 
-        private static BuiltInParameterGroup GetParameterGroup(SharedParameterDefinition definition)
+        private static ForgeTypeId GetParameterGroup(SharedParameterDefinition definition)
         {
-            if (definition.BuiltInParameterGroupId == 0)
-                return (BuiltInParameterGroup)DefaultParameterGroupId;
+            // A group type id (as LRPS exports it) names the group directly.
+            if (!string.IsNullOrWhiteSpace(definition.ParameterGroupId))
+                return new ForgeTypeId(definition.ParameterGroupId.Trim());
 
-            return (BuiltInParameterGroup)definition.BuiltInParameterGroupId;
+            if (definition.BuiltInParameterGroupId == 0)
+                return ParameterUtils.GetParameterGroupTypeId((BuiltInParameterGroup)DefaultParameterGroupId);
+
+            return ParameterUtils.GetParameterGroupTypeId((BuiltInParameterGroup)definition.BuiltInParameterGroupId);
         }
 
         private static string NormalizeLegacyName(string value)
