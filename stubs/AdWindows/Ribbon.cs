@@ -1,6 +1,7 @@
 // Stand-in for Autodesk AdWindows (the ribbon library of the host program, not served by any
 // registry): the ribbon control with its tabs, panels and items, kept as plain objects in
-// observable collections. Nothing is drawn.
+// observable collections. Nothing is drawn. WPF values are kept in object fields, so the classes
+// load where WPF is absent (Mono).
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Windows.Controls;
@@ -11,8 +12,8 @@ namespace Autodesk.Windows
 {
     public static partial class ComponentManager
     {
-        /// <summary>The application's ribbon; null until the host creates it.</summary>
-        public static RibbonControl Ribbon { get; set; }
+        /// <summary>The application's ribbon (the host's ribbon exists for the whole session).</summary>
+        public static RibbonControl Ribbon { get; set; } = new RibbonControl();
     }
 
     public partial class RibbonControl
@@ -38,8 +39,9 @@ namespace Autodesk.Windows
         public RibbonPanelSource Source { get; set; }
         public bool IsVisible { get; set; } = true;
         public bool IsEnabled { get; set; } = true;
-        public Brush CustomPanelTitleBarBackground { get; set; }
-        public Brush CustomPanelBackground { get; set; }
+        private object _titleBarBackground, _background;
+        public Brush CustomPanelTitleBarBackground { get => (Brush)_titleBarBackground; set => _titleBarBackground = value; }
+        public Brush CustomPanelBackground { get => (Brush)_background; set => _background = value; }
     }
 
     public partial class RibbonPanelSource
@@ -63,13 +65,15 @@ namespace Autodesk.Windows
         public bool IsEnabled { get; set; } = true;
         public bool IsVisible { get; set; } = true;
         public object ToolTip { get; set; }
-        public ImageSource Image { get; set; }
-        public ImageSource LargeImage { get; set; }
+        private object _image, _largeImage;
+        public ImageSource Image { get => (ImageSource)_image; set => _image = value; }
+        public ImageSource LargeImage { get => (ImageSource)_largeImage; set => _largeImage = value; }
     }
 
     public partial class RibbonButton : RibbonItem
     {
-        public Orientation Orientation { get; set; } = Orientation.Horizontal;
+        private object _orientation;
+        public Orientation Orientation { get => _orientation == null ? Orientation.Horizontal : (Orientation)_orientation; set => _orientation = value; }
         public bool IsCheckable { get; set; }
         public bool IsChecked { get; set; }
     }
@@ -85,10 +89,10 @@ namespace Autodesk.Windows
 
     public partial class RibbonListButton : RibbonButton
     {
-        private ICollectionView _itemsView;
+        private object _itemsView;
         public RibbonItemCollection Items { get; } = new RibbonItemCollection();
         /// <summary>The view of Items the drop-down shows (filterable).</summary>
-        public ICollectionView ItemsView => _itemsView ??= CollectionViewSource.GetDefaultView(Items);
+        public ICollectionView ItemsView => (ICollectionView)(_itemsView ??= CollectionViewSource.GetDefaultView(Items));
         public RibbonSplitButtonListStyle ListStyle { get; set; }
     }
 

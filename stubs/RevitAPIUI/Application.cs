@@ -54,6 +54,7 @@ namespace Autodesk.Revit.UI
         {
             if (string.IsNullOrEmpty(tabName) || _tabs.ContainsKey(tabName)) throw new Exceptions.ArgumentException("Tab " + tabName + " already exists.");
             _tabs[tabName] = new List<RibbonPanel>();
+            RibbonRegistry.AddTab(tabName);
         }
 
         public RibbonPanel CreateRibbonPanel(string panelName) { var p = new RibbonPanel(panelName); _addinPanels.Add(p); return p; }
@@ -64,11 +65,12 @@ namespace Autodesk.Revit.UI
             if (panels.Any(p => p.Name == panelName)) throw new Exceptions.ArgumentException("Panel " + panelName + " already exists.");
             var panel = new RibbonPanel(panelName);
             panels.Add(panel);
+            RibbonRegistry.AddPanel(tabName, panel);
             return panel;
         }
 
         public List<RibbonPanel> GetRibbonPanels() => _addinPanels.ToList();
-        public List<RibbonPanel> GetRibbonPanels(string tabName) => _tabs.TryGetValue(tabName, out var panels) ? panels.ToList() : throw new Exceptions.ArgumentException("Tab " + tabName + " does not exist.");
+        public List<RibbonPanel> GetRibbonPanels(string tabName) => _tabs.TryGetValue(tabName, out var panels) ? panels.Where(p => RibbonRegistry.IsRegistered(tabName, p)).ToList() : throw new Exceptions.ArgumentException("Tab " + tabName + " does not exist.");
 
         public event EventHandler<IdlingEventArgs> Idling;
         public event EventHandler<ViewActivatedEventArgs> ViewActivated;

@@ -24,6 +24,7 @@ namespace Autodesk.Revit.UI
             if (_items.Any(i => i.Name == data.Name)) throw new Exceptions.ArgumentException("An item named " + data.Name + " already exists in panel " + Name + ".");
             var item = data.Create();
             _items.Add(item);
+            RibbonRegistry.AddItem(this, item);
             return item;
         }
 
@@ -126,7 +127,7 @@ namespace Autodesk.Revit.UI
         private readonly List<PushButton> _buttons = new List<PushButton>();
         internal PulldownButton(ButtonData data) : base(data) { }
         public override RibbonItemType ItemType => RibbonItemType.PulldownButton;
-        public PushButton AddPushButton(PushButtonData data) { var b = new PushButton(data); _buttons.Add(b); return b; }
+        public PushButton AddPushButton(PushButtonData data) { var b = new PushButton(data); _buttons.Add(b); RibbonRegistry.AddSubItem(this, b); return b; }
         public void AddSeparator() { }
         public IList<PushButton> GetItems() => _buttons.ToList();
     }
