@@ -13,6 +13,7 @@ using Autodesk.Revit.UI;
 using telretia.Core;
 using telretia.Core.Helper.Revit;
 using telretia.Core.Settings;
+using Settings = telretia.Core.Settings.Settings;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -44,6 +45,7 @@ using WpfTextBlock = System.Windows.Controls.TextBlock;
 using WpfTextBox = System.Windows.Controls.TextBox;
 using WpfTreeView = System.Windows.Controls.TreeView;
 using WpfTreeViewItem = System.Windows.Controls.TreeViewItem;
+using Visibility = System.Windows.Visibility;
 namespace telretia.Modules.DocumentEditHistory.Windows
 {
     public partial class DocumentEditHistoryCompareWindow : Window
@@ -1423,7 +1425,7 @@ namespace telretia.Modules.DocumentEditHistory.Windows
             try
             {
                 var element = document.GetElement(selectedElementIds.First());
-                var current = DocumentEditHistoryService.CaptureElementSnapshot(document, element, includeGeometry: true);
+                var current = DocumentEditHistoryService.CaptureElementSnapshot(document, element, includeLocalChanges: true);
                 if (current == null) { ShowElementHistoryMessage(telretia.Core.i18n.GetString("DocumentEditHistoryCompare_ElementHistoryUnsupportedElement")); return; }
                 var tolerance = ReadTolerance(); ShowFreezeHistory(document, current, tolerance);
                 // The snapshot list is copied and control values read here on the UI thread; the
