@@ -49,8 +49,6 @@ namespace Autodesk.Revit.DB
 
     public static partial class SpecTypeId
     {
-        public static ForgeTypeId Number { get; } = new ForgeTypeId("autodesk.spec:number-2.0.0");
-        public static ForgeTypeId Length { get; } = new ForgeTypeId("autodesk.spec.aec:length-2.0.0");
         public static ForgeTypeId Area { get; } = new ForgeTypeId("autodesk.spec.aec:area-2.0.0");
         public static ForgeTypeId Volume { get; } = new ForgeTypeId("autodesk.spec.aec:volume-2.0.0");
         public static ForgeTypeId Angle { get; } = new ForgeTypeId("autodesk.spec.aec:angle-2.0.0");
@@ -259,7 +257,7 @@ namespace Autodesk.Revit.DB
             {
                 // Binding a shared parameter adds its element to the document (once per GUID).
                 var element = SharedParameterElement.Lookup(_document, external.GUID)
-                    ?? _document.AddElement(new SharedParameterElement(external.GUID, new InternalDefinition(external.Name) { DataType = external.GetDataType() }));
+                    ?? _document.AddElement(new SharedParameterElement { GuidValue = external.GUID, Name = external.Name, Definition = new InternalDefinition(external.Name) { DataType = external.GetDataType() } });
                 element.Definition.GroupTypeId = groupTypeId;
             }
             else if (groupTypeId != null)
@@ -272,17 +270,8 @@ namespace Autodesk.Revit.DB
 
     public partial class ParameterElement : Element
     {
-        internal ParameterElement(InternalDefinition definition) { Definition = definition; Name = definition.Name; }
-        internal InternalDefinition Definition { get; }
-        public InternalDefinition GetDefinition() => Definition;
-    }
-
-    public partial class SharedParameterElement : ParameterElement
-    {
-        internal SharedParameterElement(Guid guid, InternalDefinition definition) : base(definition) { GuidValue = guid; }
-        public Guid GuidValue { get; }
-        public static SharedParameterElement Lookup(Document document, Guid guid) =>
-            document?.AllElements.OfType<SharedParameterElement>().FirstOrDefault(e => e.GuidValue == guid);
+        public Definition Definition { get; set; }
+        public Definition GetDefinition() => Definition;
     }
 
     public partial class Document

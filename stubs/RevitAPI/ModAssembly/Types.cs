@@ -16,7 +16,7 @@ namespace Autodesk.Revit.DB
     public partial class FamilySymbol : ElementType { }
     public partial class Material : Element { }
     public partial class ImportInstance : Element { }
-    public partial class SharedParameterElement : Element { }
+    public partial class SharedParameterElement : ParameterElement { }
     public partial class Revision : Element { }
 }
 
