@@ -32,7 +32,13 @@ namespace telretia.Core.Tests
             Assert.False(File.Exists(Path.Combine(packageFolder, "loader.dll")));
             Assert.False(File.Exists(Path.Combine(packageFolder, "RevitAPIUI.dll")));
 
-            AppDomain domain = AppDomain.CreateDomain("package", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory });
+            // The domain's base folder stands for the add-in folder: the loader and the Revit
+            // libraries, but no telretia.dll, which comes from the package only.
+            string addin = Path.Combine(Path.GetTempPath(), "telretia-addin-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(addin);
+            foreach (string name in new[] { "loader.dll", "RevitAPI.dll", "RevitAPIUI.dll", "AdWindows.dll", Path.GetFileName(typeof(PackageProbe).Assembly.Location) })
+                File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name), Path.Combine(addin, name));
+            AppDomain domain = AppDomain.CreateDomain("package", null, new AppDomainSetup { ApplicationBase = addin });
             try
             {
                 var probe = (PackageProbe)domain.CreateInstanceAndUnwrap(typeof(PackageProbe).Assembly.FullName, typeof(PackageProbe).FullName);
@@ -43,6 +49,7 @@ namespace telretia.Core.Tests
             finally
             {
                 AppDomain.Unload(domain);
+                try { Directory.Delete(addin, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
             }
         }
 

@@ -121,3 +121,50 @@ namespace telretia.Core.Tests
         }
     }
 }
+
+namespace telretia.Core.Tests
+{
+    [Collection("Runtime statics")]
+    public class RevitEventTests
+    {
+        private sealed class SelectionModule : TelretiaModule
+        {
+            internal override int Order => 0;
+            internal int Calls;
+            internal override void OnSelectionChanged(Autodesk.Revit.UI.Events.SelectionChangedEventArgs e) => Calls++;
+        }
+
+        /// <summary>
+        /// Revit's selection changes reach the modules' OnSelectionChanged hook while the runtime
+        /// accepts work, and not once it stopped accepting.
+        /// </summary>
+        [Fact]
+        public void SelectionChangesReachModulesOnlyWhileTheRuntimeAcceptsWork()
+        {
+            var module = new SelectionModule();
+            var runtime = new TelretiaRuntime();
+            var application = new UIControlledApplication(new ControlledApplication(new Application()));
+            var args = new Autodesk.Revit.UI.Events.SelectionChangedEventArgs(new Document(), new List<ElementId>());
+            try
+            {
+                RuntimeFixture.SetField(typeof(TelretiaModules), "_all", new List<TelretiaModule> { module });
+                RuntimeFixture.SetField(typeof(TelretiaRuntime), "_current", runtime);
+                RuntimeFixture.SetField(runtime, "_accepting", true);
+                RevitEvents.Register(application);
+
+                application.RaiseSelectionChanged(null, args);
+                Assert.Equal(1, module.Calls);
+
+                RuntimeFixture.SetField(runtime, "_accepting", false);
+                application.RaiseSelectionChanged(null, args);
+                Assert.Equal(1, module.Calls);
+            }
+            finally
+            {
+                RevitEvents.Unregister(application);
+                RuntimeFixture.SetField(typeof(TelretiaRuntime), "_current", null);
+                RuntimeFixture.SetField(typeof(TelretiaModules), "_all", null);
+            }
+        }
+    }
+}

@@ -14,7 +14,7 @@ namespace telretia.Core.Tests
         /// entry is a conflict that keeps the file as the other writer left it.
         /// </summary>
         [Fact]
-        public void SaveMergesOtherWritersAndRefusesConflictingChanges()
+        public void SaveMergesOtherWritersRefusesConflictingChangesAndResets()
         {
             string root = RuntimeFixture.UseTemporaryFolders();
             try
@@ -40,6 +40,13 @@ namespace telretia.Core.Tests
                 S.ProjectCode.Value = "P-3";
                 Assert.True(S.HasSaveConflict);
                 Assert.Contains("ProjectCode=OTHER", File.ReadAllText(S.IniFilePath));
+
+                // Reset writes every default, the other writer's value included.
+                S.Reload();
+                S.ResetAll();
+                Assert.Equal("DefaultProject", S.ProjectCode.Value);
+                Assert.Contains("ProjectCode=DefaultProject", File.ReadAllText(S.IniFilePath));
+                Assert.Contains("RetryCount=3", File.ReadAllText(S.IniFilePath));
             }
             finally
             {
