@@ -166,7 +166,7 @@ namespace Autodesk.Revit.DB.Events
         public string Format { get; set; } = string.Empty;
     }
 
-    public partial class FailuresProcessingEventArgs : RevitAPIEventArgs
+    public partial class FailuresProcessingEventArgs : RevitAPIPreEventArgs
     {
         public FailuresProcessingEventArgs(FailuresAccessor accessor) { _accessor = accessor; }
         private readonly FailuresAccessor _accessor;

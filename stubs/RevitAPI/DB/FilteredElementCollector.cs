@@ -124,7 +124,7 @@ namespace Autodesk.Revit.DB
         public bool IsVisibleInView(Element element) => !HiddenElementIds.Contains(element.Id);
         public void HideElements(ICollection<ElementId> ids) { Document?.RequireTransaction(); foreach (var id in ids) HiddenElementIds.Add(id); }
         public void UnhideElements(ICollection<ElementId> ids) { Document?.RequireTransaction(); foreach (var id in ids) HiddenElementIds.Remove(id); }
-        public bool IsElementVisibleInTemporaryViewMode(TemporaryViewMode mode, ElementId id) => !HiddenElementIds.Contains(id);
+        public bool IsElementVisibleInTemporaryViewMode(TemporaryViewMode mode, ElementId id) => mode != TemporaryViewMode.TemporaryHideIsolate || !TemporaryHiddenElementIds.Contains(id);
     }
 
     public enum TemporaryViewMode { TemporaryHideIsolate, RevealHiddenElements, WorksharingDisplay, TemporaryViewProperties }

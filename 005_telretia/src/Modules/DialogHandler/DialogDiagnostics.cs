@@ -151,7 +151,7 @@ namespace telretia.Modules.DialogHandler
                 "\n",
                 snapshot.AvailableAnswers
                     .Where(answer =>
-                        answer.AnswerId != TaskDialogResult.None &&
+                        answer.AnswerId != DialogAnswerId.None &&
                         !string.IsNullOrWhiteSpace(answer.AutomationId))
                     .OrderBy(answer => answer.ApiValue)
                     .ThenBy(answer => answer.Caption, StringComparer.Ordinal)

@@ -110,11 +110,11 @@ namespace telretia.Modules.DialogHandler
                 return false;
             }
 
-            // With no caption, a missing answer or DialogAnswer.None leaves nothing to match, so
+            // With no caption, a missing answer or DialogAnswerId.None leaves nothing to match, so
             // the method returns before searching.
             var hasCallbackText = !string.IsNullOrWhiteSpace(buttonText);
             if (!hasCallbackText
-                && (answer == null || answer.AnswerId == DialogAnswer.None))
+                && (answer == null || answer.AnswerId == DialogAnswerId.None))
             {
                 return false;
             }

@@ -19,7 +19,6 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using Newtonsoft.Json;
 using telretia.Core;
-using telretia.Modules.Chat.Services;
 using telretia.UI;
 
 namespace telretia.Modules.Chat.Windows

@@ -11,6 +11,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Interop;
 using System.Windows.Media.Imaging;
+using Autodesk.Revit.UI;
 using Autodesk.Windows;
 using telretia.Core;
 

@@ -1,0 +1,177 @@
+// Stand-in for Autodesk RevitAPI (host program, not served by any registry): view settings read by
+// the visibility diagnosis: hidden categories, filters, worksets, temporary hide, crop box, section
+// box, view range and schedule definition. Each setting is a value kept in memory.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Autodesk.Revit.DB
+{
+    public partial class View
+    {
+        private readonly HashSet<ElementId> _hiddenCategories = new HashSet<ElementId>();
+        private readonly List<ElementId> _filters = new List<ElementId>();
+        private readonly Dictionary<ElementId, bool> _filterVisibility = new Dictionary<ElementId, bool>();
+        private readonly Dictionary<ElementId, bool> _filterEnabled = new Dictionary<ElementId, bool>();
+        private readonly Dictionary<int, WorksetVisibility> _worksetVisibility = new Dictionary<int, WorksetVisibility>();
+
+        /// <summary>Stand-in only: ids hidden by the temporary hide/isolate mode.</summary>
+        public HashSet<ElementId> TemporaryHiddenElementIds { get; } = new HashSet<ElementId>();
+
+        public bool AreModelCategoriesHidden { get; set; }
+        public bool AreAnnotationCategoriesHidden { get; set; }
+        public bool CropBoxActive { get; set; }
+        public BoundingBoxXYZ CropBox { get; set; }
+
+        public bool AreGraphicsOverridesAllowed() => !(this is ViewSchedule) && ViewType != ViewType.DrawingSheet;
+        public bool CanCategoryBeHidden(ElementId categoryId) => AreGraphicsOverridesAllowed() && categoryId != null && categoryId != ElementId.InvalidElementId;
+        public bool GetCategoryHidden(ElementId categoryId) => _hiddenCategories.Contains(categoryId);
+        public void SetCategoryHidden(ElementId categoryId, bool hide) { if (hide) _hiddenCategories.Add(categoryId); else _hiddenCategories.Remove(categoryId); }
+
+        public bool IsTemporaryHideIsolateActive() => TemporaryHiddenElementIds.Count > 0;
+        public void HideElementsTemporary(ICollection<ElementId> ids) { foreach (var id in ids) TemporaryHiddenElementIds.Add(id); }
+        public void DisableTemporaryViewMode(TemporaryViewMode mode) { if (mode == TemporaryViewMode.TemporaryHideIsolate) TemporaryHiddenElementIds.Clear(); }
+
+        public ICollection<ElementId> GetFilters() => _filters.ToList();
+        public void AddFilter(ElementId filterId) { if (!_filters.Contains(filterId)) _filters.Add(filterId); }
+        public bool GetFilterVisibility(ElementId filterId) => !_filterVisibility.TryGetValue(filterId, out var visible) || visible;
+        public void SetFilterVisibility(ElementId filterId, bool visible) { _filterVisibility[filterId] = visible; }
+        public bool GetIsFilterEnabled(ElementId filterId) => !_filterEnabled.TryGetValue(filterId, out var enabled) || enabled;
+        public void SetIsFilterEnabled(ElementId filterId, bool enabled) { _filterEnabled[filterId] = enabled; }
+
+        public WorksetVisibility GetWorksetVisibility(WorksetId worksetId) =>
+            _worksetVisibility.TryGetValue(worksetId.IntegerValue, out var value) ? value : WorksetVisibility.UseGlobalSetting;
+        public void SetWorksetVisibility(WorksetId worksetId, WorksetVisibility visibility) { _worksetVisibility[worksetId.IntegerValue] = visibility; }
+
+        /// <summary>Stand-in only: the crop region shape settings of this view.</summary>
+        public ViewCropRegionShapeManager CropRegionShape { get; } = new ViewCropRegionShapeManager();
+        public ViewCropRegionShapeManager GetCropRegionShapeManager() => CropRegionShape;
+    }
+
+    public partial class ViewCropRegionShapeManager : IDisposable
+    {
+        public bool ShapeSet { get; set; }
+        public int NumberOfSplitRegions { get; set; } = 1;
+        public bool CanHaveAnnotationCrop { get; set; } = true;
+        public double LeftAnnotationCropOffset { get; set; }
+        public double RightAnnotationCropOffset { get; set; }
+        public double TopAnnotationCropOffset { get; set; }
+        public double BottomAnnotationCropOffset { get; set; }
+        public void Dispose() { }
+    }
+
+    public partial class View3D
+    {
+        private BoundingBoxXYZ _sectionBox = new BoundingBoxXYZ();
+        public BoundingBoxXYZ GetSectionBox() => _sectionBox;
+        public void SetSectionBox(BoundingBoxXYZ box) { _sectionBox = box; IsSectionBoxActive = true; }
+    }
+
+    public enum PlanViewPlane { TopClipPlane, CutPlane, BottomClipPlane, UnderlayBottom, ViewDepthPlane }
+
+    public partial class PlanViewRange : IDisposable
+    {
+        public static ElementId Current { get; } = new ElementId(-2L);
+        public static ElementId LevelAbove { get; } = new ElementId(-3L);
+        public static ElementId LevelBelow { get; } = new ElementId(-4L);
+        public static ElementId Unlimited { get; } = new ElementId(-5L);
+
+        private readonly Dictionary<PlanViewPlane, (ElementId Level, double Offset)> _planes = new Dictionary<PlanViewPlane, (ElementId, double)>();
+        public ElementId GetLevelId(PlanViewPlane plane) => _planes.TryGetValue(plane, out var value) ? value.Level : Current;
+        public double GetOffset(PlanViewPlane plane) => _planes.TryGetValue(plane, out var value) ? value.Offset : 0;
+        public void SetLevelId(PlanViewPlane plane, ElementId levelId) { _planes[plane] = (levelId, GetOffset(plane)); }
+        public void SetOffset(PlanViewPlane plane, double offset) { _planes[plane] = (GetLevelId(plane), offset); }
+        public void Dispose() { }
+    }
+
+    public partial class ViewPlan
+    {
+        private PlanViewRange _viewRange = new PlanViewRange();
+        public Level GenLevel { get; set; }
+        /// <summary>Stand-in only: the underlay base level id.</summary>
+        public ElementId UnderlayBaseLevelId { get; set; } = ElementId.InvalidElementId;
+        public PlanViewRange GetViewRange() => _viewRange;
+        public void SetViewRange(PlanViewRange range) { _viewRange = range; }
+        public ElementId GetUnderlayBaseLevel() => UnderlayBaseLevelId;
+    }
+
+    public partial class ViewSchedule : View
+    {
+        public ViewSchedule() { ViewType = ViewType.Schedule; }
+        public ScheduleDefinition Definition { get; } = new ScheduleDefinition();
+    }
+
+    public partial class ScheduleDefinition
+    {
+        /// <summary>Stand-in only: the number of schedule filters.</summary>
+        public int FilterCount { get; set; }
+        public ElementId CategoryId { get; set; } = ElementId.InvalidElementId;
+        public bool IsItemized { get; set; } = true;
+        public int GetFilterCount() => FilterCount;
+    }
+
+    public partial class FilterElement : Element
+    {
+        public FilterElement() { }
+    }
+
+    public partial class ParameterFilterElement : FilterElement
+    {
+        private List<ElementId> _categories = new List<ElementId>();
+        private ElementFilter _filter;
+        public ParameterFilterElement() { }
+        public ICollection<ElementId> GetCategories() => _categories.ToList();
+        public void SetCategories(ICollection<ElementId> categories) { _categories = categories.ToList(); }
+        public ElementFilter GetElementFilter() => _filter;
+        public bool SetElementFilter(ElementFilter filter) { _filter = filter; return true; }
+    }
+
+    public partial class SelectionFilterElement : FilterElement
+    {
+        private List<ElementId> _ids = new List<ElementId>();
+        public SelectionFilterElement() { }
+        public ICollection<ElementId> GetElementIds() => _ids.ToList();
+        public void SetElementIds(ICollection<ElementId> ids) { _ids = ids.ToList(); }
+    }
+
+    public enum WorksetKind { UserWorkset, FamilyWorkset, StandardWorkset, ViewWorkset, OtherWorkset }
+    public enum WorksetVisibility { Visible, Hidden, UseGlobalSetting }
+
+    public partial class Workset
+    {
+        public Workset(WorksetId id, string name) { Id = id; Name = name; }
+        public WorksetId Id { get; }
+        public string Name { get; set; }
+        public WorksetKind Kind { get; set; } = WorksetKind.UserWorkset;
+        public bool IsOpen { get; set; } = true;
+        /// <summary>Stand-in only: the document default visibility of this workset.</summary>
+        public bool IsVisibleByDefault { get; set; } = true;
+    }
+
+    public partial class WorksetTable
+    {
+        private readonly Dictionary<int, Workset> _worksets = new Dictionary<int, Workset>();
+        public Workset GetWorkset(WorksetId id) => id != null && _worksets.TryGetValue(id.IntegerValue, out var workset) ? workset : null;
+        /// <summary>Stand-in only: adds a workset (what Workset.Create does).</summary>
+        public Workset Add(Workset workset) { _worksets[workset.Id.IntegerValue] = workset; return workset; }
+    }
+
+    public partial class Document
+    {
+        private readonly WorksetTable _worksetTable = new WorksetTable();
+        public WorksetTable GetWorksetTable() => _worksetTable;
+    }
+
+    public partial class WorksetDefaultVisibilitySettings : Element
+    {
+        private WorksetDefaultVisibilitySettings() { }
+        public static WorksetDefaultVisibilitySettings GetWorksetDefaultVisibilitySettings(Document document) =>
+            new WorksetDefaultVisibilitySettings { Document = document };
+        public bool IsWorksetVisible(WorksetId worksetId) => Document?.GetWorksetTable().GetWorkset(worksetId)?.IsVisibleByDefault ?? true;
+        public void SetWorksetVisibility(WorksetId worksetId, bool visible)
+        {
+            var workset = Document?.GetWorksetTable().GetWorkset(worksetId);
+            if (workset != null) workset.IsVisibleByDefault = visible;
+        }
+    }
+}
