@@ -2,7 +2,7 @@
 // Values are the names the code uses; numbers are the stand-in's own.
 namespace Autodesk.Revit.DB
 {
-    public enum BuiltInCategory : long
+    public enum BuiltInCategory
     {
         INVALID = -1,
         OST_Dimensions = -2000260, OST_IOSModelGroups = -2000095, OST_Mass = -2003400, OST_MechanicalEquipment = -2001140,
