@@ -142,7 +142,7 @@ namespace Autodesk.Revit.DB
             CurrentResolutionType = type;
         }
         public string GetDefaultResolutionCaption() { using (var d = Definition) return d?.GetResolutionCaption(d.GetDefaultResolutionType()) ?? string.Empty; }
-        public ICollection<FailureResolutionType> GetAttemptedResolutionTypes() => _attempted.ToList();
+        internal IList<FailureResolutionType> Attempted => _attempted;
         internal void Attempt(FailureResolutionType type) => _attempted.Add(type);
         public bool ShouldMergeWithMessage(FailureMessageAccessor other) => other != null && other.GetFailureDefinitionId().Equals(GetFailureDefinitionId());
     }
@@ -178,6 +178,7 @@ namespace Autodesk.Revit.DB
             if (failure.GetSeverity() != FailureSeverity.Warning) throw new Exceptions.ArgumentException("The failure is not a warning.");
             failure.Resolved = true;
         }
+        public IList<FailureResolutionType> GetAttemptedResolutionTypes(FailureMessageAccessor failure) => failure.Attempted.ToList();
         public void DeleteAllWarnings() { foreach (var m in _messages.Where(m => m.GetSeverity() == FailureSeverity.Warning)) m.Resolved = true; }
         public void ResolveFailure(FailureMessageAccessor failure)
         {
