@@ -24,7 +24,6 @@ using System.Windows.Controls;
 using System.Windows.Interop;
 using System.Windows.Media.Imaging;
 using telretia.Core;
-using UIFramework;
 using Window = System.Windows.Window;
 
 namespace telretia.Modules.DialogHandler.Windows

@@ -1,0 +1,95 @@
+// DialogHandler: answers from the active profile given to dialogs and failures through the
+// module's event handlers, the CSV diagnostics, and profiles exported and imported as JSON.
+using System.IO;
+using System.Linq;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Events;
+using Autodesk.Revit.UI.Events;
+using telretia.Core;
+using telretia.Modules.DialogHandler;
+using Xunit;
+
+namespace Modules.ChatDialog.Tests
+{
+    public class DialogHandlerTests
+    {
+        public DialogHandlerTests() { TestHost.Initialize(); }
+
+        private static DialogAnswerSnapshot Answer(DialogSnapshot snapshot, DialogAnswerId id) =>
+            snapshot.AvailableAnswers.Single(a => a.AnswerId == id);
+
+        [Fact]
+        public void ProfileAnswerOverridesTheDialogAndIsWrittenToTheCsv()
+        {
+            var module = new DialogHandlerModule();
+            var seen = new DialogSnapshot(new MessageBoxShowingEventArgs("Dialog_Test_SaveChanges", "Save changes to the model?", 4));
+            Assert.True(DialogHandler.SaveDialogAnswer(seen, Answer(seen, DialogAnswerId.DialogNo)));
+
+            var shown = new MessageBoxShowingEventArgs("Dialog_Test_SaveChanges", "Save changes to the model?", 4);
+            module.OnDialogBoxShowing(shown);
+            Assert.Equal(7, shown.OverriddenResult);
+
+            var unanswered = new TaskDialogShowingEventArgs("Dialog_Test_Unanswered", "Something happened.");
+            module.OnDialogBoxShowing(unanswered);
+            Assert.Equal(-1, unanswered.OverriddenResult);
+
+            string csv = File.ReadAllText(Path.Combine(Globals.ModuleDirectory_DialogHandler, "DialogBoxShowing.csv"));
+            Assert.Contains("\"Dialog_Test_SaveChanges\"", csv);
+            Assert.Contains("\"Dialog_Test_Unanswered\"", csv);
+
+            // Choosing no answer removes the stored one.
+            Assert.True(DialogHandler.SaveDialogAnswer(seen, Answer(seen, DialogAnswerId.DialogNone)));
+            shown = new MessageBoxShowingEventArgs("Dialog_Test_SaveChanges", "Save changes to the model?", 4);
+            module.OnDialogBoxShowing(shown);
+            Assert.Equal(-1, shown.OverriddenResult);
+        }
+
+        [Theory]
+        [InlineData("FailureDeleteWarning", FailureProcessingResult.Continue, false)]
+        [InlineData("FailureDeleteElements", FailureProcessingResult.ProceedWithCommit, false)]
+        [InlineData("DialogCancel", FailureProcessingResult.ProceedWithRollBack, true)]
+        public void FailureAnswersResolveDeleteOrRollBack(string answer, FailureProcessingResult result, bool remains)
+        {
+            var id = new FailureDefinitionId(System.Guid.NewGuid());
+            FailureDefinition.CreateFailureDefinition(id, FailureSeverity.Warning, "Elements overlap.")
+                .AddResolutionType(FailureResolutionType.DeleteElements, "Delete", null);
+            var document = new Document();
+            var accessor = new FailuresAccessor(document) { TransactionName = "Move" };
+            accessor.Post(new FailureMessage(id));
+            var seen = new DialogSnapshot(accessor, accessor.GetFailureMessages().Single());
+            Assert.True(DialogHandler.SaveDialogAnswer(seen, Answer(seen, (DialogAnswerId)System.Enum.Parse(typeof(DialogAnswerId), answer))));
+
+            var e = new FailuresProcessingEventArgs(accessor);
+            new DialogHandlerModule().OnFailuresProcessing(e);
+
+            Assert.Equal(result, e.GetProcessingResult());
+            Assert.Equal(remains, accessor.GetFailureMessages().Count == 1);
+            Assert.Equal(remains, accessor.GetFailureHandlingOptions().GetClearAfterRollback());
+            Assert.Contains(id.Guid.ToString(), File.ReadAllText(Path.Combine(Globals.ModuleDirectory_DialogHandler, "FailuresProcessing.csv")));
+        }
+
+        [Fact]
+        public void ProfileExportedAndImportedGivesTheSameAnswers()
+        {
+            Assert.True(DialogHandler.CreateDialogAnswerProfile("Site"));
+            Assert.True(DialogHandler.SetActiveDialogAnswerProfile("Site"));
+            var seen = new DialogSnapshot(new MessageBoxShowingEventArgs("Dialog_Test_Profile", "Reload the link?", 1));
+            Assert.True(DialogHandler.SaveDialogAnswer(seen, Answer(seen, DialogAnswerId.DialogOk)));
+
+            string file = Path.Combine(TestHost.Directory, "site-profile.json");
+            Assert.True(DialogHandler.ExportDialogAnswerProfile("Site", file));
+            Assert.True(DialogHandler.DeleteDialogAnswerProfile("Site"));
+            Assert.DoesNotContain(DialogHandler.GetDialogAnswerProfilesForUi(), p => p.Name == "Site");
+            var e = new MessageBoxShowingEventArgs("Dialog_Test_Profile", "Reload the link?", 1);
+            new DialogHandlerModule().OnDialogBoxShowing(e);
+            Assert.Equal(-1, e.OverriddenResult);
+
+            string imported = DialogHandler.ImportDialogAnswerProfile(file);
+            Assert.True(DialogHandler.SetActiveDialogAnswerProfile(imported));
+            e = new MessageBoxShowingEventArgs("Dialog_Test_Profile", "Reload the link?", 1);
+            new DialogHandlerModule().OnDialogBoxShowing(e);
+            Assert.Equal(1, e.OverriddenResult);
+            Assert.Contains(DialogHandler.GetDialogAnswerProfilesForUi(), p => p.Name == imported && p.IsActive);
+        }
+    }
+}

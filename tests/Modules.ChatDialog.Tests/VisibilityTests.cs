@@ -1,0 +1,118 @@
+// DudeWheresMyElement: the diagnosis tree built for selected elements in stand-in views, with the
+// state each of the 13 checks gives.
+using System.Collections.Generic;
+using System.Linq;
+using Autodesk.Revit.DB;
+using telretia.Modules.DudeWheresMyElement;
+using Xunit;
+
+namespace Modules.ChatDialog.Tests
+{
+    public class VisibilityTests
+    {
+        private static Element Wall(Document document, double min, double max) => document.AddElement(new Element
+        {
+            Category = new Category("Walls", BuiltInCategory.OST_Walls),
+            StoredBoundingBox = new BoundingBoxXYZ { Min = new XYZ(min, min, 0), Max = new XYZ(max, max, 3) }
+        });
+
+        private static Dictionary<string, DiagnosticState> States(DiagnosticNode node) =>
+            node.Checks.ToDictionary(check => check.Title, check => check.State);
+
+        [Fact]
+        public void ElementHiddenInPlanFailsOnlyTheHiddenCheck()
+        {
+            var document = new Document();
+            var level = document.AddElement(new Level { Elevation = 0 });
+            var plan = document.AddElement(new ViewPlan { GenLevel = level });
+            var range = plan.GetViewRange();
+            range.SetOffset(PlanViewPlane.TopClipPlane, 10);
+            range.SetOffset(PlanViewPlane.CutPlane, 4);
+            var wall = Wall(document, 0, 1);
+            plan.HiddenElementIds.Add(wall.Id);
+
+            var node = VisibilityDiagnosis.Build(document, plan, new[] { wall.Id, new ElementId(999999L) }).Single();
+
+            Assert.Equal(DiagnosticState.Fail, node.SummaryState);
+            Assert.True(node.IsExpanded);
+            Assert.Equal(new Dictionary<string, DiagnosticState>
+            {
+                ["Owner"] = DiagnosticState.NotApplicable, ["Category"] = DiagnosticState.Pass, ["Hidden"] = DiagnosticState.Fail,
+                ["Temporary"] = DiagnosticState.NotApplicable, ["Filters"] = DiagnosticState.Pass, ["Workset"] = DiagnosticState.NotApplicable,
+                ["Phase"] = DiagnosticState.NotApplicable, ["SectionBox"] = DiagnosticState.NotApplicable, ["Crop"] = DiagnosticState.NotApplicable,
+                ["ViewRange"] = DiagnosticState.Pass, ["ViewDepth"] = DiagnosticState.NotApplicable, ["Link"] = DiagnosticState.NotApplicable,
+                ["Schedule"] = DiagnosticState.NotApplicable,
+            }, States(node));
+
+            plan.HiddenElementIds.Clear();
+            Assert.Equal(DiagnosticState.Pass, VisibilityDiagnosis.Build(document, plan, new[] { wall.Id }).Single().SummaryState);
+        }
+
+        [Fact]
+        public void ViewSettingsThatHideAnElementEachFailTheirCheck()
+        {
+            var document = new Document { IsWorkshared = true };
+            var early = document.AddElement(new Phase { SequenceNumber = 1 });
+            var late = document.AddElement(new Phase { SequenceNumber = 2 });
+            var phaseFilter = document.AddElement(new PhaseFilter());
+            var view = document.AddElement(new View3D());
+            view.AddParameter(BuiltInParameter.VIEW_PHASE, StorageType.ElementId).Store(early.Id);
+            view.AddParameter(BuiltInParameter.VIEW_PHASE_FILTER, StorageType.ElementId).Store(phaseFilter.Id);
+            view.SetSectionBox(new BoundingBoxXYZ { Min = new XYZ(0, 0, 0), Max = new XYZ(10, 10, 10) });
+            var filter = document.AddElement(new ParameterFilterElement { Name = "No walls" });
+            filter.SetCategories(new[] { new ElementId(BuiltInCategory.OST_Walls) });
+            view.AddFilter(filter.Id);
+            view.SetFilterVisibility(filter.Id, false);
+            view.SetCategoryHidden(new ElementId(BuiltInCategory.OST_Walls), true);
+            document.GetWorksetTable().Add(new Workset(new WorksetId(1), "Shell") { IsOpen = false });
+
+            var wall = Wall(document, 20, 21);
+            wall.WorksetId = new WorksetId(1);
+            wall.CreatedPhaseId = late.Id;
+            var cut = Wall(document, 9, 11);
+            view.HideElementsTemporary(new[] { cut.Id });
+
+            var states = VisibilityDiagnosis.Build(document, view, new[] { wall.Id, cut.Id }).Select(States).ToList();
+
+            Assert.Equal(DiagnosticState.Fail, states[0]["Category"]);
+            Assert.Equal(DiagnosticState.Fail, states[0]["Filters"]);
+            Assert.Equal(DiagnosticState.Fail, states[0]["Workset"]);
+            Assert.Equal(DiagnosticState.Fail, states[0]["Phase"]);
+            Assert.Equal(DiagnosticState.Fail, states[0]["SectionBox"]);
+            Assert.Equal(DiagnosticState.Pass, states[0]["Temporary"]);
+            Assert.Equal(DiagnosticState.Fail, states[1]["Temporary"]);
+            Assert.Equal(DiagnosticState.Hint, states[1]["SectionBox"]);
+            Assert.Equal(DiagnosticState.NotApplicable, states[1]["Phase"]);
+
+            view.SetFilterVisibility(filter.Id, true);
+            view.SetCategoryHidden(new ElementId(BuiltInCategory.OST_Walls), false);
+            document.GetWorksetTable().GetWorkset(new WorksetId(1)).IsOpen = true;
+            view.SetWorksetVisibility(new WorksetId(1), WorksetVisibility.Hidden);
+            var after = States(VisibilityDiagnosis.Build(document, view, new[] { wall.Id }).Single());
+            Assert.Equal(DiagnosticState.Pass, after["Filters"]);
+            Assert.Equal(DiagnosticState.Pass, after["Category"]);
+            Assert.Equal(DiagnosticState.Fail, after["Workset"]);
+        }
+
+        [Fact]
+        public void LinksAndSchedulesAreJudgedByTheirOwnRules()
+        {
+            var document = new Document();
+            var type = document.AddElement(new RevitLinkType { Loaded = false });
+            var link = document.AddElement(new RevitLinkInstance { TypeId = type.Id });
+            var schedule = document.AddElement(new ViewSchedule());
+            schedule.Definition.CategoryId = new ElementId(BuiltInCategory.OST_Doors);
+            var wall = Wall(document, 0, 1);
+
+            var nodes = VisibilityDiagnosis.Build(document, schedule, new[] { link.Id, wall.Id });
+            Assert.Equal(DiagnosticState.Fail, States(nodes[0])["Link"]);
+            Assert.Equal(DiagnosticState.Fail, States(nodes[1])["Schedule"]);
+
+            type.Loaded = true;
+            schedule.Definition.CategoryId = new ElementId(BuiltInCategory.OST_Walls);
+            nodes = VisibilityDiagnosis.Build(document, schedule, new[] { link.Id, wall.Id });
+            Assert.Equal(DiagnosticState.Pass, States(nodes[0])["Link"]);
+            Assert.Equal(DiagnosticState.Hint, States(nodes[1])["Schedule"]);
+        }
+    }
+}
