@@ -1,7 +1,8 @@
-// Starts the parts of the telretia runtime the module services read (Globals with its folders),
-// once per test run, inside a temporary folder that is removed when the run ends.
+// Starts the parts of the telretia runtime the module services read (strings, Globals with its
+// folders), once per test run, inside a temporary folder that is removed when the run ends.
 using System;
 using System.IO;
+using System.Reflection;
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.UI;
 using telretia.Core;
@@ -25,16 +26,32 @@ namespace Modules.ChatDialog.Tests
                 if (_initialized) return;
                 _initialized = true;
                 System.IO.Directory.CreateDirectory(Directory);
-                // LocalApplicationData (where Globals puts the add-in folders) follows XDG_DATA_HOME under Mono.
-                Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory);
-                var application = new Application();
-                var controlled = new ControlledApplication(application);
-                Globals.Initialize(new UIControlledApplication(controlled), new UIApplication(application));
                 AppDomain.CurrentDomain.ProcessExit += (sender, e) =>
                 {
                     try { System.IO.Directory.Delete(Directory, true); } catch (Exception) { }
                 };
+                // LocalApplicationData (where Globals puts the add-in folders) follows XDG_DATA_HOME under Mono.
+                Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory);
+                var application = new Application();
+                try
+                {
+                    Globals.Initialize(new UIControlledApplication(new ControlledApplication(application)), new UIApplication(application));
+                }
+                catch (Exception ex) when (ex is EntryPointNotFoundException || ex is DllNotFoundException)
+                {
+                    // Globals reads Windows-only machine facts (uptime, WMI) before it sets the
+                    // folders; outside Windows the folders are set the way Initialize sets them.
+                    string baseDirectory = Path.Combine(Directory, "telretia");
+                    Set("AddinBaseDirectory", baseDirectory);
+                    Set("AddinSettingsDirectory", Path.Combine(baseDirectory, "Settings"));
+                    Set("ModuleDirectory_DialogHandler", Path.Combine(baseDirectory, "DialogHandler"));
+                    System.IO.Directory.CreateDirectory(Globals.AddinSettingsDirectory);
+                    System.IO.Directory.CreateDirectory(Globals.ModuleDirectory_DialogHandler);
+                }
             }
         }
+
+        private static void Set(string property, string value) =>
+            typeof(Globals).GetProperty(property, BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public).SetValue(null, value);
     }
 }

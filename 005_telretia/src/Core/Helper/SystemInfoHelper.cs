@@ -269,8 +269,13 @@ namespace telretia.Core.Helper {
             var status = new MEMORYSTATUSEX {
                 dwLength = (uint)Marshal.SizeOf(typeof(MEMORYSTATUSEX))
             };
-            if (!GlobalMemoryStatusEx(ref status))
+            // Like TryGetDriveCSpace, a failing call (no kernel32 outside Windows) reports false.
+            try {
+                if (!GlobalMemoryStatusEx(ref status))
+                    return false;
+            } catch {
                 return false;
+            }
 
             totalBytes = status.ullTotalPhys;
             availableBytes = status.ullAvailPhys;
