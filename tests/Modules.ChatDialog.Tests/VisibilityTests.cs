@@ -59,8 +59,9 @@ namespace Modules.ChatDialog.Tests
             view.AddParameter(BuiltInParameter.VIEW_PHASE, StorageType.ElementId).Store(early.Id);
             view.AddParameter(BuiltInParameter.VIEW_PHASE_FILTER, StorageType.ElementId).Store(phaseFilter.Id);
             view.SetSectionBox(new BoundingBoxXYZ { Min = new XYZ(0, 0, 0), Max = new XYZ(10, 10, 10) });
-            var filter = document.AddElement(new ParameterFilterElement { Name = "No walls" });
-            filter.SetCategories(new[] { new ElementId(BuiltInCategory.OST_Walls) });
+            var transaction = new Transaction(document, "Setup");
+            transaction.Start();
+            var filter = ParameterFilterElement.Create(document, "No walls", new[] { new ElementId(BuiltInCategory.OST_Walls) });
             view.AddFilter(filter.Id);
             view.SetFilterVisibility(filter.Id, false);
             view.SetCategoryHidden(new ElementId(BuiltInCategory.OST_Walls), true);
@@ -71,6 +72,8 @@ namespace Modules.ChatDialog.Tests
             wall.CreatedPhaseId = late.Id;
             var cut = Wall(document, 9, 11);
             view.HideElementsTemporary(new[] { cut.Id });
+
+            transaction.Commit();
 
             var states = VisibilityDiagnosis.Build(document, view, new[] { wall.Id, cut.Id }).Select(States).ToList();
 
@@ -84,8 +87,10 @@ namespace Modules.ChatDialog.Tests
             Assert.Equal(DiagnosticState.Hint, states[1]["SectionBox"]);
             Assert.Equal(DiagnosticState.NotApplicable, states[1]["Phase"]);
 
+            transaction.Start();
             view.SetFilterVisibility(filter.Id, true);
             view.SetCategoryHidden(new ElementId(BuiltInCategory.OST_Walls), false);
+            transaction.Commit();
             document.GetWorksetTable().GetWorkset(new WorksetId(1)).IsOpen = true;
             view.SetWorksetVisibility(new WorksetId(1), WorksetVisibility.Hidden);
             var after = States(VisibilityDiagnosis.Build(document, view, new[] { wall.Id }).Single());

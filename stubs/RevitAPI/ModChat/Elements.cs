@@ -12,9 +12,6 @@ namespace Autodesk.Revit.DB
         /// <summary>Stand-in only: phase the element was created in and demolished in.</summary>
         public ElementId CreatedPhaseId { get; set; } = ElementId.InvalidElementId;
         public ElementId DemolishedPhaseId { get; set; } = ElementId.InvalidElementId;
-        public Location Location { get; set; }
-
-        public bool IsHidden(View view) => view != null && view.HiddenElementIds.Contains(Id);
         public bool CanBeHidden(View view) => view != null && !(view is ViewSchedule) && !(this is View);
         public bool HasPhases() => CreatedPhaseId != ElementId.InvalidElementId;
 
@@ -54,23 +51,6 @@ namespace Autodesk.Revit.DB
         public void SetPhaseStatusPresentation(ElementOnPhaseStatus status, PhaseStatusPresentation presentation) { _presentation[status] = presentation; }
     }
 
-    public abstract partial class Location
-    {
-        public virtual bool Move(XYZ translation) => false;
-    }
-
-    public partial class LocationPoint : Location
-    {
-        public LocationPoint(XYZ point) { Point = point; }
-        public XYZ Point { get; set; }
-        public override bool Move(XYZ translation) { Point = Point + translation; return true; }
-    }
-
-    public partial class FamilyInstance : Element
-    {
-        public FamilyInstance() { }
-    }
-
     public partial class Level : Element
     {
         public Level() { }
@@ -98,9 +78,8 @@ namespace Autodesk.Revit.DB
         public RevitLinkInstance() { }
     }
 
-    public partial class RevitLinkType : ElementType
+    public partial class RevitLinkType
     {
-        public RevitLinkType() { }
         /// <summary>Stand-in only: whether the linked model is loaded.</summary>
         public bool Loaded { get; set; } = true;
         public static bool IsLoaded(Document document, ElementId typeId) => document?.GetElement(typeId) is RevitLinkType type && type.Loaded;

@@ -9,35 +9,19 @@ namespace Autodesk.Revit.DB
 {
     public partial class View
     {
-        private readonly HashSet<ElementId> _hiddenCategories = new HashSet<ElementId>();
-        private readonly List<ElementId> _filters = new List<ElementId>();
-        private readonly Dictionary<ElementId, bool> _filterVisibility = new Dictionary<ElementId, bool>();
-        private readonly Dictionary<ElementId, bool> _filterEnabled = new Dictionary<ElementId, bool>();
         private readonly Dictionary<int, WorksetVisibility> _worksetVisibility = new Dictionary<int, WorksetVisibility>();
 
         /// <summary>Stand-in only: ids hidden by the temporary hide/isolate mode.</summary>
         public HashSet<ElementId> TemporaryHiddenElementIds { get; } = new HashSet<ElementId>();
 
-        public bool AreModelCategoriesHidden { get; set; }
-        public bool AreAnnotationCategoriesHidden { get; set; }
         public bool CropBoxActive { get; set; }
         public BoundingBoxXYZ CropBox { get; set; }
 
         public bool AreGraphicsOverridesAllowed() => !(this is ViewSchedule) && ViewType != ViewType.DrawingSheet;
-        public bool CanCategoryBeHidden(ElementId categoryId) => AreGraphicsOverridesAllowed() && categoryId != null && categoryId != ElementId.InvalidElementId;
-        public bool GetCategoryHidden(ElementId categoryId) => _hiddenCategories.Contains(categoryId);
-        public void SetCategoryHidden(ElementId categoryId, bool hide) { if (hide) _hiddenCategories.Add(categoryId); else _hiddenCategories.Remove(categoryId); }
 
         public bool IsTemporaryHideIsolateActive() => TemporaryHiddenElementIds.Count > 0;
         public void HideElementsTemporary(ICollection<ElementId> ids) { foreach (var id in ids) TemporaryHiddenElementIds.Add(id); }
         public void DisableTemporaryViewMode(TemporaryViewMode mode) { if (mode == TemporaryViewMode.TemporaryHideIsolate) TemporaryHiddenElementIds.Clear(); }
-
-        public ICollection<ElementId> GetFilters() => _filters.ToList();
-        public void AddFilter(ElementId filterId) { if (!_filters.Contains(filterId)) _filters.Add(filterId); }
-        public bool GetFilterVisibility(ElementId filterId) => !_filterVisibility.TryGetValue(filterId, out var visible) || visible;
-        public void SetFilterVisibility(ElementId filterId, bool visible) { _filterVisibility[filterId] = visible; }
-        public bool GetIsFilterEnabled(ElementId filterId) => !_filterEnabled.TryGetValue(filterId, out var enabled) || enabled;
-        public void SetIsFilterEnabled(ElementId filterId, bool enabled) { _filterEnabled[filterId] = enabled; }
 
         public WorksetVisibility GetWorksetVisibility(WorksetId worksetId) =>
             _worksetVisibility.TryGetValue(worksetId.IntegerValue, out var value) ? value : WorksetVisibility.UseGlobalSetting;
@@ -108,22 +92,6 @@ namespace Autodesk.Revit.DB
         public ElementId CategoryId { get; set; } = ElementId.InvalidElementId;
         public bool IsItemized { get; set; } = true;
         public int GetFilterCount() => FilterCount;
-    }
-
-    public partial class FilterElement : Element
-    {
-        public FilterElement() { }
-    }
-
-    public partial class ParameterFilterElement : FilterElement
-    {
-        private List<ElementId> _categories = new List<ElementId>();
-        private ElementFilter _filter;
-        public ParameterFilterElement() { }
-        public ICollection<ElementId> GetCategories() => _categories.ToList();
-        public void SetCategories(ICollection<ElementId> categories) { _categories = categories.ToList(); }
-        public ElementFilter GetElementFilter() => _filter;
-        public bool SetElementFilter(ElementFilter filter) { _filter = filter; return true; }
     }
 
     public partial class SelectionFilterElement : FilterElement
