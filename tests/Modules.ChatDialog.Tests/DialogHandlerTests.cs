@@ -69,6 +69,34 @@ namespace Modules.ChatDialog.Tests
         }
 
         [Fact]
+        public void WindowListsObservedAndCatalogDialogsWithTheirAnswers()
+        {
+
+            var known = new FailureDefinitionId(System.Guid.NewGuid());
+            FailureDefinition.CreateFailureDefinition(known, FailureSeverity.Error, "Cannot keep elements joined.")
+                .AddResolutionType(FailureResolutionType.DetachElements, "Unjoin", null);
+            var seen = new FailureDefinitionId(System.Guid.NewGuid());
+            FailureDefinition.CreateFailureDefinition(seen, FailureSeverity.Warning, "Highlighted walls overlap.");
+            long revision = DialogCatalog.Revision;
+            new DialogHandlerModule().StartSession(new Autodesk.Revit.UI.UIApplication(new Autodesk.Revit.ApplicationServices.Application()));
+            Assert.True(DialogCatalog.Revision > revision);
+            Assert.True(DialogCatalog.TaskDialogsUnavailable);
+
+            var accessor = new FailuresAccessor(new Document());
+            accessor.Post(new FailureMessage(seen));
+            var observed = new DialogSnapshot(accessor, accessor.GetFailureMessages().Single());
+            Assert.True(DialogHandler.SaveDialogAnswer(observed, Answer(observed, DialogAnswerId.FailureDeleteWarning)));
+            new DialogHandlerModule().OnFailuresProcessing(new FailuresProcessingEventArgs(accessor));
+
+            Assert.DoesNotContain(DialogHandler.GetDialogSnapshotsForUi(false), x => x.FailureGuid == known.Guid.ToString());
+            var listed = DialogHandler.GetDialogSnapshotsForUi(true);
+            var catalog = listed.Single(x => x.FailureGuid == known.Guid.ToString());
+            Assert.Equal("Error", catalog.Severity);
+            Assert.Contains(catalog.AvailableAnswers, a => a.AnswerId == DialogAnswerId.FailureDetachElements && a.Caption == "Unjoin");
+            Assert.Equal(DialogAnswerId.FailureDeleteWarning, listed.Single(x => x.FailureGuid == seen.Guid.ToString()).DesiredAnswer.AnswerId);
+        }
+
+        [Fact]
         public void ProfileExportedAndImportedGivesTheSameAnswers()
         {
             Assert.True(DialogHandler.CreateDialogAnswerProfile("Site"));
