@@ -86,10 +86,16 @@ namespace Modules.ChatDialog.Tests
             var view = document.AddElement(new ViewPlan());
             var high = Box(document, 20, 10, 21, 11);
             var low = Box(document, 20, 0, 21, 1);
-            var first = document.AddElement(new IndependentTag { StoredBoundingBox = new BoundingBoxXYZ { Min = new XYZ(7, 3, 0), Max = new XYZ(9, 4, 0) } });
-            var second = document.AddElement(new IndependentTag { StoredBoundingBox = new BoundingBoxXYZ { Min = new XYZ(5, 0, 0), Max = new XYZ(6, 1, 0) } });
-            first.AddTaggedElement(low.Id);
-            second.AddTaggedElement(high.Id);
+            IndependentTag first, second;
+            using (var transaction = new Transaction(document, "Tag"))
+            {
+                transaction.Start();
+                first = IndependentTag.Create(document, ElementId.InvalidElementId, view.Id, new Reference(low), true, TagOrientation.Horizontal, XYZ.Zero);
+                second = IndependentTag.Create(document, ElementId.InvalidElementId, view.Id, new Reference(high), true, TagOrientation.Horizontal, XYZ.Zero);
+                transaction.Commit();
+            }
+            first.StoredBoundingBox = new BoundingBoxXYZ { Min = new XYZ(7, 3, 0), Max = new XYZ(9, 4, 0) };
+            second.StoredBoundingBox = new BoundingBoxXYZ { Min = new XYZ(5, 0, 0), Max = new XYZ(6, 1, 0) };
             Run(document, view, new Element[] { first, second, high }, AlignmentAction.Arrange);
             Assert.Equal((5d, 3d, 6d, 4d), Bounds(second));
             Assert.Equal((5d, 2d, 7d, 3d), Bounds(first));

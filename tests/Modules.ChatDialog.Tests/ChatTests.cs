@@ -132,7 +132,7 @@ namespace Modules.ChatDialog.Tests
 
             FailureDefinition.CreateFailureDefinition(BuiltInFailures.OverlapFailures.DuplicateInstances, FailureSeverity.Warning, "There are identical instances in the same place.");
             var accessor = new FailuresAccessor(document) { TransactionName = "Copy" };
-            accessor.Post(new FailureMessage(BuiltInFailures.OverlapFailures.DuplicateInstances).SetFailingElement(wall.Id));
+            accessor.AddMessage(new FailureMessage(BuiltInFailures.OverlapFailures.DuplicateInstances) { Description = "There are identical instances in the same place." }.SetFailingElement(wall.Id));
             module.OnFailuresProcessing(new FailuresProcessingEventArgs(accessor));
 
             request = ChatRevitContext.RequestAsync(CancellationToken.None);

@@ -55,7 +55,7 @@ namespace Modules.ChatDialog.Tests
                 .AddResolutionType(FailureResolutionType.DeleteElements, "Delete", null);
             var document = new Document();
             var accessor = new FailuresAccessor(document) { TransactionName = "Move" };
-            accessor.Post(new FailureMessage(id));
+            accessor.AddMessage(new FailureMessage(id) { Description = "Elements overlap." });
             var seen = new DialogSnapshot(accessor, accessor.GetFailureMessages().Single());
             Assert.True(DialogHandler.SaveDialogAnswer(seen, Answer(seen, (DialogAnswerId)System.Enum.Parse(typeof(DialogAnswerId), answer))));
 
@@ -83,7 +83,7 @@ namespace Modules.ChatDialog.Tests
             Assert.True(DialogCatalog.TaskDialogsUnavailable);
 
             var accessor = new FailuresAccessor(new Document());
-            accessor.Post(new FailureMessage(seen));
+            accessor.AddMessage(new FailureMessage(seen) { Description = "Highlighted walls overlap." });
             var observed = new DialogSnapshot(accessor, accessor.GetFailureMessages().Single());
             Assert.True(DialogHandler.SaveDialogAnswer(observed, Answer(observed, DialogAnswerId.FailureDeleteWarning)));
             new DialogHandlerModule().OnFailuresProcessing(new FailuresProcessingEventArgs(accessor));

@@ -1,6 +1,6 @@
 // Stand-in for Autodesk RevitAPI (host program, not served by any registry): element kinds and
 // element members used by the chat, dialog, visibility, alignment and point cloud modules. Values
-// are kept in memory; moving an element shifts its stored box, location and tag head.
+// are kept in memory; moving an element also moves its stored box.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -58,14 +58,9 @@ namespace Autodesk.Revit.DB
         public double ProjectElevation { get => Elevation; set => Elevation = value; }
     }
 
-    public partial class IndependentTag : Element
+    public partial class IndependentTag
     {
-        private readonly List<ElementId> _tagged = new List<ElementId>();
-        public IndependentTag() { }
-        public XYZ TagHeadPosition { get; set; } = XYZ.Zero;
-        public ICollection<ElementId> GetTaggedLocalElementIds() => _tagged.ToList();
-        /// <summary>Stand-in only: the element this tag labels.</summary>
-        public void AddTaggedElement(ElementId id) { _tagged.Add(id); }
+        public ICollection<ElementId> GetTaggedLocalElementIds() => TaggedReference == null ? new List<ElementId>() : new List<ElementId> { TaggedReference.ElementId };
     }
 
     public partial class PointCloudInstance : Element
@@ -85,31 +80,23 @@ namespace Autodesk.Revit.DB
         public static bool IsLoaded(Document document, ElementId typeId) => document?.GetElement(typeId) is RevitLinkType type && type.Loaded;
     }
 
-    public static partial class ElementTransformUtils
+    public partial class Element
     {
-        /// <summary>Moves the element: its location, stored box and tag head shift by the vector.</summary>
-        public static void MoveElement(Document document, ElementId elementId, XYZ translation)
+        /// <summary>Stand-in only: a moved element's stored box is the box around its moved corners.</summary>
+        internal void MoveStoredBox(Transform transform)
         {
-            document.RequireTransaction();
-            var element = document.GetElement(elementId) ?? throw new Exceptions.ArgumentException("The element does not exist in the document.");
-            element.Location?.Move(translation);
-            if (element.StoredBoundingBox != null)
+            var box = StoredBoundingBox;
+            if (box == null) return;
+            var corners = new List<XYZ>();
+            for (int i = 0; i < 8; i++)
+                corners.Add(transform.OfPoint(new XYZ((i & 4) == 0 ? box.Min.X : box.Max.X, (i & 2) == 0 ? box.Min.Y : box.Max.Y, (i & 1) == 0 ? box.Min.Z : box.Max.Z)));
+            StoredBoundingBox = new BoundingBoxXYZ
             {
-                element.StoredBoundingBox.Min = element.StoredBoundingBox.Min + translation;
-                element.StoredBoundingBox.Max = element.StoredBoundingBox.Max + translation;
-            }
-            if (element is IndependentTag tag) tag.TagHeadPosition = tag.TagHeadPosition + translation;
-            document.NoteModified(elementId);
+                Min = new XYZ(corners.Min(c => c.X), corners.Min(c => c.Y), corners.Min(c => c.Z)),
+                Max = new XYZ(corners.Max(c => c.X), corners.Max(c => c.Y), corners.Max(c => c.Z)),
+                Transform = box.Transform,
+                Enabled = box.Enabled
+            };
         }
-    }
-
-    public partial class BoundingBoxXYZ : IDisposable
-    {
-        public void Dispose() { }
-    }
-
-    public partial class FilteredElementCollector
-    {
-        public FilteredElementCollector OwnedByView(ElementId viewId) => Where(e => e.OwnerViewId == viewId);
     }
 }

@@ -1,5 +1,5 @@
 // Stand-in for Autodesk RevitAPI (host program, not served by any registry): failures. A caller
-// posts failure messages on a FailuresAccessor (what Revit does while committing a transaction)
+// adds failure messages to a FailuresAccessor (what Revit does while committing a transaction)
 // and the accessor resolves or deletes them as asked; definitions live in one in-memory registry
 // that FailureDefinition.CreateFailureDefinition fills; documents keep their current warnings.
 using System;
@@ -8,22 +8,15 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public enum FailureSeverity { None, Warning, Error, DocumentCorruption }
-
     public enum FailureResolutionType
     {
         Invalid = -1, Default = 0, CreateElements, DeleteElements, SkipElements, MoveElements, FixElements,
         DetachElements, QuitEditMode, UnlockConstraints, SetValue, SaveDocument, ShowElements, Others
     }
 
-    public partial class FailureDefinitionId : IEquatable<FailureDefinitionId>
+    public partial class FailureDefinitionId
     {
-        public FailureDefinitionId(Guid guid) { Guid = guid; }
-        public Guid Guid { get; }
         public bool IsValidObject => true;
-        public bool Equals(FailureDefinitionId other) => other is not null && other.Guid == Guid;
-        public override bool Equals(object obj) => Equals(obj as FailureDefinitionId);
-        public override int GetHashCode() => Guid.GetHashCode();
     }
 
     public static partial class BuiltInFailures
@@ -95,15 +88,11 @@ namespace Autodesk.Revit.DB
     /// <summary>A failure as posted; also a document's stored warning.</summary>
     public partial class FailureMessage
     {
-        private List<ElementId> _failing = new List<ElementId>();
-        public FailureMessage(FailureDefinitionId id) { Id = id; }
-        private FailureDefinitionId Id { get; }
         public FailureDefinitionId GetFailureDefinitionId() => Id;
-        public FailureSeverity GetSeverity() => FailureDefinitionRegistry.Instance.FindFailureDefinition(Id)?.GetSeverity() ?? FailureSeverity.Warning;
-        public string GetDescriptionText() => FailureDefinitionRegistry.Instance.FindFailureDefinition(Id)?.GetDescriptionText() ?? string.Empty;
-        public ICollection<ElementId> GetFailingElements() => _failing.ToList();
-        public FailureMessage SetFailingElements(ICollection<ElementId> ids) { _failing = ids.ToList(); return this; }
-        public FailureMessage SetFailingElement(ElementId id) { _failing = new List<ElementId> { id }; return this; }
+        public FailureSeverity GetSeverity() => Severity;
+        public string GetDescriptionText() => Description;
+        public ICollection<ElementId> GetFailingElements() => FailingElementIds.ToList();
+        public FailureMessage SetFailingElement(ElementId id) { FailingElementIds = new List<ElementId> { id }; return this; }
     }
 
     public partial class Document
@@ -116,30 +105,19 @@ namespace Autodesk.Revit.DB
 
     public partial class FailureMessageAccessor
     {
-        private readonly FailureMessage _message;
         private readonly List<FailureResolutionType> _attempted = new List<FailureResolutionType>();
-        internal FailureMessageAccessor(FailureMessage message)
-        {
-            _message = message;
-            using (var definition = FailureDefinitionRegistry.Instance.FindFailureDefinition(message.GetFailureDefinitionId()))
-                CurrentResolutionType = definition?.GetDefaultResolutionType() ?? FailureResolutionType.Invalid;
-        }
-        private FailureDefinitionAccessor Definition => FailureDefinitionRegistry.Instance.FindFailureDefinition(_message.GetFailureDefinitionId());
-        internal FailureResolutionType CurrentResolutionType { get; private set; }
-        internal bool Resolved { get; set; }
+        private FailureResolutionType? _current;
+        private FailureDefinitionAccessor Definition => FailureDefinitionRegistry.Instance.FindFailureDefinition(Message.Id);
         public bool IsValidObject => true;
-        public FailureDefinitionId GetFailureDefinitionId() => _message.GetFailureDefinitionId();
-        public FailureSeverity GetSeverity() => _message.GetSeverity();
-        public string GetDescriptionText() => _message.GetDescriptionText();
-        public ICollection<ElementId> GetFailingElementIds() => _message.GetFailingElements();
         public bool HasResolutions() => Definition?.HasResolutions() ?? false;
         public int GetNumberOfResolutions() => Definition?.GetApplicableResolutionTypes().Count ?? 0;
         public bool HasResolutionOfType(FailureResolutionType type) => Definition?.GetApplicableResolutionTypes().Contains(type) ?? false;
-        public FailureResolutionType GetCurrentResolutionType() => CurrentResolutionType;
+        /// <summary>The definition's default until a resolution type is set.</summary>
+        public FailureResolutionType GetCurrentResolutionType() => _current ?? Definition?.GetDefaultResolutionType() ?? FailureResolutionType.Invalid;
         public void SetCurrentResolutionType(FailureResolutionType type)
         {
             if (!HasResolutionOfType(type)) throw new Exceptions.ArgumentException("The failure has no resolution of this type.");
-            CurrentResolutionType = type;
+            _current = type;
         }
         public string GetDefaultResolutionCaption() { using (var d = Definition) return d?.GetResolutionCaption(d.GetDefaultResolutionType()) ?? string.Empty; }
         internal IList<FailureResolutionType> Attempted => _attempted;
@@ -149,7 +127,6 @@ namespace Autodesk.Revit.DB
 
     public partial class FailuresAccessor
     {
-        private readonly List<FailureMessageAccessor> _messages = new List<FailureMessageAccessor>();
         private FailureHandlingOptions _options = new FailureHandlingOptions();
 
         /// <summary>Stand-in only: the transaction whose failures are processed, and whether it commits.</summary>
@@ -158,14 +135,9 @@ namespace Autodesk.Revit.DB
         /// <summary>Stand-in only: resolution types this accessor refuses.</summary>
         public HashSet<FailureResolutionType> ForbiddenResolutions { get; } = new HashSet<FailureResolutionType>();
 
-        /// <summary>Stand-in only: posts a failure, as Revit does while the transaction is committed.</summary>
-        public FailureMessageAccessor Post(FailureMessage message) { var m = new FailureMessageAccessor(message); _messages.Add(m); return m; }
-
         public bool IsValidObject => true;
-        public IList<FailureMessageAccessor> GetFailureMessages() => _messages.Where(m => !m.Resolved).ToList();
-        public IList<FailureMessageAccessor> GetFailureMessages(FailureSeverity severity) => GetFailureMessages().Where(m => m.GetSeverity() == severity).ToList();
         public string GetTransactionName() => TransactionName;
-        public FailureSeverity GetSeverity() => _messages.Where(m => !m.Resolved).Select(m => m.GetSeverity()).DefaultIfEmpty(FailureSeverity.None).Max();
+        public FailureSeverity GetSeverity() => _messages.Select(m => m.GetSeverity()).DefaultIfEmpty(FailureSeverity.None).Max();
         public bool IsActive() => true;
         public bool IsPending() => false;
         public bool IsTransactionBeingCommitted() => Committing;
@@ -173,17 +145,11 @@ namespace Autodesk.Revit.DB
         public void SetFailureHandlingOptions(FailureHandlingOptions options) { _options = options; }
         public bool IsFailureResolutionPermitted(FailureMessageAccessor failure, FailureResolutionType type) =>
             failure.HasResolutionOfType(type) && !ForbiddenResolutions.Contains(type);
-        public void DeleteWarning(FailureMessageAccessor failure)
-        {
-            if (failure.GetSeverity() != FailureSeverity.Warning) throw new Exceptions.ArgumentException("The failure is not a warning.");
-            failure.Resolved = true;
-        }
         public IList<FailureResolutionType> GetAttemptedResolutionTypes(FailureMessageAccessor failure) => failure.Attempted.ToList();
-        public void DeleteAllWarnings() { foreach (var m in _messages.Where(m => m.GetSeverity() == FailureSeverity.Warning)) m.Resolved = true; }
         public void ResolveFailure(FailureMessageAccessor failure)
         {
             failure.Attempt(failure.GetCurrentResolutionType());
-            failure.Resolved = true;
+            _messages.Remove(failure);
         }
     }
 

@@ -14,8 +14,6 @@ namespace Autodesk.Revit.DB
         /// <summary>Stand-in only: ids hidden by the temporary hide/isolate mode.</summary>
         public HashSet<ElementId> TemporaryHiddenElementIds { get; } = new HashSet<ElementId>();
 
-        public bool CropBoxActive { get; set; }
-        public BoundingBoxXYZ CropBox { get; set; }
 
         public bool AreGraphicsOverridesAllowed() => !(this is ViewSchedule) && ViewType != ViewType.DrawingSheet;
 
@@ -79,18 +77,10 @@ namespace Autodesk.Revit.DB
         public ElementId GetUnderlayBaseLevel() => UnderlayBaseLevelId;
     }
 
-    public partial class ViewSchedule : View
-    {
-        public ViewSchedule() { ViewType = ViewType.Schedule; }
-        public ScheduleDefinition Definition { get; } = new ScheduleDefinition();
-    }
-
     public partial class ScheduleDefinition
     {
         /// <summary>Stand-in only: the number of schedule filters.</summary>
         public int FilterCount { get; set; }
-        public ElementId CategoryId { get; set; } = ElementId.InvalidElementId;
-        public bool IsItemized { get; set; } = true;
         public int GetFilterCount() => FilterCount;
     }
 
