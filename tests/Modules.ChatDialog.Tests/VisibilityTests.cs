@@ -100,6 +100,37 @@ namespace Modules.ChatDialog.Tests
         }
 
         [Fact]
+        public void SpatialChecksFailElementsOutsideTheViewExtent()
+        {
+            var document = new Document();
+            var section = document.AddElement(new ViewSection { ViewDirection = new XYZ(0, -1, 0), CropBoxActive = true });
+            section.CropBox = new BoundingBoxXYZ { Min = new XYZ(0, 0, 0), Max = new XYZ(5, 5, 0) };
+            section.AddParameter(BuiltInParameter.VIEWER_BOUND_FAR_CLIPPING, StorageType.Integer).Store(1);
+            section.AddParameter(BuiltInParameter.VIEWER_BOUND_OFFSET_FAR, StorageType.Double).Store(10.0);
+            var far = Wall(document, 12, 15);
+            var near = Wall(document, 1, 2);
+            var other = document.AddElement(new Element { OwnerViewId = new ElementId(424242L) });
+
+            var nodes = VisibilityDiagnosis.Build(document, section, new[] { far.Id, near.Id, other.Id }).Select(States).ToList();
+            Assert.Equal(DiagnosticState.Fail, nodes[0]["ViewDepth"]);
+            Assert.Equal(DiagnosticState.Fail, nodes[0]["Crop"]);
+            Assert.Equal(DiagnosticState.Pass, nodes[1]["ViewDepth"]);
+            Assert.Equal(DiagnosticState.Pass, nodes[1]["Crop"]);
+            Assert.Equal(DiagnosticState.Fail, nodes[2]["Owner"]);
+
+            var level = document.AddElement(new Level { Elevation = 0 });
+            var plan = document.AddElement(new ViewPlan { GenLevel = level });
+            plan.GetViewRange().SetOffset(PlanViewPlane.TopClipPlane, 10);
+            plan.GetViewRange().SetOffset(PlanViewPlane.CutPlane, 4);
+            var high = document.AddElement(new Element
+            {
+                Category = new Category("Walls", BuiltInCategory.OST_Walls),
+                StoredBoundingBox = new BoundingBoxXYZ { Min = new XYZ(0, 0, 12), Max = new XYZ(1, 1, 13) }
+            });
+            Assert.Equal(DiagnosticState.Fail, States(VisibilityDiagnosis.Build(document, plan, new[] { high.Id }).Single())["ViewRange"]);
+        }
+
+        [Fact]
         public void LinksAndSchedulesAreJudgedByTheirOwnRules()
         {
             var document = new Document();
