@@ -65,10 +65,11 @@ namespace Modules.ChatDialog.Tests
             view.AddFilter(filter.Id);
             view.SetFilterVisibility(filter.Id, false);
             view.SetCategoryHidden(new ElementId(BuiltInCategory.OST_Walls), true);
-            document.GetWorksetTable().Add(new Workset(new WorksetId(1), "Shell") { IsOpen = false });
+            var shell = document.AddWorkset("Shell");
+            shell.IsOpen = false;
 
             var wall = Wall(document, 20, 21);
-            wall.WorksetId = new WorksetId(1);
+            wall.WorksetId = shell.Id;
             wall.CreatedPhaseId = late.Id;
             var cut = Wall(document, 9, 11);
             view.HideElementsTemporary(new[] { cut.Id });
@@ -91,8 +92,8 @@ namespace Modules.ChatDialog.Tests
             view.SetFilterVisibility(filter.Id, true);
             view.SetCategoryHidden(new ElementId(BuiltInCategory.OST_Walls), false);
             transaction.Commit();
-            document.GetWorksetTable().GetWorkset(new WorksetId(1)).IsOpen = true;
-            view.SetWorksetVisibility(new WorksetId(1), WorksetVisibility.Hidden);
+            shell.IsOpen = true;
+            view.SetWorksetVisibility(shell.Id, WorksetVisibility.Hidden);
             var after = States(VisibilityDiagnosis.Build(document, view, new[] { wall.Id }).Single());
             Assert.Equal(DiagnosticState.Pass, after["Filters"]);
             Assert.Equal(DiagnosticState.Pass, after["Category"]);

@@ -92,15 +92,10 @@ namespace Autodesk.Revit.DB
         public void SetElementIds(ICollection<ElementId> ids) { _ids = ids.ToList(); }
     }
 
-    public enum WorksetKind { UserWorkset, FamilyWorkset, StandardWorkset, ViewWorkset, OtherWorkset }
     public enum WorksetVisibility { Visible, Hidden, UseGlobalSetting }
 
     public partial class Workset
     {
-        public Workset(WorksetId id, string name) { Id = id; Name = name; }
-        public WorksetId Id { get; }
-        public string Name { get; set; }
-        public WorksetKind Kind { get; set; } = WorksetKind.UserWorkset;
         public bool IsOpen { get; set; } = true;
         /// <summary>Stand-in only: the document default visibility of this workset.</summary>
         public bool IsVisibleByDefault { get; set; } = true;
@@ -108,16 +103,14 @@ namespace Autodesk.Revit.DB
 
     public partial class WorksetTable
     {
-        private readonly Dictionary<int, Workset> _worksets = new Dictionary<int, Workset>();
-        public Workset GetWorkset(WorksetId id) => id != null && _worksets.TryGetValue(id.IntegerValue, out var workset) ? workset : null;
-        /// <summary>Stand-in only: adds a workset (what Workset.Create does).</summary>
-        public Workset Add(Workset workset) { _worksets[workset.Id.IntegerValue] = workset; return workset; }
+        private readonly Document _document;
+        internal WorksetTable(Document document) { _document = document; }
+        public Workset GetWorkset(WorksetId id) => _document.Worksets.FirstOrDefault(w => w.Id == id);
     }
 
     public partial class Document
     {
-        private readonly WorksetTable _worksetTable = new WorksetTable();
-        public WorksetTable GetWorksetTable() => _worksetTable;
+        public WorksetTable GetWorksetTable() => new WorksetTable(this);
     }
 
     public partial class WorksetDefaultVisibilitySettings : Element
