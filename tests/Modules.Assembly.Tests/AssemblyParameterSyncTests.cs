@@ -105,8 +105,16 @@ namespace Modules.Assembly.Tests
             Assert.True(AssemblyParameterSyncStorage.SaveUserSettings(document, true, new[] { "b", " ", "a", "b" }));
             Assert.Equal(new[] { "a", "b" }, AssemblyParameterSyncStorage.LoadSelectedParameterKeys(document).OrderBy(k => k));
 
+            // Each Revit user keeps an own record in the project.
+            document.Application.Username = "other";
+            Assert.Empty(AssemblyParameterSyncStorage.LoadSelectedParameterKeys(document));
+            Assert.True(AssemblyParameterSyncStorage.SaveUserSettings(document, false, new[] { "c" }));
+            document.Application.Username = " Tester ";
+            Assert.Equal(new[] { "a", "b" }, AssemblyParameterSyncStorage.LoadSelectedParameterKeys(document).OrderBy(k => k));
+            Assert.True(AssemblyParameterSyncStorage.LoadEnabled(document));
+
             // A second record for the same user (names compare ignoring case) is a duplicate.
-            var storage = document.AllElements.OfType<Autodesk.Revit.DB.ExtensibleStorage.DataStorage>().Single();
+            var storage = document.AllElements.OfType<Autodesk.Revit.DB.ExtensibleStorage.DataStorage>().First();
             var schema = Autodesk.Revit.DB.ExtensibleStorage.Schema.Lookup(storage.GetEntitySchemaGuids().Single());
             using (var transaction = new Transaction(document, "duplicate"))
             {
