@@ -24,7 +24,7 @@ namespace Modules.Assembly.Tests
         }
 
         [Fact]
-        public void Switching_one_instance_to_a_new_type_queues_its_siblings_until_a_central_update()
+        public void Switching_one_instance_to_a_new_type_queues_its_siblings_and_Yes_gives_them_the_new_type()
         {
             var document = new Document(new Application(), "Project");
             AssemblyInstance[] instances;
@@ -61,6 +61,14 @@ namespace Modules.Assembly.Tests
                 Module.OnCentralUpdateStarting(document);
                 Assert.Null(PendingOf(document));
                 Module.OnCentralUpdateFinished(document, true, true);
+
+                // Answering Yes (the dialog is WPF, so its answer is taken as given here) moves the
+                // siblings to the new type, which then carries the old name.
+                typeof(AssemblyEditService).GetMethod("ApplyToSiblings", BindingFlags.NonPublic | BindingFlags.Static)
+                    .Invoke(null, new object[] { document, instances[0], new System.Collections.Generic.List<AssemblyInstance> { instances[1], instances[2] }, edit });
+                Assert.All(instances, instance => Assert.Equal(edited.Id, instance.GetTypeId()));
+                Assert.Equal("A", edited.Name);
+                Assert.Equal("A 2", document.AllElements.OfType<AssemblyType>().Single(type => type.Id != edited.Id).Name);
             }
             finally
             {
