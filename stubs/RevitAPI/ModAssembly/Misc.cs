@@ -145,6 +145,7 @@ namespace Autodesk.Revit.DB
                 case IndependentTag tag: tag.TagHeadPosition = transform.OfPoint(tag.TagHeadPosition); break;
             }
             if (Location is LocationPoint point) Location = new LocationPoint(transform.OfPoint(point.Point)) { Rotation = point.Rotation };
+            MoveStoredBox(transform);
         }
     }
 
