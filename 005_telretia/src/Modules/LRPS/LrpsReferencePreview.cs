@@ -47,7 +47,10 @@ namespace telretia.Modules.LRPS
 
         private readonly Document _document;
         private readonly Action<bool, bool> _setPreviewState;
-        private readonly Action<string, LrpsStatusMessageKind> _appendStatus;
+        /// <summary>
+        /// Tells the window that the preview could not be built.
+        /// </summary>
+        private readonly Action<string> _reportFailure;
         private CancellationTokenSource _buildCancellation;
         private Task<LrpsPreviewGeometry> _buildTask;
         private LrpsPreviewGeometry _geometry;
@@ -59,7 +62,7 @@ namespace telretia.Modules.LRPS
         {
             _document = document;
             _setPreviewState = setPreviewState;
-            _appendStatus = appendStatus;
+            _reportFailure = message => appendStatus?.Invoke(message, LrpsStatusMessageKind.Error);
         }
 
         /// <summary>
@@ -169,9 +172,7 @@ namespace telretia.Modules.LRPS
                     Logger.Write(task.Exception, LogLevel.Error);
                     preview.Remove();
                     preview._setPreviewState?.Invoke(false, false);
-                    preview._appendStatus?.Invoke(
-                        i18n.GetString("LRPS_FileSelectionWindowStatusFailed"),
-                        LrpsStatusMessageKind.Error);
+                    preview._reportFailure(i18n.GetString("LRPS_FileSelectionWindowStatusFailed"));
                     RefreshViews(application, preview._document);
                     continue;
                 }
