@@ -96,11 +96,11 @@ namespace Modules.LrpsMep.Tests
             };
         }
 
-        private static string Write(string folder, ReferenceData data)
+        private static string Write(string folder, ReferenceData data, string fileName = "zones.json")
         {
             var settings = new JsonSerializerSettings();
             settings.Converters.Add(new StringEnumConverter());
-            var path = Path.Combine(folder, "zones.json");
+            var path = Path.Combine(folder, fileName);
             File.WriteAllText(path, JsonConvert.SerializeObject(data, Formatting.Indented, settings));
             return path;
         }
@@ -248,6 +248,47 @@ namespace Modules.LrpsMep.Tests
                 {
                     module.OnDocumentClosing(document);
                 }
+            }
+        }
+
+        /// <summary>
+        /// Stored reference files: where two files give one element a value, the first in the saved
+        /// order wins; an inactive file is left out of the apply.
+        /// </summary>
+        [Fact]
+        public void Saved_order_decides_which_file_wins_and_inactive_files_are_skipped()
+        {
+            using (var fixture = new Fixture())
+            {
+                var document = Fixture.NewDocument();
+                var (_, _, inside, _, _) = StoreZones(document, fixture.Root);
+                Element overlay;
+                using (var transaction = new Transaction(document, "model"))
+                {
+                    transaction.Start();
+                    overlay = AddMass(document, Box(new XYZ(24, 4, 4), new XYZ(26, 6, 6)), "C");
+                    transaction.Commit();
+                }
+                var path = Write(fixture.Root, Export(document, new[] { overlay }, CoordinateSystemOption.Internal), "overlay.json");
+                Assert.Equal(UIResult.Succeeded, LrpsJsonApplyService.AddReferenceFiles(document, new[] { path }));
+
+                void ApplyWith(params (string Name, bool Active)[] states)
+                {
+                    Assert.Equal(UIResult.Succeeded, LrpsJsonApplyService.SaveReferenceFileStates(document,
+                        states.Select(state => new LrpsReferenceFileState { FileName = state.Name, IsActive = state.Active }).ToList()));
+                    Assert.Equal(UIResult.Succeeded, LrpsJsonApplyService.Apply(document, LrpsJsonApplyService.CreateApplyOptions(document)));
+                }
+
+                ApplyWith(("overlay.json", true), ("zones.json", true));
+                Assert.Equal("C", inside.LookupParameter("Zone").AsString());
+                Assert.Equal(new[] { "overlay.json", "zones.json" }, LrpsJsonApplyService.GetReferenceFiles(document).Select(file => file.FileName));
+
+                ApplyWith(("zones.json", true), ("overlay.json", true));
+                Assert.Equal("B", inside.LookupParameter("Zone").AsString());
+
+                ApplyWith(("overlay.json", false), ("zones.json", true));
+                Assert.Equal("B", inside.LookupParameter("Zone").AsString());
+                Assert.False(LrpsJsonApplyService.GetReferenceFiles(document).First().IsActive);
             }
         }
 
