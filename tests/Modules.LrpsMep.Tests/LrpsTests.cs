@@ -292,6 +292,44 @@ namespace Modules.LrpsMep.Tests
             }
         }
 
+        /// <summary>
+        /// With groups included, the group around an element that gets a value is dissolved, the
+        /// value written, and the group rebuilt under its type name and pin state.
+        /// </summary>
+        [Fact]
+        public void Apply_dissolves_and_rebuilds_the_group_around_a_changed_element()
+        {
+            using (var fixture = new Fixture())
+            {
+                var document = Fixture.NewDocument();
+                StoreZones(document, fixture.Root);
+                Element grouped;
+                Group group;
+                using (var transaction = new Transaction(document, "group"))
+                {
+                    transaction.Start();
+                    grouped = AddTarget(document, new XYZ(5, 5, 5));
+                    var type = document.AddElement(new GroupType { Name = "Office" });
+                    group = document.AddElement(new Group { TypeId = type.Id, Pinned = true });
+                    group.MemberIds.Add(grouped.Id);
+                    grouped.GroupId = group.Id;
+                    transaction.Commit();
+                }
+
+                var options = LrpsJsonApplyService.CreateApplyOptions(document);
+                options.IncludeGroups = true;
+                Assert.Equal(UIResult.Succeeded, LrpsJsonApplyService.Apply(document, options));
+
+                Assert.Equal("A", grouped.LookupParameter("Zone").AsString());
+                Assert.False(group.IsValidObject);
+                var rebuilt = document.GetElement(grouped.GroupId) as Group;
+                Assert.NotNull(rebuilt);
+                Assert.Equal("Office", rebuilt.GroupType.Name);
+                Assert.True(rebuilt.Pinned);
+                Assert.Equal(new[] { grouped.Id }, rebuilt.GetMemberIds());
+            }
+        }
+
         /// <summary>Compiled on first call, after StoreZones (see there).</summary>
         private static LrpsReferencePreview NewPreview(Document document, List<(bool Requested, bool Building)> states) =>
             new LrpsReferencePreview(document, (requested, building) => states.Add((requested, building)), null);
