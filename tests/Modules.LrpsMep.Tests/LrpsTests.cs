@@ -144,7 +144,8 @@ namespace Modules.LrpsMep.Tests
         /// <summary>
         /// A reference file stored in the model and applied: an element inside a volume gets the
         /// volume's value, one outside gets none; the exported masses themselves keep theirs, and a
-        /// second apply changes nothing. Removing the file leaves nothing to apply.
+        /// second apply changes nothing. An element another user owns is skipped. Removing the file
+        /// leaves nothing to apply.
         /// </summary>
         /// <summary>
         /// Two zone masses, their reference file stored in the model and applied once (with the
@@ -191,6 +192,22 @@ namespace Modules.LrpsMep.Tests
                 document.Application.DocumentChanged += (sender, e) => modified.AddRange(e.GetModifiedElementIds());
                 Assert.Equal(UIResult.Succeeded, LrpsJsonApplyService.Apply(document, LrpsJsonApplyService.CreateApplyOptions(document)));
                 Assert.DoesNotContain(modified, id => new[] { massA.Id, massB.Id, inside.Id, between.Id, outside.Id }.Contains(id));
+
+                // In a workshared model an element another user owns is skipped with a warning.
+                Element locked;
+                using (var transaction = new Transaction(document, "place"))
+                {
+                    transaction.Start();
+                    locked = AddTarget(document, new XYZ(5, 5, 5));
+                    transaction.Commit();
+                }
+                document.IsWorkshared = true;
+                locked.CheckoutStatus = CheckoutStatus.OwnedByOtherUser;
+                var warnings = new List<string>();
+                Assert.Equal(UIResult.Succeeded, LrpsJsonApplyService.Apply(document, LrpsJsonApplyService.CreateApplyOptions(document), (message, kind) => { if (kind.ToString() == "Warning") warnings.Add(message); }));
+                Assert.False(locked.LookupParameter("Zone").HasValue);
+                Assert.NotEmpty(warnings);
+                document.IsWorkshared = false;
 
                 var stored = LrpsJsonApplyService.GetReferenceFiles(document).Single();
                 Assert.Equal(UIResult.Succeeded, LrpsJsonApplyService.RemoveReferenceFile(document, stored));
