@@ -146,6 +146,7 @@ namespace Autodesk.Revit.DB
                 default: ApplyTransform(transform); break;
             }
             if (Location is LocationPoint point) Location = new LocationPoint(transform.OfPoint(point.Point)) { Rotation = point.Rotation };
+            MoveStoredBox(transform);
         }
     }
 
