@@ -1,5 +1,5 @@
 // Stand-in for Autodesk RevitAPI (host program, not served by any registry): section views and
-// their viewer markers, crop region shapes, 3D section boxes and element turns, as the work views
+// their viewer markers, removing a crop region shape and element turns, as the work views
 // use them. A section is a frame (Origin, Right/Up/ViewDirection) whose crop box carries the same
 // frame; moving or turning its marker moves or turns both.
 using System;
@@ -14,19 +14,9 @@ namespace Autodesk.Revit.DB
         internal virtual void ApplyTransform(Transform transform) { }
     }
 
-    public partial class View
+    public partial class ViewCropRegionShapeManager
     {
-        private ViewCropRegionShapeManager _cropRegion;
-        public ViewCropRegionShapeManager GetCropRegionShapeManager() => _cropRegion ?? (_cropRegion = new ViewCropRegionShapeManager(this));
-    }
-
-    public partial class ViewCropRegionShapeManager : IDisposable
-    {
-        private readonly View _view;
-        internal ViewCropRegionShapeManager(View view) { _view = view; }
-        public bool ShapeSet { get; set; }
-        public void RemoveCropRegionShape() { _view.Document?.RequireTransaction(); ShapeSet = false; }
-        public void Dispose() { }
+        public void RemoveCropRegionShape() { ShapeSet = false; }
     }
 
     public partial class ViewSection
@@ -90,18 +80,6 @@ namespace Autodesk.Revit.DB
             };
             _section.CropBox = crop;
             Document?.NoteModified(_section.Id);
-        }
-    }
-
-    public partial class View3D
-    {
-        private BoundingBoxXYZ _sectionBox = new BoundingBoxXYZ();
-        public BoundingBoxXYZ GetSectionBox() => new BoundingBoxXYZ { Min = _sectionBox.Min, Max = _sectionBox.Max, Transform = new Transform(_sectionBox.Transform) };
-        public void SetSectionBox(BoundingBoxXYZ boundingBox)
-        {
-            Document?.RequireTransaction();
-            _sectionBox = new BoundingBoxXYZ { Min = boundingBox.Min, Max = boundingBox.Max, Transform = new Transform(boundingBox.Transform) };
-            Document?.NoteModified(Id);
         }
     }
 
