@@ -19,6 +19,7 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
@@ -32,10 +33,14 @@ using Xceed.Wpf.AvalonDock.Layout;
 using telretia.Core;
 using telretia.Core.Helper.Revit;
 using telretia.Core.Settings;
+using Settings = telretia.Core.Settings.Settings;
 using Color = System.Windows.Media.Color;
+using Control = System.Windows.Controls.Control;
+using Panel = System.Windows.Controls.Panel;
 using Image = System.Windows.Controls.Image;
 using Point = System.Windows.Point;
 using View = Autodesk.Revit.DB.View;
+using Visibility = System.Windows.Visibility;
 
 namespace telretia.Modules.TabColor;
 
