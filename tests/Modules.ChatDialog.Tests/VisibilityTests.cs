@@ -58,9 +58,9 @@ namespace Modules.ChatDialog.Tests
             var view = document.AddElement(new View3D());
             view.AddParameter(BuiltInParameter.VIEW_PHASE, StorageType.ElementId).Store(early.Id);
             view.AddParameter(BuiltInParameter.VIEW_PHASE_FILTER, StorageType.ElementId).Store(phaseFilter.Id);
-            view.SetSectionBox(new BoundingBoxXYZ { Min = new XYZ(0, 0, 0), Max = new XYZ(10, 10, 10) });
             var transaction = new Transaction(document, "Setup");
             transaction.Start();
+            view.SetSectionBox(new BoundingBoxXYZ { Min = new XYZ(0, 0, 0), Max = new XYZ(10, 10, 10) });
             var filter = ParameterFilterElement.Create(document, "No walls", new[] { new ElementId(BuiltInCategory.OST_Walls) });
             view.AddFilter(filter.Id);
             view.SetFilterVisibility(filter.Id, false);

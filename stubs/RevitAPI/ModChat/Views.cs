@@ -24,29 +24,16 @@ namespace Autodesk.Revit.DB
         public WorksetVisibility GetWorksetVisibility(WorksetId worksetId) =>
             _worksetVisibility.TryGetValue(worksetId.IntegerValue, out var value) ? value : WorksetVisibility.UseGlobalSetting;
         public void SetWorksetVisibility(WorksetId worksetId, WorksetVisibility visibility) { _worksetVisibility[worksetId.IntegerValue] = visibility; }
-
-        /// <summary>Stand-in only: the crop region shape settings of this view.</summary>
-        public ViewCropRegionShapeManager CropRegionShape { get; } = new ViewCropRegionShapeManager();
-        public ViewCropRegionShapeManager GetCropRegionShapeManager() => CropRegionShape;
     }
 
-    public partial class ViewCropRegionShapeManager : IDisposable
+    public partial class ViewCropRegionShapeManager
     {
-        public bool ShapeSet { get; set; }
         public int NumberOfSplitRegions { get; set; } = 1;
         public bool CanHaveAnnotationCrop { get; set; } = true;
         public double LeftAnnotationCropOffset { get; set; }
         public double RightAnnotationCropOffset { get; set; }
         public double TopAnnotationCropOffset { get; set; }
         public double BottomAnnotationCropOffset { get; set; }
-        public void Dispose() { }
-    }
-
-    public partial class View3D
-    {
-        private BoundingBoxXYZ _sectionBox = new BoundingBoxXYZ();
-        public BoundingBoxXYZ GetSectionBox() => _sectionBox;
-        public void SetSectionBox(BoundingBoxXYZ box) { _sectionBox = box; IsSectionBoxActive = true; }
     }
 
     public enum PlanViewPlane { TopClipPlane, CutPlane, BottomClipPlane, UnderlayBottom, ViewDepthPlane }

@@ -162,8 +162,6 @@ namespace Autodesk.Revit.DB
     {
         public ExternalFileReference Reference { get; set; }
         public bool IsNestedLink { get; set; }
-        public bool Loaded { get; set; } = true;
-        public static bool IsLoaded(Document document, ElementId typeId) => (document.GetElement(typeId) as RevitLinkType)?.Loaded ?? false;
         public LinkLoadResult Load()
         {
             var found = Reference != null && File.Exists(ModelPathUtils.ConvertModelPathToUserVisiblePath(Reference.GetAbsolutePath()));

@@ -62,12 +62,6 @@ namespace Autodesk.Revit.DB
         public bool ShowHeader { get; set; }
     }
 
-    public partial class ParameterElement : Element
-    {
-        public Definition Definition { get; set; }
-        public Definition GetDefinition() => Definition;
-    }
-
     public partial class Phase : Element { }
 
     public partial class Material
@@ -112,22 +106,6 @@ namespace Autodesk.Revit.DB
             MaterialQuantities.TryGetValue(materialId, out var quantity) ? quantity.Area : 0;
         public double GetMaterialVolume(ElementId materialId) =>
             MaterialQuantities.TryGetValue(materialId, out var quantity) ? quantity.Volume : 0;
-    }
-
-    public static partial class SpecTypeId
-    {
-        public static ForgeTypeId Area { get; } = new ForgeTypeId("autodesk.spec.aec:area-2.0.0");
-        public static ForgeTypeId Volume { get; } = new ForgeTypeId("autodesk.spec.aec:volume-2.0.0");
-
-        public static partial class Boolean
-        {
-            public static ForgeTypeId YesNo { get; } = new ForgeTypeId("autodesk.spec:spec.bool-1.0.0");
-        }
-
-        public static partial class String
-        {
-            public static ForgeTypeId Text { get; } = new ForgeTypeId("autodesk.spec:spec.string-2.0.0");
-        }
     }
 
     public static partial class UnitTypeId

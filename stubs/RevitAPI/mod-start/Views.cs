@@ -101,6 +101,7 @@ namespace Autodesk.Revit.DB
         {
             Document?.RequireTransaction();
             _sectionBox = new BoundingBoxXYZ { Min = boundingBox.Min, Max = boundingBox.Max, Transform = new Transform(boundingBox.Transform) };
+            IsSectionBoxActive = true;
             Document?.NoteModified(Id);
         }
     }
