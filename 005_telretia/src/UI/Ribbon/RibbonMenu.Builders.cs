@@ -805,6 +805,106 @@ namespace telretia.UI.Ribbon
         }
       );
 
+      AddPushButton(
+        views,
+        new PushButtonInfo
+        {
+          ButtonName =
+            "DocumentEditHistoryCompare",
+
+          ButtonText =
+            "RibbonButtonText_DocumentEditHistoryCompare"
+              .Translate(),
+
+          ButtonClass =
+            typeof(telretia.Modules.DocumentEditHistory.OpenDocumentEditHistoryCompareCommand).FullName,
+
+          ButtonTooltip =
+            "RibbonButtonTooltip_DocumentEditHistoryCompare"
+              .Translate(),
+
+          ButtonLongDescription =
+            "RibbonButtonLongDescription_DocumentEditHistoryCompare"
+              .Translate(),
+
+          IconKey =
+            "DocumentEditHistory_Compare",
+
+          LicenseRequirement =
+            RibbonLicenseRequirement.LicensedFeature,
+
+          RequiredFeatureKey =
+            "rx",
+
+          UnavailableBehavior =
+            RibbonUnavailableBehavior.Hide,
+
+          VisibleCondition =
+            () => telretia.Core.Settings.Settings.ModuleDocumentEditHistoryActive.Value,
+
+          VisibleWorksharingRequirement =
+            RibbonWorksharingRequirement.CloudWorksharedDocument,
+
+          VisibleInDocuments =
+            RibbonDocumentScope.ProjectDocument,
+
+          EnabledInDocuments =
+            RibbonDocumentScope.ProjectDocument,
+
+          EnabledCondition = () =>
+            Globals.CurrentView is
+              Autodesk.Revit.DB.View3D
+        }
+      );
+
+      AddPushButton(
+        views,
+        new PushButtonInfo
+        {
+          ButtonName =
+            "DocumentEditHistoryFreeze",
+
+          ButtonText =
+            "RibbonButtonText_DocumentEditHistoryFreeze"
+              .Translate(),
+
+          ButtonClass =
+            typeof(telretia.Modules.DocumentEditHistory.OpenDocumentEditHistoryFreezeCommand).FullName,
+
+          ButtonTooltip =
+            "RibbonButtonTooltip_DocumentEditHistoryFreeze"
+              .Translate(),
+
+          ButtonLongDescription =
+            "RibbonButtonLongDescription_DocumentEditHistoryFreeze"
+              .Translate(),
+
+          IconKey =
+            "DocumentEditHistory_Freeze",
+
+          LicenseRequirement =
+            RibbonLicenseRequirement.LicensedFeature,
+
+          RequiredFeatureKey =
+            "rx",
+
+          UnavailableBehavior =
+            RibbonUnavailableBehavior.Hide,
+
+          VisibleCondition =
+            () => telretia.Core.Settings.Settings.ModuleDocumentEditHistoryActive.Value,
+
+          VisibleWorksharingRequirement =
+            RibbonWorksharingRequirement.CloudWorksharedDocument,
+
+          VisibleInDocuments =
+            RibbonDocumentScope.ProjectDocument,
+
+          EnabledInDocuments =
+            RibbonDocumentScope.ProjectDocument
+        }
+      );
+
       // Adds the point cloud toggle to the Views panel, after the buttons above.
       RegisterPointCloudSwitcher(
         views
