@@ -96,11 +96,11 @@ namespace Modules.LrpsMep.Tests
             };
         }
 
-        private static string Write(string folder, ReferenceData data)
+        private static string Write(string folder, ReferenceData data, string fileName = "zones.json")
         {
             var settings = new JsonSerializerSettings();
             settings.Converters.Add(new StringEnumConverter());
-            var path = Path.Combine(folder, "zones.json");
+            var path = Path.Combine(folder, fileName);
             File.WriteAllText(path, JsonConvert.SerializeObject(data, Formatting.Indented, settings));
             return path;
         }
@@ -144,7 +144,8 @@ namespace Modules.LrpsMep.Tests
         /// <summary>
         /// A reference file stored in the model and applied: an element inside a volume gets the
         /// volume's value, one outside gets none; the exported masses themselves keep theirs, and a
-        /// second apply changes nothing. Removing the file leaves nothing to apply.
+        /// second apply changes nothing. An element another user owns is skipped. Removing the file
+        /// leaves nothing to apply.
         /// </summary>
         /// <summary>
         /// Two zone masses, their reference file stored in the model and applied once (with the
@@ -191,6 +192,22 @@ namespace Modules.LrpsMep.Tests
                 document.Application.DocumentChanged += (sender, e) => modified.AddRange(e.GetModifiedElementIds());
                 Assert.Equal(UIResult.Succeeded, LrpsJsonApplyService.Apply(document, LrpsJsonApplyService.CreateApplyOptions(document)));
                 Assert.DoesNotContain(modified, id => new[] { massA.Id, massB.Id, inside.Id, between.Id, outside.Id }.Contains(id));
+
+                // In a workshared model an element another user owns is skipped with a warning.
+                Element locked;
+                using (var transaction = new Transaction(document, "place"))
+                {
+                    transaction.Start();
+                    locked = AddTarget(document, new XYZ(5, 5, 5));
+                    transaction.Commit();
+                }
+                document.IsWorkshared = true;
+                locked.CheckoutStatus = CheckoutStatus.OwnedByOtherUser;
+                var warnings = new List<string>();
+                Assert.Equal(UIResult.Succeeded, LrpsJsonApplyService.Apply(document, LrpsJsonApplyService.CreateApplyOptions(document), (message, kind) => { if (kind.ToString() == "Warning") warnings.Add(message); }));
+                Assert.False(locked.LookupParameter("Zone").HasValue);
+                Assert.NotEmpty(warnings);
+                document.IsWorkshared = false;
 
                 var stored = LrpsJsonApplyService.GetReferenceFiles(document).Single();
                 Assert.Equal(UIResult.Succeeded, LrpsJsonApplyService.RemoveReferenceFile(document, stored));
@@ -248,6 +265,85 @@ namespace Modules.LrpsMep.Tests
                 {
                     module.OnDocumentClosing(document);
                 }
+            }
+        }
+
+        /// <summary>
+        /// Stored reference files: where two files give one element a value, the first in the saved
+        /// order wins; an inactive file is left out of the apply.
+        /// </summary>
+        [Fact]
+        public void Saved_order_decides_which_file_wins_and_inactive_files_are_skipped()
+        {
+            using (var fixture = new Fixture())
+            {
+                var document = Fixture.NewDocument();
+                var (_, _, inside, _, _) = StoreZones(document, fixture.Root);
+                Element overlay;
+                using (var transaction = new Transaction(document, "model"))
+                {
+                    transaction.Start();
+                    overlay = AddMass(document, Box(new XYZ(24, 4, 4), new XYZ(26, 6, 6)), "C");
+                    transaction.Commit();
+                }
+                var path = Write(fixture.Root, Export(document, new[] { overlay }, CoordinateSystemOption.Internal), "overlay.json");
+                Assert.Equal(UIResult.Succeeded, LrpsJsonApplyService.AddReferenceFiles(document, new[] { path }));
+
+                void ApplyWith(params (string Name, bool Active)[] states)
+                {
+                    Assert.Equal(UIResult.Succeeded, LrpsJsonApplyService.SaveReferenceFileStates(document,
+                        states.Select(state => new LrpsReferenceFileState { FileName = state.Name, IsActive = state.Active }).ToList()));
+                    Assert.Equal(UIResult.Succeeded, LrpsJsonApplyService.Apply(document, LrpsJsonApplyService.CreateApplyOptions(document)));
+                }
+
+                ApplyWith(("overlay.json", true), ("zones.json", true));
+                Assert.Equal("C", inside.LookupParameter("Zone").AsString());
+                Assert.Equal(new[] { "overlay.json", "zones.json" }, LrpsJsonApplyService.GetReferenceFiles(document).Select(file => file.FileName));
+
+                ApplyWith(("zones.json", true), ("overlay.json", true));
+                Assert.Equal("B", inside.LookupParameter("Zone").AsString());
+
+                ApplyWith(("overlay.json", false), ("zones.json", true));
+                Assert.Equal("B", inside.LookupParameter("Zone").AsString());
+                Assert.False(LrpsJsonApplyService.GetReferenceFiles(document).First().IsActive);
+            }
+        }
+
+        /// <summary>
+        /// With groups included, the group around an element that gets a value is dissolved, the
+        /// value written, and the group rebuilt under its type name and pin state.
+        /// </summary>
+        [Fact]
+        public void Apply_dissolves_and_rebuilds_the_group_around_a_changed_element()
+        {
+            using (var fixture = new Fixture())
+            {
+                var document = Fixture.NewDocument();
+                StoreZones(document, fixture.Root);
+                Element grouped;
+                Group group;
+                using (var transaction = new Transaction(document, "group"))
+                {
+                    transaction.Start();
+                    grouped = AddTarget(document, new XYZ(5, 5, 5));
+                    var type = document.AddElement(new GroupType { Name = "Office" });
+                    group = document.AddElement(new Group { TypeId = type.Id, Pinned = true });
+                    group.MemberIds.Add(grouped.Id);
+                    grouped.GroupId = group.Id;
+                    transaction.Commit();
+                }
+
+                var options = LrpsJsonApplyService.CreateApplyOptions(document);
+                options.IncludeGroups = true;
+                Assert.Equal(UIResult.Succeeded, LrpsJsonApplyService.Apply(document, options));
+
+                Assert.Equal("A", grouped.LookupParameter("Zone").AsString());
+                Assert.False(group.IsValidObject);
+                var rebuilt = document.GetElement(grouped.GroupId) as Group;
+                Assert.NotNull(rebuilt);
+                Assert.Equal("Office", rebuilt.GroupType.Name);
+                Assert.True(rebuilt.Pinned);
+                Assert.Equal(new[] { grouped.Id }, rebuilt.GetMemberIds());
             }
         }
 
