@@ -1170,7 +1170,7 @@ namespace telretia.Modules.DocumentEditHistory
                 }
                 else                                                       { badge = "BadgeFinished"; badgeColor = "Accent.Background"; }
                 // The badge key is appended to a common prefix before translation.
-                _stateBadge.Child = Badge("DocumentEditHistoryCollector_" + badge, badgeColor);
+                _stateBadge.Child = Badge(("DocumentEditHistoryCollector_" + badge).Translate(), badgeColor);
                 // Workers not in the capture step. This count is used in the collecting text and
                 // as the instance count badge in RenderWorkers.
                 int work = workers.Count(worker => worker.StepKey != StepCapture);

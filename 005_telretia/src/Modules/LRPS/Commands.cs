@@ -487,7 +487,7 @@ namespace telretia.Modules.LRPS
 
             window?.SetProgressValue(100d);
             window?.AppendStatus(
-                string.Format(i18n.GetString("LRPS_FileSelectionWindowStatusExported"), destinationPath),
+                string.Format(i18n.GetFormatString("LRPS_FileSelectionWindowStatusExported"), destinationPath),
                 FileSelectionWindow.LrpsStatusMessageKind.Success);
         }
 

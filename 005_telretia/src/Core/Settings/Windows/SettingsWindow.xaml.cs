@@ -360,7 +360,7 @@ namespace telretia.Core.Settings.Windows
         {
             Setting = setting;
             GroupName = setting.GroupName;
-            // The four known group names get translated titles; other group names are translated
+            // The known group names get translated titles; other group names are translated
             // only for the pipe rotation settings and otherwise shown as given.
             GroupDisplayName = GroupName switch
             {
@@ -368,6 +368,7 @@ namespace telretia.Core.Settings.Windows
                 "Geometry" => "Settings_GroupGeometry".Translate(),
                 "Paths" => "Settings_GroupPaths".Translate(),
                 "Modules" => "Settings_GroupModules".Translate(),
+                "StartPage" => "StartPage_Title".Translate(),
                 _ => IsPipeRotationSetting
                     ? setting.GroupDisplayName.Translate()
                     : setting.GroupDisplayName

@@ -81,7 +81,7 @@ namespace telretia.Modules.DynamoVault.Windows
                     {
                         _window.ShowError(
                             "DynamoVault.NoActiveDocument",
-                            "DynamoVault.NoActiveDocument");
+                            i18n.GetString("DynamoVault.NoActiveDocument"));
                         return;
                     }
 
@@ -185,7 +185,7 @@ namespace telretia.Modules.DynamoVault.Windows
                     {
                         _window.ShowError(
                             "DynamoVault.Window.OperationFailedTitle",
-                            "DynamoVault.Window.InputDataFailed");
+                            i18n.GetString("DynamoVault.Window.InputDataFailed"));
                     }
                     else
                     {
@@ -324,7 +324,7 @@ namespace telretia.Modules.DynamoVault.Windows
             {
                 _window.ShowError(
                     "DynamoVault.Window.GraphNotFoundTitle",
-                    "DynamoVault.Window.GraphNotFoundContent");
+                    i18n.GetString("DynamoVault.Window.GraphNotFoundContent"));
                 return;
             }
 
@@ -426,7 +426,7 @@ namespace telretia.Modules.DynamoVault.Windows
             {
                 _window.ShowError(
                     "DynamoVault.Window.GraphNotFoundTitle",
-                    "DynamoVault.Window.GraphNotFoundContent");
+                    i18n.GetString("DynamoVault.Window.GraphNotFoundContent"));
                 return;
             }
 

@@ -458,7 +458,7 @@ public partial class DynamoVaultWindow
                     result.ExistingGraph?.Name ?? string.Empty);
                 break;
             case DynamoVaultImportStatus.InvalidFile:
-                ShowError("DynamoVault.InvalidFileTitle", "DynamoVault.InvalidFileContent");
+                ShowError("DynamoVault.InvalidFileTitle", i18n.GetString("DynamoVault.InvalidFileContent"));
                 break;
             case DynamoVaultImportStatus.ValidationFailed:
                 ShowError(
