@@ -136,6 +136,13 @@ namespace telretia.Modules.AssemblyDrawingGenerator.Windows
             _assemblyView     = CollectionViewSource.GetDefaultView(_assemblies);
             _assemblyView.Filter = FilterAssembly;
             InitializeComponent();
+            // The shared styles hold the colours that the markup and UpdateSheetNumberPreview
+            // look up by key. The pack URI is built from this assembly's own name.
+            Resources.MergedDictionaries.Add(new ResourceDictionary
+            {
+                Source = new Uri("/" + typeof(AssemblyDrawingGeneratorWindow).Assembly.GetName().Name +
+                                 ";component/UI/Styles/DefaultStyles.xaml", UriKind.Relative)
+            });
             StaticWindowHelpers.SetRevitAsOwner(this);
             StaticWindowHelpers.SetMaxHeightToRevitWindow(this);
             // The window is its own DataContext, so the parameter rows can bind

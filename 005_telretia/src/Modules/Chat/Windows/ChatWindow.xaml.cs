@@ -58,6 +58,13 @@ namespace telretia.Modules.Chat.Windows
 
             _journalPath = journalPath;
             InitializeComponent();
+            // The shared styles are merged before any FindResource call, which throws when a key
+            // cannot be found. The pack URI is built from this assembly's own name.
+            Resources.MergedDictionaries.Add(new ResourceDictionary
+            {
+                Source = new Uri("/" + typeof(ChatWindow).Assembly.GetName().Name +
+                                 ";component/UI/Styles/DefaultStyles.xaml", UriKind.Relative)
+            });
             StaticWindowHelpers.SetRevitAsOwner(this);
             HistoryList.ItemsSource = _sessions;
 

@@ -466,6 +466,13 @@ namespace telretia.Modules.DynamoVault.Windows
         internal PersonalToolInputsWindow(PersonalTool tool, string graph, List<DynamoInputDescriptor> values)
         {
             InitializeComponent();
+            // The shared styles are merged before any FindResource call, which throws when a key
+            // cannot be found. The pack URI is built from this assembly's own name.
+            Resources.MergedDictionaries.Add(new ResourceDictionary
+            {
+                Source = new Uri("/" + typeof(PersonalToolInputsWindow).Assembly.GetName().Name +
+                                 ";component/UI/Styles/DefaultStyles.xaml", UriKind.Relative)
+            });
             // Ownership and the maximum height, 90% of the Revit window's height, are set before
             // content is built.
             StaticWindowHelpers.SetRevitAsOwner(this);

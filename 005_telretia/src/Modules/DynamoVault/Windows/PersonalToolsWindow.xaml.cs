@@ -62,6 +62,13 @@ namespace telretia.Modules.DynamoVault.Windows
         internal PersonalToolsWindow(string user)
         {
             InitializeComponent();
+            // The shared styles are merged before any FindResource call, which throws when a key
+            // cannot be found. The pack URI is built from this assembly's own name.
+            Resources.MergedDictionaries.Add(new ResourceDictionary
+            {
+                Source = new Uri("/" + typeof(PersonalToolsWindow).Assembly.GetName().Name +
+                                 ";component/UI/Styles/DefaultStyles.xaml", UriKind.Relative)
+            });
             StaticWindowHelpers.SetRevitAsOwner(this);
             _user = user;
             // Failure is passed as the error callback so that selection errors reach the same
