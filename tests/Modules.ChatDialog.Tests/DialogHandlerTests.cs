@@ -97,6 +97,20 @@ namespace Modules.ChatDialog.Tests
         }
 
         [Fact]
+        public void ObservedTaskDialogKeepsCloseAndCommandLinkAnswers()
+        {
+            var window = new DialogWindowObservation { IsTaskDialog = true, Title = "Reload Link", MainInstruction = "The link has changed." };
+            foreach (var id in new[] { "CommandButton_1", "CommandButton_8", "CommandLink_1001", "CommandLink_1002" })
+                window.Buttons.Add(new DialogWindowButton { AutomationId = id, Caption = id, IsEnabled = true });
+            var seen = new DialogSnapshot(window);
+            Assert.Equal(new[] { DialogAnswerId.DialogNone, DialogAnswerId.DialogOk, DialogAnswerId.DialogClose, DialogAnswerId.DialogCommandLink1, DialogAnswerId.DialogCommandLink2 },
+                seen.AvailableAnswers.Select(a => a.AnswerId).ToArray());
+
+            Assert.True(DialogHandler.SaveDialogAnswer(seen, Answer(seen, DialogAnswerId.DialogCommandLink2)));
+            Assert.Equal(1002, DialogHandler.GetNativeDialogAnswer(new DialogSnapshot(window)).ApiValue);
+        }
+
+        [Fact]
         public void ProfileExportedAndImportedGivesTheSameAnswers()
         {
             Assert.True(DialogHandler.CreateDialogAnswerProfile("Site"));
