@@ -113,6 +113,14 @@ namespace SOLRONIX.Export.Tests
         }
 
         [Fact]
+        public void IsoSettings_EmptyOutputFolder_PutsPcfsUnderTheFallback()
+        {
+            var settings = new IsoSettings { IsoOutputFolder = "" };
+
+            Assert.Equal(Path.Combine(settings.IsoOutputFolder, "pcf"), settings.PcfOutputFolder);
+        }
+
+        [Fact]
         public void IsoSettings_AutoSave_WritesWhatWasChanged()
         {
             var settings = SettingsManager.Iso;

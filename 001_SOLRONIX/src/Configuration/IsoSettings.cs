@@ -45,7 +45,7 @@ namespace SOLRONIX.Configuration
                     // Setting the iso folder always overwrites the pcf folder with its "pcf"
                     // subfolder. A custom pcf folder therefore has to be assigned after this one,
                     // or it is lost.
-                    PcfOutputFolder = Path.Combine(value, "pcf");
+                    PcfOutputFolder = Path.Combine(IsoOutputFolder, "pcf");
 
                     OnPropertyChanged(nameof(IsoOutputFolder));
                 }

@@ -75,14 +75,14 @@ public class ParameterEntry : INotifyPropertyChanged
     }
 
     /// <summary>
-    /// Returns the enum name unless the category is Undefined, and then falls back on the equipment
-    /// flag.
+    /// Returns the enum name unless the category is Undefined or LongDescription, and then falls
+    /// back on the equipment flag, so the equipment description row edits the connection reference.
     /// </summary>
     public string DataGridCellTypeResolved
     {
         get
         {
-            if (DataGridCellType != DataGridCellType.Undefined)
+            if (DataGridCellType != DataGridCellType.Undefined && DataGridCellType != DataGridCellType.LongDescription)
                 return DataGridCellType.ToString();
 
             return IsEquipment ? "ConnectionReference" : nameof(DataGridCellType.LongDescription);
