@@ -134,7 +134,7 @@ namespace Modules.StartPageViews.Tests
             var moved = Path.Combine(_folder, "Plant.rvt");
             WriteRevitFile(moved, "Worksharing: Central\r\nCentral Model Path: \\\\old\\share\\Plant.rvt\r\nFormat: 2023\r\nBuild: 20220517\r\n", coded: true);
 
-            var (version, workshared, central) = RevitFileStorage.Read(moved);
+            var (version, workshared, central, _) = RevitFileStorage.Read(moved);
             Assert.Equal(2023, version);
             Assert.True(workshared);
             Assert.Equal(@"\\old\share\Plant.rvt", central);
@@ -144,16 +144,28 @@ namespace Modules.StartPageViews.Tests
             Assert.Equal(StartPageVersionState.Older, entry.VersionState);
 
             RevitFileStorage.WriteCentralPath(moved, central, StartPagePaths.Unc(moved));
-            Assert.Equal((2023, (bool?)true, moved), RevitFileStorage.Read(moved));
+            Assert.Equal((2023, (bool?)true, moved, "Central"), RevitFileStorage.Read(moved));
             Assert.False(StartPageIndex.ReadEntry(moved, 0, DateTime.UtcNow).IsCentralMoved);
 
             var single = Path.Combine(_folder, "Single.rvt");
             WriteRevitFile(single, "Worksharing: Not enabled\r\nCentral Model Path: \r\nRevit Build: Autodesk Revit 2025 (Build: 25.0)\r\n", coded: false);
-            Assert.Equal((2025, (bool?)false, (string)null), RevitFileStorage.Read(single));
+            Assert.Equal((2025, (bool?)false, (string)null, "Not enabled"), RevitFileStorage.Read(single));
             Assert.Throws<InvalidDataException>(() => RevitFileStorage.WriteCentralPath(single, @"\\x\y.rvt", single));
             Assert.ThrowsAny<IOException>(() => RevitFileStorage.Read(File("notes.rvt")));
             Assert.Equal(@"srv", StartPagePaths.Server(@"\\srv\share\a.rvt"));
             Assert.Null(StartPagePaths.Server(moved));
+        }
+
+        [Fact]
+        public void ALocalCopyNamesItsCentralButIsNoMovedCentralAndIsReadOnce()
+        {
+            var local = Path.Combine(_folder, "Plant_tester.rvt");
+            WriteRevitFile(local, "Worksharing: Local\r\nCentral Model Path: \\\\srv\\share\\Plant.rvt\r\nFormat: 2024\r\n", coded: true);
+
+            var entry = StartPageIndex.ReadEntry(local, new FileInfo(local).Length, DateTime.UtcNow);
+            Assert.Equal(@"\\srv\share\Plant.rvt", entry.CentralPath);
+            Assert.False(entry.IsCentralMoved);
+            Assert.False(StartPageIndex.IsPending(entry));
         }
 
         [Fact]

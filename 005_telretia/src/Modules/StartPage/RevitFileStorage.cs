@@ -20,11 +20,12 @@ namespace telretia.Modules.StartPage
         private const string PreviewStreamName = "RevitPreview4.0";
 
         /// <summary>
-        /// Version 0 when the release cannot be found; Workshared null when the stream does not
-        /// say; Central null when there is none. A file that is no compound file, or has no
+        /// Version 0 when the release cannot be found; Workshared and Worksharing (the kind, such
+        /// as "Central" or "Local") null when the stream does not say; Central null when there is
+        /// none; a local copy names its central there. A file that is no compound file, or has no
         /// BasicFileInfo, throws an IOException, as an unreadable file does.
         /// </summary>
-        internal static (int Version, bool? Workshared, string Central) Read(string path)
+        internal static (int Version, bool? Workshared, string Central, string Worksharing) Read(string path)
         {
             byte[] data;
             try
@@ -46,12 +47,13 @@ namespace telretia.Modules.StartPage
 
             bool? workshared = null;
             var sharing = Regex.Match(text, @"Worksharing:[ \t]*([^\r\n\0]*)");
+            var kind = sharing.Success ? sharing.Groups[1].Value.Trim() : null;
             if (sharing.Success)
-                workshared = !sharing.Groups[1].Value.Trim().StartsWith("Not enabled", StringComparison.OrdinalIgnoreCase);
+                workshared = !kind.StartsWith("Not enabled", StringComparison.OrdinalIgnoreCase);
 
             var centralMatch = Regex.Match(text, @"Central Model Path:[ \t]*([^\r\n\0]*)");
             var central = centralMatch.Success ? centralMatch.Groups[1].Value.Trim() : null;
-            return (version, workshared, string.IsNullOrEmpty(central) ? null : central);
+            return (version, workshared, string.IsNullOrEmpty(central) ? null : central, kind);
         }
 
         /// <summary>

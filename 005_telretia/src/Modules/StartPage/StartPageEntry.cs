@@ -28,6 +28,7 @@ namespace telretia.Modules.StartPage
       public int RevitVersion { get; set; }
       public bool? Workshared { get; set; }
       public string CentralPath { get; set; }
+      public string Worksharing { get; set; }
       public DateTime? Created { get; set; }
       public DateTime? Modified { get; set; }
       public long Size { get; set; }
@@ -47,10 +48,11 @@ namespace telretia.Modules.StartPage
 
       [JsonIgnore] internal bool IsCloud => ModelGuid != Guid.Empty;
       /// <summary>
-      /// True only when CentralPath is set and, after StartPagePaths.Mapped on both paths, it
-      /// differs from Path, ignoring case.
+      /// True only for a central file (a local copy names its central, not itself) whose
+      /// CentralPath is set and, after StartPagePaths.Mapped on both paths, differs from Path,
+      /// ignoring case.
       /// </summary>
-      [JsonIgnore] internal bool IsCentralMoved => !string.IsNullOrEmpty(CentralPath) && !string.Equals(StartPagePaths.Mapped(CentralPath), StartPagePaths.Mapped(Path), StringComparison.OrdinalIgnoreCase);
+      [JsonIgnore] internal bool IsCentralMoved => string.Equals(Worksharing, "Central", StringComparison.OrdinalIgnoreCase) && !string.IsNullOrEmpty(CentralPath) && !string.Equals(StartPagePaths.Mapped(CentralPath), StartPagePaths.Mapped(Path), StringComparison.OrdinalIgnoreCase);
       [JsonIgnore] internal bool IsFolder => (Key?.StartsWith(FolderPrefix, StringComparison.Ordinal) ?? false) || IsCloudFolder;
       [JsonIgnore] internal bool IsCloudFolder => Key?.StartsWith(CloudFolderPrefix, StringComparison.Ordinal) ?? false;
 

@@ -204,7 +204,7 @@ namespace telretia.Modules.StartPage
                         pending[key] = entries.Count;
                         // An unchanged but pending entry keeps what it already has; a new or
                         // changed one starts with version -1, which NeedsInfo treats as unread.
-                        entries.Add(matched ? old : Create(key, file.Path, file.Size, file.ModifiedUtc, -1, null, null));
+                        entries.Add(matched ? old : Create(key, file.Path, file.Size, file.ModifiedUtc, -1, null, null, null));
                     }
                 }
                 var scanUtc = DateTime.UtcNow;
@@ -236,10 +236,10 @@ namespace telretia.Modules.StartPage
                     if (pending.Count % 50 == 0) Thread.Sleep(20);
                     // Files that only lack an owner keep their stored version, worksharing and
                     // central path.
-                    var (revitVersion, workshared, centralPath) = NeedsInfo(updated) ? ReadInfo(updated.Path) : (updated.RevitVersion, updated.Workshared, updated.CentralPath);
+                    var (revitVersion, workshared, centralPath, worksharing) = NeedsInfo(updated) ? ReadInfo(updated.Path) : (updated.RevitVersion, updated.Workshared, updated.CentralPath, updated.Worksharing);
                     // A new object replaces the old one, so copies handed out earlier keep their
                     // values.
-                    entries[position] = Create(updated.Key, updated.Path, updated.Size, updated.Modified, revitVersion, workshared, centralPath);
+                    entries[position] = Create(updated.Key, updated.Path, updated.Size, updated.Modified, revitVersion, workshared, centralPath, worksharing);
                     ReadDetails(entries[position]);
                     changed.Add(Copy(entries[position]));
                     // The final batch is always sent once nothing is pending.
@@ -291,13 +291,13 @@ namespace telretia.Modules.StartPage
 
         private const int MaxPrioritized = 2000;
 
-        private static StartPageEntry Create(string key, string path, long size, DateTime? modified, int version, bool? workshared, string central)
+        private static StartPageEntry Create(string key, string path, long size, DateTime? modified, int version, bool? workshared, string central, string worksharing)
         {
             // For "C:\P\A.rvt", Name is "A.rvt" and Location is "C:\P"; a path without a backslash
             // gets an empty Location.
             var separator = path.LastIndexOf('\\');
             return new StartPageEntry { Key = key, Name = path.Substring(separator + 1), Location = separator > 0 ? path.Substring(0, separator) : string.Empty,
-                Path = path, Size = size, Modified = modified, RevitVersion = version, Workshared = workshared, CentralPath = central };
+                Path = path, Size = size, Modified = modified, RevitVersion = version, Workshared = workshared, CentralPath = central, Worksharing = worksharing };
         }
 
         internal static bool IsRevitFile(string path)
@@ -310,8 +310,8 @@ namespace telretia.Modules.StartPage
         {
             // Reads version, worksharing and central path first, then creation time and owner,
             // just as Scan does.
-            var (version, workshared, central) = ReadInfo(path);
-            var entry = Create(StartPageEntry.FileKey(path), path, size, modified, version, workshared, central);
+            var (version, workshared, central, worksharing) = ReadInfo(path);
+            var entry = Create(StartPageEntry.FileKey(path), path, size, modified, version, workshared, central, worksharing);
             ReadDetails(entry);
             return entry;
         }
@@ -322,15 +322,16 @@ namespace telretia.Modules.StartPage
         internal static bool IsPending(StartPageEntry entry) { return NeedsInfo(entry) || entry.Owner == null; }
 
         /// <summary>
-        /// A workshared file without a central path still needs reading; a failed read stores
+        /// A workshared file without a central path or worksharing kind still needs reading; a
+        /// local copy keeps the path of its central, so it is read once; a failed read stores
         /// version 0 and null worksharing, so it is not retried.
         /// </summary>
-        private static bool NeedsInfo(StartPageEntry entry) { return entry.RevitVersion == -1 || entry.Workshared == true && entry.CentralPath == null; }
+        private static bool NeedsInfo(StartPageEntry entry) { return entry.RevitVersion == -1 || entry.Workshared == true && (entry.CentralPath == null || entry.Worksharing == null); }
 
         private static StartPageEntry Copy(StartPageEntry entry)
         {
             // Copies every field Create sets, plus Created and Owner.
-            var copy = Create(entry.Key, entry.Path, entry.Size, entry.Modified, entry.RevitVersion, entry.Workshared, entry.CentralPath);
+            var copy = Create(entry.Key, entry.Path, entry.Size, entry.Modified, entry.RevitVersion, entry.Workshared, entry.CentralPath, entry.Worksharing);
             copy.Created = entry.Created;
             copy.Owner = entry.Owner;
             return copy;
@@ -386,12 +387,12 @@ namespace telretia.Modules.StartPage
                 ? domain.Length > 0 ? domain + "\\" + name : name.ToString() : null;
         }
 
-        private static (int Version, bool? Workshared, string Central) ReadInfo(string path)
+        private static (int Version, bool? Workshared, string Central, string Worksharing) ReadInfo(string path)
         {
             // An unreadable file yields version 0 and no worksharing, so it is not read again
             // until its size or write time changes.
             try { return RevitFileStorage.Read(path); }
-            catch (Exception exception) when (exception is IOException || exception is UnauthorizedAccessException || exception is ArgumentException || exception is NotSupportedException) { Logger.Write("Start page index could not read the Revit file info: " + path + " (" + exception.GetType().Name + ")", LogLevel.Debug); return (0, null, null); }
+            catch (Exception exception) when (exception is IOException || exception is UnauthorizedAccessException || exception is ArgumentException || exception is NotSupportedException) { Logger.Write("Start page index could not read the Revit file info: " + path + " (" + exception.GetType().Name + ")", LogLevel.Debug); return (0, null, null, null); }
         }
 
         private static List<StartPageEverything.FileItem> QueryEverything(string root)

@@ -892,6 +892,7 @@ namespace telretia.Modules.StartPage
             to.RevitVersion = from.RevitVersion;
             to.Workshared = from.Workshared;
             to.CentralPath = from.CentralPath;
+            to.Worksharing = from.Worksharing;
             to.Created = from.Created ?? to.Created;
             to.Owner = from.Owner ?? to.Owner;
         }
