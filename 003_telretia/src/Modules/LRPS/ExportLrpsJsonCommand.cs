@@ -1,3 +1,4 @@
+#if LRPS_MODULE
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -157,3 +158,4 @@ namespace telretia.Modules.LRPS
         }
     }
 }
+#endif // LRPS_MODULE

@@ -41,9 +41,9 @@ namespace telretia.Core.Notifications
             }
         }
 
-        internal static bool Show(string title, string message, int seconds = 6, ToastKind kind = ToastKind.Info, string actionText = null, Action action = null)
+        internal static bool Show(string title, string message, double durationSeconds = 6, ToastKind kind = ToastKind.Info, string actionText = null, Action action = null)
         {
-            return Post(title, message, Math.Max(1, seconds), kind, actionText, action);
+            return Post(title, message, Math.Max(1, durationSeconds), kind, actionText, action);
         }
 
         internal static bool ShowPersistent(string title, string message, string actionText = null, Action action = null, ToastKind kind = ToastKind.Info)
@@ -70,7 +70,7 @@ namespace telretia.Core.Notifications
                 CloseOnDispatcher(dispatcher, open);
         }
 
-        private static bool Post(string title, string message, int seconds, ToastKind kind, string actionText, Action action)
+        private static bool Post(string title, string message, double seconds, ToastKind kind, string actionText, Action action)
         {
             object dispatcher;
             lock (Sync)
@@ -94,7 +94,7 @@ namespace telretia.Core.Notifications
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private static bool ShowOnDispatcher(object dispatcherObject, string title, string message, int seconds, ToastKind kind, string actionText, Action action)
+        private static bool ShowOnDispatcher(object dispatcherObject, string title, string message, double seconds, ToastKind kind, string actionText, Action action)
         {
             var dispatcher = (Dispatcher)dispatcherObject;
             if (dispatcher.HasShutdownStarted)
@@ -160,7 +160,7 @@ namespace telretia.Core.Notifications
         {
             private readonly DispatcherTimer _timer;
 
-            internal ToastWindow(string title, string message, int seconds, ToastKind kind, string actionText, Action action)
+            internal ToastWindow(string title, string message, double seconds, ToastKind kind, string actionText, Action action)
             {
                 WindowStyle = WindowStyle.None;
                 ResizeMode = ResizeMode.NoResize;

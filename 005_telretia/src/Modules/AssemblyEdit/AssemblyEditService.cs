@@ -965,8 +965,8 @@ namespace telretia.Modules.AssemblyEdit
             ToastService.Show(
                 "AssemblyEditTest_Title".Translate(),
                 key.Translate(),
-                6,
-                key == "AssemblyEditTest_ViewConflict" ? ToastKind.Warning : ToastKind.Info);
+                durationSeconds: 6,
+                kind: key == "AssemblyEditTest_ViewConflict" ? ToastKind.Warning : ToastKind.Info);
         }
 
         /// <summary>

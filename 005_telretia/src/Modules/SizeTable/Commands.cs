@@ -657,7 +657,7 @@ namespace telretia.Modules.SizeTable {
                 // Blank parts and a content equal to the instruction are dropped. For example,
                 // instruction "Import failed" with empty content yields just "Import failed".
                 ToastService.Show(title, string.Join(Environment.NewLine, new[] { mainInstruction, mainContent }
-                    .Where(value => !string.IsNullOrWhiteSpace(value)).Distinct()), 6, kind, null, null);
+                    .Where(value => !string.IsNullOrWhiteSpace(value)).Distinct()), 6d, kind, null, null);
                 return TaskDialogResult.Ok;
             }
 
