@@ -21,13 +21,13 @@ namespace SOLRONIX.Tests
 {
     public class ElementEditorTests
     {
+        // The pane (WPF) does not load under Mono; its ReadDictionaryToModel is the mapper's ReadInto.
         private sealed class EditorHost : IElementEditorHost
         {
-            public SelectionLevel? Level;
-            public Dictionary<string, string> Read;
+            public ElementEditorViewModel Model;
             public void RequestParameterCatalog(ElementEditorViewModel model, Element element) { }
-            public void SelectMappingLevel(SelectionLevel level) { Level = level; }
-            public void ReadDictionaryToModel(Dictionary<string, string> values) { Read = values; }
+            public void SelectMappingLevel(SelectionLevel level) { }
+            public void ReadDictionaryToModel(Dictionary<string, string> values) => ElementMappingMapper.ReadInto(values, Model);
         }
 
         private static Dictionary<string, string> Flange(string skey) =>
@@ -47,7 +47,7 @@ namespace SOLRONIX.Tests
             Assert.Equal(new[] { m.Flange1.Id, m.Flange2.Id }, selector.FamilySelection.Select(e => e.Id).OrderBy(id => id.Value));
 
             var host = new EditorHost();
-            var model = new ElementEditorViewModel(2, selector.RootElement, host);
+            var model = host.Model = new ElementEditorViewModel(2, selector.RootElement, host);
             var service = new ElementMappingService();
             service.LoadFromElement(selector.RootElement, model);
             Assert.Equal("FLANGE", model.ComponentType?.Name);
@@ -64,7 +64,7 @@ namespace SOLRONIX.Tests
 
             // Auto fill of the pane puts the cached entry into the editor.
             FamilyCacheHelper.LoadCache(m.Flange1, host);
-            Assert.Equal("FLSO", host.Read["SKEY"]);
+            Assert.Equal("FLSO", model.SKey?.Key);
         }
 
         [Fact]

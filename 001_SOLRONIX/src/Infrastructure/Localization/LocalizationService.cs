@@ -32,11 +32,6 @@ namespace SOLRONIX.Infrastructure.Localization
             return Format(Lookup(key), key, args);
         }
 
-        internal static bool HasKey(string key)
-        {
-            return key != null && Table.ContainsKey(key);
-        }
-
         private static Dictionary<string, string> Table
         {
             get
