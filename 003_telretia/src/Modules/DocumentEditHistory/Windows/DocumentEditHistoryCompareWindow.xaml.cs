@@ -1299,7 +1299,7 @@ namespace telretia.Modules.DocumentEditHistory.Windows
             string source;
             // Dialog failures are reported through the helper and end the handler; an empty path
             // means the user cancelled.
-            try { source = FileDialogHelper.GetOpenFilePath("DocumentEditHistory.Database", UIFileDialogType.HistoryDatabase, string.Empty, this, telretia.Core.i18n.GetString("DocumentEditHistory_LoadDatabase")); }
+            try { source = FileDialogHelper.GetOpenFilePath("DocumentEditHistory.Database", UIFileDialogType.HistoryDatabase, string.Empty, this, "DocumentEditHistory_LoadDatabase"); }
             catch (Exception ex) { FileDialogHelper.ReportSelectionFailure("DocumentEditHistory.Database", ex, this); return; }
             if (string.IsNullOrWhiteSpace(source)) return;
             using var operation = telretia.Core.TelretiaRuntime.EnterOperation();
