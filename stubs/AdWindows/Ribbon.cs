@@ -60,7 +60,6 @@ namespace Autodesk.Windows
         public string Name { get; set; }
         public string Text { get; set; }
         public bool ShowText { get; set; } = true;
-        public bool ShowImage { get; set; } = true;
         public RibbonItemSize Size { get; set; }
         public bool IsEnabled { get; set; } = true;
         public bool IsVisible { get; set; } = true;

@@ -45,7 +45,6 @@ namespace Autodesk.Revit.UI
         public ControlledApplication ControlledApplication { get; }
         public AddInId ActiveAddInId { get; set; } = new AddInId(Guid.Empty);
         public IntPtr MainWindowHandle { get; set; } = IntPtr.Zero;
-        public bool IsViewerModeActive => false;
 
         /// <summary>Stand-in only: the tabs created so far with their panels, in creation order.</summary>
         public IReadOnlyDictionary<string, List<RibbonPanel>> Tabs => _tabs;
@@ -77,12 +76,9 @@ namespace Autodesk.Revit.UI
         public event EventHandler<ViewActivatingEventArgs> ViewActivating;
         public event EventHandler<DialogBoxShowingEventArgs> DialogBoxShowing;
         public event EventHandler<SelectionChangedEventArgs> SelectionChanged;
-        public event EventHandler<ApplicationClosingEventArgs> ApplicationClosing;
 
         /// <summary>Stand-in only: raises Idling with the given UI application as sender.</summary>
         public void RaiseIdling(UIApplication sender) => Idling?.Invoke(sender, new IdlingEventArgs());
-        public void RaiseViewActivated(UIApplication sender, ViewActivatedEventArgs args) => ViewActivated?.Invoke(sender, args);
-        public void RaiseDialogBoxShowing(UIApplication sender, DialogBoxShowingEventArgs args) => DialogBoxShowing?.Invoke(sender, args);
         public void RaiseSelectionChanged(UIApplication sender, SelectionChangedEventArgs args) => SelectionChanged?.Invoke(sender, args);
     }
 

@@ -20,7 +20,6 @@ namespace Autodesk.Revit.UI
 
         public TaskDialog(string title) { Title = title; }
         public string Title { get; set; }
-        public string TitleAutoPrefix { get; set; }
         public string MainInstruction { get; set; }
         public string MainContent { get; set; }
         public string ExpandedContent { get; set; }
@@ -30,8 +29,6 @@ namespace Autodesk.Revit.UI
         public TaskDialogCommonButtons CommonButtons { get; set; }
         public TaskDialogResult DefaultButton { get; set; }
         public bool AllowCancellation { get; set; } = true;
-        public bool EnableMarqueeProgressBar { get; set; }
-        public bool WasVerificationChecked() => false;
         private readonly Dictionary<TaskDialogCommandLinkId, string> _links = new Dictionary<TaskDialogCommandLinkId, string>();
         public void AddCommandLink(TaskDialogCommandLinkId id, string mainContent) => _links[id] = mainContent;
         public void AddCommandLink(TaskDialogCommandLinkId id, string mainContent, string supportingContent) => _links[id] = mainContent;
@@ -61,10 +58,6 @@ namespace Autodesk.Revit.UI
     {
         public DockPosition DockPosition { get; set; } = DockPosition.Tabbed;
         public int MinimumWidth { get; set; }
-        public int MinimumHeight { get; set; }
-        public DockablePaneId TabBehind { get; set; }
-        private object _floatingRectangle; // object, so the class loads where WPF is absent (Mono)
-        public System.Windows.Rect FloatingRectangle { get => _floatingRectangle is System.Windows.Rect r ? r : default; set => _floatingRectangle = value; }
     }
 
     public partial class DockablePaneProviderData
@@ -73,12 +66,6 @@ namespace Autodesk.Revit.UI
         public System.Windows.FrameworkElement FrameworkElement { get => (System.Windows.FrameworkElement)_frameworkElement; set => _frameworkElement = value; }
         public DockablePaneState InitialState { get; set; } = new DockablePaneState();
         public bool VisibleByDefault { get; set; } = true;
-        public IFrameworkElementCreator FrameworkElementCreator { get; set; }
-    }
-
-    public partial interface IFrameworkElementCreator
-    {
-        System.Windows.FrameworkElement CreateFrameworkElement();
     }
 
     public partial interface IDockablePaneProvider
@@ -88,17 +75,14 @@ namespace Autodesk.Revit.UI
 
     public partial class DockablePane
     {
-        internal DockablePane(DockablePaneId id, string title) { Id = id; _title = title; }
-        private readonly string _title;
+        internal DockablePane(DockablePaneId id) { Id = id; }
         private bool _shown;
         public DockablePaneId Id { get; }
         public bool IsValidObject => true;
-        public string GetTitle() => _title;
         public bool IsShown() => _shown;
         public void Show() { _shown = true; }
         public void Hide() { _shown = false; }
         public static bool PaneExists(DockablePaneId id) => UIControlledApplication.Panes.ContainsKey(id.Guid);
-        public static bool PaneIsRegistered(DockablePaneId id) => PaneExists(id);
     }
 
     public partial class UIControlledApplication
@@ -108,7 +92,7 @@ namespace Autodesk.Revit.UI
         public void RegisterDockablePane(DockablePaneId id, string title, IDockablePaneProvider provider)
         {
             if (Panes.ContainsKey(id.Guid)) throw new Exceptions.ArgumentException("A dockable pane with this id is already registered.");
-            Panes[id.Guid] = (title, provider, new DockablePane(id, title));
+            Panes[id.Guid] = (title, provider, new DockablePane(id));
         }
     }
 

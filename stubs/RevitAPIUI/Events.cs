@@ -7,11 +7,7 @@ using Autodesk.Revit.DB.Events;
 
 namespace Autodesk.Revit.UI.Events
 {
-    public partial class IdlingEventArgs : RevitAPISingleEventArgs
-    {
-        public void SetRaiseWithoutDelay() { RaiseWithoutDelay = true; }
-        public bool RaiseWithoutDelay { get; private set; }
-    }
+    public partial class IdlingEventArgs : RevitAPISingleEventArgs { }
 
     public partial class RevitAPISingleEventArgs : RevitAPIEventArgs { }
 
@@ -68,7 +64,6 @@ namespace Autodesk.Revit.UI.Events
         public ISet<ElementId> GetSelectedElements() => new HashSet<ElementId>(_ids);
     }
 
-    public partial class ApplicationClosingEventArgs : RevitAPIPreEventArgs { }
 
     public partial class RibbonItemEventArgs : EventArgs
     {

@@ -31,7 +31,6 @@ namespace Autodesk.Revit.UI
         public IList<RibbonItem> AddStackedItems(RibbonItemData a, RibbonItemData b) => new[] { AddItem(a), AddItem(b) };
         public IList<RibbonItem> AddStackedItems(RibbonItemData a, RibbonItemData b, RibbonItemData c) => new[] { AddItem(a), AddItem(b), AddItem(c) };
         public void AddSeparator() { }
-        public void AddSlideOut() { }
     }
 
     public abstract partial class RibbonItemData
@@ -136,7 +135,6 @@ namespace Autodesk.Revit.UI
     {
         internal SplitButton(ButtonData data) : base(data) { }
         public override RibbonItemType ItemType => RibbonItemType.SplitButton;
-        public PushButton CurrentButton { get; set; }
         public bool IsSynchronizedWithCurrentItem { get; set; } = true;
     }
 

@@ -17,7 +17,6 @@ namespace Xceed.Wpf.AvalonDock
         public LayoutRoot Layout { get; set; } = new LayoutRoot();
         public IEnumerable<LayoutFloatingWindowControl> FloatingWindows => _floatingWindows.ToList();
         public void AddFloatingWindow(LayoutFloatingWindowControl window) => _floatingWindows.Add(window);
-        public void RemoveFloatingWindow(LayoutFloatingWindowControl window) => _floatingWindows.Remove(window);
     }
 }
 

@@ -63,14 +63,12 @@ namespace Autodesk.Revit.ApplicationServices
         public string SubVersionNumber => Application?.SubVersionNumber ?? VersionNumber;
         public ProductType Product => Application?.Product ?? ProductType.Revit;
         public LanguageType Language => Application?.Language ?? LanguageType.English_USA;
-        public string CurrentUsersDataFolderPath => System.IO.Path.GetTempPath();
 
         public event EventHandler<ApplicationInitializedEventArgs> ApplicationInitialized;
         public event EventHandler<DocumentChangedEventArgs> DocumentChanged;
         public event EventHandler<DocumentOpeningEventArgs> DocumentOpening;
         public event EventHandler<DocumentOpenedEventArgs> DocumentOpened;
         public event EventHandler<DocumentClosingEventArgs> DocumentClosing;
-        public event EventHandler<DocumentClosedEventArgs> DocumentClosed;
         public event EventHandler<DocumentCreatedEventArgs> DocumentCreated;
         public event EventHandler<DocumentSavingEventArgs> DocumentSaving;
         public event EventHandler<DocumentSavedEventArgs> DocumentSaved;
@@ -88,10 +86,6 @@ namespace Autodesk.Revit.ApplicationServices
 
         internal void RaiseDocumentChanged(DocumentChangedEventArgs args) => DocumentChanged?.Invoke(this, args);
         public void RaiseApplicationInitialized() => ApplicationInitialized?.Invoke(this, new ApplicationInitializedEventArgs());
-        public void RaiseDocumentOpened(Document document) => DocumentOpened?.Invoke(this, new DocumentOpenedEventArgs(document));
-        public void RaiseDocumentClosing(Document document) => DocumentClosing?.Invoke(this, new DocumentClosingEventArgs(document));
-        public void RaiseDocumentCreated(Document document) => DocumentCreated?.Invoke(this, new DocumentCreatedEventArgs(document));
-        public void RaiseDocumentSaving(Document document) => DocumentSaving?.Invoke(this, new DocumentSavingEventArgs(document));
     }
 
     public partial class DocumentSet : System.Collections.IEnumerable
@@ -111,6 +105,5 @@ namespace Autodesk.Revit.DB
         public AddInId(Guid guid) { Guid = guid; }
         public Guid Guid { get; }
         public Guid GetGUID() => Guid;
-        public string GetAddInName() => string.Empty;
     }
 }

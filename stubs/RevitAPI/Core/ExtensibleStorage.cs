@@ -26,10 +26,7 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         public bool IsValidObject => true;
 
         public static Schema Lookup(Guid guid) { lock (Registry) return Registry.TryGetValue(guid, out var s) ? s : null; }
-        public static IList<Schema> ListSchemas() { lock (Registry) return Registry.Values.ToList(); }
-        public static void EraseSchemaAndAllEntities(Schema schema) { lock (Registry) Registry.Remove(schema.GUID); }
         public Field GetField(string fieldName) => _fields.FirstOrDefault(f => f.FieldName == fieldName);
-        public IList<Field> ListFields() => _fields.ToList();
         public bool ReadAccessGranted() => true;
         public bool WriteAccessGranted() => true;
 
@@ -65,7 +62,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         public SchemaBuilder SetWriteAccessLevel(AccessLevel level) { _schema.WriteAccessLevel = level; return this; }
         public FieldBuilder AddSimpleField(string name, Type type) => Add(new Field(_schema, name, type, ContainerType.Simple));
         public FieldBuilder AddArrayField(string name, Type type) => Add(new Field(_schema, name, type, ContainerType.Array));
-        public FieldBuilder AddMapField(string name, Type keyType, Type valueType) => Add(new Field(_schema, name, valueType, ContainerType.Map) { KeyType = keyType });
 
         public Schema Finish()
         {
@@ -82,7 +78,7 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         }
     }
 
-    public enum ContainerType { Simple, Array, Map }
+    public enum ContainerType { Simple, Array }
 
     public partial class FieldBuilder
     {
@@ -101,7 +97,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         public Schema Schema { get; }
         public string FieldName { get; }
         public Type ValueType { get; }
-        public Type KeyType { get; internal set; }
         public ContainerType ContainerType { get; }
         public string Documentation { get; internal set; }
         internal ForgeTypeId Spec { get; set; }
@@ -193,12 +188,6 @@ namespace Autodesk.Revit.DB
             if (entity == null || !entity.IsValid()) throw new Exceptions.ArgumentException("The entity is not valid.");
             if (Document != null && !Document.IsModifiable) throw new Exceptions.ModificationOutsideTransactionException("Attempt to modify the model outside of transaction.");
             _entities[entity.SchemaGUID] = entity.Copy();
-        }
-
-        public bool DeleteEntity(Schema schema)
-        {
-            if (Document != null && !Document.IsModifiable) throw new Exceptions.ModificationOutsideTransactionException("Attempt to modify the model outside of transaction.");
-            return schema != null && _entities.Remove(schema.GUID);
         }
 
         public IList<Guid> GetEntitySchemaGuids() => _entities.Keys.ToList();

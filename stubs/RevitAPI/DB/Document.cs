@@ -114,9 +114,7 @@ namespace Autodesk.Revit.DB
     {
         public ProjectInfo() { }
         public string Number { get; set; } = string.Empty;
-        public string ClientName { get; set; } = string.Empty;
         public string Address { get; set; } = string.Empty;
-        public string Author { get; set; } = string.Empty;
     }
 
     public partial class Family : Element
@@ -124,7 +122,6 @@ namespace Autodesk.Revit.DB
         public Family() { }
         public Category FamilyCategory { get; set; }
         public bool IsEditable { get; set; } = true;
-        public bool IsInPlace { get; set; }
     }
 
     public partial class WorksetId : IEquatable<WorksetId>
@@ -143,7 +140,6 @@ namespace Autodesk.Revit.DB
     {
         public Reference(Element element) { ElementId = element.Id; }
         public ElementId ElementId { get; }
-        public ElementId LinkedElementId { get; set; } = ElementId.InvalidElementId;
         public XYZ GlobalPoint { get; set; }
     }
 

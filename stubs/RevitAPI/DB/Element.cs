@@ -21,7 +21,6 @@ namespace Autodesk.Revit.DB
         public Category Category { get; set; }
         public bool IsValidObject => Document != null && Document.GetElement(Id) == this;
         public ElementId OwnerViewId { get; set; } = ElementId.InvalidElementId;
-        public ElementId LevelId { get; set; } = ElementId.InvalidElementId;
         public ElementId GroupId { get; set; } = ElementId.InvalidElementId;
         public ElementId AssemblyInstanceId { get; set; } = ElementId.InvalidElementId;
         public ElementId TypeId { get; set; } = ElementId.InvalidElementId;
@@ -180,7 +179,6 @@ namespace Autodesk.Revit.DB
         public CategoryType CategoryType { get; set; } = CategoryType.Model;
         public bool AllowsBoundParameters { get; set; } = true;
         public Category Parent { get; set; }
-        public CategoryNameMap SubCategories { get; } = new CategoryNameMap();
         public static Category GetCategory(Document document, BuiltInCategory category) => document?.Settings.Categories.get_Item(category);
         public static Category GetCategory(Document document, ElementId id) => document?.Settings.Categories.Cast<Category>().FirstOrDefault(c => c.Id == id);
     }

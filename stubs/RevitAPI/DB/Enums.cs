@@ -7,12 +7,12 @@ namespace Autodesk.Revit.DB
         INVALID = -1,
         OST_Dimensions = -2000260, OST_IOSModelGroups = -2000095, OST_Mass = -2003400, OST_MechanicalEquipment = -2001140,
         OST_MultiCategoryTags = -2008031, OST_PipeAccessory = -2008055, OST_PipeCurves = -2008044, OST_PipeFitting = -2008049,
-        OST_PipeInsulations = -2008123, OST_PlanRegion = -2000191, OST_ProjectBasePoint = -2001271, OST_RvtLinks = -2001352,
-        OST_SectionBox = -2000301, OST_Viewers = -2000279,
+        OST_PipeInsulations = -2008122, OST_PlanRegion = -2000191, OST_ProjectBasePoint = -2001271, OST_RvtLinks = -2001352,
+        OST_SectionBox = -2000301, OST_Viewers = -2000278,
         OST_Walls = -2000011, OST_Doors = -2000023, OST_Windows = -2000014, OST_GenericModel = -2000151, OST_Rooms = -2000160,
-        OST_Views = -2000279 - 1, OST_Sheets = -2003100, OST_Materials = -2000700, OST_PointClouds = -2008077,
+        OST_Views = -2000279, OST_Sheets = -2003100, OST_Materials = -2000700, OST_PointClouds = -2008077,
         OST_Assemblies = -2000267, OST_DuctCurves = -2008000, OST_Conduit = -2008132, OST_CableTray = -2008130,
-        OST_PipeSegments = -2008148, OST_PipingSystem = -2008043, OST_Tags = -2005050, OST_TextNotes = -2000300,
+        OST_PipeSegments = -2008163, OST_PipingSystem = -2008043, OST_Tags = -2005050, OST_TextNotes = -2000300,
         OST_Viewports = -2000510,
     }
 

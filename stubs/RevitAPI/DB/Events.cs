@@ -76,12 +76,6 @@ namespace Autodesk.Revit.DB.Events
         public int DocumentId => Document?.GetHashCode() ?? 0;
     }
 
-    public partial class DocumentClosedEventArgs : RevitAPIPostEventArgs
-    {
-        public DocumentClosedEventArgs(int documentId) { DocumentId = documentId; }
-        public int DocumentId { get; }
-    }
-
     public partial class DocumentCreatedEventArgs : RevitAPIPostEventArgs
     {
         public DocumentCreatedEventArgs(Document document) { Document = document; }

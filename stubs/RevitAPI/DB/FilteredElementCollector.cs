@@ -36,11 +36,9 @@ namespace Autodesk.Revit.DB
 
         public FilteredElementCollector OfClass(Type type) => Where(e => type.IsInstanceOfType(e));
         public FilteredElementCollector OfCategory(BuiltInCategory category) => Where(e => e.Category != null && e.Category.Id.Value == (long)category);
-        public FilteredElementCollector OfCategoryId(ElementId categoryId) => Where(e => e.Category != null && e.Category.Id == categoryId);
         public FilteredElementCollector WhereElementIsNotElementType() => Where(e => !(e is ElementType));
         public FilteredElementCollector WhereElementIsElementType() => Where(e => e is ElementType);
         public FilteredElementCollector WherePasses(ElementFilter filter) => Where(e => filter.PassesFilter(e));
-        public FilteredElementCollector WhereElementIsViewIndependent() => Where(e => e.OwnerViewId == ElementId.InvalidElementId);
         public FilteredElementCollector Excluding(ICollection<ElementId> ids) { var set = new HashSet<ElementId>(ids); return Where(e => !set.Contains(e.Id)); }
         public FilteredElementCollector UnionWith(FilteredElementCollector other) { _source = _source.Union(other._source).OrderBy(e => e.Id.Value).ToList(); return this; }
         public FilteredElementCollector IntersectWith(FilteredElementCollector other) { _source = _source.Intersect(other._source).ToList(); return this; }
@@ -49,7 +47,6 @@ namespace Autodesk.Revit.DB
         public IList<Element> ToElements() => _source.ToList();
         public Element FirstElement() => _source.FirstOrDefault();
         public ElementId FirstElementId() => _source.FirstOrDefault()?.Id;
-        public int GetElementCount() => _source.Count();
         public IEnumerator<Element> GetEnumerator() => _source.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
         public void Dispose() { }

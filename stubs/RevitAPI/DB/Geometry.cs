@@ -18,7 +18,6 @@ namespace Autodesk.Revit.DB
         public double Z { get; }
         public double this[int index] => index == 0 ? X : index == 1 ? Y : index == 2 ? Z : throw new ArgumentOutOfRangeException(nameof(index));
         public bool IsZeroLength() => GetLength() < 1e-9;
-        public bool IsUnitLength() => Math.Abs(GetLength() - 1) < 1e-9;
         public double GetLength() => Math.Sqrt(X * X + Y * Y + Z * Z);
         public XYZ Normalize() { var l = GetLength(); return l == 0 ? new XYZ(X, Y, Z) : new XYZ(X / l, Y / l, Z / l); }
         public XYZ Add(XYZ o) => new XYZ(X + o.X, Y + o.Y, Z + o.Z);
@@ -32,18 +31,6 @@ namespace Autodesk.Revit.DB
         public double DistanceTo(XYZ o) => Subtract(o).GetLength();
         public bool IsAlmostEqualTo(XYZ o) => IsAlmostEqualTo(o, 1e-9);
         public bool IsAlmostEqualTo(XYZ o, double tolerance) => o is not null && DistanceTo(o) <= tolerance;
-        public double AngleTo(XYZ o)
-        {
-            var d = GetLength() * o.GetLength();
-            if (d == 0) return 0;
-            return Math.Acos(Math.Max(-1, Math.Min(1, DotProduct(o) / d)));
-        }
-        public double AngleOnPlaneTo(XYZ right, XYZ normal)
-        {
-            var a = Math.Atan2(normal.DotProduct(CrossProduct(right)), DotProduct(right));
-            a = -a;
-            return a < 0 ? a + 2 * Math.PI : a;
-        }
         public static XYZ operator +(XYZ a, XYZ b) => a.Add(b);
         public static XYZ operator -(XYZ a, XYZ b) => a.Subtract(b);
         public static XYZ operator -(XYZ a) => a.Negate();
@@ -71,8 +58,6 @@ namespace Autodesk.Revit.DB
         public XYZ BasisX { get; set; } = XYZ.BasisX;
         public XYZ BasisY { get; set; } = XYZ.BasisY;
         public XYZ BasisZ { get; set; } = XYZ.BasisZ;
-        public bool IsIdentity => Origin.IsZeroLength() && BasisX.IsAlmostEqualTo(XYZ.BasisX) && BasisY.IsAlmostEqualTo(XYZ.BasisY) && BasisZ.IsAlmostEqualTo(XYZ.BasisZ);
-        public bool IsTranslation => BasisX.IsAlmostEqualTo(XYZ.BasisX) && BasisY.IsAlmostEqualTo(XYZ.BasisY) && BasisZ.IsAlmostEqualTo(XYZ.BasisZ);
         public double Scale => BasisX.GetLength();
 
         public XYZ OfPoint(XYZ p) => Origin + OfVector(p);
@@ -105,14 +90,6 @@ namespace Autodesk.Revit.DB
             t.Origin = origin - t.OfVector(origin);
             return t;
         }
-        public static Transform CreateReflection(Plane plane)
-        {
-            var n = plane.Normal.Normalize();
-            XYZ Reflect(XYZ v) => v - n * (2 * n.DotProduct(v));
-            var t = new Transform { BasisX = Reflect(XYZ.BasisX), BasisY = Reflect(XYZ.BasisY), BasisZ = Reflect(XYZ.BasisZ) };
-            t.Origin = plane.Origin - t.OfVector(plane.Origin);
-            return t;
-        }
     }
 
     public partial class BoundingBoxXYZ
@@ -122,25 +99,5 @@ namespace Autodesk.Revit.DB
         public XYZ Max { get; set; } = XYZ.Zero;
         public Transform Transform { get; set; } = Transform.Identity;
         public bool Enabled { get; set; } = true;
-        public bool get_MinEnabled(int dimension) => Enabled;
-        public bool get_MaxEnabled(int dimension) => Enabled;
-        public void set_MinEnabled(int dimension, bool value) { }
-        public void set_MaxEnabled(int dimension, bool value) { }
-    }
-
-    public partial class Plane
-    {
-        public XYZ Origin { get; private set; } = XYZ.Zero;
-        public XYZ Normal { get; private set; } = XYZ.BasisZ;
-        public XYZ XVec { get; private set; } = XYZ.BasisX;
-        public XYZ YVec { get; private set; } = XYZ.BasisY;
-        public static Plane CreateByNormalAndOrigin(XYZ normal, XYZ origin)
-        {
-            var n = normal.Normalize();
-            var x = (Math.Abs(n.Z) < 0.9 ? XYZ.BasisZ : XYZ.BasisY).CrossProduct(n).Normalize();
-            return new Plane { Normal = n, Origin = origin, XVec = x, YVec = n.CrossProduct(x) };
-        }
-        public static Plane CreateByOriginAndBasis(XYZ origin, XYZ basisX, XYZ basisY) =>
-            new Plane { Origin = origin, XVec = basisX, YVec = basisY, Normal = basisX.CrossProduct(basisY).Normalize() };
     }
 }

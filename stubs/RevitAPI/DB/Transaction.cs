@@ -57,7 +57,6 @@ namespace Autodesk.Revit.DB
 
         public TransactionStatus GetStatus() => _status;
         public bool HasStarted() => _status == TransactionStatus.Started;
-        public bool HasEnded() => _status == TransactionStatus.Committed || _status == TransactionStatus.RolledBack;
         public string GetName() => Name;
         public void SetName(string name) { Name = name; }
         public FailureHandlingOptions GetFailureHandlingOptions() => FailureHandlingOptions;
@@ -105,7 +104,6 @@ namespace Autodesk.Revit.DB
         public bool DelayedMiniWarnings { get; private set; }
         public FailureHandlingOptions SetFailuresPreprocessor(IFailuresPreprocessor preprocessor) { Preprocessor = preprocessor; return this; }
         public FailureHandlingOptions SetClearAfterRollback(bool value) { ClearAfterRollback = value; return this; }
-        public FailureHandlingOptions SetDelayedMiniWarnings(bool value) { DelayedMiniWarnings = value; return this; }
         public FailureHandlingOptions SetForcedModalHandling(bool value) { return this; }
     }
 

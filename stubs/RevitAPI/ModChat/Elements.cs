@@ -48,7 +48,6 @@ namespace Autodesk.Revit.DB
         public PhaseFilter() { }
         public PhaseStatusPresentation GetPhaseStatusPresentation(ElementOnPhaseStatus status) =>
             _presentation.TryGetValue(status, out var value) ? value : PhaseStatusPresentation.ShowByCategory;
-        public void SetPhaseStatusPresentation(ElementOnPhaseStatus status, PhaseStatusPresentation presentation) { _presentation[status] = presentation; }
     }
 
     public partial class Level : Element

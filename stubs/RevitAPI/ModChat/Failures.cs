@@ -51,7 +51,6 @@ namespace Autodesk.Revit.DB
             return this;
         }
 
-        public void SetDefaultResolutionType(FailureResolutionType type) { DefaultResolution = type; }
     }
 
     public partial class FailureDefinitionRegistry
@@ -91,7 +90,6 @@ namespace Autodesk.Revit.DB
         public FailureDefinitionId GetFailureDefinitionId() => Id;
         public FailureSeverity GetSeverity() => Severity;
         public string GetDescriptionText() => Description;
-        public ICollection<ElementId> GetFailingElements() => FailingElementIds.ToList();
         public FailureMessage SetFailingElement(ElementId id) { FailingElementIds = new List<ElementId> { id }; return this; }
     }
 

@@ -19,7 +19,6 @@ namespace Autodesk.Revit.DB
 
         public bool IsTemporaryHideIsolateActive() => TemporaryHiddenElementIds.Count > 0;
         public void HideElementsTemporary(ICollection<ElementId> ids) { foreach (var id in ids) TemporaryHiddenElementIds.Add(id); }
-        public void DisableTemporaryViewMode(TemporaryViewMode mode) { if (mode == TemporaryViewMode.TemporaryHideIsolate) TemporaryHiddenElementIds.Clear(); }
 
         public WorksetVisibility GetWorksetVisibility(WorksetId worksetId) =>
             _worksetVisibility.TryGetValue(worksetId.IntegerValue, out var value) ? value : WorksetVisibility.UseGlobalSetting;
@@ -61,7 +60,6 @@ namespace Autodesk.Revit.DB
         private readonly Dictionary<PlanViewPlane, (ElementId Level, double Offset)> _planes = new Dictionary<PlanViewPlane, (ElementId, double)>();
         public ElementId GetLevelId(PlanViewPlane plane) => _planes.TryGetValue(plane, out var value) ? value.Level : Current;
         public double GetOffset(PlanViewPlane plane) => _planes.TryGetValue(plane, out var value) ? value.Offset : 0;
-        public void SetLevelId(PlanViewPlane plane, ElementId levelId) { _planes[plane] = (levelId, GetOffset(plane)); }
         public void SetOffset(PlanViewPlane plane, double offset) { _planes[plane] = (GetLevelId(plane), offset); }
         public void Dispose() { }
     }
@@ -73,7 +71,6 @@ namespace Autodesk.Revit.DB
         /// <summary>Stand-in only: the underlay base level id.</summary>
         public ElementId UnderlayBaseLevelId { get; set; } = ElementId.InvalidElementId;
         public PlanViewRange GetViewRange() => _viewRange;
-        public void SetViewRange(PlanViewRange range) { _viewRange = range; }
         public ElementId GetUnderlayBaseLevel() => UnderlayBaseLevelId;
     }
 

@@ -35,7 +35,6 @@ namespace Autodesk.Revit.DB.ExternalService
             Servers.Add(server);
         }
         public void RemoveServer(Guid serverId) { Servers.RemoveAll(s => s.GetServerId() == serverId); }
-        public IList<Guid> GetRegisteredServerIds() => Servers.Select(s => s.GetServerId()).ToList();
         public IExternalServer GetServer(Guid serverId) => Servers.FirstOrDefault(s => s.GetServerId() == serverId);
     }
 
@@ -49,7 +48,6 @@ namespace Autodesk.Revit.DB.ExternalService
             if (serverIds.Any(id => Servers.All(s => s.GetServerId() != id))) throw new Exceptions.ArgumentException("A server is not registered.");
             _active = serverIds.Distinct().ToList();
         }
-        public bool IsServerActive(Guid serverId) => _active.Contains(serverId);
     }
 
     public static partial class ExternalServiceRegistry

@@ -20,7 +20,6 @@ namespace Autodesk.Revit.DB
         /// <summary>A local or server path; cloud paths come from ModelPathUtils.ConvertCloudGUIDsToCloudPath.</summary>
         internal ModelPath(string userVisiblePath) { UserVisiblePath = userVisiblePath; }
         internal string UserVisiblePath { get; }
-        public bool ServerPath => UserVisiblePath != null && UserVisiblePath.StartsWith("RSN://", StringComparison.OrdinalIgnoreCase);
         public override bool Equals(object obj) => obj is ModelPath other && string.Equals(ModelPathUtils.ConvertModelPathToUserVisiblePath(other), ModelPathUtils.ConvertModelPathToUserVisiblePath(this), StringComparison.OrdinalIgnoreCase);
         public override int GetHashCode() => ModelPathUtils.ConvertModelPathToUserVisiblePath(this).ToUpperInvariant().GetHashCode();
     }
@@ -53,7 +52,6 @@ namespace Autodesk.Revit.DB
         public WorksetConfigurationOption Option { get; }
         public void Open(IList<WorksetId> worksetIds) { foreach (var id in worksetIds) _open.Add(id); }
         public void Close(IList<WorksetId> worksetIds) { foreach (var id in worksetIds) _open.Remove(id); }
-        public IList<WorksetId> OpenedWorksets => _open.ToList();
     }
 
     public partial class OpenOptions
@@ -61,8 +59,6 @@ namespace Autodesk.Revit.DB
         private WorksetConfiguration _worksets = new WorksetConfiguration();
         public bool Audit { get; set; }
         public DetachFromCentralOption DetachFromCentralOption { get; set; }
-        public bool AllowOpeningLocalByWrongUser { get; set; }
-        public WorksetConfiguration GetOpenWorksetsConfiguration() => _worksets;
         public void SetOpenWorksetsConfiguration(WorksetConfiguration configuration) { _worksets = configuration; }
     }
 
@@ -84,7 +80,6 @@ namespace Autodesk.Revit.DB
     {
         public bool IsWorkshared { get; private set; }
         public bool IsCentral { get; private set; }
-        public bool IsLocal => IsWorkshared && !IsCentral;
         public string CentralPath { get; private set; }
         public string Format { get; private set; }
         public static BasicFileInfo Extract(string file)
@@ -102,7 +97,6 @@ namespace Autodesk.Revit.DB
         public WorksetId Id { get; }
         public string Name { get; }
         public string Owner { get; }
-        public bool IsDefaultWorkset { get; set; }
     }
 
     public static partial class WorksharingUtils

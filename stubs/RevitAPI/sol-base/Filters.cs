@@ -39,7 +39,6 @@ namespace Autodesk.Revit.DB
         public ElementParameterFilter(FilterRule rule) : this(new List<FilterRule> { rule }, false) { }
         public ElementParameterFilter(FilterRule rule, bool inverted) : this(new List<FilterRule> { rule }, inverted) { }
         public ElementParameterFilter(IList<FilterRule> rules, bool inverted = false) : base(inverted) { _rules = rules; }
-        public IList<FilterRule> GetRules() => _rules.ToList();
         protected override bool Matches(Element element) => _rules.All(r => r.Matches(element));
     }
 
@@ -71,7 +70,6 @@ namespace Autodesk.Revit.DB
         }
 
         public ICollection<ElementId> GetCategories() => _categories.ToList();
-        public bool SetCategories(ICollection<ElementId> categories) { Document?.RequireTransaction(); _categories = categories.ToList(); return true; }
         public ElementFilter GetElementFilter() => _filter;
         public bool SetElementFilter(ElementFilter filter) { Document?.RequireTransaction(); _filter = filter; return true; }
 
@@ -100,7 +98,6 @@ namespace Autodesk.Revit.DB
         public HashSet<ElementId> TemplateParameterIds { get; } = new HashSet<ElementId>();
 
         public ICollection<ElementId> GetTemplateParameterIds() => TemplateParameterIds.ToList();
-        public ICollection<ElementId> GetNonControlledTemplateParameterIds() => new List<ElementId>();
     }
 
     public partial class View3D
@@ -124,8 +121,6 @@ namespace Autodesk.Revit.DB
 
     public abstract partial class GeometryObject
     {
-        public ElementId GraphicsStyleId { get; set; } = ElementId.InvalidElementId;
-        public bool IsElementGeometry => true;
     }
 
     public partial class GeometryElement : GeometryObject, IEnumerable<GeometryObject>

@@ -26,45 +26,29 @@ namespace Autodesk.Revit.DB
         {
             if (other == null) return;
             SurfaceForegroundPatternId = other.SurfaceForegroundPatternId; SurfaceForegroundPatternColor = other.SurfaceForegroundPatternColor;
-            IsSurfaceForegroundPatternVisible = other.IsSurfaceForegroundPatternVisible;
-            SurfaceBackgroundPatternId = other.SurfaceBackgroundPatternId; SurfaceBackgroundPatternColor = other.SurfaceBackgroundPatternColor;
             CutForegroundPatternId = other.CutForegroundPatternId; CutForegroundPatternColor = other.CutForegroundPatternColor;
-            ProjectionLineColor = other.ProjectionLineColor; ProjectionLineWeight = other.ProjectionLineWeight; ProjectionLinePatternId = other.ProjectionLinePatternId;
-            CutLineColor = other.CutLineColor; CutLineWeight = other.CutLineWeight;
-            Transparency = other.Transparency; Halftone = other.Halftone; DetailLevel = other.DetailLevel;
+            ProjectionLineColor = other.ProjectionLineColor; ProjectionLineWeight = other.ProjectionLineWeight;
+            CutLineColor = other.CutLineColor;
+            Transparency = other.Transparency;
         }
 
         public ElementId SurfaceForegroundPatternId { get; private set; } = ElementId.InvalidElementId;
         public Color SurfaceForegroundPatternColor { get; private set; } = Color.InvalidColorValue;
-        public bool IsSurfaceForegroundPatternVisible { get; private set; } = true;
-        public ElementId SurfaceBackgroundPatternId { get; private set; } = ElementId.InvalidElementId;
-        public Color SurfaceBackgroundPatternColor { get; private set; } = Color.InvalidColorValue;
         public ElementId CutForegroundPatternId { get; private set; } = ElementId.InvalidElementId;
         public Color CutForegroundPatternColor { get; private set; } = Color.InvalidColorValue;
         public Color ProjectionLineColor { get; private set; } = Color.InvalidColorValue;
         public int ProjectionLineWeight { get; private set; } = -1;
-        public ElementId ProjectionLinePatternId { get; private set; } = ElementId.InvalidElementId;
         public Color CutLineColor { get; private set; } = Color.InvalidColorValue;
-        public int CutLineWeight { get; private set; } = -1;
         public int Transparency { get; private set; }
-        public bool Halftone { get; private set; }
-        public ViewDetailLevel DetailLevel { get; private set; } = ViewDetailLevel.Undefined;
 
         public OverrideGraphicSettings SetSurfaceForegroundPatternId(ElementId id) { SurfaceForegroundPatternId = id; return this; }
         public OverrideGraphicSettings SetSurfaceForegroundPatternColor(Color color) { SurfaceForegroundPatternColor = color; return this; }
-        public OverrideGraphicSettings SetSurfaceForegroundPatternVisible(bool visible) { IsSurfaceForegroundPatternVisible = visible; return this; }
-        public OverrideGraphicSettings SetSurfaceBackgroundPatternId(ElementId id) { SurfaceBackgroundPatternId = id; return this; }
-        public OverrideGraphicSettings SetSurfaceBackgroundPatternColor(Color color) { SurfaceBackgroundPatternColor = color; return this; }
         public OverrideGraphicSettings SetCutForegroundPatternId(ElementId id) { CutForegroundPatternId = id; return this; }
         public OverrideGraphicSettings SetCutForegroundPatternColor(Color color) { CutForegroundPatternColor = color; return this; }
         public OverrideGraphicSettings SetProjectionLineColor(Color color) { ProjectionLineColor = color; return this; }
         public OverrideGraphicSettings SetProjectionLineWeight(int weight) { ProjectionLineWeight = weight; return this; }
-        public OverrideGraphicSettings SetProjectionLinePatternId(ElementId id) { ProjectionLinePatternId = id; return this; }
         public OverrideGraphicSettings SetCutLineColor(Color color) { CutLineColor = color; return this; }
-        public OverrideGraphicSettings SetCutLineWeight(int weight) { CutLineWeight = weight; return this; }
         public OverrideGraphicSettings SetSurfaceTransparency(int transparency) { Transparency = transparency; return this; }
-        public OverrideGraphicSettings SetHalftone(bool halftone) { Halftone = halftone; return this; }
-        public OverrideGraphicSettings SetDetailLevel(ViewDetailLevel level) { DetailLevel = level; return this; }
     }
 
     public enum ViewDetailLevel { Undefined = 0, Coarse = 1, Medium = 2, Fine = 3 }
@@ -121,7 +105,6 @@ namespace Autodesk.Revit.DB
 
         public OverrideGraphicSettings GetElementOverrides(ElementId id) => _elementOverrides.TryGetValue(id, out var o) ? new OverrideGraphicSettings(o) : new OverrideGraphicSettings();
         public void SetElementOverrides(ElementId id, OverrideGraphicSettings settings) { Document?.RequireTransaction(); _elementOverrides[id] = new OverrideGraphicSettings(settings); }
-        public OverrideGraphicSettings GetCategoryOverrides(ElementId id) => _categoryOverrides.TryGetValue(id, out var o) ? new OverrideGraphicSettings(o) : new OverrideGraphicSettings();
         public void SetCategoryOverrides(ElementId id, OverrideGraphicSettings settings) { Document?.RequireTransaction(); _categoryOverrides[id] = new OverrideGraphicSettings(settings); }
 
         public bool CanCategoryBeHidden(ElementId categoryId) => true;
@@ -131,12 +114,10 @@ namespace Autodesk.Revit.DB
         public ICollection<ElementId> GetFilters() => _filters.ToList();
         public void AddFilter(ElementId filterId) { Document?.RequireTransaction(); if (!_filters.Contains(filterId)) _filters.Add(filterId); }
         public void RemoveFilter(ElementId filterId) { Document?.RequireTransaction(); _filters.Remove(filterId); _filterOverrides.Remove(filterId); _disabledFilters.Remove(filterId); _hiddenFilters.Remove(filterId); }
-        public bool IsFilterApplied(ElementId filterId) => _filters.Contains(filterId);
         public bool GetIsFilterEnabled(ElementId filterId) => _filters.Contains(filterId) && !_disabledFilters.Contains(filterId);
         public void SetIsFilterEnabled(ElementId filterId, bool enable) { Document?.RequireTransaction(); RequireFilter(filterId); if (enable) _disabledFilters.Remove(filterId); else _disabledFilters.Add(filterId); }
         public bool GetFilterVisibility(ElementId filterId) => !_hiddenFilters.Contains(filterId);
         public void SetFilterVisibility(ElementId filterId, bool visible) { Document?.RequireTransaction(); RequireFilter(filterId); if (visible) _hiddenFilters.Remove(filterId); else _hiddenFilters.Add(filterId); }
-        public OverrideGraphicSettings GetFilterOverrides(ElementId filterId) => _filterOverrides.TryGetValue(filterId, out var o) ? new OverrideGraphicSettings(o) : new OverrideGraphicSettings();
         public void SetFilterOverrides(ElementId filterId, OverrideGraphicSettings settings) { Document?.RequireTransaction(); RequireFilter(filterId); _filterOverrides[filterId] = new OverrideGraphicSettings(settings); }
 
         private void RequireFilter(ElementId filterId)

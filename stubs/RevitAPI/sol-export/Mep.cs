@@ -105,7 +105,6 @@ namespace Autodesk.Revit.DB
         public int Size => _items.Count;
         public bool IsEmpty => _items.Count == 0;
         public void Insert(Connector connector) { if (connector != null && !_items.Contains(connector)) _items.Add(connector); }
-        public void Erase(Connector connector) { _items.Remove(connector); }
         public bool Contains(Connector connector) => _items.Contains(connector);
         public void Clear() => _items.Clear();
         public IEnumerator GetEnumerator() => _items.GetEnumerator();
@@ -128,7 +127,6 @@ namespace Autodesk.Revit.DB
         public Element Owner { get; }
 
         public ConnectorSet Connectors { get { var s = new ConnectorSet(); foreach (var c in _connectors) s.Insert(c); return s; } }
-        public ConnectorSet UnusedConnectors { get { var s = new ConnectorSet(); foreach (var c in _connectors.Where(c => !c.IsConnected)) s.Insert(c); return s; } }
         public Connector Lookup(int index) => _connectors.FirstOrDefault(c => c.Id == index);
 
         /// <summary>Stand-in only: adds a connector to the owner (what the family definition gives in Revit).</summary>
@@ -307,9 +305,6 @@ namespace Autodesk.Revit.DB
         public FamilySymbol Symbol { get; set; }
         public MEPModel MEPModel { get; set; }
         public Element Host { get; set; }
-        public XYZ FacingOrientation => Transform.BasisY;
-        public XYZ HandOrientation => Transform.BasisX;
-        public bool Mirrored { get; set; }
         internal override ConnectorManager OwnConnectorManager => MEPModel?.ConnectorManager;
     }
 
@@ -355,10 +350,7 @@ namespace Autodesk.Revit.DB
         internal override ConnectorManager OwnConnectorManager => ConnectorManager;
     }
 
-    public partial class InsulationLiningBase : Element
-    {
-        public ElementId HostElementId { get; set; } = ElementId.InvalidElementId;
-    }
+    public partial class InsulationLiningBase : Element { }
 
     public partial class ProjectLocation : Instance
     {
