@@ -164,7 +164,8 @@ namespace Autodesk.Revit.DB
         public void Dispose() { }
     }
 
-    /// <summary>Stand-in: finds the hits a caller registered on the ray's line (no ray casting).</summary>
+    /// <summary>Stand-in: finds the hits a caller registered on the ray's line; without any, the ray meets the
+    /// planar faces (their triangulation) of the solids of the elements the view shows.</summary>
     public partial class ReferenceIntersector
     {
         public ReferenceIntersector(View3D view) { View = view; }
@@ -173,8 +174,27 @@ namespace Autodesk.Revit.DB
         public IList<ReferenceWithContext> Find(XYZ origin, XYZ direction)
         {
             var d = direction.Normalize();
-            return View.RayHits.Where(h => { var v = h.Point - origin; var t = v.DotProduct(d); return t >= 0 && (v - d * t).GetLength() < 1e-6; })
-                .Select(h => new ReferenceWithContext(h.Reference, (h.Point - origin).GetLength())).ToList();
+            if (View.RayHits.Count > 0)
+                return View.RayHits.Where(h => { var v = h.Point - origin; var t = v.DotProduct(d); return t >= 0 && (v - d * t).GetLength() < 1e-6; })
+                    .Select(h => new ReferenceWithContext(h.Reference, (h.Point - origin).GetLength())).ToList();
+            var hits = new List<ReferenceWithContext>();
+            foreach (var element in new FilteredElementCollector(View.Document, View.Id))
+                foreach (var face in element.get_Geometry(null)?.OfType<Solid>().SelectMany(solid => solid.Faces.OfType<PlanarFace>()) ?? Enumerable.Empty<PlanarFace>())
+                {
+                    var along = face.FaceNormal.DotProduct(d);
+                    var t = Math.Abs(along) < 1e-12 ? -1 : face.FaceNormal.DotProduct(face.Origin - origin) / along;
+                    var mesh = face.Triangulate();
+                    if (t >= 0 && face.Reference != null && Enumerable.Range(0, mesh.NumTriangles).Any(i => Inside(mesh.get_Triangle(i), origin + d * t)))
+                        hits.Add(new ReferenceWithContext(face.Reference, t));
+                }
+            return hits;
+        }
+
+        private static bool Inside(MeshTriangle triangle, XYZ point)
+        {
+            var a = triangle.get_Vertex(0); var b = triangle.get_Vertex(1); var c = triangle.get_Vertex(2);
+            var normal = (b - a).CrossProduct(c - a);
+            return new[] { (a, b), (b, c), (c, a) }.All(edge => (edge.Item2 - edge.Item1).CrossProduct(point - edge.Item1).DotProduct(normal) >= -1e-9);
         }
     }
 }

@@ -1,6 +1,7 @@
 // Stand-in for Autodesk RevitAPI (host program, not served by any registry): sheets, viewports,
 // schedules, tags and dimensions as the assembly drawing generator uses them. Everything is kept in
-// memory as set; outlines and cell texts are what a caller or the creation methods stored.
+// memory as set; a viewport's outline, a part list's cells, the boxes of tags and placed schedules and
+// a dimension's values are worked out from what the model holds.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -35,6 +36,7 @@ namespace Autodesk.Revit.DB
             copy.Id = ElementId.InvalidElementId;
             copy.UniqueId = Guid.NewGuid().ToString();
             copy.Name = Name + " Copy 1";
+            if (copy is ViewSchedule schedule) schedule.Definition = schedule.Definition.Copy();
             Document.AddElement(copy);
             return copy.Id;
         }
@@ -73,7 +75,14 @@ namespace Autodesk.Revit.DB
         public XYZ LabelOffset { get; set; } = XYZ.Zero;
         /// <summary>Stand-in only: the size of the viewport box on the sheet, set by the caller.</summary>
         public XYZ BoxSize { get; set; } = XYZ.Zero;
-        public Outline GetBoxOutline() => new Outline(BoxCenter - BoxSize / 2, BoxCenter + BoxSize / 2);
+        /// <summary>Without a caller's size the box is the view's crop box at the view's scale.</summary>
+        public Outline GetBoxOutline()
+        {
+            var size = BoxSize;
+            if (size.IsZeroLength() && Document?.GetElement(ViewId) is View view)
+                size = new XYZ(view.CropBox.Max.X - view.CropBox.Min.X, view.CropBox.Max.Y - view.CropBox.Min.Y, 0) / view.Scale;
+            return new Outline(BoxCenter - size / 2, BoxCenter + size / 2);
+        }
         public XYZ GetBoxCenter() => BoxCenter;
         public void SetBoxCenter(XYZ center) { BoxCenter = center; }
         public ICollection<ElementId> GetValidTypes() => Document.AllElements.OfType<ElementType>().Where(t => t.Category?.Id.Value == (long)BuiltInCategory.OST_Viewports).Select(t => t.Id).ToList();
@@ -105,26 +114,49 @@ namespace Autodesk.Revit.DB
             document.RequireTransaction();
             return document.AddElement(new ScheduleSheetInstance { ScheduleId = scheduleId, Point = origin, OwnerViewId = viewSheetId });
         }
+
+        /// <summary>The table hangs right and down from its point (its top left corner): a heading row and one row
+        /// per body row, 5 mm high, and 25 mm per column.</summary>
+        public override BoundingBoxXYZ get_BoundingBox(View view)
+        {
+            var schedule = Document?.GetElement(ScheduleId) as ViewSchedule;
+            var rows = 1 + (schedule?.BodyRows(SectionType.Body).Count ?? 0);
+            var columns = Math.Max(1, schedule?.VisibleFields().Count ?? 0);
+            return new BoundingBoxXYZ { Min = Point - new XYZ(0, rows * 5 / 304.8, 0), Max = Point + new XYZ(columns * 25 / 304.8, 0, 0) };
+        }
     }
 
     public partial class ViewSchedule
     {
-        private readonly Dictionary<(SectionType, int, int), string> _cells = new Dictionary<(SectionType, int, int), string>();
         public ViewSchedule() { ViewType = ViewType.Schedule; }
         public ScheduleDefinition Definition { get; set; } = new ScheduleDefinition();
         public void RefreshData() { }
         public TableData GetTableData() => new TableData(this);
-        /// <summary>Stand-in only: the text shown in a cell, as a caller stored it.</summary>
-        public void SetCellText(SectionType section, int row, int column, string text) { _cells[(section, row, column)] = text; }
-        public string GetCellText(SectionType section, int row, int column) => _cells.TryGetValue((section, row, column), out var text) ? text : string.Empty;
-        internal int RowCount(SectionType section) => _cells.Keys.Where(k => k.Item1 == section).Select(k => k.Item2 + 1).DefaultIfEmpty(0).Max();
+
+        /// <summary>A body cell: the row's element's value of the column's visible field; other cells are empty.</summary>
+        public string GetCellText(SectionType section, int row, int column)
+        {
+            var rows = BodyRows(section);
+            var fields = VisibleFields();
+            if (row < 0 || row >= rows.Count || column < 0 || column >= fields.Count) return string.Empty;
+            var parameter = rows[row].Parameters.Cast<Parameter>().FirstOrDefault(p => p.Id == fields[column].ParameterId);
+            return parameter?.AsString() ?? parameter?.AsValueString() ?? string.Empty;
+        }
+
+        /// <summary>A part list's body has one row per member of its assembly, in member order.</summary>
+        internal List<Element> BodyRows(SectionType section) =>
+            section == SectionType.Body && Document?.GetElement(AssociatedAssemblyInstanceId) is AssemblyInstance assembly
+                ? assembly.GetMemberIds().Select(Document.GetElement).Where(e => e != null).ToList() : new List<Element>();
+
+        internal List<ScheduleField> VisibleFields() => Definition.GetFieldOrder().Select(Definition.GetField).Where(f => !f.IsHidden).ToList();
     }
 
     public partial class TableData : IDisposable
     {
         private readonly ViewSchedule _schedule;
         internal TableData(ViewSchedule schedule) { _schedule = schedule; }
-        public TableSectionData GetSectionData(SectionType section) => new TableSectionData { NumberOfRows = _schedule.RowCount(section), NumberOfColumns = _schedule.ColumnCount(section) };
+        public TableSectionData GetSectionData(SectionType section) =>
+            new TableSectionData { NumberOfRows = _schedule.BodyRows(section).Count, NumberOfColumns = section == SectionType.Body ? _schedule.VisibleFields().Count : 0 };
         public void Dispose() { }
     }
 
@@ -154,6 +186,7 @@ namespace Autodesk.Revit.DB
         public bool IsCombinedParameterField => _combined.Count > 0;
         private readonly List<TableCellCombinedParameterData> _combined = new List<TableCellCombinedParameterData>();
         public IList<TableCellCombinedParameterData> GetCombinedParameters() => _combined.ToList();
+        internal ScheduleField Copy() => (ScheduleField)MemberwiseClone();
     }
 
     public partial class TableCellCombinedParameterData
@@ -169,12 +202,12 @@ namespace Autodesk.Revit.DB
 
     public partial class ScheduleDefinition
     {
-        private readonly List<ScheduleField> _fields = new List<ScheduleField>();
-        private readonly List<ScheduleSortGroupField> _sortGroup = new List<ScheduleSortGroupField>();
+        private List<ScheduleField> _fields = new List<ScheduleField>();
+        private List<ScheduleSortGroupField> _sortGroup = new List<ScheduleSortGroupField>();
         private int _nextFieldId;
         public ElementId CategoryId { get; set; } = ElementId.InvalidElementId;
         public bool IsItemized { get; set; } = true;
-        /// <summary>Stand-in only: the fields the schedule could show, as a caller listed them.</summary>
+        /// <summary>Stand-in only: the fields the schedule could show, as a caller or the part list's creation listed them.</summary>
         public List<SchedulableField> SchedulableFields { get; } = new List<SchedulableField>();
         public IList<SchedulableField> GetSchedulableFields() => SchedulableFields.ToList();
         public IList<ScheduleFieldId> GetFieldOrder() => _fields.Select(f => f.FieldId).ToList();
@@ -187,6 +220,15 @@ namespace Autodesk.Revit.DB
         }
         public IList<ScheduleSortGroupField> GetSortGroupFields() => _sortGroup.ToList();
         public void AddSortGroupField(ScheduleSortGroupField field) { _sortGroup.Add(field); }
+
+        /// <summary>A definition of its own with the same fields, sorting and schedulable fields (a duplicated schedule's).</summary>
+        internal ScheduleDefinition Copy()
+        {
+            var copy = (ScheduleDefinition)MemberwiseClone();
+            copy._fields = _fields.Select(f => f.Copy()).ToList();
+            copy._sortGroup = _sortGroup.ToList();
+            return copy;
+        }
     }
 
     public partial class SchedulableField
@@ -207,6 +249,16 @@ namespace Autodesk.Revit.DB
         public Reference TaggedReference { get; private set; }
         public void SetLeaderEnd(Reference reference, XYZ point) { _leaderEnds[reference] = point; }
         public XYZ GetLeaderEnd(Reference reference) => _leaderEnds.TryGetValue(reference, out var p) ? p : null;
+
+        /// <summary>The head's box around its position in the view's plane, 10 mm by 5 mm on paper, so it grows with the view's scale.</summary>
+        public override BoundingBoxXYZ get_BoundingBox(View view)
+        {
+            view = view ?? Document?.GetElement(OwnerViewId) as View;
+            var right = view.RightDirection * (5 / 304.8 * view.Scale);
+            var up = view.UpDirection * (2.5 / 304.8 * view.Scale);
+            var half = new XYZ(Math.Abs(right.X) + Math.Abs(up.X), Math.Abs(right.Y) + Math.Abs(up.Y), Math.Abs(right.Z) + Math.Abs(up.Z));
+            return new BoundingBoxXYZ { Min = TagHeadPosition - half, Max = TagHeadPosition + half };
+        }
 
         public static IndependentTag Create(Document document, ElementId symbolId, ElementId ownerViewId, Reference referenceToTag, bool addLeader, TagOrientation tagOrientation, XYZ point)
         {
@@ -269,13 +321,23 @@ namespace Autodesk.Revit.Creation
 {
     using Autodesk.Revit.DB;
 
-    /// <summary>Stand-in: NewDimension keeps the line and references; it measures nothing.</summary>
+    /// <summary>Stand-in: NewDimension measures between its references' points (their GlobalPoint) along the line:
+    /// one value for two references, one segment per neighbouring pair for more.</summary>
     public partial class Document
     {
         public Dimension NewDimension(View view, Line line, ReferenceArray references, DimensionType dimensionType)
         {
             _document.RequireTransaction();
             var dimension = new Dimension { OwnerViewId = view.Id, Curve = line, References = references, Origin = line.Evaluate(0.5, true), TypeId = dimensionType?.Id ?? ElementId.InvalidElementId, Category = new Category("Dimensions", BuiltInCategory.OST_Dimensions) };
+            var points = references.Cast<Reference>().Select(r => r.GlobalPoint).ToList();
+            if (points.Count < 2 || points.Contains(null)) return _document.AddElement(dimension);
+            var stations = points.Select(p => (p - line.Origin).DotProduct(line.Direction)).ToList();
+            XYZ At(double station) => line.Origin + line.Direction * station;
+            dimension.Origin = At((stations[0] + stations[stations.Count - 1]) / 2);
+            if (stations.Count == 2) dimension.Value = Math.Abs(stations[1] - stations[0]);
+            else
+                for (var i = 1; i < stations.Count; i++)
+                    dimension.Segments.Append(new DimensionSegment { Value = Math.Abs(stations[i] - stations[i - 1]), Origin = At((stations[i] + stations[i - 1]) / 2) });
             return _document.AddElement(dimension);
         }
     }
@@ -324,8 +386,15 @@ namespace Autodesk.Revit.DB
         }
 
         public static ViewSchedule CreatePartList(Document document, ElementId assemblyInstanceId) => CreatePartList(document, assemblyInstanceId, ElementId.InvalidElementId, false);
-        public static ViewSchedule CreatePartList(Document document, ElementId assemblyInstanceId, ElementId viewTemplateId, bool isAssigned) =>
-            Add(document, assemblyInstanceId, new ViewSchedule(), viewTemplateId, isAssigned);
+        /// <summary>The part list can show the members' built-in instance parameters.</summary>
+        public static ViewSchedule CreatePartList(Document document, ElementId assemblyInstanceId, ElementId viewTemplateId, bool isAssigned)
+        {
+            var schedule = Add(document, assemblyInstanceId, new ViewSchedule(), viewTemplateId, isAssigned);
+            schedule.Definition.SchedulableFields.AddRange(((AssemblyInstance)document.GetElement(assemblyInstanceId)).GetMemberIds()
+                .SelectMany(id => document.GetElement(id)?.Parameters.Cast<Parameter>() ?? Enumerable.Empty<Parameter>()).Select(p => p.Id)
+                .Where(id => id != ElementId.InvalidElementId).Distinct().Select(id => new SchedulableField(ScheduleFieldType.Instance, id)));
+            return schedule;
+        }
 
         public static ViewSchedule CreateSingleCategorySchedule(Document document, ElementId assemblyInstanceId, ElementId scheduleCategoryId)
         {

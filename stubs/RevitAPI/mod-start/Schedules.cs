@@ -16,7 +16,6 @@ namespace Autodesk.Revit.DB
     {
         public bool IsTitleblockRevisionSchedule { get; set; }
         public bool IsInternalKeynoteSchedule { get; set; }
-        internal int ColumnCount(SectionType section) => _cells.Keys.Where(k => k.Item1 == section).Select(k => k.Item3 + 1).DefaultIfEmpty(0).Max();
     }
 
     public partial class TableSectionData
