@@ -250,9 +250,11 @@ namespace Autodesk.Revit.DB
         public void SetLeaderEnd(Reference reference, XYZ point) { _leaderEnds[reference] = point; }
         public XYZ GetLeaderEnd(Reference reference) => _leaderEnds.TryGetValue(reference, out var p) ? p : null;
 
-        /// <summary>The head's box around its position in the view's plane, 10 mm by 5 mm on paper, so it grows with the view's scale.</summary>
+        /// <summary>The box a caller stored, else the head's box around its position in the view's plane, 10 mm by 5 mm
+        /// on paper, so it grows with the view's scale.</summary>
         public override BoundingBoxXYZ get_BoundingBox(View view)
         {
+            if (StoredBoundingBox != null) return StoredBoundingBox;
             view = view ?? Document?.GetElement(OwnerViewId) as View;
             var right = view.RightDirection * (5 / 304.8 * view.Scale);
             var up = view.UpDirection * (2.5 / 304.8 * view.Scale);
