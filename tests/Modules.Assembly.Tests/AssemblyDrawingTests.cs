@@ -148,6 +148,7 @@ namespace Modules.Assembly.Tests
                 settings.PositionTagTypeKey = Symbol("ʀx Tags Steel", BuiltInCategory.OST_MultiCategoryTags).UniqueId;
                 settings.LinearDimensionTypeKey = document.AddElement(new DimensionType()).UniqueId;
                 settings.RevisionKey = document.AddElement(new Revision()).UniqueId;
+                settings.ScheduleViewTemplateKey = document.AddElement(new ViewSchedule { IsTemplate = true }).UniqueId;
                 // A frame of 3 x 2 x 2 ft whose members sit mostly at the back (+Y), and a flat plate.
                 frame = AssemblyInstance.Create(document, new[]
                 {
@@ -184,6 +185,7 @@ namespace Modules.Assembly.Tests
                 var placed = document.AllElements.OfType<ScheduleSheetInstance>().Single(instance => instance.OwnerViewId == sheet.Id);
                 var schedule = (ViewSchedule)document.GetElement(placed.ScheduleId);
                 Assert.True(schedule.AssociatedAssemblyInstanceId == assembly.Id && schedule.Definition.GetFieldOrder().Count == 0);
+                Assert.Equal(settings.ScheduleViewTemplateKey, document.GetElement(schedule.ViewTemplateId).UniqueId);
                 Assert.True(new XYZ(0, 1, 0).IsAlmostEqualTo(new XYZ(placed.get_BoundingBox(sheet).Max.X, placed.get_BoundingBox(sheet).Min.Y, 0)));
                 // The markers are gone; the counter shows the one instance of the type.
                 Assert.Equal(1, Assert.Single(document.AllElements.OfType<FamilyInstance>(), instance => instance.OwnerViewId == sheet.Id).LookupParameter("Count").AsInteger());
