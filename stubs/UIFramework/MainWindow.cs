@@ -1,5 +1,5 @@
 // Stand-in for Autodesk UIFramework (Revit's WPF shell, host program not served by any registry):
-// Revit's main window and its Home (model browser) container. The host sets the main window; the
+// Revit's main window and its Home (model browser) container. The
 // container is a content control whose IsOpen says whether the Home screen is shown.
 using System.Windows;
 using System.Windows.Controls;
@@ -12,10 +12,8 @@ namespace UIFramework
         private ModelBrowserContainer _modelBrowserContainer;
 
         public static MainWindow getMainWnd() => _mainWindow;
-        public static void setMainWnd(MainWindow window) { _mainWindow = window; }
 
         public ModelBrowserContainer getModelBrowserContainer() => _modelBrowserContainer;
-        public void setModelBrowserContainer(ModelBrowserContainer container) { _modelBrowserContainer = container; }
     }
 
     public partial class ModelBrowserContainer : ContentControl

@@ -50,12 +50,6 @@ namespace Autodesk.Revit.DB
             Document?.NoteModified(Id);
         }
 
-        public void RemoveMemberIds(ICollection<ElementId> memberIds)
-        {
-            Document?.RequireTransaction();
-            foreach (var id in memberIds) { if (_memberIds.Remove(id)) { var e = Document?.GetElement(id); if (e != null) e.AssemblyInstanceId = ElementId.InvalidElementId; } }
-            Document?.NoteModified(Id);
-        }
 
         public ICollection<ElementId> Disassemble()
         {

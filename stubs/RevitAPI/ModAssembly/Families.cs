@@ -34,7 +34,6 @@ namespace Autodesk.Revit.DB
         public Definition Definition { get; }
         public StorageType StorageType { get; }
         public bool IsReadOnly { get; set; }
-        public bool IsInstance { get; set; }
         public string Formula { get; set; }
         public ElementId Id { get; set; } = ElementId.InvalidElementId;
     }
@@ -101,8 +100,6 @@ namespace Autodesk.Revit.DB
         public FamilySizeTableErrorType FamilySizeTableErrorType { get; internal set; } = FamilySizeTableErrorType.Undefined;
         public string FilePath { get; internal set; } = string.Empty;
         public string InvalidHeaderText { get; internal set; } = string.Empty;
-        public int InvalidRowIndex { get; internal set; } = -1;
-        public int InvalidColumnIndex { get; internal set; } = -1;
         public override string ToString() => $"{FamilySizeTableErrorType}: {FilePath} {InvalidHeaderText}".Trim();
         public void Dispose() { }
     }
@@ -111,10 +108,8 @@ namespace Autodesk.Revit.DB
     {
         private readonly Document _document;
         private FamilySizeTableManager(Document document) { _document = document; }
-        public int NumberOfSizeTables => _document.SizeTables.Count;
         public bool IsValidObject => true;
         public IList<string> GetAllSizeTableNames() => _document.SizeTables.Keys.OrderBy(k => k, StringComparer.OrdinalIgnoreCase).ToList();
-        public bool HasSizeTable(string name) => _document.SizeTables.ContainsKey(name);
 
         public static bool CreateFamilySizeTableManager(Document document, ElementId familyId)
         {

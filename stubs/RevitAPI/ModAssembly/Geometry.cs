@@ -93,7 +93,6 @@ namespace Autodesk.Revit.DB
         public Reference Reference { get; set; }
         public Curve AsCurve() => Curve;
         public Reference GetEndPointReference(int index) => _endReferences[index];
-        public void SetEndPointReference(int index, Reference reference) => _endReferences[index] = reference;
     }
 
     public partial class FaceArray : System.Collections.IEnumerable

@@ -37,7 +37,6 @@ namespace Autodesk.Revit.DB
         public string Description { get; set; } = string.Empty;
         public ICollection<ElementId> FailingElementIds { get; set; } = new List<ElementId>();
         public ICollection<ElementId> AdditionalElementIds { get; set; } = new List<ElementId>();
-        public FailureMessage SetFailingElements(ICollection<ElementId> ids) { FailingElementIds = ids; return this; }
     }
 
     public partial class FailureMessageAccessor
@@ -62,7 +61,6 @@ namespace Autodesk.Revit.DB
             if (failure.GetSeverity() != FailureSeverity.Warning) throw new Exceptions.ArgumentException("Only warnings can be deleted.");
             _messages.Remove(failure);
         }
-        public void DeleteAllWarnings() => _messages.RemoveAll(m => m.GetSeverity() == FailureSeverity.Warning);
     }
 
     public static partial class SpecTypeId
@@ -168,7 +166,6 @@ namespace Autodesk.Revit.DB
     public partial class Material
     {
         public Material() { Category = new Category("Materials", BuiltInCategory.OST_Materials); }
-        public string MaterialClass { get; set; } = string.Empty;
         public static ElementId Create(Document document, string name)
         {
             document.RequireTransaction();

@@ -57,7 +57,6 @@ namespace Autodesk.Revit.DB
         public bool IsPlaceholder { get; set; }
         public ICollection<ElementId> GetAdditionalRevisionIds() => _revisionIds.ToList();
         public void SetAdditionalRevisionIds(ICollection<ElementId> ids) { _revisionIds.Clear(); _revisionIds.AddRange(ids); }
-        public ISet<ElementId> GetAllPlacedViews() => new HashSet<ElementId>(Document.AllElements.OfType<Viewport>().Where(v => v.SheetId == Id).Select(v => v.ViewId));
 
         public static ViewSheet Create(Document document, ElementId titleBlockTypeId)
         {
@@ -83,7 +82,6 @@ namespace Autodesk.Revit.DB
                 size = new XYZ(view.CropBox.Max.X - view.CropBox.Min.X, view.CropBox.Max.Y - view.CropBox.Min.Y, 0) / view.Scale;
             return new Outline(BoxCenter - size / 2, BoxCenter + size / 2);
         }
-        public XYZ GetBoxCenter() => BoxCenter;
         public void SetBoxCenter(XYZ center) { BoxCenter = center; }
         public ICollection<ElementId> GetValidTypes() => Document.AllElements.OfType<ElementType>().Where(t => t.Category?.Id.Value == (long)BuiltInCategory.OST_Viewports).Select(t => t.Id).ToList();
 
@@ -248,7 +246,6 @@ namespace Autodesk.Revit.DB
         public TagOrientation TagOrientation { get; set; }
         public Reference TaggedReference { get; private set; }
         public void SetLeaderEnd(Reference reference, XYZ point) { _leaderEnds[reference] = point; }
-        public XYZ GetLeaderEnd(Reference reference) => _leaderEnds.TryGetValue(reference, out var p) ? p : null;
 
         /// <summary>The box a caller stored, else the head's box around its position in the view's plane, 10 mm by 5 mm
         /// on paper, so it grows with the view's scale.</summary>
@@ -398,11 +395,5 @@ namespace Autodesk.Revit.DB
             return schedule;
         }
 
-        public static ViewSchedule CreateSingleCategorySchedule(Document document, ElementId assemblyInstanceId, ElementId scheduleCategoryId)
-        {
-            var schedule = Add(document, assemblyInstanceId, new ViewSchedule(), ElementId.InvalidElementId, false);
-            schedule.Definition.CategoryId = scheduleCategoryId;
-            return schedule;
-        }
     }
 }

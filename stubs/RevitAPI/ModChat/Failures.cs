@@ -97,8 +97,6 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<FailureMessage> _warnings = new List<FailureMessage>();
         public IList<FailureMessage> GetWarnings() => _warnings.ToList();
-        /// <summary>Stand-in only: a warning that stays in the document (what a committed warning does).</summary>
-        public void AddWarning(FailureMessage warning) { _warnings.Add(warning); }
     }
 
     public partial class FailureMessageAccessor

@@ -1,5 +1,5 @@
 // Stand-in for Autodesk RevitAPI (host program, not served by any registry): worksets and the
-// worksharing creator/last editor of elements, kept in memory by the document as a caller sets them.
+// worksharing tooltip of elements, kept in memory by the document.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -29,11 +29,6 @@ namespace Autodesk.Revit.DB
             return workset;
         }
 
-        /// <summary>Stand-in only: records who created and last changed an element (what synchronising does in Revit).</summary>
-        public void SetWorksharingInfo(ElementId id, string creator, string lastChangedBy, string owner = "")
-        {
-            WorksharingInfo[id.Value] = (creator, lastChangedBy, owner);
-        }
     }
 
     public partial class FilteredWorksetCollector : IEnumerable<Workset>

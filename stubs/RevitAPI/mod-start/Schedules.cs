@@ -31,7 +31,6 @@ namespace Autodesk.Revit.DB
         public int GetFieldCount() => _fields.Count;
         public ScheduleField GetField(int index) => _fields[index];
         public ScheduleField AddField(ScheduleFieldType fieldType, ElementId parameterId) => AddField(new SchedulableField(fieldType, parameterId));
-        public int GetSortGroupFieldCount() => _sortGroup.Count;
     }
 
     public partial class ScheduleFieldId : IEquatable<ScheduleFieldId>
@@ -58,7 +57,6 @@ namespace Autodesk.Revit.DB
         public ScheduleSortGroupField(ScheduleFieldId fieldId, ScheduleSortOrder sortOrder) : this(fieldId) { SortOrder = sortOrder; }
         public ScheduleSortOrder SortOrder { get; set; }
         public bool ShowFooter { get; set; }
-        public bool ShowHeader { get; set; }
     }
 
     public partial class Phase : Element { }
@@ -87,8 +85,6 @@ namespace Autodesk.Revit.DB
         public Architecture.Room FromRoom { get; set; }
         public Architecture.Room ToRoom { get; set; }
         public Mechanical.Space Space { get; set; }
-        public void SetPhaseRooms(Phase phase, Architecture.Room room, Architecture.Room fromRoom, Architecture.Room toRoom, Mechanical.Space space) =>
-            _byPhase[phase.Id] = (room, fromRoom, toRoom, space);
         public Architecture.Room get_Room(Phase phase) => _byPhase.TryGetValue(phase.Id, out var rooms) ? rooms.Room : null;
         public Architecture.Room get_FromRoom(Phase phase) => _byPhase.TryGetValue(phase.Id, out var rooms) ? rooms.From : null;
         public Architecture.Room get_ToRoom(Phase phase) => _byPhase.TryGetValue(phase.Id, out var rooms) ? rooms.To : null;
@@ -142,9 +138,6 @@ namespace Autodesk.Revit.DB
         public double Accuracy { get; set; } = 0.01;
         public ForgeTypeId SymbolTypeId { get; set; } = new ForgeTypeId();
         public ForgeTypeId GetUnitTypeId() => UnitTypeId;
-        public void SetUnitTypeId(ForgeTypeId unitTypeId) { UnitTypeId = unitTypeId; }
-        public ForgeTypeId GetSymbolTypeId() => SymbolTypeId;
-        public void SetSymbolTypeId(ForgeTypeId symbolTypeId) { SymbolTypeId = symbolTypeId; }
         private static ForgeTypeId UnitTypeId_General => DB.UnitTypeId.General;
     }
 
@@ -173,7 +166,6 @@ namespace Autodesk.Revit.DB
     {
         private Units _units;
         public Units GetUnits() => _units ?? (_units = new Units());
-        public void SetUnits(Units units) { RequireTransaction(); _units = units; }
     }
 
     public static partial class UnitFormatUtils
@@ -236,13 +228,7 @@ namespace Autodesk.Revit.DB.Structure
         public static AnalyticalToPhysicalAssociationManager GetAnalyticalToPhysicalAssociationManager(Document document) =>
             Managers.GetValue(document, _ => new AnalyticalToPhysicalAssociationManager());
 
-        public void AddAssociation(ElementId analyticalElementId, ElementId physicalElementId)
-        {
-            _pairs[analyticalElementId] = physicalElementId;
-            _pairs[physicalElementId] = analyticalElementId;
-        }
 
         public ElementId GetAssociatedElementId(ElementId elementId) => _pairs.TryGetValue(elementId, out var other) ? other : ElementId.InvalidElementId;
-        public bool HasAssociation(ElementId elementId) => _pairs.ContainsKey(elementId);
     }
 }

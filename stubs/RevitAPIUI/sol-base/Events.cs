@@ -1,5 +1,5 @@
 // Stand-in for Autodesk RevitAPIUI (host program, not served by any registry): the dockable-pane
-// visibility and theme events of the UI application, raised by a caller.
+// visibility and theme events of the UI application.
 using System;
 
 namespace Autodesk.Revit.UI
@@ -11,8 +11,6 @@ namespace Autodesk.Revit.UI
         public event EventHandler<Events.DockableFrameVisibilityChangedEventArgs> DockableFrameVisibilityChanged;
         public event EventHandler<Events.ThemeChangedEventArgs> ThemeChanged;
 
-        public void RaiseDockableFrameVisibilityChanged(UIApplication sender, Events.DockableFrameVisibilityChangedEventArgs args) => DockableFrameVisibilityChanged?.Invoke(sender, args);
-        public void RaiseThemeChanged(UIApplication sender, Events.ThemeChangedEventArgs args) => ThemeChanged?.Invoke(sender, args);
     }
 }
 
