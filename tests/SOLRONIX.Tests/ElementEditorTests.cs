@@ -131,5 +131,19 @@ namespace SOLRONIX.Tests
             EndConnectionSlotService.EnsureFlangedEnd("FLANGE", slots, 0);
             Assert.Equal(new[] { "SW", "FL" }, slots.Select(s => s.Profile.EndType));
         }
+
+        [Fact]
+        public void EquipmentDescriptionRowEditsTheConnectionReference()
+        {
+            TestData.Ensure();
+            var model = new ElementEditorViewModel(2, new StandInModel().Flange1, new EditorHost());
+            model.ComponentType = ComponentCatalog.ComponentTypes.Single(t => t.Name == "EQUIPMENT");
+
+            // The pane's value cell picks its text box by this name and binds the row's property.
+            var row = model.RequiredParameters.Last();
+            Assert.Equal("ConnectionReference", row.DataGridCellTypeResolved);
+            row.ConnectionReference = "P-101";
+            Assert.Equal("P-101", ElementMappingMapper.Write(model)["CONNECTION-REFERENCE"]);
+        }
     }
 }
