@@ -1,5 +1,5 @@
-// Stand-in for Autodesk RevitAPI (host program, not served by any registry): worksets and the
-// worksharing tooltip of elements, kept in memory by the document.
+// Stand-in for Autodesk RevitAPI (host program, not served by any registry): worksets, kept in memory
+// by the document, and the worksharing tooltip of elements (empty: no creators or editors are recorded).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -19,7 +19,6 @@ namespace Autodesk.Revit.DB
     public partial class Document
     {
         internal List<Workset> Worksets { get; } = new List<Workset>();
-        internal Dictionary<long, (string Creator, string LastChangedBy, string Owner)> WorksharingInfo { get; } = new Dictionary<long, (string, string, string)>();
 
         /// <summary>Stand-in only: adds a user workset (what Worksharing creation does in Revit).</summary>
         public Workset AddWorkset(string name)
@@ -56,9 +55,8 @@ namespace Autodesk.Revit.DB
         public static WorksharingTooltipInfo GetWorksharingTooltipInfo(Document document, ElementId elementId)
         {
             if (!document.IsWorkshared) throw new Exceptions.ArgumentException("The document is not workshared.");
-            return document.WorksharingInfo.TryGetValue(elementId.Value, out var info)
-                ? new WorksharingTooltipInfo(info.Creator, info.LastChangedBy, info.Owner)
-                : new WorksharingTooltipInfo(string.Empty, string.Empty, string.Empty);
+            // The stand-in records no creators or editors.
+            return new WorksharingTooltipInfo(string.Empty, string.Empty, string.Empty);
         }
     }
 }

@@ -78,17 +78,16 @@ namespace Autodesk.Revit.DB
 
     public partial class FamilyInstance
     {
-        private readonly Dictionary<ElementId, (Architecture.Room Room, Architecture.Room From, Architecture.Room To, Mechanical.Space Space)> _byPhase =
-            new Dictionary<ElementId, (Architecture.Room, Architecture.Room, Architecture.Room, Mechanical.Space)>();
         public ElementId StructuralMaterialId { get; set; } = ElementId.InvalidElementId;
         public Architecture.Room Room { get; set; }
         public Architecture.Room FromRoom { get; set; }
         public Architecture.Room ToRoom { get; set; }
         public Mechanical.Space Space { get; set; }
-        public Architecture.Room get_Room(Phase phase) => _byPhase.TryGetValue(phase.Id, out var rooms) ? rooms.Room : null;
-        public Architecture.Room get_FromRoom(Phase phase) => _byPhase.TryGetValue(phase.Id, out var rooms) ? rooms.From : null;
-        public Architecture.Room get_ToRoom(Phase phase) => _byPhase.TryGetValue(phase.Id, out var rooms) ? rooms.To : null;
-        public Mechanical.Space get_Space(Phase phase) => _byPhase.TryGetValue(phase.Id, out var rooms) ? rooms.Space : null;
+        // The stand-in keeps no rooms per phase: each phase answers the element's rooms.
+        public Architecture.Room get_Room(Phase phase) => Room;
+        public Architecture.Room get_FromRoom(Phase phase) => FromRoom;
+        public Architecture.Room get_ToRoom(Phase phase) => ToRoom;
+        public Mechanical.Space get_Space(Phase phase) => Space;
     }
 
     public partial class Element
@@ -223,12 +222,12 @@ namespace Autodesk.Revit.DB.Structure
     {
         private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<Document, AnalyticalToPhysicalAssociationManager> Managers =
             new System.Runtime.CompilerServices.ConditionalWeakTable<Document, AnalyticalToPhysicalAssociationManager>();
-        private readonly Dictionary<ElementId, ElementId> _pairs = new Dictionary<ElementId, ElementId>();
 
         public static AnalyticalToPhysicalAssociationManager GetAnalyticalToPhysicalAssociationManager(Document document) =>
             Managers.GetValue(document, _ => new AnalyticalToPhysicalAssociationManager());
 
 
-        public ElementId GetAssociatedElementId(ElementId elementId) => _pairs.TryGetValue(elementId, out var other) ? other : ElementId.InvalidElementId;
+        // Nothing in the stand-in creates analytical associations.
+        public ElementId GetAssociatedElementId(ElementId elementId) => ElementId.InvalidElementId;
     }
 }
