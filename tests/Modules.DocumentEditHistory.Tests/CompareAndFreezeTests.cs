@@ -19,6 +19,7 @@ namespace Modules.DocumentEditHistory.Tests
     {
         private static readonly MethodInfo CaptureElement = typeof(DocumentEditHistoryService).GetMethod("CaptureElement", BindingFlags.NonPublic | BindingFlags.Static);
         private static readonly MethodInfo ApplyOverrides = typeof(DocumentEditHistoryCompareService).GetMethod("ApplyOverrides", BindingFlags.NonPublic | BindingFlags.Static);
+        private static readonly MethodInfo HasRecordedUser = typeof(DocumentEditHistoryCompareService).GetMethod("HasRecordedUser", BindingFlags.NonPublic | BindingFlags.Static);
 
         private static Document CloudDocument()
         {
@@ -74,6 +75,46 @@ namespace Modules.DocumentEditHistory.Tests
             Assert.Equal(0, (int)arguments[11]);
             Assert.Equal(255, view.GetElementOverrides(edited.Id).SurfaceForegroundPatternColor.Red);
             Assert.Equal(255, view.GetElementOverrides(added.Id).SurfaceForegroundPatternColor.Green);
+            Assert.False(view.GetElementOverrides(kept.Id).SurfaceForegroundPatternColor.IsValid);
+        }
+
+        /// <summary>
+        /// The compare's user filter, as Compare applies it to a live model: anna draws two walls, ben moves one.
+        /// Filtering for ben keeps only the wall ben changed (its last editor as the model reports it), credits
+        /// the move to ben and colours that wall alone.
+        /// </summary>
+        [Fact]
+        public void TheUserFilterColoursOnlyWhatThatUserChanged()
+        {
+            Document document = CloudDocument();
+            document.Application = new Autodesk.Revit.ApplicationServices.Application { Username = "anna" };
+            Element kept = Wall(document, 0), moved = Wall(document, 10);
+            var old = new[] { kept, moved }.ToDictionary(e => e.Id.Value, e => Capture(document, e));
+            document.Application.Username = "ben";
+            using (var transaction = new Transaction(document, "move"))
+            {
+                transaction.Start();
+                moved.Location.Move(new XYZ(1, 0, 0));
+                transaction.Commit();
+            }
+            var current = new[] { kept, moved }.ToDictionary(e => e.Id.Value, e => Capture(document, e));
+            Assert.Equal(("anna", "ben"), (current[moved.Id.Value].CreatedBy, current[moved.Id.Value].LastChangedBy));
+
+            var users = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "ben" };
+            var changedBy = new Dictionary<long, HashSet<string>>();
+            foreach (long id in current.Keys)
+                DocumentEditHistoryCompareService.RecordUserChanges(changedBy, id, old[id], current[id], 1.0 / 304.8);
+            Assert.Equal(new[] { "ben" }, changedBy[moved.Id.Value]);
+            Assert.False(changedBy.ContainsKey(kept.Id.Value));
+            var changed = new HashSet<long>(current.Keys.Where(id => (bool)HasRecordedUser.Invoke(null, new object[] { old[id], users }) || (bool)HasRecordedUser.Invoke(null, new object[] { current[id], users })));
+            Assert.Equal(new[] { moved.Id.Value }, changed);
+
+            var view = document.AddElement(new View3D());
+            var red = new Color(255, 0, 0);
+            object[] arguments = { document, view, new List<ElementId> { kept.Id, moved.Id }, changed, new HashSet<long>(),
+                new HashSet<long> { kept.Id.Value }, red, red, null, new HashSet<long>(), red, 0 };
+            ApplyOverrides.Invoke(null, arguments);
+            Assert.Equal(255, view.GetElementOverrides(moved.Id).SurfaceForegroundPatternColor.Red);
             Assert.False(view.GetElementOverrides(kept.Id).SurfaceForegroundPatternColor.IsValid);
         }
 

@@ -1,8 +1,12 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Reflection.Emit;
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
+using telretia.Core;
 using telretia.Modules.ScheduleExcel;
 using Xunit;
 
@@ -50,9 +54,67 @@ namespace Modules.StartPageViews.Tests
             return model;
         }
 
-        // ScheduleExcelExport.CreateEditable and ScheduleExcelImport.Apply take the core's
-        // ProgressDialog, which cannot load under Mono (it holds a WPF window); the tests run the
-        // field and change logic those two are built on.
+        public ScheduleExcelTests()
+        {
+            AppDomain.CurrentDomain.AssemblyResolve -= ResolveWindowAssembly;
+            AppDomain.CurrentDomain.AssemblyResolve += ResolveWindowAssembly;
+        }
+
+        /// <summary>
+        /// The exports report to the core's ProgressDialog, whose window field names a WPF window. Mono has no
+        /// WPF, so when PresentationFramework can't be found this empty stand-in for the window's base class lets
+        /// the dialog's class load (it is asked for only then, so with WPF present it is never used).
+        /// </summary>
+        private static readonly Lazy<Assembly> WindowAssembly = new Lazy<Assembly>(() =>
+        {
+            var assembly = AppDomain.CurrentDomain.DefineDynamicAssembly(
+                new AssemblyName("PresentationFramework, Version=4.0.0.0, Culture=neutral, PublicKeyToken=31bf3856ad364e35"), AssemblyBuilderAccess.Run);
+            assembly.DefineDynamicModule("PresentationFramework").DefineType("System.Windows.Window", TypeAttributes.Public | TypeAttributes.Class).CreateType();
+            return assembly;
+        });
+
+        private static Assembly ResolveWindowAssembly(object sender, ResolveEventArgs e) =>
+            e.Name.StartsWith("PresentationFramework,", StringComparison.Ordinal) ? WindowAssembly.Value : null;
+
+        /// <summary>A progress dialog without its window, as when the window fails to start: reports only check for cancellation.</summary>
+        private static ProgressDialog Progress() => (ProgressDialog)Activator.CreateInstance(typeof(ProgressDialog), true);
+
+        /// <summary>
+        /// Export formatted of a door schedule: the title row, the heading row, then one row per door (the wall is
+        /// no door), each cell the door's value, or its type's, as the schedule shows it.
+        /// </summary>
+        [Fact]
+        public void FormattedExportWritesTitleHeadingsAndOneRowPerDoor()
+        {
+            var document = new Document(new Application(), "Doors");
+            var doors = new Category("Doors", BuiltInCategory.OST_Doors);
+            var type = document.AddElement(new ElementType { FamilyName = "Door", Name = "Single" });
+            type.AddParameter(BuiltInParameter.ALL_MODEL_TYPE_NAME, StorageType.String).Store("Single");
+            var schedule = document.AddElement(new ViewSchedule { Name = "Door Schedule" });
+            schedule.Definition.CategoryId = doors.Id;
+            schedule.Definition.AddField(ScheduleFieldType.Instance, new ElementId(BuiltInParameter.ALL_MODEL_MARK)).Name = "Mark";
+            var width = schedule.Definition.AddField(ScheduleFieldType.Instance, new ElementId(BuiltInParameter.RBS_PIPE_DIAMETER_PARAM));
+            width.Name = "Width";
+            width.SpecTypeId = SpecTypeId.Length;
+            width.SetFormatOptions(new FormatOptions(UnitTypeId.Millimeters) { Accuracy = 1 });
+            schedule.Definition.AddField(ScheduleFieldType.ElementType, new ElementId(BuiltInParameter.ALL_MODEL_TYPE_NAME)).ColumnHeading = "Door type";
+            foreach (var (mark, millimeters) in new[] { ("D1", 900.0), ("D2", 1000.0) })
+            {
+                var door = new Element(document) { Category = doors, TypeId = type.Id };
+                door.AddParameter(BuiltInParameter.ALL_MODEL_MARK, StorageType.String).Store(mark);
+                door.AddParameter(BuiltInParameter.RBS_PIPE_DIAMETER_PARAM, StorageType.Double).Store(millimeters * Millimeter);
+            }
+            new Element(document) { Category = new Category("Walls", BuiltInCategory.OST_Walls) };
+
+            XlsxSheet sheet = ScheduleExcelExport.CreateFormatted(schedule, Progress(), out int rows);
+
+            Assert.Equal(4, rows);
+            Assert.Equal(new[] { "Door Schedule", "Mark|Width|Door type", "D1|900 mm|Single", "D2|1000 mm|Single" },
+                sheet.Rows.Values.Select(row => string.Join("|", row.Cells.Values.Select(cell => cell.Value))));
+        }
+
+        // ScheduleExcelImport.Apply and ScheduleExcelExport.CreateEditable run in the command with the schedule's
+        // elements; the tests run the field and change logic those two are built on.
 
         [Fact]
         public void FieldsReadValuesWithUnitsNamesAndEditability()

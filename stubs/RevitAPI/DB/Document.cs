@@ -53,6 +53,7 @@ namespace Autodesk.Revit.DB
             if (element.Id == ElementId.InvalidElementId || _elements.ContainsKey(element.Id.Value)) element.Id = new ElementId(_nextId++);
             else _nextId = Math.Max(_nextId, element.Id.Value + 1);
             _elements[element.Id.Value] = element;
+            NoteEditor(element.Id, true);
             if (ActiveTransaction != null) Added.Add(element.Id);
             return element;
         }
@@ -103,7 +104,9 @@ namespace Autodesk.Revit.DB
 
         internal void NoteModified(ElementId id)
         {
-            if (id != null && !Added.Contains(id)) Modified.Add(id);
+            if (id == null) return;
+            NoteEditor(id, false);
+            if (!Added.Contains(id)) Modified.Add(id);
         }
 
         public virtual void Dispose() { }

@@ -22,7 +22,10 @@ namespace Autodesk.Revit.DB
         {
             _document = document;
             var view = document.GetElement(viewId) as View;
-            _source = document.AllElements.Where(e => !(e is View) && !(e is ElementType) && (e.OwnerViewId == ElementId.InvalidElementId || e.OwnerViewId == viewId) && (view == null || view.IsVisibleInView(e)));
+            // A schedule shows the elements of its definition's category (any category when it has none).
+            var categoryId = (view as ViewSchedule)?.Definition.CategoryId ?? ElementId.InvalidElementId;
+            _source = document.AllElements.Where(e => !(e is View) && !(e is ElementType) && (e.OwnerViewId == ElementId.InvalidElementId || e.OwnerViewId == viewId) && (view == null || view.IsVisibleInView(e))
+                && (categoryId == ElementId.InvalidElementId || e.Category?.Id == categoryId));
         }
 
         public FilteredElementCollector(Document document, ICollection<ElementId> elementIds)

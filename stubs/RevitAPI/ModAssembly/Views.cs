@@ -1,7 +1,8 @@
 // Stand-in for Autodesk RevitAPI (host program, not served by any registry): sheets, viewports,
-// schedules, tags and dimensions as the assembly drawing generator uses them. Everything is kept in
-// memory as set; a viewport's outline, a part list's cells, the boxes of tags and placed schedules and
-// a dimension's values are worked out from what the model holds.
+// schedules, tags and dimensions as the assembly drawing generator and the schedule export use them.
+// Everything is kept in memory as set; a viewport's outline, a schedule's rows and cells (a part
+// list's or a category schedule's), the boxes of tags and placed schedules and a dimension's values
+// are worked out from what the model holds.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -131,20 +132,52 @@ namespace Autodesk.Revit.DB
         public void RefreshData() { }
         public TableData GetTableData() => new TableData(this);
 
-        /// <summary>A body cell: the row's element's value of the column's visible field; other cells are empty.</summary>
         public string GetCellText(SectionType section, int row, int column)
         {
-            var rows = BodyRows(section);
+            var rows = SectionRows(section);
+            return row >= 0 && row < rows.Count && column >= 0 && column < rows[row].Length ? rows[row][column] : string.Empty;
+        }
+
+        /// <summary>The cell texts of a section. A part list has only body rows, one per member of its assembly. Another
+        /// schedule's header holds its title, and its body a heading row (each visible field's heading) before one row
+        /// per element it shows. A cell is the element's value of the column's visible field.</summary>
+        internal List<string[]> SectionRows(SectionType section)
+        {
             var fields = VisibleFields();
-            if (row < 0 || row >= rows.Count || column < 0 || column >= fields.Count) return string.Empty;
-            var parameter = rows[row].Parameters.Cast<Parameter>().FirstOrDefault(p => p.Id == fields[column].ParameterId);
+            var rows = new List<string[]>();
+            if (!(Document?.GetElement(AssociatedAssemblyInstanceId) is AssemblyInstance))
+            {
+                if (section == SectionType.Header) rows.Add(new[] { Name });
+                if (section == SectionType.Body) rows.Add(fields.Select(f => string.IsNullOrEmpty(f.ColumnHeading) ? f.GetName() : f.ColumnHeading).ToArray());
+            }
+            rows.AddRange(BodyRows(section).Select(element => fields.Select(field => CellText(element, field)).ToArray()));
+            return rows;
+        }
+
+        /// <summary>The element's value of the field (its own parameter, else its type's); a number of a field with a
+        /// spec is formatted with the field's format options.</summary>
+        private string CellText(Element element, ScheduleField field)
+        {
+            var definition = (Document.GetElement(field.ParameterId) as ParameterElement)?.GetDefinition();
+            Parameter Find(Element source) => source == null ? null : definition != null ? source.get_Parameter(definition)
+                : source.Parameters.Cast<Parameter>().FirstOrDefault(p => p.Id == field.ParameterId);
+            var parameter = Find(element) ?? Find(Document.GetElement(element.GetTypeId()));
+            if (parameter?.StorageType == StorageType.Double && parameter.HasValue && SpecUtils.IsSpec(field.GetSpecTypeId()))
+            {
+                var options = new FormatValueOptions();
+                options.SetFormatOptions(field.GetFormatOptions());
+                return UnitFormatUtils.Format(Document.GetUnits(), field.GetSpecTypeId(), parameter.AsDouble(), false, options);
+            }
             return parameter?.AsString() ?? parameter?.AsValueString() ?? string.Empty;
         }
 
-        /// <summary>A part list's body has one row per member of its assembly, in member order.</summary>
+        /// <summary>The elements of the body's rows: a part list's assembly members in member order, else the elements
+        /// the schedule shows.</summary>
         internal List<Element> BodyRows(SectionType section) =>
-            section == SectionType.Body && Document?.GetElement(AssociatedAssemblyInstanceId) is AssemblyInstance assembly
-                ? assembly.GetMemberIds().Select(Document.GetElement).Where(e => e != null).ToList() : new List<Element>();
+            section != SectionType.Body || Document == null ? new List<Element>()
+            : Document.GetElement(AssociatedAssemblyInstanceId) is AssemblyInstance assembly
+                ? assembly.GetMemberIds().Select(Document.GetElement).Where(e => e != null).ToList()
+                : new FilteredElementCollector(Document, Id).WhereElementIsNotElementType().ToList();
 
         internal List<ScheduleField> VisibleFields() => Definition.GetFieldOrder().Select(Definition.GetField).Where(f => !f.IsHidden).ToList();
     }
@@ -153,8 +186,11 @@ namespace Autodesk.Revit.DB
     {
         private readonly ViewSchedule _schedule;
         internal TableData(ViewSchedule schedule) { _schedule = schedule; }
-        public TableSectionData GetSectionData(SectionType section) =>
-            new TableSectionData { NumberOfRows = _schedule.BodyRows(section).Count, NumberOfColumns = section == SectionType.Body ? _schedule.VisibleFields().Count : 0 };
+        public TableSectionData GetSectionData(SectionType section)
+        {
+            var rows = _schedule.SectionRows(section);
+            return new TableSectionData { NumberOfRows = rows.Count, NumberOfColumns = section == SectionType.Body ? _schedule.VisibleFields().Count : rows.Count > 0 ? 1 : 0 };
+        }
         public void Dispose() { }
     }
 

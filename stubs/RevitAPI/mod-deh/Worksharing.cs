@@ -1,5 +1,6 @@
 // Stand-in for Autodesk RevitAPI (host program, not served by any registry): worksets, kept in memory
-// by the document, and the worksharing tooltip of elements (empty: no creators or editors are recorded).
+// by the document, and the worksharing tooltip of elements: the user (Application.Username) who added
+// each element and the one who last added or changed it, as the document records them.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -19,6 +20,17 @@ namespace Autodesk.Revit.DB
     public partial class Document
     {
         internal List<Workset> Worksets { get; } = new List<Workset>();
+        private readonly Dictionary<long, (string Creator, string LastChangedBy)> _editors = new Dictionary<long, (string, string)>();
+
+        /// <summary>Records the application's user as the element's last editor, and as its creator when it is added.</summary>
+        internal void NoteEditor(ElementId id, bool added)
+        {
+            var user = Application?.Username ?? string.Empty;
+            _editors[id.Value] = (added || !_editors.TryGetValue(id.Value, out var known) ? user : known.Creator, user);
+        }
+
+        internal (string Creator, string LastChangedBy) EditorsOf(ElementId elementId) =>
+            _editors.TryGetValue(elementId.Value, out var editors) ? editors : (string.Empty, string.Empty);
 
         /// <summary>Stand-in only: adds a user workset (what Worksharing creation does in Revit).</summary>
         public Workset AddWorkset(string name)
@@ -55,8 +67,8 @@ namespace Autodesk.Revit.DB
         public static WorksharingTooltipInfo GetWorksharingTooltipInfo(Document document, ElementId elementId)
         {
             if (!document.IsWorkshared) throw new Exceptions.ArgumentException("The document is not workshared.");
-            // The stand-in records no creators or editors.
-            return new WorksharingTooltipInfo(string.Empty, string.Empty, string.Empty);
+            var editors = document.EditorsOf(elementId);
+            return new WorksharingTooltipInfo(editors.Creator, editors.LastChangedBy, string.Empty);
         }
     }
 }
