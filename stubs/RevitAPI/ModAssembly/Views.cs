@@ -145,7 +145,7 @@ namespace Autodesk.Revit.DB
         {
             var fields = VisibleFields();
             var rows = new List<string[]>();
-            if (!(Document?.GetElement(AssociatedAssemblyInstanceId) is AssemblyInstance))
+            if (PartListAssembly == null)
             {
                 if (section == SectionType.Header) rows.Add(new[] { Name });
                 if (section == SectionType.Body) rows.Add(fields.Select(f => string.IsNullOrEmpty(f.ColumnHeading) ? f.GetName() : f.ColumnHeading).ToArray());
@@ -175,9 +175,11 @@ namespace Autodesk.Revit.DB
         /// the schedule shows.</summary>
         internal List<Element> BodyRows(SectionType section) =>
             section != SectionType.Body || Document == null ? new List<Element>()
-            : Document.GetElement(AssociatedAssemblyInstanceId) is AssemblyInstance assembly
+            : PartListAssembly is AssemblyInstance assembly
                 ? assembly.GetMemberIds().Select(Document.GetElement).Where(e => e != null).ToList()
                 : new FilteredElementCollector(Document, Id).WhereElementIsNotElementType().ToList();
+
+        private AssemblyInstance PartListAssembly => Document?.GetElement(AssociatedAssemblyInstanceId) as AssemblyInstance;
 
         internal List<ScheduleField> VisibleFields() => Definition.GetFieldOrder().Select(Definition.GetField).Where(f => !f.IsHidden).ToList();
     }
