@@ -244,14 +244,14 @@ namespace SOLRONIX.Application.Ribbon
                     {
                         var decoder = new IconBitmapDecoder(
                             s, BitmapCreateOptions.PreservePixelFormat,
-                            BitmapCacheOption.Default);
+                            BitmapCacheOption.OnLoad);
                         return decoder.Frames.Count > 0 ? decoder.Frames[0] : null;
                     }
                     else
                     {
                         var decoder = new PngBitmapDecoder(
                             s, BitmapCreateOptions.PreservePixelFormat,
-                            BitmapCacheOption.Default);
+                            BitmapCacheOption.OnLoad);
                         return decoder.Frames.Count > 0 ? decoder.Frames[0] : null;
                     }
                 }
