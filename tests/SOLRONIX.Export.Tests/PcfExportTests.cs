@@ -23,6 +23,12 @@ namespace SOLRONIX.Export.Tests
             }));
             SettingsManager.Iso.TitleBlockItems.Clear();
             SettingsManager.Iso.TitleBlockItems.Add(new TitleBlockItem { Tag = "ATTRIBUTE1", Key = "DRAWING-TITLE", Value = "Cooling water" });
+            using (var t = new Autodesk.Revit.DB.Transaction(run.Doc, "Mark"))
+            {
+                t.Start();
+                run.Pipe2.AddParameter(Autodesk.Revit.DB.BuiltInParameter.ALL_MODEL_MARK, Autodesk.Revit.DB.StorageType.String).Set("PL2");
+                t.Commit();
+            }
             var path = Path.Combine(TestEnvironment.NewFolder("pcf"), "L-101.pcf");
 
             var result = PcfBuilder.BuildPcfWithAccess(run.Elements, path, false, false, out var results);
@@ -41,6 +47,9 @@ namespace SOLRONIX.Export.Tests
             Assert.Contains(pcf, l => l.StartsWith("    END-POINT 457.2000 152.4000 0.0000 114.3000"));
             Assert.Contains(pcf, l => l.StartsWith("    END-POINT 457.2000 685.8000 0.0000 114.3000"));
             Assert.Equal(new[] { "PIPE", "ELBOW", "PIPE", "FLANGE" }, pcf.Where(l => l == "PIPE" || l == "ELBOW" || l == "FLANGE").ToArray());
+            // The second pipe's cut length stands in its own block, not in the elbow's before it.
+            var cutLength = pcf.IndexOf("    COMPONENT-ATTRIBUTE80   BOMCOLUMN_CutLength_PL2");
+            Assert.InRange(cutLength, pcf.LastIndexOf("PIPE"), pcf.IndexOf("FLANGE"));
             Assert.Contains("    SKEY ELBW", pcf);
             Assert.Contains("    SKEY FLWN", pcf);
             // Connections: both open ends of the run, and a weld at each pipe end joined to a fitting.

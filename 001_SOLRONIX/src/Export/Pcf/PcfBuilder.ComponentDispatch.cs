@@ -138,7 +138,7 @@ namespace SOLRONIX.Export.Pcf
         /// builder, SKEY, supplementary attributes, insulation, material, model identity and weld
         /// blocks. It then decides whether to keep the block. Early returns for an unknown type or
         /// a missing SKEY drop the local buffer, so nothing of that element reaches the output. An
-        /// exception is logged and the results gathered so far are returned.
+        /// exception is logged and the results gathered so far are returned with an added error.
         /// </summary>
         private static List<ParsingResult> ComponentTypeSwitch(Element element)
         {
@@ -329,9 +329,8 @@ namespace SOLRONIX.Export.Pcf
                 else
                 {
                     // Pipes and equipment write no SKEY line. They get the cut-length attribute
-                    // instead, written directly to the shared components buffer rather than the
-                    // local one.
-                    BuildCutLength(_context.ComponentsBuilder, element);
+                    // instead, written to the element's own block.
+                    BuildCutLength(stringBuilder, element);
                 }
 
                 // Supplementary Attributes
@@ -387,6 +386,7 @@ namespace SOLRONIX.Export.Pcf
             catch (Exception ex)
             {
                 Logger.Write(ex, LogLevel.Info);
+                parsingResults.Add(new ParsingResult(ParsingErrorType.Error, element, ex.Message));
             }
 
             return parsingResults;
