@@ -43,7 +43,7 @@ namespace SOLRONIX.Export.Pcf
                     .Where(conn => conn.ConnectorType == ConnectorType.End)
                     .ToList();
 
-                foreach (Connector pipeEnd in endConnectors)
+                foreach (Connector pipeEnd in endConnectors ?? Enumerable.Empty<Connector>())
                 {
                     try
                     {
