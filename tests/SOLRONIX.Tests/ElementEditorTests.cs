@@ -145,5 +145,18 @@ namespace SOLRONIX.Tests
             row.ConnectionReference = "P-101";
             Assert.Equal("P-101", ElementMappingMapper.Write(model)["CONNECTION-REFERENCE"]);
         }
+
+        [Fact]
+        public void FlangeBoltValueWithACaretIsKeptWhenWrittenAndRead()
+        {
+            TestData.Ensure();
+            var flange = ComponentCatalog.ComponentTypes.Single(t => t.Name == "FLANGE");
+            var model = new ElementEditorViewModel(null, new StandInModel().Flange1, new EditorHost()) { ComponentType = flange };
+            model.SKey = SKeyCatalog.GetSKeys(flange).Single(k => k.Key == "FLWN");
+            model.Connection.SupplementaryAttributes.First().Validator.Input = "Bolt M16^2";
+
+            var read = ConnectionComponentSerializer.Deserialize(ElementMappingMapper.Write(model)["VERBINDUNGSELEMENT"]);
+            Assert.Equal("Bolt M162", read.SupplementaryAttributes.First().Validator.Input);
+        }
     }
 }

@@ -22,17 +22,17 @@ namespace SOLRONIX.Features.ElementEditor.Models.Connections
         {
             var sb = new StringBuilder(component.PersistedTypeId + "^");
 
-            // Attributes with a null or empty value are left out, and ° is removed from names and
-            // values so it only ever acts as a separator. Example: a flanged joint with only
+            // Attributes with a null or empty value are left out, and ° and ^ are removed from
+            // names and values so they only ever act as separators. Example: a flanged joint with only
             // BOLT-QUANTITY set to 8 gives Flanged^BOLT|BOLT-QUANTITY°8°, and one with nothing set
             // gives Flanged^.
             foreach (var attribute in component.SupplementaryAttributes.Where(a => !string.IsNullOrEmpty(a?.Validator?.Input)))
             {
                 sb.Append(
                     attribute.ComponentType + "|" +
-                    attribute.Name.Replace("°", "") +
+                    attribute.Name.Replace("°", "").Replace("^", "") +
                     "°" +
-                    attribute.Validator.Input.Replace("°", "") +
+                    attribute.Validator.Input.Replace("°", "").Replace("^", "") +
                     "°");
             }
             return sb.ToString();
