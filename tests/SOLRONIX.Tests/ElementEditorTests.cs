@@ -122,6 +122,14 @@ namespace SOLRONIX.Tests
             Assert.Equal("FL", endType.Key);
             Assert.Null(SKeyCatalog.Resolve(bend, "BEXX", out _));
 
+            // The editor applies a placeholder key only once its end type is chosen.
+            var model = new ElementEditorViewModel(null, new StandInModel().Flange1, new EditorHost()) { ComponentType = bend };
+            model.SKey = SKeyCatalog.GetSKeys(bend).Single(k => k.Key == "BE**");
+            Assert.False(model.CanExecute);
+            model.PlaceholderEndType = endType;
+            Assert.Equal("BEFL", model.SKeyString);
+            Assert.True(model.CanExecute);
+
             var slots = new List<EndConnectionSlot>();
             string pbbwEnd = SKeyCatalog.GetSKeys(bend).Single(k => k.Key == "PBBW").DefaultEndType;
             EndConnectionSlotService.Initialize(slots, 2, new List<EndConnectionProfile>(), new EndConnectionProfile(pbbwEnd), false);

@@ -514,7 +514,8 @@ public class ElementEditorViewModel : INotifyPropertyChanged
     }
 
     /// <summary>
-    /// Starts from true and only ever clears it: any attribute error or a missing type blocks.
+    /// Starts from true and only ever clears it: any attribute error, a missing type or a missing
+    /// required end type blocks.
     /// Except for PIPE, an element with connectors needs exactly one end connection per connector;
     /// e.g. 2 connectors and 1 profile give false, while a null or zero count skips the check.
     /// </summary>
@@ -529,6 +530,9 @@ public class ElementEditorViewModel : INotifyPropertyChanged
         }
 
         if (ComponentType == null)
+            CanExecute = false;
+
+        if (NeedsEndType && PlaceholderEndType == null)
             CanExecute = false;
 
         if (ComponentType?.Name != "PIPE")
