@@ -117,7 +117,15 @@ namespace SOLRONIX.Features.Isometrics.Services
                         // Only a served GET returns true and ends the bridge; refused requests and
                         // preflights return false so the next connection is accepted, e.g. an
                         // OPTIONS preflight followed by the real GET.
-                        if (await RespondAsync(client, token, content).ConfigureAwait(false))
+                        // Async reads ignore ReceiveTimeout, so a client that sends nothing is
+                        // dropped after the same 5 seconds and the loop goes back to polling.
+                        var respond = RespondAsync(client, token, content);
+                        if (await Task.WhenAny(respond, Task.Delay(5000)).ConfigureAwait(false) != respond)
+                        {
+                            _ = respond.ContinueWith(t => t.Exception, TaskContinuationOptions.OnlyOnFaulted);
+                            continue;
+                        }
+                        if (await respond.ConfigureAwait(false))
                             return;
                     }
                 }
