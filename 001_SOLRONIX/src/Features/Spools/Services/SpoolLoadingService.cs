@@ -43,9 +43,9 @@ namespace SOLRONIX.Features.Spools.Services
         internal static List<SpoolElement> LoadVisibleSpools(UIApplication uiapp, PerformanceLog timing)
         {
             var stopwatch = Stopwatch.StartNew();
-            var doc = uiapp.ActiveUIDocument.Document;
-            var viewId = uiapp.ActiveUIDocument.ActiveGraphicalView.Id;
-            if (doc == null || viewId == ElementId.InvalidElementId)
+            var doc = uiapp.ActiveUIDocument?.Document;
+            var viewId = uiapp.ActiveUIDocument?.ActiveGraphicalView?.Id;
+            if (doc == null || viewId is null || viewId == ElementId.InvalidElementId)
                 return null;
 
             var list = new List<SpoolElement>();
