@@ -82,9 +82,12 @@ namespace SOLRONIX.Revit.Elements
                 if (boundingBox == null)
                     return 0;
 
-                // Projects the box diagonal onto the connector axis: a connector along the family
+                // Measures the box's extent along the connector axis: a connector along the family
                 // Z axis and a box from z 0 to z 2 give a height of 2 in internal units.
-                double height = Math.Abs((boundingBox.Max - boundingBox.Min).DotProduct(directionInFamilyCoords));
+                XYZ size = boundingBox.Max - boundingBox.Min;
+                double height = Math.Abs(size.X * directionInFamilyCoords.X)
+                    + Math.Abs(size.Y * directionInFamilyCoords.Y)
+                    + Math.Abs(size.Z * directionInFamilyCoords.Z);
 
                 return height;
             }
