@@ -15,6 +15,8 @@ namespace SOLRONIX.UI.UserControls
 {
     public partial class TitleBar
     {
+        private bool _restoredByPress;
+
         /// <summary>
         /// Both flags default to true. When ShowMaximizeButton is false, the maximize click, the
         /// double-click and the drag of a maximized window do nothing; when ShowMinimizeButton is
@@ -111,12 +113,14 @@ namespace SOLRONIX.UI.UserControls
             {
                 if (e.ClickCount == 2)
                 {
-                    if (ShowMaximizeButton)
+                    if (ShowMaximizeButton && !_restoredByPress)
                     {
                         MaximizeTopButton_Click(sender, e);
                     }
+                    _restoredByPress = false;
                     return;
                 }
+                _restoredByPress = false;
 
                 var parentWindow = Window.GetWindow(this);
                 if (parentWindow == null) return;
@@ -141,6 +145,11 @@ namespace SOLRONIX.UI.UserControls
 
                     var relativeMousePos = e.GetPosition(this);
                     var globalMousePos = this.PointToScreen(relativeMousePos);
+                    var presentationSource = PresentationSource.FromVisual(this);
+                    if (presentationSource?.CompositionTarget != null)
+                    {
+                        globalMousePos = presentationSource.CompositionTarget.TransformFromDevice.Transform(globalMousePos);
+                    }
                     // Gives the fraction of the width at which the pointer sits; NaN or infinity
                     // from a zero width falls back to the middle. A pointer at 300 on a 1200-wide
                     // window gives 0.25, and with a restored width of 800, the left edge is placed
@@ -152,6 +161,7 @@ namespace SOLRONIX.UI.UserControls
                     }
 
                     parentWindow.WindowState = WindowState.Normal;
+                    _restoredByPress = true;
 
                     var restoredWidth = parentWindow.RestoreBounds.Width;
                     var targetX = globalMousePos.X - (restoredWidth * relativeX);
