@@ -152,9 +152,9 @@ namespace telretia.Modules.AssemblyDrawingGenerator.Windows
             sheetOptions.AddRange(sheets.Select(sheet => new AssemblyDrawingOption(sheet.UniqueId, sheet.SheetNumber + " - " + sheet.Name)));
             TwoDSheetComboBox.ItemsSource = sheetOptions;
             ThreeDSheetComboBox.ItemsSource = sheetOptions;
-            // Offers every element type that has the built-in model type-name parameter, sorted by
-            // name.
-            ViewportTypeComboBox.ItemsSource = new FilteredElementCollector(document).WhereElementIsElementType().Cast<ElementType>().Where(type => type.get_Parameter(BuiltInParameter.ALL_MODEL_TYPE_NAME) != null)
+            // Offers the viewport element types that have the built-in model type-name parameter,
+            // sorted by name.
+            ViewportTypeComboBox.ItemsSource = new FilteredElementCollector(document).OfCategory(BuiltInCategory.OST_Viewports).WhereElementIsElementType().Cast<ElementType>().Where(type => type.get_Parameter(BuiltInParameter.ALL_MODEL_TYPE_NAME) != null)
                 .OrderBy(type => type.Name, StringComparer.CurrentCultureIgnoreCase).Select(type => new AssemblyDrawingOption(type.UniqueId, type.Name)).ToList();
             // Entries read as sequence number and description, behind a null-key entry for no
             // revision.
