@@ -30,46 +30,46 @@ namespace telretia.Modules.DocumentEditHistory
     {
         /// <summary>
         /// Entry points are loaded only from the System32 copy of winsqlite3.dll, and all of them
-        /// use the C calling convention.
+        /// use its standard calling convention.
         /// </summary>
         private static class Native
         {
             private const string Library = "winsqlite3.dll";
-            [DllImport(Library, CallingConvention = CallingConvention.Cdecl), DefaultDllImportSearchPaths(DllImportSearchPath.System32)]
+            [DllImport(Library, CallingConvention = CallingConvention.StdCall), DefaultDllImportSearchPaths(DllImportSearchPath.System32)]
             internal static extern int sqlite3_open_v2(byte[] path, out IntPtr database, int flags, IntPtr vfs);
-            [DllImport(Library, CallingConvention = CallingConvention.Cdecl), DefaultDllImportSearchPaths(DllImportSearchPath.System32)]
+            [DllImport(Library, CallingConvention = CallingConvention.StdCall), DefaultDllImportSearchPaths(DllImportSearchPath.System32)]
             internal static extern int sqlite3_close_v2(IntPtr database);
-            [DllImport(Library, CallingConvention = CallingConvention.Cdecl), DefaultDllImportSearchPaths(DllImportSearchPath.System32)]
+            [DllImport(Library, CallingConvention = CallingConvention.StdCall), DefaultDllImportSearchPaths(DllImportSearchPath.System32)]
             internal static extern int sqlite3_busy_timeout(IntPtr database, int milliseconds);
-            [DllImport(Library, CallingConvention = CallingConvention.Cdecl), DefaultDllImportSearchPaths(DllImportSearchPath.System32)]
+            [DllImport(Library, CallingConvention = CallingConvention.StdCall), DefaultDllImportSearchPaths(DllImportSearchPath.System32)]
             internal static extern IntPtr sqlite3_errmsg16(IntPtr database);
-            [DllImport(Library, CallingConvention = CallingConvention.Cdecl), DefaultDllImportSearchPaths(DllImportSearchPath.System32)]
+            [DllImport(Library, CallingConvention = CallingConvention.StdCall), DefaultDllImportSearchPaths(DllImportSearchPath.System32)]
             internal static extern int sqlite3_prepare_v2(IntPtr database, byte[] sql, int length, out IntPtr statement, IntPtr tail);
-            [DllImport(Library, CallingConvention = CallingConvention.Cdecl), DefaultDllImportSearchPaths(DllImportSearchPath.System32)]
+            [DllImport(Library, CallingConvention = CallingConvention.StdCall), DefaultDllImportSearchPaths(DllImportSearchPath.System32)]
             internal static extern int sqlite3_step(IntPtr statement);
-            [DllImport(Library, CallingConvention = CallingConvention.Cdecl), DefaultDllImportSearchPaths(DllImportSearchPath.System32)]
+            [DllImport(Library, CallingConvention = CallingConvention.StdCall), DefaultDllImportSearchPaths(DllImportSearchPath.System32)]
             internal static extern int sqlite3_finalize(IntPtr statement);
-            [DllImport(Library, CallingConvention = CallingConvention.Cdecl), DefaultDllImportSearchPaths(DllImportSearchPath.System32)]
+            [DllImport(Library, CallingConvention = CallingConvention.StdCall), DefaultDllImportSearchPaths(DllImportSearchPath.System32)]
             internal static extern int sqlite3_reset(IntPtr statement);
-            [DllImport(Library, CallingConvention = CallingConvention.Cdecl), DefaultDllImportSearchPaths(DllImportSearchPath.System32)]
+            [DllImport(Library, CallingConvention = CallingConvention.StdCall), DefaultDllImportSearchPaths(DllImportSearchPath.System32)]
             internal static extern int sqlite3_clear_bindings(IntPtr statement);
-            [DllImport(Library, CallingConvention = CallingConvention.Cdecl), DefaultDllImportSearchPaths(DllImportSearchPath.System32)]
+            [DllImport(Library, CallingConvention = CallingConvention.StdCall), DefaultDllImportSearchPaths(DllImportSearchPath.System32)]
             internal static extern int sqlite3_bind_null(IntPtr statement, int index);
-            [DllImport(Library, CallingConvention = CallingConvention.Cdecl), DefaultDllImportSearchPaths(DllImportSearchPath.System32)]
+            [DllImport(Library, CallingConvention = CallingConvention.StdCall), DefaultDllImportSearchPaths(DllImportSearchPath.System32)]
             internal static extern int sqlite3_bind_int64(IntPtr statement, int index, long value);
-            [DllImport(Library, CallingConvention = CallingConvention.Cdecl), DefaultDllImportSearchPaths(DllImportSearchPath.System32)]
+            [DllImport(Library, CallingConvention = CallingConvention.StdCall), DefaultDllImportSearchPaths(DllImportSearchPath.System32)]
             internal static extern int sqlite3_bind_double(IntPtr statement, int index, double value);
-            [DllImport(Library, CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode), DefaultDllImportSearchPaths(DllImportSearchPath.System32)]
+            [DllImport(Library, CallingConvention = CallingConvention.StdCall, CharSet = CharSet.Unicode), DefaultDllImportSearchPaths(DllImportSearchPath.System32)]
             internal static extern int sqlite3_bind_text16(IntPtr statement, int index, string value, int length, IntPtr destructor);
-            [DllImport(Library, CallingConvention = CallingConvention.Cdecl), DefaultDllImportSearchPaths(DllImportSearchPath.System32)]
+            [DllImport(Library, CallingConvention = CallingConvention.StdCall), DefaultDllImportSearchPaths(DllImportSearchPath.System32)]
             internal static extern int sqlite3_bind_blob(IntPtr statement, int index, byte[] value, int length, IntPtr destructor);
-            [DllImport(Library, CallingConvention = CallingConvention.Cdecl), DefaultDllImportSearchPaths(DllImportSearchPath.System32)]
+            [DllImport(Library, CallingConvention = CallingConvention.StdCall), DefaultDllImportSearchPaths(DllImportSearchPath.System32)]
             internal static extern IntPtr sqlite3_column_text16(IntPtr statement, int column);
-            [DllImport(Library, CallingConvention = CallingConvention.Cdecl), DefaultDllImportSearchPaths(DllImportSearchPath.System32)]
+            [DllImport(Library, CallingConvention = CallingConvention.StdCall), DefaultDllImportSearchPaths(DllImportSearchPath.System32)]
             internal static extern long sqlite3_column_int64(IntPtr statement, int column);
-            [DllImport(Library, CallingConvention = CallingConvention.Cdecl), DefaultDllImportSearchPaths(DllImportSearchPath.System32)]
+            [DllImport(Library, CallingConvention = CallingConvention.StdCall), DefaultDllImportSearchPaths(DllImportSearchPath.System32)]
             internal static extern int sqlite3_column_bytes(IntPtr statement, int column);
-            [DllImport(Library, CallingConvention = CallingConvention.Cdecl), DefaultDllImportSearchPaths(DllImportSearchPath.System32)]
+            [DllImport(Library, CallingConvention = CallingConvention.StdCall), DefaultDllImportSearchPaths(DllImportSearchPath.System32)]
             internal static extern IntPtr sqlite3_column_blob(IntPtr statement, int column);
         }
 
