@@ -368,7 +368,13 @@ internal sealed class PersonalToolInputEditor
                     button.Content = SelectionLabel(input);
                     break;
                 case ComboBox combo:
-                    combo.SelectedItem = (combo.ItemsSource as IEnumerable<DynamoInputChoice>)?.FirstOrDefault(choice => choice.Id == input.SelectionId && choice.DocumentKey == input.DocumentKey);
+                    var match = (combo.ItemsSource as IEnumerable<DynamoInputChoice>)?.FirstOrDefault(choice => choice.Id == input.SelectionId && choice.DocumentKey == input.DocumentKey);
+                    if (match == null && input.Kind != DynamoInputKind.CustomSelection && !string.IsNullOrEmpty(input.SelectionId))
+                    {
+                        match = new() { Id = input.SelectionId, Name = input.Value, Value = input.Value, DocumentKey = input.DocumentKey, Index = input.SelectedIndex };
+                        combo.ItemsSource = new List<DynamoInputChoice> { match };
+                    }
+                    combo.SelectedItem = match;
                     break;
             }
         }

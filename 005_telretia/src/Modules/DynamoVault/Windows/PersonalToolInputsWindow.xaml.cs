@@ -441,8 +441,22 @@ namespace telretia.Modules.DynamoVault.Windows
                 else if (_editors[input.NodeId] is Button select)
                     select.Content = SelectionLabel(input);
                 else if (_editors[input.NodeId] is ComboBox combo)
-                    combo.SelectedItem = (combo.ItemsSource as IEnumerable<DynamoInputChoice>)?
+                {
+                    var match = (combo.ItemsSource as IEnumerable<DynamoInputChoice>)?
                         .FirstOrDefault(choice => choice.Id == input.SelectionId && choice.DocumentKey == input.DocumentKey);
+                    // A default missing from the loaded list is shown as a one-item list, as when
+                    // the editor is built, so the selection change keeps it instead of clearing it.
+                    if (match == null && input.Kind != DynamoInputKind.CustomSelection && !string.IsNullOrEmpty(input.SelectionId))
+                    {
+                        match = new DynamoInputChoice
+                        {
+                            Id = input.SelectionId, Name = input.Value, Value = input.Value,
+                            DocumentKey = input.DocumentKey, Index = input.SelectedIndex
+                        };
+                        combo.ItemsSource = new List<DynamoInputChoice> { match };
+                    }
+                    combo.SelectedItem = match;
+                }
             }
         }
     }
