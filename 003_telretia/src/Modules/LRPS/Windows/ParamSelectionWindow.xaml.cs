@@ -119,7 +119,7 @@ namespace telretia.Modules.LRPS.Windows
     {
       // Refreshing reruns the filter, and the first remaining match is then selected.
       parameterView?.Refresh();
-      SelectFirstVisibleItem(ParameterListBox, focusListBox: true);
+      SelectFirstVisibleItem(ParameterListBox, focusListBox: false);
       Logger.Write($"Parameter list filtered by search text: {SearchTextBox.Text}", LogLevel.Debug);
     }
 
@@ -327,8 +327,12 @@ namespace telretia.Modules.LRPS.Windows
 
         Loaded += (s, e) =>
         {
-          Left = revitCenterX - (Width / 2);
-          Top = revitCenterY - (Height / 2);
+          Point center = new Point(revitCenterX, revitCenterY);
+          PresentationSource? source = PresentationSource.FromVisual(this);
+          if (source?.CompositionTarget != null)
+            center = source.CompositionTarget.TransformFromDevice.Transform(center);
+          Left = center.X - (Width / 2);
+          Top = center.Y - (Height / 2);
         };
       }
     }
