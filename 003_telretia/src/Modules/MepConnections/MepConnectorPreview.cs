@@ -71,7 +71,7 @@ internal sealed class MepConnectorPreview : Form
         DoubleBuffered = true;
         Text = "MepConnections_Connect".Translate();
         // Match the task/pick line-weight theme without scanning window pixels per frame.
-        _pen.Color = UIThemeManager.CurrentCanvasTheme == UITheme.Light ? Color.White : Color.Black;
+        _pen.Color = UIThemeManager.CurrentCanvasTheme == UITheme.Light ? Color.Black : Color.White;
         _timer.Tick += UpdatePreview;
         // The first update runs at once; if starting fails, the timer and pen are released before
         // rethrowing.
