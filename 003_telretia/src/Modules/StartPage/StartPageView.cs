@@ -89,7 +89,7 @@ internal sealed class StartPageView : UserControl
             var item = FindItem(e.OriginalSource as DependencyObject);
             if (item != null)
             {
-                ShowMenu((FrameworkElement)e.OriginalSource, item);
+                ShowMenu(e.OriginalSource as FrameworkElement ?? this, item);
                 e.Handled = true;
             }
         }));

@@ -730,8 +730,9 @@ namespace telretia.Modules.StartPage
                 if (FindItem(e.OriginalSource as DependencyObject) is StartPageItem item)
                 {
                     // The element the pointer hit becomes the menu's PlacementTarget, so the menu
-                    // opens next to it.
-                    ShowMenu((FrameworkElement)e.OriginalSource, item);
+                    // opens next to it; a text run hit in a row's name is no element, so the view
+                    // takes its place.
+                    ShowMenu(e.OriginalSource as FrameworkElement ?? this, item);
                     e.Handled = true;
                 }
             }));
