@@ -73,7 +73,7 @@ namespace SOLRONIX.UI.Dialogs {
         }
 
         /// <summary>
-        /// ShowDialog uses SetFolder, SetOptions, SetTitle, SetOkButtonLabel, SetFileName, Show and
+        /// ShowDialog uses SetFolder, SetOptions, SetTitle, SetOkButtonLabel, SetFileNameLabel, Show and
         /// GetResults, and each of them depends on every earlier slot being declared, including
         /// slots it never calls.
         /// </summary>
@@ -334,7 +334,7 @@ namespace SOLRONIX.UI.Dialogs {
             }
 
             if (FileNameLabel != null) {
-                FileDialogHelper.EnsureSuccess(dialog.SetFileName(FileNameLabel), "Setting the folder dialog file name");
+                FileDialogHelper.EnsureSuccess(dialog.SetFileNameLabel(FileNameLabel), "Setting the folder dialog file name label");
             }
 
             // Owner fallback chain: the process's main window first, then the desktop window, so
