@@ -41,9 +41,13 @@ namespace telretia.Core.Tests
                 Assert.True(S.HasSaveConflict);
                 Assert.Contains("ProjectCode=OTHER", File.ReadAllText(S.IniFilePath));
 
-                // Reset writes every default, the other writer's value included.
+                // Reset writes every default, the other writer's value included, and deletes a
+                // last-used path the other writer added since the load.
                 S.Reload();
+                File.AppendAllText(S.IniFilePath, "\n[LastUsedPaths]\nExport=/out\n");
                 S.ResetAll();
+                Assert.False(S.HasSaveConflict);
+                Assert.DoesNotContain("Export=", File.ReadAllText(S.IniFilePath));
                 Assert.Equal("DefaultProject", S.ProjectCode.Value);
                 Assert.Contains("ProjectCode=DefaultProject", File.ReadAllText(S.IniFilePath));
                 Assert.Contains("RetryCount=3", File.ReadAllText(S.IniFilePath));

@@ -466,8 +466,10 @@ namespace telretia.Core.Settings
                                 // Same three-way rule as for values, with null for "missing". If
                                 // another instance removed a key this instance changed,
                                 // currentDiskPath is null and differs from both sides, so it
-                                // conflicts.
-                                if (currentDiskPath != savedPath && currentDiskPath != localPath)
+                                // conflicts. A key found only on disk during a reset is deleted
+                                // without conflict.
+                                if (currentDiskPath != savedPath && currentDiskPath != localPath &&
+                                    !(_resetRequested && savedPath == null && localPath == null))
                                 {
                                     conflicts.Add("[LastUsedPaths] " + key);
                                 }
