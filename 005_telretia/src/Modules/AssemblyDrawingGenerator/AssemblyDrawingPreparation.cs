@@ -325,7 +325,7 @@ internal static class AssemblyDrawingPreparation
                 }
             }
 
-            return failed ? FailureProcessingResult.ProceedWithCommit : FailureProcessingResult.Continue;
+            return failed ? FailureProcessingResult.ProceedWithRollBack : FailureProcessingResult.Continue;
         }
     }
 }
