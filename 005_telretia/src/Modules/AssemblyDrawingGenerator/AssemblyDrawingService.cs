@@ -451,9 +451,11 @@ namespace telretia.Modules.AssemblyDrawingGenerator
             foreach (Parameter parameter in template.Parameters)
             {
                 var parameterId = parameter.Id.ToLongValue();
-                // Empty parameters and the two design option parameters are never copied.
+                // Empty parameters, the sheet number and the two design option parameters are
+                // never copied.
                 if (!parameter.HasValue || parameterId == BuiltInParameter.DESIGN_OPTION_ID.ToElementIdValue() ||
-                    parameterId == BuiltInParameter.DESIGN_OPTION_PARAM.ToElementIdValue())
+                    parameterId == BuiltInParameter.DESIGN_OPTION_PARAM.ToElementIdValue() ||
+                    parameterId == BuiltInParameter.SHEET_NUMBER.ToElementIdValue())
                     continue;
                 var destination = sheet.Parameters.Cast<Parameter>().FirstOrDefault(candidate =>
                     candidate.Id.ToLongValue() == parameterId && !candidate.IsReadOnly &&
