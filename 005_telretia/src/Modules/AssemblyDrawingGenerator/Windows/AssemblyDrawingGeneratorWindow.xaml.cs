@@ -182,10 +182,10 @@ namespace telretia.Modules.AssemblyDrawingGenerator.Windows
             sheetOptions.AddRange(sheets.Select(sheet => new AssemblyDrawingOption(sheet.UniqueId, $"{sheet.SheetNumber} - {sheet.Name}")));
             TwoDSheetComboBox.ItemsSource   = sheetOptions;
             ThreeDSheetComboBox.ItemsSource = sheetOptions;
-            // Viewport type choices are every element type that has a type-name parameter, listed
-            // by name.
+            // Viewport type choices are the element types that carry the viewport title-visibility
+            // parameter, listed by name.
             ViewportTypeComboBox.ItemsSource = new FilteredElementCollector(document).WhereElementIsElementType().Cast<ElementType>()
-                .Where(type => type.get_Parameter(BuiltInParameter.ALL_MODEL_TYPE_NAME) != null)
+                .Where(type => type.get_Parameter(BuiltInParameter.VIEWPORT_ATTR_SHOW_LABEL) != null)
                 .OrderBy(type => type.Name, StringComparer.CurrentCultureIgnoreCase).Select(type => new AssemblyDrawingOption(type.UniqueId, type.Name)).ToList();
             // Revisions keep the order GetAllRevisionIds returns and show as sequence number and
             // description, after a null-key "no revision" entry.
