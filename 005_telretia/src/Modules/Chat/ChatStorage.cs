@@ -68,7 +68,7 @@ namespace telretia.Modules.Chat
             IntPtr path = IntPtr.Zero;
             try
             {
-                Guid desktopId = new Guid("374DE290-123F-4565-9164-39C4925E467B");
+                Guid desktopId = new Guid("B4BFCC3A-DB2C-424C-B029-7FE99A87C641");
                 // A failing HRESULT becomes an exception here, and the finally block still frees
                 // any returned buffer.
                 Marshal.ThrowExceptionForHR(SHGetKnownFolderPath(
