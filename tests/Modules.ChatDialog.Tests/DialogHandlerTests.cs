@@ -111,6 +111,21 @@ namespace Modules.ChatDialog.Tests
         }
 
         [Fact]
+        public void AnswerRefusedBecauseTheLegacyAnswersChangedIsSavedOnTheNextTry()
+        {
+            string legacy = Path.Combine(Globals.ModuleDirectory_DialogHandler, "DialogAnswerOverrides.json");
+            File.Delete(Path.Combine(Globals.ModuleDirectory_DialogHandler, "DialogAnswerProfiles.json"));
+            File.Delete(legacy);
+            DialogHandler.GetDialogAnswerProfilesForUi();
+            File.WriteAllText(legacy, "[{\"Key\":\"Dialog_Test_Legacy|en\",\"Answer\":\"DialogOk\"}]");
+
+            var seen = new DialogSnapshot(new MessageBoxShowingEventArgs("Dialog_Test_Reload", "Reload the answers?", 1));
+            Assert.False(DialogHandler.SaveDialogAnswer(seen, Answer(seen, DialogAnswerId.DialogOk)));
+            Assert.True(DialogHandler.SaveDialogAnswer(seen, Answer(seen, DialogAnswerId.DialogOk)));
+            File.Delete(legacy);
+        }
+
+        [Fact]
         public void ProfileExportedAndImportedGivesTheSameAnswers()
         {
             Assert.True(DialogHandler.CreateDialogAnswerProfile("Site"));

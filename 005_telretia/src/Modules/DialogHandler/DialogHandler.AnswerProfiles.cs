@@ -603,6 +603,7 @@ namespace telretia.Modules.DialogHandler
                     dialogAnswerOverrides = GetActiveProfileOverrideDictionary();
                 }
                 dialogAnswerProfilesLastLength = -1;
+                dialogAnswerProfilesLoaded = false;
                 EnsureDialogAnswerProfilesLoaded();
                 return false;
             }
