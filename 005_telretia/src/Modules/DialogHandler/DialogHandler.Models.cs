@@ -538,7 +538,7 @@ namespace telretia.Modules.DialogHandler
             if(NativeWindowOnly && DialogType == DialogType.Dialog && string.IsNullOrWhiteSpace(WindowTitle)
                 && string.IsNullOrWhiteSpace(MainInstruction) && string.IsNullOrWhiteSpace(MainContent))
             {
-                var normalized = NormalizeNativeMessage(Message);
+                var normalized = StringHelper.CleanMessageForMatching(NormalizeNativeMessage(Message));
                 // The legacy key is read before CleanMessage is replaced, so it still holds the
                 // old cleaned text; an empty or unchanged value sets no legacy key.
                 if(!string.IsNullOrEmpty(CleanMessage) && !string.Equals(CleanMessage, normalized, StringComparison.Ordinal))
