@@ -178,8 +178,8 @@ namespace telretia.Modules.DocumentEditHistory
 
             // Take the rotation sign from the first non-zero component of (R - R^T), Z first
             int sign = System.Math.Abs(sc) > 1e-9 ? System.Math.Sign(sc)
-                     : System.Math.Abs(sb) > 1e-9 ? -System.Math.Sign(sb)
-                     : System.Math.Abs(sa) > 1e-9 ? -System.Math.Sign(sa)
+                     : System.Math.Abs(sb) > 1e-9 ? System.Math.Sign(sb)
+                     : System.Math.Abs(sa) > 1e-9 ? System.Math.Sign(sa)
                      : 1;
 
             // Negative results wrap into 0..2π. For −90° about Z, sc = −2, so the angle is π/2,
