@@ -98,6 +98,10 @@ namespace Modules.ChatDialog.Tests
             Assert.Equal(DiagnosticState.Pass, after["Filters"]);
             Assert.Equal(DiagnosticState.Pass, after["Category"]);
             Assert.Equal(DiagnosticState.Fail, after["Workset"]);
+
+            // Without a phase filter the wall, made in a later phase, is still outside the view's phase.
+            view.get_Parameter(BuiltInParameter.VIEW_PHASE_FILTER).Store(ElementId.InvalidElementId);
+            Assert.Equal(DiagnosticState.Fail, States(VisibilityDiagnosis.Build(document, view, new[] { wall.Id }).Single())["Phase"]);
         }
 
         [Fact]

@@ -240,12 +240,18 @@ namespace telretia.Modules.DudeWheresMyElement
                 return Skip();
             }
 
-            // An invalid filter id is treated as no phase filter, which hides nothing, so the
-            // check passes.
+            // An invalid filter id is treated as no phase filter, which hides nothing, so only
+            // the element's existence in the view's phase is tested.
             var filterId = view.get_Parameter(BuiltInParameter.VIEW_PHASE_FILTER)?.AsElementId();
             if (filterId == ElementId.InvalidElementId)
             {
-                return Pass();
+                var viewPhaseId = view.get_Parameter(BuiltInParameter.VIEW_PHASE)?.AsElementId();
+                var viewStatus = viewPhaseId == null || viewPhaseId == ElementId.InvalidElementId
+                    ? ElementOnPhaseStatus.None
+                    : element.GetPhaseStatus(viewPhaseId);
+                return viewStatus == ElementOnPhaseStatus.Past || viewStatus == ElementOnPhaseStatus.Future
+                    ? Fail("PhaseOutside", "PhaseFix", element.Document.GetElement(viewPhaseId)?.Name)
+                    : Pass();
             }
 
             // A null parameter or an id that is not a PhaseFilter leaves the outcome unknown, so a
