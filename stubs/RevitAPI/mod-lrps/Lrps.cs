@@ -1,7 +1,8 @@
 // Stand-in for Autodesk RevitAPI (host program, not served by any registry): what the LRPS module
 // touches — base points, groups that are ungrouped and rebuilt from their members (with their group
-// types), model lines and direct shapes, planar faces with their UV box and normal, the ownership
-// failures, disposable transforms and the 3D view orientation; all kept in memory.
+// types), model lines and direct shapes, planar faces with their UV box and normal, geometry moved
+// by a transform, the ownership failures, disposable transforms and the 3D view orientation; all
+// kept in memory.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -76,6 +77,49 @@ namespace Autodesk.Revit.DB
         public BoundingBoxUV(double minU, double minV, double maxU, double maxV) { Min = new UV(minU, minV); Max = new UV(maxU, maxV); }
         public UV Min { get; }
         public UV Max { get; }
+    }
+
+    public partial class GeometryElement
+    {
+        /// <summary>A copy with every solid, face, mesh, curve and instance moved by the transform.</summary>
+        public GeometryElement GetTransformed(Transform transform) => new GeometryElement(this.Select(item => Transformed(item, transform)));
+
+        private static GeometryObject Transformed(GeometryObject item, Transform transform)
+        {
+            switch (item)
+            {
+                case Solid solid:
+                    var box = solid.BoundingBox;
+                    var corners = (from x in new[] { box.Min.X, box.Max.X } from y in new[] { box.Min.Y, box.Max.Y } from z in new[] { box.Min.Z, box.Max.Z }
+                                   select transform.OfPoint(new XYZ(x, y, z))).ToList();
+                    var moved = new Solid
+                    {
+                        Volume = solid.Volume,
+                        BoundingBox = new BoundingBoxXYZ
+                        {
+                            Min = new XYZ(corners.Min(c => c.X), corners.Min(c => c.Y), corners.Min(c => c.Z)),
+                            Max = new XYZ(corners.Max(c => c.X), corners.Max(c => c.Y), corners.Max(c => c.Z))
+                        }
+                    };
+                    foreach (Face face in solid.Faces) moved.Faces.Append((Face)Transformed(face, transform));
+                    foreach (Edge edge in solid.Edges) moved.Edges.Append(new Edge(edge.Curve.CreateTransformed(transform)) { Reference = edge.Reference });
+                    return moved;
+                case PlanarFace face:
+                    return new PlanarFace
+                    {
+                        Origin = transform.OfPoint(face.Origin), FaceNormal = transform.OfVector(face.FaceNormal), UVBox = face.UVBox,
+                        Area = face.Area, Reference = face.Reference, Mesh = (Mesh)Transformed(face.Mesh, transform)
+                    };
+                case Mesh mesh:
+                    return new Mesh(mesh.Vertices.Select(transform.OfPoint));
+                case Curve curve:
+                    return curve.CreateTransformed(transform);
+                case GeometryInstance instance:
+                    return new GeometryInstance(instance.SymbolGeometry, transform.Multiply(instance.Transform));
+                default:
+                    return item;
+            }
+        }
     }
 
     public partial class PlanarFace

@@ -193,9 +193,8 @@ namespace telretia.Modules.LRPS
                 List<FaceWrapper> faceWrappers = new List<FaceWrapper>();
 
                 // GetOriginalGeometry gives the family geometry without the instance placement.
-                // The location point is therefore added later to every face origin and vertex as a
-                // pure translation, and an instance without a point location cannot be placed at
-                // all.
+                // The instance transform is therefore applied to it, and an instance without a
+                // point location is skipped.
                 if (el is FamilyInstance fi)
                 {
                     if (!(fi.Location is LocationPoint lp))
@@ -205,7 +204,7 @@ namespace telretia.Modules.LRPS
                         continue;
                     }
 
-                    GeometryElement geomElement = fi.GetOriginalGeometry(options);
+                    GeometryElement geomElement = fi.GetOriginalGeometry(options)?.GetTransformed(fi.GetTransform());
                     if (geomElement == null)
                     {
                         AddNoFacesWarning(el, exportWarnings);
@@ -223,7 +222,7 @@ namespace telretia.Modules.LRPS
                         continue;
                     }
 
-                    if (!TryAddPlanarFaces(doc, el, solid, lp.Point, coordinateSystem, faceWrappers, exportWarnings))
+                    if (!TryAddPlanarFaces(doc, el, solid, XYZ.Zero, coordinateSystem, faceWrappers, exportWarnings))
                     {
                         skippedElementsCount++;
                         continue;
