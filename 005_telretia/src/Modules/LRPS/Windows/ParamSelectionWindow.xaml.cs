@@ -124,9 +124,9 @@ public partial class ParamSelectionWindow : Window
     private void SearchTextBox_TextChanged(object sender, TextChangedEventArgs e)
     {
         // The views are null until the constructor assigns them. After a refresh, the first
-        // matching row is selected. Only the parameter search also moves focus to its list.
+        // matching row is selected. Focus stays in the search box so typing can continue.
         parameterView?.Refresh();
-        SelectFirstVisibleItem(ParameterListBox, focusListBox: true);
+        SelectFirstVisibleItem(ParameterListBox, focusListBox: false);
         Logger.Write($"Parameter list filtered by search text: {SearchTextBox.Text}", LogLevel.Debug);
     }
 
@@ -331,8 +331,12 @@ public partial class ParamSelectionWindow : Window
             // is used.
             Loaded += (s, e) =>
             {
-                Left = revitCenterX - Width / 2;
-                Top = revitCenterY - Height / 2;
+                var center = new Point(revitCenterX, revitCenterY);
+                var source = PresentationSource.FromVisual(this);
+                if (source?.CompositionTarget != null)
+                    center = source.CompositionTarget.TransformFromDevice.Transform(center);
+                Left = center.X - Width / 2;
+                Top = center.Y - Height / 2;
             };
         }
     }
