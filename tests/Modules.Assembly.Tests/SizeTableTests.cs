@@ -36,6 +36,8 @@ namespace Modules.Assembly.Tests
                 document.OwnerFamily = document.AddElement(new Family { Name = "Bracket" });
                 transaction.Commit();
             }
+            // A reporting length comes first; it can't be set, so the import's toggle passes it by.
+            document.FamilyManager.AddParameter("Depth", StorageType.Double).IsReporting = true;
             width = document.FamilyManager.AddParameter("Width", StorageType.Double);
             document.FamilyManager.CurrentType = new FamilyType("Default");
             return document;

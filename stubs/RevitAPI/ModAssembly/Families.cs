@@ -34,6 +34,7 @@ namespace Autodesk.Revit.DB
         public Definition Definition { get; }
         public StorageType StorageType { get; }
         public bool IsReadOnly { get; set; }
+        public bool IsReporting { get; set; }
         public string Formula { get; set; }
         public ElementId Id { get; set; } = ElementId.InvalidElementId;
     }
@@ -73,7 +74,7 @@ namespace Autodesk.Revit.DB
         public void Set(FamilyParameter parameter, double value)
         {
             _document.RequireTransaction();
-            if (CurrentType == null || parameter.IsReadOnly || !string.IsNullOrEmpty(parameter.Formula)) throw new Exceptions.InvalidOperationException("The parameter cannot be set.");
+            if (CurrentType == null || parameter.IsReadOnly || parameter.IsReporting || !string.IsNullOrEmpty(parameter.Formula)) throw new Exceptions.InvalidOperationException("The parameter cannot be set.");
             var type = CurrentType;
             var had = type.Values.TryGetValue(parameter, out var previous);
             type.Values[parameter] = value;

@@ -477,7 +477,8 @@ namespace telretia.Modules.SizeTable {
         }
 
         /// <summary>
-        /// Picks the first family parameter that stores a double, is writable and has no formula.
+        /// Picks the first family parameter that stores a double, is writable, is not reporting and
+        /// has no formula.
         /// Its value is moved up by 1 and back, with a regeneration after each step, so formulas
         /// that read size tables are evaluated again. The parameter ends at its starting value.
         /// </summary>
@@ -485,9 +486,9 @@ namespace telretia.Modules.SizeTable {
             FamilyManager familyManager = document.FamilyManager;
             FamilyParameter parameter = null;
             foreach (FamilyParameter familyParameter in familyManager.Parameters) {
-                // A parameter driven by a formula or marked read-only cannot be set, so it is
-                // skipped. Non-double parameters are skipped because the toggle adds 1.0.
-                if (familyParameter.StorageType != StorageType.Double || familyParameter.IsReadOnly || !string.IsNullOrEmpty(familyParameter.Formula)) {
+                // A parameter driven by a formula, marked read-only or reporting cannot be set, so
+                // it is skipped. Non-double parameters are skipped because the toggle adds 1.0.
+                if (familyParameter.StorageType != StorageType.Double || familyParameter.IsReadOnly || familyParameter.IsReporting || !string.IsNullOrEmpty(familyParameter.Formula)) {
                     continue;
                 }
 
