@@ -257,7 +257,7 @@ internal static class StartPageHost
         // Keeps OnIdling from reopening the start page over Revit's Home while the user is on it.
         _showsRevitHome = true;
         _container.Content = _originalContent;
-        SetOpen(false);
+        SetOpen(true);
     }
 
     private static void SetOpen(bool open)
