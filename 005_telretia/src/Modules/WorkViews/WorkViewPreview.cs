@@ -342,10 +342,10 @@ internal static class WorkViewPreview
         using var outlineBuffer = new IndexBuffer(
           IndexLine.GetSizeInShortInts() * 4);
         using var vertexFormat = new VertexFormat(VertexFormatBits.PositionNormal);
-        using var fillEffect = new EffectInstance(VertexFormatBits.Position);
-        using var edgeEffect = new EffectInstance(VertexFormatBits.Position);
-        using var cornerEffect = new EffectInstance(VertexFormatBits.Position);
-        using var outlineEffect = new EffectInstance(VertexFormatBits.Position);
+        using var fillEffect = new EffectInstance(VertexFormatBits.PositionNormal);
+        using var edgeEffect = new EffectInstance(VertexFormatBits.PositionNormal);
+        using var cornerEffect = new EffectInstance(VertexFormatBits.PositionNormal);
+        using var outlineEffect = new EffectInstance(VertexFormatBits.PositionNormal);
         fillEffect.SetColor(new Color(0x50, 0x9B, 0xCD));
         fillEffect.SetTransparency(.75);
         edgeEffect.SetColor(fillColor);
