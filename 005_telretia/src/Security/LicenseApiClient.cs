@@ -129,6 +129,7 @@ namespace telretia.Security
                 // ResponseHeadersRead returns once the headers arrive, so the installer is
                 // streamed to disk below instead of being buffered in memory.
                 using (var response = await _httpClient.SendAsync(message, HttpCompletionOption.ResponseHeadersRead, cts.Token).ConfigureAwait(false))
+                using (cts.Token.Register(response.Dispose))
                 {
                     var contentType = response.Content.Headers.ContentType?.MediaType ?? string.Empty;
                     // A JSON body is treated as a server message whatever the status code, for
@@ -172,7 +173,7 @@ namespace telretia.Security
                     using (var source = await response.Content.ReadAsStreamAsync().ConfigureAwait(false))
                     using (var target = new FileStream(filePath, FileMode.CreateNew, FileAccess.Write, FileShare.None))
                     {
-                        await source.CopyToAsync(target).ConfigureAwait(false);
+                        await source.CopyToAsync(target, 81920, cts.Token).ConfigureAwait(false);
                     }
 
                     telretia.Core.Logger.Write("Installer download completed: " + filePath, LogLevel.Info, nameof(PostHmacDownloadAsync));
