@@ -96,7 +96,12 @@ internal static class PcfViewerBridge
                 {
                     client.ReceiveTimeout = 5000;
                     client.SendTimeout = 5000;
-                    bool served = await RespondAsync(client, token, content).ConfigureAwait(false);
+                    // Socket timeouts do not apply to async reads, so the exchange is bounded here;
+                    // leaving the using block closes an idle connection and the loop keeps waiting.
+                    Task<bool> respond = RespondAsync(client, token, content);
+                    if (await Task.WhenAny(respond, Task.Delay(5000)).ConfigureAwait(false) != respond)
+                        continue;
+                    bool served = await respond.ConfigureAwait(false);
                     // Forbidden, preflight and rejected requests return false, so the loop keeps
                     // waiting; only a complete GET ends it.
                     if (served) return; // The one-click preview transfer is complete.
