@@ -15,6 +15,8 @@ namespace SOLRONIX.UI.UserControls
 {
     public partial class TitleBar : UserControl
     {
+        private bool _restoredByPress;
+
         public static readonly DependencyProperty ShowMinimizeButtonProperty =
             DependencyProperty.Register(nameof(ShowMinimizeButton), typeof(bool), typeof(TitleBar), new PropertyMetadata(true));
 
@@ -98,16 +100,18 @@ namespace SOLRONIX.UI.UserControls
         {
             try
             {
-                // A double-click toggles maximize only when that button is enabled, and in either
-                // case it never starts a drag.
+                // A double-click toggles maximize only when that button is enabled and its first
+                // press did not already restore the window, and it never starts a drag.
                 if (e.ClickCount == 2)
                 {
-                    if (ShowMaximizeButton)
+                    if (ShowMaximizeButton && !_restoredByPress)
                     {
                         MaximizeTopButton_Click(sender, e);
                     }
+                    _restoredByPress = false;
                     return;
                 }
+                _restoredByPress = false;
 
                 Window? win = Window.GetWindow(this);
                 if (win is null) return;
@@ -130,6 +134,11 @@ namespace SOLRONIX.UI.UserControls
 
                     var cursorPos = e.GetPosition(this);
                     var screenPos = PointToScreen(cursorPos);
+                    var presentationSource = PresentationSource.FromVisual(this);
+                    if (presentationSource?.CompositionTarget != null)
+                    {
+                        screenPos = presentationSource.CompositionTarget.TransformFromDevice.Transform(screenPos);
+                    }
                     
                     // Keeps the cursor at the same fraction of the width after restoring. Example:
                     // a cursor at 300 on a 1200-wide window gives 0.25, so an 800-wide restored
@@ -142,6 +151,7 @@ namespace SOLRONIX.UI.UserControls
                     }
 
                     win.WindowState = WindowState.Normal;
+                    _restoredByPress = true;
 
                     // RestoreBounds is read after switching to Normal; Top is placed so the cursor
                     // sits 10 units below the window's top edge.
