@@ -59,7 +59,7 @@ namespace loader
         /// <summary>
         /// UTC time before which OnIdling returns at once, spacing polls at least 250 ms apart.
         /// </summary>
-        private DateTime _nextRaise;
+        private DateTime _nextPoll;
         /// <summary>
         /// _lastRequestToken keeps a request file left in place from queuing again;
         /// _installedSelection and _externalOffer hold the last values read, so only changes are
@@ -264,8 +264,8 @@ namespace loader
         {
             // Returns at once while a dialog is open or until 250 ms have passed since the last
             // poll; an idle call 100 ms after a poll does nothing.
-            if (_showingStatus || DateTime.UtcNow < _nextRaise) return;
-            _nextRaise = DateTime.UtcNow.AddMilliseconds(250);
+            if (_showingStatus || DateTime.UtcNow < _nextPoll) return;
+            _nextPoll = DateTime.UtcNow.AddMilliseconds(250);
             if (_startupNotice) { _startupNotice = false; ShowNotice("Notice_StartupFailed", "Notice_StartupFailedContent"); }
             // While blocked, only the request file is read, so each new request is answered with
             // Disabled through Request; offers are ignored.
