@@ -170,7 +170,7 @@ namespace telretia.UI.Ribbon
 
       // Reuses the work view button search to hide the text on every alignment button.
       foreach (RibbonButton nativeButton in
-        GetWorkViewNativeButtons(ribbonPanel.Source.Items))
+        GetNativeButtons(ribbonPanel.Source.Items))
       {
         nativeButton.ShowText = false;
       }

@@ -366,7 +366,7 @@ namespace telretia.UI.Ribbon
       // GENERAL
       // ==================================================
 
-      RibbonPanelInfo ribbonPanelInfo =
+      RibbonPanelInfo generalPanel =
         AddPanel(
           uiApp,
           new RibbonPanelInfo
@@ -391,7 +391,7 @@ namespace telretia.UI.Ribbon
       // The licence split button groups the licence manager, bug report, update check and add-in
       // folder commands. It is itself in Items, so it follows its own document scopes.
       SplitButtonInfo securitySplitButtonInfo = AddSplitButton(
-        ribbonPanelInfo,
+        generalPanel,
         new SplitButtonInfo
         {
           SplitButtonName =
@@ -541,13 +541,13 @@ namespace telretia.UI.Ribbon
       // Must run after all four entries exist, because it takes item 0 as the face and filters the
       // list. It also needs the native panel that the Revit calls above have created.
       ConfigureSecurityMenu(
-        ribbonPanelInfo
+        generalPanel
       );
 
       // With LicensedFeature and Hide, the button is hidden unless a licence is active and the
       // feature set contains "rx". Without that, it is hidden rather than only disabled.
       AddPushButton(
-        ribbonPanelInfo,
+        generalPanel,
         new PushButtonInfo
         {
           ButtonName =
@@ -634,10 +634,10 @@ namespace telretia.UI.Ribbon
         }
       );
 
-      // Added to the general panel through ribbonPanelInfo, even though the start page panel was
+      // Added to the general panel through generalPanel, even though the start page panel was
       // created in between.
       AddPushButton(
-        ribbonPanelInfo,
+        generalPanel,
         new PushButtonInfo
         {
           ButtonName =
@@ -670,7 +670,7 @@ namespace telretia.UI.Ribbon
       );
 
       AddPushButton(
-        ribbonPanelInfo,
+        generalPanel,
         new PushButtonInfo
         {
           ButtonName =

@@ -65,8 +65,8 @@ namespace telretia.UI.Ribbon
           // gets index 7, WorkSectionFromBelowCommand. The cast assumes that WorkViewAction value
           // n belongs to commands[n].
           int index = column * 3 + row;
-          WorkViewAction command = (WorkViewAction)index;
-          string key = "WorkViews_" + command.ToString();
+          WorkViewAction action = (WorkViewAction)index;
+          string key = "WorkViews_" + action.ToString();
 
           buttons[column] = new PushButtonInfo
           {
@@ -81,8 +81,8 @@ namespace telretia.UI.Ribbon
             EnabledInDocuments =
               RibbonDocumentScope.ProjectDocument,
             EnabledCondition =
-              command == WorkViewAction.RotateClockwise
-              || command == WorkViewAction.RotateCounterclockwise
+              action == WorkViewAction.RotateClockwise
+              || action == WorkViewAction.RotateCounterclockwise
                 ? new Func<bool>(CanRotateWorkSection)
                 : null
           };
@@ -119,19 +119,19 @@ namespace telretia.UI.Ribbon
               item.Source != null &&
               item.Source.Title == panel.Panel.Name
             );
-      RibbonButton[] nativeSectionButtons =
-          GetWorkViewNativeButtons(
+      RibbonButton[] nativeButtons =
+          GetNativeButtons(
             ribbonPanel.Source.Items
           )
           .ToArray();
 
       // Every button on the panel is set to show its icon only.
-      foreach (RibbonButton nativeButton in nativeSectionButtons)
+      foreach (RibbonButton nativeButton in nativeButtons)
         nativeButton.ShowText = false;
 
       // Found by the translated text of the toggle key. Single throws if no button on the panel
       // carries that text, or more than one does.
-      _workViewPlaneToggle = nativeSectionButtons.Single(item =>
+      _workViewPlaneToggle = nativeButtons.Single(item =>
           item.Text ==
           "WorkViews_TogglePlane".Translate()
         );
@@ -163,7 +163,7 @@ namespace telretia.UI.Ribbon
     }
 
     private static IEnumerable<RibbonButton>
-      GetWorkViewNativeButtons(
+      GetNativeButtons(
         IEnumerable<RibbonItem> items
       )
     {
@@ -176,7 +176,7 @@ namespace telretia.UI.Ribbon
         if (item is RibbonRowPanel rowPanel)
         {
           foreach (RibbonButton nestedButton in
-            GetWorkViewNativeButtons(rowPanel.Items))
+            GetNativeButtons(rowPanel.Items))
           {
             yield return nestedButton;
           }
