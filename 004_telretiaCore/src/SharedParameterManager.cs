@@ -362,10 +362,9 @@ namespace telretia.Core
 
         private static string CreateTempSharedParameterFilePath()
         {
-            string path = System.IO.Path.Combine(
+            return System.IO.Path.Combine(
                 System.IO.Path.GetTempPath(),
                 "telretia_shared_parameters_" + Guid.NewGuid().ToString("N") + ".txt");
-            return path;
         }
 
         private static void CreateEmptySharedParameterFile(string path)

@@ -296,8 +296,8 @@ namespace telretia.Core
 
                     // Example: two walls with category id value 5 and one wall type in the same
                     // category give categories {5: 2} and types {5: 1}.
-                    var targetTypes = isType ? types : categories;
-                    targetTypes[category] = targetTypes.TryGetValue(category, out var count)
+                    var targetCounts = isType ? types : categories;
+                    targetCounts[category] = targetCounts.TryGetValue(category, out var count)
                         ? count + 1
                         : 1;
                 }

@@ -133,7 +133,7 @@ internal static class Globals
     /// <summary>
     /// The installed graphics cards, e.g. NVIDIA RTX 3080, Intel(R) UHD Graphics
     /// </summary>
-    internal static string GraphicadaptersString { get; private set; }
+    internal static string GraphicsAdaptersString { get; private set; }
 
     #endregion Machine Properties
 
@@ -256,7 +256,7 @@ internal static class Globals
         ProcessorName = SystemInfoHelper.GetProcessorName();
         SystemRamString = SystemInfoHelper.GetInstalledMemoryInGb();
         CDriveFreeSpaceString = SystemInfoHelper.GetDriveCFreeSpaceString();
-        GraphicadaptersString = SystemInfoHelper.GetGraphicsCardList();
+        GraphicsAdaptersString = SystemInfoHelper.GetGraphicsCardList();
 
         // Assembly Path
         AssemblyPath = System.Reflection.Assembly.GetExecutingAssembly().Location;

@@ -305,7 +305,7 @@ internal sealed class Logger : IDisposable
 		WriteBootstrapValue("Machine OS", Globals.OsVersion);
 		WriteBootstrapValue("Uptime", Globals.SystemUptimeString);
 		WriteBootstrapValue("Processor", Globals.ProcessorName);
-		WriteBootstrapValue("GPU(s)", Globals.GraphicadaptersString);
+		WriteBootstrapValue("GPU(s)", Globals.GraphicsAdaptersString);
 		WriteBootstrapValue("RAM", Globals.SystemRamString);
 		WriteBootstrapValue("Free Space on C", Globals.CDriveFreeSpaceString);
 		WriteBootstrapSeparator();
@@ -620,7 +620,7 @@ internal sealed class Logger : IDisposable
 		if (LogFilePath == null)
 		{
 			RemoveOldLogs(_logFolderPath, _logFileBaseName, _maxLogFiles);
-			string logFilePath = GenerateLogFileName(_logFolderPath, _logFileBaseName);
+			string logFilePath = GenerateLogFilePath(_logFolderPath, _logFileBaseName);
 			FileStream stream = new(logFilePath, FileMode.CreateNew, FileAccess.Write, FileShare.Read);
 			try
 			{
@@ -708,14 +708,13 @@ internal sealed class Logger : IDisposable
 			throw new IOException("The log file could not be flushed.", _writeFailure);
 	}
 
-	private string GenerateLogFileName(string logFolderPath, string baseName)
+	private string GenerateLogFilePath(string logFolderPath, string baseName)
 	{
 		string guid = Guid.NewGuid().ToString("N");
 		// Gives names like <base>_yyMMdd_HHmmss_<32 hex digits>.log. The GUID keeps names unique
 		// when two files start in the same second.
 		string fileName = $"{baseName}_{DateTime.Now:yyMMdd_HHmmss}_{guid}.log";
-		string logFilePath = Path.Combine(logFolderPath, fileName);
-		return logFilePath;
+		return Path.Combine(logFolderPath, fileName);
 	}
 
 	private static void RemoveOldLogs(string folder, string baseName, int maxLogFiles)

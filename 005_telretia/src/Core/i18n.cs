@@ -134,14 +134,12 @@ namespace telretia.Core
       {
         // A lookup before Initialize leaves the add-in on English_USA until Initialize is called.
         EnsureInitialized();
-        string result = string.Empty;
         // Try current language
         if (_currentTranslationCache.TryGetValue(key, out var value))
         {
           if (allowEmpty || !string.IsNullOrEmpty(value))
           {
-            result = FormatStringSafely(value, args);
-            return result;
+            return FormatStringSafely(value, args);
           }
         }
         // Try fallback language (English_USA)
@@ -149,8 +147,7 @@ namespace telretia.Core
         {
           if (allowEmpty || !string.IsNullOrEmpty(value))
           {
-            result = FormatStringSafely(value, args);
-            return result;
+            return FormatStringSafely(value, args);
           }
         }
         // Reaching this point means the key is missing or empty in both the current language and

@@ -473,14 +473,14 @@ namespace telretia.Core
             // The help link moves below the buttons when buttons, gaps and help text do not fit on
             // one line; for example, three 80-wide buttons with 8 gaps and 70 of help text need
             // 334, which fits in 400 but not in 200.
-            bool reserveLeftOnlineHelpColumn = hasOnlineHelp && visibleButtons.Length > 0
+            bool moveOnlineHelpBelowButtons = hasOnlineHelp && visibleButtons.Length > 0
                 && buttonWidth * visibleButtons.Length + buttonMargin * visibleButtons.Length + onlineHelpWidth > availableWidth;
 
             // When moved, the button grid spans both footer columns so it can use the full width.
-            Grid.SetColumn(CommonButtonsPanel, reserveLeftOnlineHelpColumn ? 0 : 1);
-            Grid.SetColumnSpan(CommonButtonsPanel, reserveLeftOnlineHelpColumn ? 2 : 1);
-            Grid.SetRow(OnlineHelpTextBlock, reserveLeftOnlineHelpColumn ? 1 : 0);
-            OnlineHelpTextBlock.Margin = reserveLeftOnlineHelpColumn
+            Grid.SetColumn(CommonButtonsPanel, moveOnlineHelpBelowButtons ? 0 : 1);
+            Grid.SetColumnSpan(CommonButtonsPanel, moveOnlineHelpBelowButtons ? 2 : 1);
+            Grid.SetRow(OnlineHelpTextBlock, moveOnlineHelpBelowButtons ? 1 : 0);
+            OnlineHelpTextBlock.Margin = moveOnlineHelpBelowButtons
                 ? (Thickness)FindResource("Layout.Margin.RelatedTop")
                 : new Thickness(0, 0, visibleButtons.Length > 0 ? buttonMargin : 0, 0);
 
@@ -492,7 +492,7 @@ namespace telretia.Core
             // When the help link stays beside the buttons, its width and one gap are taken from
             // the space, so 400 minus 70 minus 8 leaves 322.
             double availableButtonsWidth = availableWidth
-                - ((hasOnlineHelp && !reserveLeftOnlineHelpColumn) ? onlineHelpWidth + buttonMargin : 0);
+                - ((hasOnlineHelp && !moveOnlineHelpBelowButtons) ? onlineHelpWidth + buttonMargin : 0);
             // Caps the button width so one button is never wider than the space it has.
             buttonWidth = Math.Min(buttonWidth, availableButtonsWidth);
             // Each button after the first needs its width plus one gap, hence the extra margin:

@@ -229,13 +229,13 @@ namespace telretia.Core.Helper {
         internal static string GetDriveCFreeSpaceString() {
             try {
                 // The drive letter C is fixed, so other volumes are never reported.
-                var d = new DriveInfo("C");
-                if (!d.IsReady) return "Drive C not ready";
+                var driveInfo = new DriveInfo("C");
+                if (!driveInfo.IsReady) return "Drive C not ready";
 
                 // AvailableFreeSpace is the space available to the current user, which can be less
                 // than the drive's total free space when quotas apply.
-                var freeGb = d.AvailableFreeSpace / 1024d / 1024d / 1024d;
-                var totalGb = d.TotalSize / 1024d / 1024d / 1024d;
+                var freeGb = driveInfo.AvailableFreeSpace / 1024d / 1024d / 1024d;
+                var totalGb = driveInfo.TotalSize / 1024d / 1024d / 1024d;
                 // Uses the same binary-gigabyte conversion and 0.## format as the memory reading,
                 // e.g. 100 GiB free of a 476.94 GiB drive prints as 100 GB of 476.94 GB free.
                 return $"{freeGb:0.##} GB of {totalGb:0.##} GB free";
@@ -436,13 +436,13 @@ namespace telretia.Core.Helper {
         internal static bool TryGetSystemTimes(out long idle, out long total) {
             // Zeroed first so a false return leaves both outputs at 0.
             idle = total = 0;
-            if (!GetSystemTimes(out var i, out var krn, out var usr))
+            if (!GetSystemTimes(out var idleTime, out var kernelTime, out var userTime))
                 return false;
-            idle = i;
+            idle = idleTime;
             // GetSystemTimes counts idle time inside kernel time, so total already includes idle.
             // Between two readings the busy share is 1 - Δidle/Δtotal: idle rising by 300 while
             // total rises by 1,000 gives 0.7.
-            total = krn + usr;
+            total = kernelTime + userTime;
             return true;
         }
     }

@@ -387,8 +387,8 @@ namespace telretia.Core.Settings.Windows
             // Double settings are shown in the current culture, everything else through
             // GetValueAsString; edits are later compared with this display text, while conflicts
             // are compared with the stored string.
-            Value = setting is Settings.Setting<double> rotationAngle
-                ? rotationAngle.Value.ToString(CultureInfo.CurrentCulture)
+            Value = setting is Settings.Setting<double> doubleSetting
+                ? doubleSetting.Value.ToString(CultureInfo.CurrentCulture)
                 : setting.GetValueAsString();
             _initialValue = Value;
             _initialStoredValue = setting.GetValueAsString();
