@@ -129,7 +129,7 @@ namespace telretia.Modules.WorkViews
             XYZ[] originalCorners = GetVolumeCorners(section);
             XYZ center = originalCorners
                 .Aggregate(XYZ.Zero, (sum, point) => sum + point) / originalCorners.Length;
-            (XYZ before, XYZ rightPoint) = action switch
+            (XYZ targetViewDirection, XYZ targetUp) = action switch
             {
                 WorkViewAction.LookFromAbove => (section.UpDirection, -section.ViewDirection),
                 WorkViewAction.LookFromBelow => (-section.UpDirection, section.ViewDirection),
@@ -139,7 +139,7 @@ namespace telretia.Modules.WorkViews
                 WorkViewAction.RotateCounterclockwise => (section.ViewDirection, -section.RightDirection),
                 _ => throw new ArgumentOutOfRangeException(nameof(action))
             };
-            // before is the ViewDirection the section must end with and rightPoint the up
+            // targetViewDirection is the ViewDirection the section must end with and targetUp the up
             // direction it should then show. The marker turns about the axis perpendicular to the
             // old and new viewing directions, or about ViewDirection for a spin. E.g.
             // LookFromAbove makes the old UpDirection the new ViewDirection, turning about
@@ -163,7 +163,7 @@ namespace telretia.Modules.WorkViews
             XYZ look = section.ViewDirection.Normalize();
             // A dot product below 0.99999999 means an angle above roughly 0.00014 radians, so the
             // turn is rejected instead of leaving a different view.
-            if (look.DotProduct(before.Normalize()) < 0.99999999)
+            if (look.DotProduct(targetViewDirection.Normalize()) < 0.99999999)
             {
                 throw new InvalidOperationException("The work section did not reach the requested viewing direction.");
             }
@@ -172,18 +172,18 @@ namespace telretia.Modules.WorkViews
             if (action is not (WorkViewAction.RotateClockwise or WorkViewAction.RotateCounterclockwise)
                 && Math.Abs(look.Z) < 0.5)
             {
-                rightPoint = XYZ.BasisZ;
+                targetUp = XYZ.BasisZ;
             }
             // Removing the component along look puts the target up into the image plane before it
             // is compared with the actual up.
-            rightPoint = (rightPoint - look * rightPoint.DotProduct(look)).Normalize();
-            XYZ beforeUp = section.UpDirection.Normalize();
+            targetUp = (targetUp - look * targetUp.DotProduct(look)).Normalize();
+            XYZ currentUp = section.UpDirection.Normalize();
             // correction is the signed angle from the current up to the target about
             // ViewDirection, as atan2 of its sine (look·(up×target)) and cosine (up·target); if up
             // already equals the target, 0 and 1 give 0 and the second turn is skipped.
             double correction = Math.Atan2(
-                look.DotProduct(beforeUp.CrossProduct(rightPoint)),
-                beforeUp.DotProduct(rightPoint));
+                look.DotProduct(currentUp.CrossProduct(targetUp)),
+                currentUp.DotProduct(targetUp));
             if (Math.Abs(correction) > 1e-9)
             {
                 ElementTransformUtils.RotateElement(document, markerId, Line.CreateUnbound(center, look), correction);
@@ -194,8 +194,8 @@ namespace telretia.Modules.WorkViews
             SetSectionBounds(document, section, originalCorners);
             // Direction and up are checked again after the bounds are reset, since the move and
             // crop change must leave the orientation as it was.
-            if (section.ViewDirection.Normalize().DotProduct(before.Normalize()) < 0.99999999
-                || section.UpDirection.Normalize().DotProduct(rightPoint) < 0.99999999)
+            if (section.ViewDirection.Normalize().DotProduct(targetViewDirection.Normalize()) < 0.99999999
+                || section.UpDirection.Normalize().DotProduct(targetUp) < 0.99999999)
             {
                 throw new InvalidOperationException(
                     "The work section did not retain the requested image orientation.");

@@ -192,7 +192,7 @@ namespace telretia.Modules.WorkViews
         {
             var field = schema.GetField(ExpansionFieldName);
             if (field == null)
-                return 100d;
+                return WorkViewService.SelectionPaddingMillimeters;
 
             var value = entity.Get<double>(field, UnitTypeId.Millimeters);
             if (double.IsNaN(value) || double.IsInfinity(value) || value < 0)
@@ -209,7 +209,7 @@ namespace telretia.Modules.WorkViews
         {
             var field = schema.GetField(StepFieldName);
             if (field == null)
-                return 10d;
+                return WorkViewService.StepMillimeters;
 
             var value = entity.Get<double>(field, UnitTypeId.Millimeters);
             if (double.IsNaN(value) || double.IsInfinity(value) || value <= 0)
