@@ -24,9 +24,9 @@ namespace telretia.Modules.ScheduleExcel
 
 		internal bool HasSameValue(ScheduleExcelChange other)
 		{
-			if (Value is double num && other.Value is double num2)
+			if (Value is double ownNumber && other.Value is double otherNumber)
 			{
-				return ScheduleExcelField.SameNumber(num, num2);
+				return ScheduleExcelField.SameNumber(ownNumber, otherNumber);
 			}
 			return object.Equals(Value, other.Value);
 		}
@@ -41,20 +41,20 @@ namespace telretia.Modules.ScheduleExcel
 			{
 				return ScheduleExcelWriteResult.Blocked;
 			}
-			bool flag;
+			bool accepted;
 			if (Value is double value)
 			{
-				flag = Parameter.Set(value);
+				accepted = Parameter.Set(value);
 			}
-			else if (Value is int value2)
+			else if (Value is int intValue)
 			{
-				flag = Parameter.Set(value2);
+				accepted = Parameter.Set(intValue);
 			}
 			else
 			{
-				flag = Parameter.Set((string?)Value);
+				accepted = Parameter.Set((string?)Value);
 			}
-			if (!flag)
+			if (!accepted)
 			{
 				return ScheduleExcelWriteResult.Rejected;
 			}

@@ -53,9 +53,9 @@ namespace telretia.Modules.ScheduleExcel
 		/// </summary>
 		internal static XlsxSheet CreateFormatted(ViewSchedule schedule, ProgressDialog progress, out int rowCount)
 		{
-			XlsxSheet xlsxSheet = new XlsxSheet(schedule.Name);
+			XlsxSheet sheet = new XlsxSheet(schedule.Name);
 			TableData tableData = schedule.GetTableData();
-			List<(SectionType, TableSectionData)> list = (from section in new SectionType[2]
+			List<(SectionType, TableSectionData)> sections = (from section in new SectionType[2]
 														{
 		SectionType.Header,
 		SectionType.Body
@@ -63,31 +63,31 @@ namespace telretia.Modules.ScheduleExcel
 														where section.data != null
 														select section).ToList();
 			// The total row count drives the progress reports only.
-			int num = list.Sum(((SectionType type, TableSectionData data) section) => section.data.NumberOfRows);
-			string text = "ScheduleExcel_ProgressReadRows".Translate();
-			int num2 = 0;
-			foreach (var item in list)
+			int totalRows = sections.Sum(((SectionType type, TableSectionData data) section) => section.data.NumberOfRows);
+			string progressText = "ScheduleExcel_ProgressReadRows".Translate();
+			int sheetRow = 0;
+			foreach (var item in sections)
 			{
-				SectionType item2 = item.Item1;
-				TableSectionData item3 = item.Item2;
-				for (int i = item3.FirstRowNumber; i <= item3.LastRowNumber; i++)
+				SectionType sectionType = item.Item1;
+				TableSectionData sectionData = item.Item2;
+				for (int i = sectionData.FirstRowNumber; i <= sectionData.LastRowNumber; i++)
 				{
-					// Progress is reported before the increment, so num2 is also the 1-based sheet
+					// Progress is reported before the increment, so sheetRow is also the 1-based sheet
 					// row. With a 2-row header, the first body row goes to row 3.
-					progress.Report(text, num2, num);
-					num2++;
-					for (int j = item3.FirstColumnNumber; j <= item3.LastColumnNumber; j++)
+					progress.Report(progressText, sheetRow, totalRows);
+					sheetRow++;
+					for (int j = sectionData.FirstColumnNumber; j <= sectionData.LastColumnNumber; j++)
 					{
-						string cellText = schedule.GetCellText(item2, i, j);
+						string cellText = schedule.GetCellText(sectionType, i, j);
 						if (!string.IsNullOrEmpty(cellText))
 						{
-							xlsxSheet.Set(num2, j - item3.FirstColumnNumber + 1, cellText, (item2 == SectionType.Header) ? Title : default(XlsxStyle));
+							sheet.Set(sheetRow, j - sectionData.FirstColumnNumber + 1, cellText, (sectionType == SectionType.Header) ? Title : default(XlsxStyle));
 						}
 					}
 				}
 			}
-			rowCount = num2;
-			return xlsxSheet;
+			rowCount = sheetRow;
+			return sheet;
 		}
 
 		internal static XlsxSheet CreateEditable(Document document, ViewSchedule schedule, ProgressDialog progress, out int elementCount)
@@ -105,12 +105,12 @@ namespace telretia.Modules.ScheduleExcel
 			// Rows that tie on all group fields compare as 0.
 			Comparer<ElementRow> comparer = Comparer<ElementRow>.Create(delegate (ElementRow left, ElementRow right)
 			{
-				foreach (Group item in groups)
+				foreach (Group group in groups)
 				{
-					int num = CompareValues(left.Values[item.Field].Value, right.Values[item.Field].Value);
-					if (num != 0)
+					int comparison = CompareValues(left.Values[group.Field].Value, right.Values[group.Field].Value);
+					if (comparison != 0)
 					{
-						return item.Ascending ? num : (-num);
+						return group.Ascending ? comparison : (-comparison);
 					}
 				}
 				return 0;
@@ -118,24 +118,24 @@ namespace telretia.Modules.ScheduleExcel
 			// Collecting with the schedule's id limits the elements to those the view shows,
 			// excluding type elements.
 			IList<Element> elements = new FilteredElementCollector(document, schedule.Id).WhereElementIsNotElementType().ToElements();
-			string text = "ScheduleExcel_ProgressReadElements".Translate();
-			List<ElementRow> list = new List<ElementRow>(elements.Count);
+			string progressText = "ScheduleExcel_ProgressReadElements".Translate();
+			List<ElementRow> unsortedRows = new List<ElementRow>(elements.Count);
 			foreach (Element element in elements)
 			{
-				progress.Report(text, list.Count, elements.Count);
-				list.Add(new ElementRow(element.UniqueId, FamilyAndType(document, element), fields.Select((ScheduleExcelField field) => field.Read(element)).ToArray()));
+				progress.Report(progressText, unsortedRows.Count, elements.Count);
+				unsortedRows.Add(new ElementRow(element.UniqueId, FamilyAndType(document, element), fields.Select((ScheduleExcelField field) => field.Read(element)).ToArray()));
 			}
 			// OrderBy is stable, so rows that tie keep the order the collector returned them in.
-			List<ElementRow> rows = list.OrderBy((ElementRow row) => row, comparer).ToList();
+			List<ElementRow> rows = unsortedRows.OrderBy((ElementRow row) => row, comparer).ToList();
 			elementCount = rows.Count;
-			EditableWriter editableWriter = new EditableWriter(schedule, fields, groups, !definition.IsItemized);
-			editableWriter.WriteGroup(rows, 0);
-			editableWriter.AddFilter();
+			EditableWriter writer = new EditableWriter(schedule, fields, groups, !definition.IsItemized);
+			writer.WriteGroup(rows, 0);
+			writer.AddFilter();
 			if (definition.ShowGrandTotal && rows.Count > 0)
 			{
-				editableWriter.WriteGrandTotal();
+				writer.WriteGrandTotal();
 			}
-			return editableWriter.Sheet;
+			return writer.Sheet;
 		}
 
 		/// <summary>
@@ -240,7 +240,7 @@ namespace telretia.Modules.ScheduleExcel
 				_groups = groups;
 				// Element rows sit one outline level below all footers. With three groups of which
 				// two have footers, elements are at level 2, capped at Excel's maximum of 7.
-				_detailLevel = Min(7, groups.Count((Group group) => group.Footer));
+				_detailLevel = Min(MaxOutlineLevel, groups.Count((Group group) => group.Footer));
 				// Details are hidden only for summarized schedules that have at least one outline
 				// level to expand.
 				_hideDetails = summarized && _detailLevel > 0;
@@ -261,15 +261,15 @@ namespace telretia.Modules.ScheduleExcel
 				Sheet.HiddenColumns.Add(2);
 				for (int i = 0; i < fields.Count; i++)
 				{
-					ScheduleExcelField scheduleExcelField = fields[i];
-					int num = 3 + i;
-					Sheet.Set(2, num, scheduleExcelField.Name, default(XlsxStyle));
-					Sheet.Set(3, num, scheduleExcelField.Field.ColumnHeading, ScheduleExcelExport.Heading);
+					ScheduleExcelField field = fields[i];
+					int column = 3 + i;
+					Sheet.Set(2, column, field.Name, default(XlsxStyle));
+					Sheet.Set(3, column, field.Field.ColumnHeading, ScheduleExcelExport.Heading);
 					// Formula fields show a translated note instead of a type label.
-					Sheet.Set(4, num, (scheduleExcelField.Field.FieldType == ScheduleFieldType.Formula) ? "ScheduleExcel_FormulaNotExported".Translate() : scheduleExcelField.TypeLabel, ScheduleExcelExport.TypeLabel);
-					if (scheduleExcelField.Field.IsHidden)
+					Sheet.Set(4, column, (field.Field.FieldType == ScheduleFieldType.Formula) ? "ScheduleExcel_FormulaNotExported".Translate() : field.TypeLabel, ScheduleExcelExport.TypeLabel);
+					if (field.Field.IsHidden)
 					{
-						Sheet.HiddenColumns.Add(num);
+						Sheet.HiddenColumns.Add(column);
 					}
 				}
 			}
@@ -288,21 +288,21 @@ namespace telretia.Modules.ScheduleExcel
 					return;
 				}
 				Group group = _groups[depth];
-				int num = 0;
+				int runStart = 0;
 				for (int i = 1; i <= rows.Count; i++)
 				{
-					if (i >= rows.Count || ScheduleExcelExport.CompareValues(rows[i].Values[group.Field].Value, rows[num].Values[group.Field].Value) != 0)
+					if (i >= rows.Count || ScheduleExcelExport.CompareValues(rows[i].Values[group.Field].Value, rows[runStart].Values[group.Field].Value) != 0)
 					{
 						// The start row is captured before the recursion, so the footer's range
 						// also covers nested footers. SUBTOTAL skips those nested SUBTOTAL cells,
 						// so nothing is counted twice.
-						int num2 = _row;
-						WriteGroup(rows.GetRange(num, i - num), depth + 1);
+						int firstRow = _row;
+						WriteGroup(rows.GetRange(runStart, i - runStart), depth + 1);
 						if (group.Footer)
 						{
-							WriteFooter(num2, depth, rows[num].Values[group.Field].Value);
+							WriteFooter(firstRow, depth, rows[runStart].Values[group.Field].Value);
 						}
-						num = i;
+						runStart = i;
 					}
 				}
 			}
@@ -318,18 +318,18 @@ namespace telretia.Modules.ScheduleExcel
 			{
 				// The grand total sums all rows from 5 to the last written row. SUBTOTAL ignores
 				// the footer rows within that range.
-				int num = _row - 1;
+				int lastRow = _row - 1;
 				for (int i = 0; i < _fields.Count; i++)
 				{
-					int num2 = 3 + i;
+					int column = 3 + i;
 					XlsxStyle style = ScheduleExcelExport.Total.WithNumberFormat(_fields[i].NumberFormat);
 					if (_fields[i].IsTotal)
 					{
-						Sheet.Set(_row, num2, null, style, SubtotalFormula(num2, 5, num));
+						Sheet.Set(_row, column, null, style, SubtotalFormula(column, 5, lastRow));
 					}
 					else
 					{
-						Sheet.Set(_row, num2, (i == 0) ? "ScheduleExcel_GrandTotal".Translate() : null, style);
+						Sheet.Set(_row, column, (i == 0) ? "ScheduleExcel_GrandTotal".Translate() : null, style);
 					}
 				}
 				_row++;
@@ -358,27 +358,27 @@ namespace telretia.Modules.ScheduleExcel
 				// A footer's level counts the footer groups above its depth. With two footer
 				// groups, depth-0 footers are at level 0, depth-1 footers at level 1, and elements
 				// at level 2.
-				int num = Min(7, _groups.Take(depth).Count((Group group) => group.Footer));
+				int outlineLevel = Min(MaxOutlineLevel, _groups.Take(depth).Count((Group group) => group.Footer));
 				Sheet.Set(_row, 1, null, ScheduleExcelExport.Subtotal);
 				Sheet.Set(_row, 2, null, ScheduleExcelExport.Subtotal);
 				XlsxRow xlsxRow = Sheet.Row(_row);
-				xlsxRow.OutlineLevel = num;
+				xlsxRow.OutlineLevel = outlineLevel;
 				// When details are hidden, only the innermost footers are marked collapsed,
 				// directly above the hidden element rows.
-				xlsxRow.Collapsed = _hideDetails && num == _detailLevel - 1;
+				xlsxRow.Collapsed = _hideDetails && outlineLevel == _detailLevel - 1;
 				for (int i = 0; i < _fields.Count; i++)
 				{
-					int num2 = 3 + i;
+					int column = 3 + i;
 					XlsxStyle style = ScheduleExcelExport.Subtotal.WithNumberFormat(_fields[i].NumberFormat);
 					if (_fields[i].IsTotal)
 					{
-						Sheet.Set(_row, num2, null, style, SubtotalFormula(num2, firstRow, lastRow));
+						Sheet.Set(_row, column, null, style, SubtotalFormula(column, firstRow, lastRow));
 					}
 					else
 					{
 						// Non-total columns stay blank except the grouped field's column, which
 						// shows the group value.
-						Sheet.Set(_row, num2, (i == _groups[depth].Field) ? label : null, style);
+						Sheet.Set(_row, column, (i == _groups[depth].Field) ? label : null, style);
 					}
 				}
 				_row++;
