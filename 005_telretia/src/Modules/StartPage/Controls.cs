@@ -313,6 +313,6 @@ namespace telretia.Modules.StartPage
         public string Name{get;}
         internal int Section{get;}
         internal StartPageEntry Folder{get;}
-        public bool HasChildren=>Section!=0;
+        public bool HasChildren=>Section!=StartPageViewModel.StartSection;
     }
 }

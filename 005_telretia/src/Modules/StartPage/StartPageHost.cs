@@ -326,24 +326,24 @@ internal static class StartPageHost
         }
 
         // A document with no path is one that was never saved.
-        string path2 = StartPagePaths.Mapped(document.IsWorkshared
+        string filePath = StartPagePaths.Mapped(document.IsWorkshared
             ? ModelPathUtils.ConvertModelPathToUserVisiblePath(document.GetWorksharingCentralModelPath())
             : document.PathName);
 
         // Empty or relative paths get no entry, so unsaved documents are not recorded. Workshared
         // documents are recorded under their central path, so every local copy of one central
         // shares a single entry.
-        if (string.IsNullOrEmpty(path2) || !Path.IsPathRooted(path2))
+        if (string.IsNullOrEmpty(filePath) || !Path.IsPathRooted(filePath))
         {
             return null;
         }
 
         return new StartPageEntry
         {
-            Key = StartPageEntry.FileKey(path2),
-            Name = Path.GetFileName(path2),
-            Location = Path.GetDirectoryName(path2),
-            Path = path2,
+            Key = StartPageEntry.FileKey(filePath),
+            Name = Path.GetFileName(filePath),
+            Location = Path.GetDirectoryName(filePath),
+            Path = filePath,
             RevitVersion = StartPageStore.CurrentVersion,
             Workshared = document.IsWorkshared,
             Modified = DateTime.Now,

@@ -203,8 +203,8 @@ namespace telretia.Modules.StartPage
                         // Recorded before Add, so it is the position the entry is about to take.
                         pending[key] = entries.Count;
                         // An unchanged but pending entry keeps what it already has; a new or
-                        // changed one starts with version -1, which NeedsInfo treats as unread.
-                        entries.Add(matched ? old : Create(key, file.Path, file.Size, file.ModifiedUtc, -1, null, null, null));
+                        // changed one starts with VersionPending, which NeedsInfo treats as unread.
+                        entries.Add(matched ? old : Create(key, file.Path, file.Size, file.ModifiedUtc, StartPageEntry.VersionPending, null, null, null));
                     }
                 }
                 var scanUtc = DateTime.UtcNow;
@@ -223,11 +223,11 @@ namespace telretia.Modules.StartPage
                 // Fallback order is newest modification first; the queue holds every pending
                 // position, so entries taken early through Prioritize are skipped by the Remove
                 // check and the queue cannot run out before pending does.
-                var argument = new Queue<int>(pending.Values.OrderByDescending(position => entries[position].Modified));
+                var newestFirst = new Queue<int>(pending.Values.OrderByDescending(position => entries[position].Modified));
                 while (pending.Count > 0) {
                     _stop.Token.ThrowIfCancellationRequested();
                     // A requested key goes first when it is still pending.
-                    var position = NextPrioritized(pending) ?? argument.Dequeue();
+                    var position = NextPrioritized(pending) ?? newestFirst.Dequeue();
                     var updated = entries[position];
                     // Remove fails for a position already handled out of turn, which is then
                     // skipped.
@@ -326,7 +326,7 @@ namespace telretia.Modules.StartPage
         /// local copy keeps the path of its central, so it is read once; a failed read stores
         /// version 0 and null worksharing, so it is not retried.
         /// </summary>
-        private static bool NeedsInfo(StartPageEntry entry) { return entry.RevitVersion == -1 || entry.Workshared == true && (entry.CentralPath == null || entry.Worksharing == null); }
+        private static bool NeedsInfo(StartPageEntry entry) { return entry.RevitVersion == StartPageEntry.VersionPending || entry.Workshared == true && (entry.CentralPath == null || entry.Worksharing == null); }
 
         private static StartPageEntry Copy(StartPageEntry entry)
         {

@@ -808,7 +808,7 @@ namespace telretia.Modules.StartPage
             DataContextChanged += (_, e) =>
             {
                 if (e.OldValue is StartPageViewModel old) old.InfoRefreshed -= refit;
-                if (e.NewValue is StartPageViewModel view) view.InfoRefreshed += refit;
+                if (e.NewValue is StartPageViewModel model) model.InfoRefreshed += refit;
             };
             // Swapping the GridView, as the ItemList style does when ColumnSet changes, brings
             // columns that have never been fitted.
@@ -823,11 +823,11 @@ namespace telretia.Modules.StartPage
             // Picks columns still sized automatically (Width is NaN) and columns this code capped
             // that are still exactly at the cap. A column the user dragged to 400 has Width 400,
             // so it is in neither group and keeps the width the user set.
-            var fixed_ = view.Columns.Where(column => double.IsNaN(column.Width) || _cappedColumns.Contains(column) && column.Width == MaxColumnWidth).ToList();
+            var refitColumns = view.Columns.Where(column => double.IsNaN(column.Width) || _cappedColumns.Contains(column) && column.Width == MaxColumnWidth).ToList();
             // Setting NaN alone would change nothing on a width that is already NaN. The width is
             // first pinned to its current actual width, so switching back to NaN makes GridView
             // measure the column anew.
-            foreach (var column in fixed_) { column.Width = column.ActualWidth; column.Width = double.NaN; }
+            foreach (var column in refitColumns) { column.Width = column.ActualWidth; column.Width = double.NaN; }
             // Forces the measure now, so that ActualWidth below reports the natural width of the
             // current content.
             list.UpdateLayout();
@@ -835,7 +835,7 @@ namespace telretia.Modules.StartPage
             // wider one is pinned. Example: a natural width of 700 gives Width 520 and an entry in
             // _cappedColumns. If later content needs only 300, the next pass finds Width 520 in
             // the set, frees it, measures 300 and removes the entry.
-            foreach (var column in fixed_)
+            foreach (var column in refitColumns)
                 if (column.ActualWidth <= MaxColumnWidth) _cappedColumns.Remove(column);
                 else { column.Width = MaxColumnWidth; _cappedColumns.Add(column); }
         }
@@ -980,12 +980,12 @@ namespace telretia.Modules.StartPage
                 // Refresh asks the host to refresh both the cloud data and the index, then reloads
                 // the model.
                 case "Refresh": StartPageHost.RefreshCloud(); StartPageHost.RefreshIndex(); Model.Reload(); break;
-                // Sections are given by number: 0 for the overview button, 1 for the cloud button
-                // and 2 for the folders button. Each starts at the section's top level, since no
-                // folder is passed.
-                case "NavStart": Go(Model.Navigate(0, null)); break;
-                case "NavCloud": Go(Model.Navigate(1, null)); break;
-                case "NavFolders": Go(Model.Navigate(2, null)); break;
+                // Sections are given by the view model's constants: StartSection for the overview
+                // button, CloudSection for the cloud button and FolderSection for the folders
+                // button. Each starts at the section's top level, since no folder is passed.
+                case "NavStart": Go(Model.Navigate(StartPageViewModel.StartSection, null)); break;
+                case "NavCloud": Go(Model.Navigate(StartPageViewModel.CloudSection, null)); break;
+                case "NavFolders": Go(Model.Navigate(StartPageViewModel.FolderSection, null)); break;
                 case "Back": Go(Model.GoBack()); break;
                 case "Forward": Go(Model.GoForward()); break;
                 case "Up": Go(Model.GoUp()); break;
@@ -993,7 +993,7 @@ namespace telretia.Modules.StartPage
                 // there. The when clause skips a Crumb button whose Tag is not a crumb.
                 case "Crumb" when element.Tag is StartPageCrumb crumb: Go(Model.Navigate(crumb.Section, crumb.Folder)); break;
                 // The chevron next to a crumb lists that crumb's subfolders in a menu.
-                case "CrumbMenu" when element.Tag is StartPageCrumb crumb2: ShowCrumbMenu(element, crumb2); break;
+                case "CrumbMenu" when element.Tag is StartPageCrumb crumb: ShowCrumbMenu(element, crumb); break;
                 case "ToggleRecentFolders": Model.ShowRecentFolders = !Model.ShowRecentFolders; break;
                 case "ToggleCreate": Model.ShowCreate = !Model.ShowCreate; break;
                 case "AddFolder": AddFolder(); break;
@@ -1091,7 +1091,7 @@ namespace telretia.Modules.StartPage
                 if (stopAtButtons && node is ButtonBase) return null;
                 // A row container counts only when its DataContext is a StartPageItem; other
                 // ListBoxItems are passed over.
-                if (((node as ListBoxItem)?.DataContext as StartPageItem) is StartPageItem item) return item;
+                if ((node as ListBoxItem)?.DataContext is StartPageItem item) return item;
                 if (node is ButtonBase { Name: "OpenItem", Tag: StartPageItem tagged }) return tagged;
             }
             return null;
