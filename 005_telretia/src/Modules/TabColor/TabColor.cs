@@ -110,7 +110,7 @@ internal static class TabColor
   /// </summary>
   private static void ApplyTabIconsOnly()
   {
-    if ((bool) Settings.ModuleTabColorActive.Value)
+    if (Settings.ModuleTabColorActive.Value)
     {
       HashSet<Image> currentIcons = new HashSet<Image>();
       foreach (LayoutDocumentPaneControl pane in TabColor.GetDocumentPanes())
@@ -118,13 +118,13 @@ internal static class TabColor
         foreach (TabItem tab in pane.FindDescendants<TabItem>())
         {
           TabColor.UseLightThemeTabIcon(tab);
-          foreach (Image icon in ((IEnumerable<Image>) tab.FindDescendants<Image>()).Where<Image>((Func<Image, bool>) (image => image.Name == "mImage")))
+          foreach (Image icon in tab.FindDescendants<Image>().Where<Image>(image => image.Name == "mImage"))
             currentIcons.Add(icon);
         }
       }
       // ToList copies the stale keys first, because removing from the dictionary while enumerating
       // Keys would throw.
-      foreach (Image staleIcon in TabColor._originalTabIconSources.Keys.Where<Image>((Func<Image, bool>) (icon => !currentIcons.Contains(icon))).ToList<Image>())
+      foreach (Image staleIcon in TabColor._originalTabIconSources.Keys.Where<Image>(icon => !currentIcons.Contains(icon)).ToList<Image>())
         TabColor._originalTabIconSources.Remove(staleIcon);
     }
     else
@@ -141,13 +141,13 @@ internal static class TabColor
     List<LayoutDocumentPaneControl> documentPanes = TabColor.GetDocumentPanes(floatingWindows: floatingWindows);
     // The setting is passed in so ApplyFloatingTitleBars can also restore title bars when
     // colouring is off, since it always restores before it applies.
-    int coloredTitleBars = TabColor.ApplyFloatingTitleBars(floatingWindows, (bool) Settings.ModuleTabColorActive.Value);
+    int coloredTitleBars = TabColor.ApplyFloatingTitleBars(floatingWindows, Settings.ModuleTabColorActive.Value);
     int coloredTabs = 0;
     int clearedTabs = 0;
     int tabsWithoutTooltip = 0;
     int sizedTabs = 0;
-    bool colorTabs = (bool) Settings.ModuleTabColorActive.Value;
-    bool sizeTabs = (bool) Settings.ModuleTabWidthActive.Value;
+    bool colorTabs = Settings.ModuleTabColorActive.Value;
+    bool sizeTabs = Settings.ModuleTabWidthActive.Value;
     foreach (LayoutDocumentPaneControl documentPane in documentPanes)
     {
       // Removing before adding keeps exactly one subscription per pane however often this pass
@@ -161,7 +161,7 @@ internal static class TabColor
       }
       else
         ((DependencyObject) documentPane).ClearValue(Control.HorizontalContentAlignmentProperty);
-      DocumentPaneTabPanel tabPanel = ((IEnumerable<DocumentPaneTabPanel>) documentPane.FindDescendants<DocumentPaneTabPanel>()).FirstOrDefault<DocumentPaneTabPanel>();
+      DocumentPaneTabPanel tabPanel = documentPane.FindDescendants<DocumentPaneTabPanel>().FirstOrDefault<DocumentPaneTabPanel>();
       if (tabPanel != null)
       {
         ((FrameworkElement) tabPanel).SizeChanged -= new SizeChangedEventHandler(TabColor.HandleDocumentPaneTabPanelSizeChanged);
@@ -209,7 +209,7 @@ internal static class TabColor
         }
       }
     }
-    Logger.Write(string.Format("Tab appearance refresh finished. Colored tabs: {0}, cleared tabs: {1}, tabs without tooltip: {2}, sized tabs: {3}, colored title bars: {4}.", (object) coloredTabs, (object) clearedTabs, (object) tabsWithoutTooltip, (object) sizedTabs, (object) coloredTitleBars));
+    Logger.Write(string.Format("Tab appearance refresh finished. Colored tabs: {0}, cleared tabs: {1}, tabs without tooltip: {2}, sized tabs: {3}, colored title bars: {4}.", coloredTabs, clearedTabs, tabsWithoutTooltip, sizedTabs, coloredTitleBars));
   }
 
   private static void HandleDocumentPaneTabPanelSizeChanged(
@@ -218,7 +218,7 @@ internal static class TabColor
   {
     // Changes under 0.1 DIP are ignored so that tiny size jitter, such as from re-measuring after
     // widths are set, does not queue another width pass.
-    if (Math.Abs(e.NewSize.Width - e.PreviousSize.Width) < 0.1 || !(sender is DocumentPaneTabPanel tabPanel) || !(bool) Settings.ModuleTabWidthActive.Value)
+    if (Math.Abs(e.NewSize.Width - e.PreviousSize.Width) < 0.1 || !(sender is DocumentPaneTabPanel tabPanel) || !Settings.ModuleTabWidthActive.Value)
       return;
     TabColor.QueueTabWidthRefresh(((DispatcherObject) tabPanel).Dispatcher);
   }
@@ -229,7 +229,7 @@ internal static class TabColor
   /// </summary>
   private static void HandleDocumentPaneItemsChanged(object sender, ItemsChangedEventArgs e)
   {
-    if (!(bool) Settings.ModuleTabWidthActive.Value)
+    if (!Settings.ModuleTabWidthActive.Value)
       return;
     Dispatcher windowDispatcher = TabColor.GetMainWindowDispatcher();
     if (windowDispatcher == null)
@@ -246,7 +246,7 @@ internal static class TabColor
     foreach (LayoutDocumentPaneControl documentPane in TabColor.GetDocumentPanes())
     {
       documentPane.HorizontalContentAlignment = HorizontalAlignment.Stretch;
-      DocumentPaneTabPanel tabPanel = ((IEnumerable<DocumentPaneTabPanel>) documentPane.FindDescendants<DocumentPaneTabPanel>()).FirstOrDefault<DocumentPaneTabPanel>();
+      DocumentPaneTabPanel tabPanel = documentPane.FindDescendants<DocumentPaneTabPanel>().FirstOrDefault<DocumentPaneTabPanel>();
       if (tabPanel != null)
       {
         ((FrameworkElement) tabPanel).SizeChanged -= new SizeChangedEventHandler(TabColor.HandleDocumentPaneTabPanelSizeChanged);
@@ -268,13 +268,13 @@ internal static class TabColor
     if (actualWidth <= 0.0 || double.IsNaN(actualWidth) || double.IsInfinity(actualWidth))
       return 0;
     // Collapsed tabs take no space, so they are left out of the division.
-    List<TabItem> visibleTabs = ((Panel) tabPanel).Children.OfType<TabItem>().Where<TabItem>((Func<TabItem, bool>) (tab => tab.Visibility != Visibility.Collapsed)).ToList<TabItem>();
+    List<TabItem> visibleTabs = ((Panel) tabPanel).Children.OfType<TabItem>().Where<TabItem>(tab => tab.Visibility != Visibility.Collapsed).ToList<TabItem>();
     if (visibleTabs.Count == 0)
       return 0;
     DpiScale dpi = VisualTreeHelper.GetDpi((Visual) tabPanel);
     // A non-positive scale falls back to 1 so the pixel conversion below stays valid.
     double dpiScale = dpi.DpiScaleX > 0.0 ? dpi.DpiScaleX : 1.0;
-    double horizontalMargins = visibleTabs.Sum<TabItem>((Func<TabItem, double>) (tab => tab.Margin.Left + tab.Margin.Right));
+    double horizontalMargins = visibleTabs.Sum<TabItem>(tab => tab.Margin.Left + tab.Margin.Right);
     double availableWidth = actualWidth - horizontalMargins;
     if (availableWidth <= 0.0)
       return 0;
@@ -307,7 +307,7 @@ internal static class TabColor
   /// </summary>
   private static void UseLightThemeTabIcon(TabItem tab)
   {
-    Image icon = tab.FindDescendants<Image>().FirstOrDefault<Image>((Func<Image, bool>) (image => image.Name == "mImage"));
+    Image icon = tab.FindDescendants<Image>().FirstOrDefault<Image>(image => image.Name == "mImage");
     if (icon?.Source == null)
       return;
     string uriString = icon.Source.ToString();
@@ -323,7 +323,7 @@ internal static class TabColor
     if (!TabColor._originalTabIconSources.ContainsKey(icon))
       TabColor._originalTabIconSources.Add(icon, icon.Source);
     // SetCurrentValue changes the shown value without replacing a binding or style on Source.
-    icon.SetCurrentValue(Image.SourceProperty, (object) lightSource);
+    icon.SetCurrentValue(Image.SourceProperty, lightSource);
   }
 
   /// <summary>
@@ -344,16 +344,16 @@ internal static class TabColor
       lightSource.CacheOption = BitmapCacheOption.OnLoad;
       lightSource.EndInit();
       lightSource.Freeze();
-      TabColor._lightTabIconSourcesByUri.Add(lightSourceUri, (ImageSource) lightSource);
-      return (ImageSource) lightSource;
+      TabColor._lightTabIconSourcesByUri.Add(lightSourceUri, lightSource);
+      return lightSource;
     }
     catch (Exception ex)
     {
       // Caching null makes later calls return at the TryGetValue above instead of retrying.
-      TabColor._lightTabIconSourcesByUri[lightSourceUri] = (ImageSource) null;
+      TabColor._lightTabIconSourcesByUri[lightSourceUri] = null;
       Logger.Write("Light tab icon loading failed. Source: '" + lightSourceUri + "'. The original icon will be retained; this source will not be retried until runtime restart.", LogLevel.Warning);
       Logger.Write(ex, LogLevel.Warning);
-      return (ImageSource) null;
+      return null;
     }
   }
 
@@ -403,7 +403,7 @@ internal static class TabColor
     for (int index = 0; index < 360; ++index)
     {
       double hue = hueOffset + (double) index;
-      candidates.Add((hue, TabColor._huesByDocumentHash.Values.Min<double>((Func<double, double>) (existingHue => TabColor.GetHueDistance(hue, existingHue)))));
+      candidates.Add((hue, TabColor._huesByDocumentHash.Values.Min<double>(existingHue => TabColor.GetHueDistance(hue, existingHue))));
     }
     double bestDistance = candidates.Max(candidate => candidate.MinimumDistance);
     // The bar is half the best distance but at least 45, capped at the best. Example: with one hue
@@ -501,7 +501,7 @@ internal static class TabColor
   /// </summary>
   private static Brush GetForegroundBrush(Color backgroundColor)
   {
-    return !TabColor.IsDarkColor(backgroundColor) ? (Brush) Brushes.Black : (Brush) Brushes.White;
+    return !TabColor.IsDarkColor(backgroundColor) ? Brushes.Black : Brushes.White;
   }
 
   /// <summary>
@@ -538,7 +538,7 @@ internal static class TabColor
   /// </summary>
   internal static void RefreshCurrentContext()
   {
-    if ((bool) Settings.ModuleTabColorActive.Value && Globals.CurrentDocument != null && Globals.CurrentView != null)
+    if (Settings.ModuleTabColorActive.Value && Globals.CurrentDocument != null && Globals.CurrentView != null)
       TabColor.UpdateTabInfos(Globals.CurrentDocument, Globals.CurrentView);
     Dispatcher windowDispatcher = TabColor.GetMainWindowDispatcher();
     if (windowDispatcher == null)
@@ -584,7 +584,7 @@ internal static class TabColor
       }
       else
       {
-        if ((bool) Settings.ModuleTabColorActive.Value)
+        if (Settings.ModuleTabColorActive.Value)
           TabColor.UpdateTabInfos(e.Document, e.CurrentActiveView);
         TabColor.QueueTabColorRefresh(dispatcher);
         TabColor.QueueTabIconRefresh(dispatcher);
@@ -603,7 +603,7 @@ internal static class TabColor
   private static Dispatcher GetMainWindowDispatcher()
   {
     Window mainWnd = MainWindow.getMainWnd();
-    return mainWnd == null ? (Dispatcher) null : mainWnd.Dispatcher;
+    return mainWnd == null ? null : mainWnd.Dispatcher;
   }
 
   /// <summary>
@@ -653,7 +653,7 @@ internal static class TabColor
       return;
     lock (TabColor._refreshLock)
       TabColor._isTabWidthRefreshQueued = false;
-    if (!(bool) Settings.ModuleTabWidthActive.Value)
+    if (!Settings.ModuleTabWidthActive.Value)
       return;
     try
     {
@@ -744,7 +744,7 @@ internal static class TabColor
       // Only a local value is cleared, so alignment set by styles stays.
       if (((DependencyObject) documentPane).ReadLocalValue(Control.HorizontalContentAlignmentProperty) != DependencyProperty.UnsetValue)
         ((DependencyObject) documentPane).ClearValue(Control.HorizontalContentAlignmentProperty);
-      DocumentPaneTabPanel tabPanel = ((IEnumerable<DocumentPaneTabPanel>) documentPane.FindDescendants<DocumentPaneTabPanel>()).FirstOrDefault<DocumentPaneTabPanel>();
+      DocumentPaneTabPanel tabPanel = documentPane.FindDescendants<DocumentPaneTabPanel>().FirstOrDefault<DocumentPaneTabPanel>();
       if (tabPanel != null)
       {
         ((FrameworkElement) tabPanel).SizeChanged -= new SizeChangedEventHandler(TabColor.HandleDocumentPaneTabPanelSizeChanged);
@@ -804,7 +804,7 @@ internal static class TabColor
   private static void RestoreTabIcons()
   {
     foreach (KeyValuePair<Image, ImageSource> tabIconSource in TabColor._originalTabIconSources)
-      tabIconSource.Key.SetCurrentValue(Image.SourceProperty, (object) tabIconSource.Value);
+      tabIconSource.Key.SetCurrentValue(Image.SourceProperty, tabIconSource.Value);
     TabColor._originalTabIconSources.Clear();
   }
 
@@ -817,8 +817,8 @@ internal static class TabColor
   {
     TabColor._tabInfosByTitle.Clear();
     TabColor._ambiguousTabTitles.Clear();
-    TabColor._activeTabTitle = activeView != null ? TabColor.GenerateTabTitle(activeDocument, activeView) : (string) null;
-    List<Document> openDocuments = activeDocument.Application.Documents.Cast<Document>().Where<Document>((Func<Document, bool>) (document => !document.IsLinked)).ToList<Document>();
+    TabColor._activeTabTitle = activeView != null ? TabColor.GenerateTabTitle(activeDocument, activeView) : null;
+    List<Document> openDocuments = activeDocument.Application.Documents.Cast<Document>().Where<Document>(document => !document.IsLinked).ToList<Document>();
     // Runs before hues are assigned, so hues of closed documents no longer push new hues away.
     TabColor.RemoveClosedDocumentColorData(openDocuments);
     TabColor.EnsureColorPairsForOpenDocuments(openDocuments);
@@ -830,8 +830,8 @@ internal static class TabColor
   private static void RemoveClosedDocumentColorData(List<Document> openDocuments)
   {
     // The hash code is the document identity used in all the colour dictionaries.
-    HashSet<int> openDocumentHashes = openDocuments.Select<Document, int>((Func<Document, int>) (document => document.GetHashCode())).ToHashSet<int>();
-    List<int> closedDocumentHashes = TabColor._huesByDocumentHash.Keys.Where<int>((Func<int, bool>) (documentHash => !openDocumentHashes.Contains(documentHash))).ToList<int>();
+    HashSet<int> openDocumentHashes = openDocuments.Select<Document, int>(document => document.GetHashCode()).ToHashSet<int>();
+    List<int> closedDocumentHashes = TabColor._huesByDocumentHash.Keys.Where<int>(documentHash => !openDocumentHashes.Contains(documentHash)).ToList<int>();
     foreach (int documentHash in closedDocumentHashes)
     {
       TabColor._huesByDocumentHash.Remove(documentHash);
@@ -898,7 +898,7 @@ internal static class TabColor
         // Maps a view id to the sheets whose viewports show it. The collector runs only when some
         // open view is not a sheet; otherwise an empty lookup is used. Indexing a lookup with a
         // missing key yields an empty sequence.
-        ILookup<long, ElementId> sheetIdsByViewId = openViews.Any<View>((Func<View, bool>) (view => !(view is ViewSheet))) ? new FilteredElementCollector(document).OfClass(typeof (Viewport)).Cast<Viewport>().ToLookup<Viewport, long, ElementId>((Func<Viewport, long>) (viewport => viewport.ViewId.ToLongValue()), (Func<Viewport, ElementId>) (viewport => viewport.SheetId)) : Enumerable.Empty<Viewport>().ToLookup<Viewport, long, ElementId>((Func<Viewport, long>) (viewport => 0L), (Func<Viewport, ElementId>) (viewport => viewport.SheetId));
+        ILookup<long, ElementId> sheetIdsByViewId = openViews.Any<View>(view => !(view is ViewSheet)) ? new FilteredElementCollector(document).OfClass(typeof (Viewport)).Cast<Viewport>().ToLookup<Viewport, long, ElementId>(viewport => viewport.ViewId.ToLongValue(), viewport => viewport.SheetId) : Enumerable.Empty<Viewport>().ToLookup<Viewport, long, ElementId>(viewport => 0L, viewport => viewport.SheetId);
         foreach (View view in openViews)
         {
           TabColor.AddTabInfo(document, view, hashCode, hue, colorPair);
@@ -965,7 +965,7 @@ internal static class TabColor
   /// </summary>
   private static void RemoveTabInfosForDocumentHash(int documentHash)
   {
-    List<string> titles = TabColor._tabInfosByTitle.Where<KeyValuePair<string, DocTabInfo>>((Func<KeyValuePair<string, DocTabInfo>, bool>) (pair => pair.Value.DocumentHash == documentHash)).Select<KeyValuePair<string, DocTabInfo>, string>((Func<KeyValuePair<string, DocTabInfo>, string>) (pair => pair.Key)).ToList<string>();
+    List<string> titles = TabColor._tabInfosByTitle.Where<KeyValuePair<string, DocTabInfo>>(pair => pair.Value.DocumentHash == documentHash).Select<KeyValuePair<string, DocTabInfo>, string>(pair => pair.Key).ToList<string>();
     foreach (string key in titles)
       TabColor._tabInfosByTitle.Remove(key);
     if (titles.Count <= 0)
@@ -988,11 +988,11 @@ internal static class TabColor
     foreach (LayoutFloatingWindowControl floatingWindow in floatingWindows)
     {
       // The title text block is the first one whose trimmed text is a known title.
-      TextBlock textBlock = ((IEnumerable<TextBlock>) floatingWindow.FindDescendants<TextBlock>()).FirstOrDefault<TextBlock>((Func<TextBlock, bool>) (text =>
+      TextBlock textBlock = floatingWindow.FindDescendants<TextBlock>().FirstOrDefault<TextBlock>(text =>
       {
         string title = text.Text;
         return title != null && TabColor._tabInfosByTitle.ContainsKey(title.Trim());
-      }));
+      });
       if (textBlock != null)
       {
         FrameworkElement titleBar = TabColor.FindTitleBar((DependencyObject) textBlock, (Window) floatingWindow);
@@ -1002,8 +1002,8 @@ internal static class TabColor
           bool isActive = TabColor.IsActiveTitle(textBlock.Text.Trim());
           // The background property depends on the element type, because Panel, Border and Control
           // each define their own.
-          TabColor.SetTracked((DependencyObject) titleBar, titleBar is Panel ? Panel.BackgroundProperty : (titleBar is Border ? Border.BackgroundProperty : Control.BackgroundProperty), isActive ? (object) tabColorPair.ActiveBrush : (object) tabColorPair.InactiveBrush);
-          TabColor.SetTracked((DependencyObject) textBlock, TextBlock.ForegroundProperty, isActive ? (object) tabColorPair.ActiveForegroundBrush : (object) tabColorPair.InactiveForegroundBrush);
+          TabColor.SetTracked((DependencyObject) titleBar, titleBar is Panel ? Panel.BackgroundProperty : (titleBar is Border ? Border.BackgroundProperty : Control.BackgroundProperty), isActive ? tabColorPair.ActiveBrush : tabColorPair.InactiveBrush);
+          TabColor.SetTracked((DependencyObject) textBlock, TextBlock.ForegroundProperty, isActive ? tabColorPair.ActiveForegroundBrush : tabColorPair.InactiveForegroundBrush);
           ++floatingTitleBars;
         }
       }
@@ -1020,7 +1020,7 @@ internal static class TabColor
   private static FrameworkElement FindTitleBar(DependencyObject title, Window window)
   {
     double minimumWidth = window.ActualWidth * 0.6;
-    FrameworkElement titleBar = (FrameworkElement) null;
+    FrameworkElement titleBar = null;
     for (DependencyObject parent = VisualTreeHelper.GetParent(title); parent != null && parent != window; parent = VisualTreeHelper.GetParent(parent))
     {
       if (parent is FrameworkElement frameworkElement && (frameworkElement is Border || frameworkElement is Panel || frameworkElement is Control))
@@ -1174,7 +1174,7 @@ internal static class TabColor
         return;
       TabColor.QueueTabColorRefresh(windowDispatcher);
       TabColor.QueueTabIconRefresh(windowDispatcher);
-      if ((bool) Settings.ModuleTabWidthActive.Value)
+      if (Settings.ModuleTabWidthActive.Value)
         TabColor.QueueTabWidthRefresh(windowDispatcher);
     }
 
