@@ -236,12 +236,12 @@ internal static class MepFittingScrollRotation
                 GetCapture() == IntPtr.Zero && !HasModifier())
             {
                 var details = Marshal.PtrToStructure<MouseHookData>(data);
-                var target = WindowFromPoint(details.Point);
+                var pointedWindow = WindowFromPoint(details.Point);
                 // The pointer must lie in the target view's rectangle over a view child window. A
                 // continuing grip reuses its connector; otherwise the nearest connector is used,
                 // provided it is unambiguous.
-                if (_target.Contains(details.Point) && IsChild(Globals.MainWindowHandle, target) &&
-                    GetWindowClass(target).StartsWith(viewClass, StringComparison.Ordinal) &&
+                if (_target.Contains(details.Point) && IsChild(Globals.MainWindowHandle, pointedWindow) &&
+                    GetWindowClass(pointedWindow).StartsWith(viewClass, StringComparison.Ordinal) &&
                     (_continueRotation || IsRotateStatus()) &&
                     (_continueRotation ? _gripConnectorId : _target.FindConnector(details.Point)) is int connectorId &&
                     QueueWheel(details.MouseData, connectorId))
