@@ -102,8 +102,8 @@ internal static class DocumentDataUpdater
         try
         {
             SOLRONIXDocumentData current = DocumentDataCache.GetData(doc);
-            bool replaceLegacy = current.ReadFailed && replaceUnreadable;
-            if (replaceLegacy)
+            bool replaceUnreadableData = current.ReadFailed && replaceUnreadable;
+            if (replaceUnreadableData)
             {
                 Logger.Write("Unreadable SOLRONIX document data is replaced by the confirmed reset.",
                     LogLevel.Warning);
@@ -120,7 +120,7 @@ internal static class DocumentDataUpdater
             updateAction(data);
             // Unchanged content skips the write and the transaction, but a confirmed replacement
             // of unreadable data is always written.
-            if (!replaceLegacy && DocumentDataFormat.DataContentEqual(current, data))
+            if (!replaceUnreadableData && DocumentDataFormat.DataContentEqual(current, data))
             {
                 Logger.Write($"No SOLRONIX document data changes for '{transactionName}'.", LogLevel.Debug);
                 return true;

@@ -88,20 +88,20 @@ namespace SOLRONIX.Application.Events
                 WorkingViewVisualStateCache.ClearAfterGraphicsReset(state);
             }
 
-            // Transactions committed by the Element Editor itself are not
-            // forwarded to the panes. Every other transaction still flows
-            // through this handler.
+            // Transactions committed by WorkingViewSelectionVisualizer itself
+            // are not forwarded to the panes. Every other transaction still
+            // flows through this handler.
             var transactionNames = e.GetTransactionNames();
             // Example: the single name "SOLRONIX - Update Selected Elements" skips forwarding; that
             // name plus any other name, an empty list or null all forward; the comparison is exact
             // and case-sensitive.
-            bool elementEditorOwnsTransaction = transactionNames?.Count > 0 &&
+            bool selectionVisualizerOwnsTransaction = transactionNames?.Count > 0 &&
                 transactionNames.All(name =>
                     string.Equals(
                         name,
                         "SOLRONIX - Update Selected Elements",
                         StringComparison.Ordinal));
-            if (!elementEditorOwnsTransaction)
+            if (!selectionVisualizerOwnsTransaction)
             {
                 _panes.NotifyDocumentChanged(e.GetDocument());
             }

@@ -124,23 +124,23 @@ namespace SOLRONIX.Export.Pcf
 
             // The catalog list is filtered by the type's attribute names, so lines follow catalog
             // order, and names that the catalog does not define are never written.
-            List<SupplementaryAttributeDefinition> supports = ComponentCatalog.SupplementaryAttributes.Where(x => componentType.SupplementaryAttributes.Contains(x.Name)).ToList();
+            List<SupplementaryAttributeDefinition> attributeDefinitions = ComponentCatalog.SupplementaryAttributes.Where(x => componentType.SupplementaryAttributes.Contains(x.Name)).ToList();
 
-            foreach (var support in supports)
+            foreach (var definition in attributeDefinitions)
             {
                 // With insulation export on, INSULATION and INSULATION-SPEC are written by
                 // BuildInsulationAttributes from the model, so the mapped values are skipped to
                 // avoid writing them twice.
-                if (Configuration.SettingsManager.Iso.IncludeInsulations && (support.Name == "INSULATION" || support.Name == "INSULATION-SPEC"))
+                if (Configuration.SettingsManager.Iso.IncludeInsulations && (definition.Name == "INSULATION" || definition.Name == "INSULATION-SPEC"))
                 {
                     continue;
                 }
 
                 // A supplementary attribute with no value, or an empty value, is left out instead
                 // of being written blank.
-                if (elementValues.TryGetValue(support.Name, out var value) && !string.IsNullOrEmpty(value))
+                if (elementValues.TryGetValue(definition.Name, out var value) && !string.IsNullOrEmpty(value))
                 {
-                    stringBuilder.AppendLine($"    {support.Name} {value}");
+                    stringBuilder.AppendLine($"    {definition.Name} {value}");
                 }
             }
 

@@ -853,7 +853,7 @@ namespace SOLRONIX.Export.Pcf
 
             // The centre point is optional here: a tee without a point location still gets its end
             // and branch points and no error.
-            if ((element.Location as LocationPoint) is LocationPoint locationPoint)
+            if (element.Location is LocationPoint locationPoint)
             {
                 XYZ centrePoint = new XYZ(locationPoint.Point.X, locationPoint.Point.Y, locationPoint.Point.Z);
                 stringBuilder.AppendLine(_points.Format(centrePoint, PcfPointType.CentrePoint, 0, snapToExisting: false));

@@ -34,7 +34,7 @@ namespace SOLRONIX.Export.Pcf
                 return;
             }
 
-            List<Connector> pipeEnds = new List<Connector>();
+            List<Connector> openEnds = new List<Connector>();
             int unreadableConnectorsCount = 0;
             foreach (Element element in elements)
             {
@@ -43,13 +43,13 @@ namespace SOLRONIX.Export.Pcf
                     .Where(conn => conn.ConnectorType == ConnectorType.End)
                     .ToList();
 
-                foreach (Connector pipeEnd in endConnectors ?? Enumerable.Empty<Connector>())
+                foreach (Connector endConnector in endConnectors ?? Enumerable.Empty<Connector>())
                 {
                     try
                     {
-                        if (!pipeEnd.IsConnected)
+                        if (!endConnector.IsConnected)
                         {
-                            pipeEnds.Add(pipeEnd);
+                            openEnds.Add(endConnector);
                         }
                     }
                     catch
@@ -69,10 +69,10 @@ namespace SOLRONIX.Export.Pcf
 
             // All open ends are collected before any is written, so the warning about unreadable
             // connectors is logged before the blocks.
-            foreach (Connector pipeEnd in pipeEnds)
+            foreach (Connector openEnd in openEnds)
             {
                 _context.ConnectionInformationBuilder.AppendLine("END-POSITION-OPEN");
-                _context.ConnectionInformationBuilder.AppendLine(_points.Format(pipeEnd, PcfPointType.Coordinates, 1));
+                _context.ConnectionInformationBuilder.AppendLine(_points.Format(openEnd, PcfPointType.Coordinates, 1));
             }
         }
 

@@ -263,10 +263,10 @@ namespace SOLRONIX.Export.Pcf
                         continue;
                     }
 
-                    List<Connector> supportEnds = pipeConnections.Select(items => items[0]).ToList();
-                    // hasConsistentTopology is true when some pipe end does not point back to
+                    List<Connector> pipeEnds = pipeConnections.Select(items => items[0]).ToList();
+                    // hasInconsistentTopology is true when some pipe end does not point back to
                     // exactly the support connector it was reached from; that case is rejected.
-                    bool hasConsistentTopology = supportEnds.Select((end, index) =>
+                    bool hasInconsistentTopology = pipeEnds.Select((end, index) =>
                         {
                             List<Connector> references = GetPhysicalReferences(end)
                                 .Where(reference => end.IsConnectedTo(reference)).ToList();
@@ -274,7 +274,7 @@ namespace SOLRONIX.Export.Pcf
                                 connectors[index]);
                         })
                         .Any(isConsistent => !isConsistent);
-                    if (hasConsistentTopology)
+                    if (hasInconsistentTopology)
                     {
                         AddSupportFailure(results, support, candidatePipes, "Error_Message_SupportConnections");
                         continue;
@@ -282,21 +282,21 @@ namespace SOLRONIX.Export.Pcf
 
                     // Both pipes must be in this export and mapped as PIPE, so grouping never
                     // reaches outside the exported set.
-                    if (supportEnds.Any(end => !includedIds.Contains(end.Owner.UniqueId)
+                    if (pipeEnds.Any(end => !includedIds.Contains(end.Owner.UniqueId)
                         || !HasComponentType(end.Owner, "PIPE")))
                     {
                         AddSupportFailure(results, support, candidatePipes, "Error_Message_SupportExportScope");
                         continue;
                     }
 
-                    if (!HasStraightSupportGeometry(connectors, supportEnds))
+                    if (!HasStraightSupportGeometry(connectors, pipeEnds))
                     {
                         AddSupportFailure(results, support, candidatePipes, "Error_Message_SupportGeometry");
                         continue;
                     }
 
-                    Autodesk.Revit.DB.Plumbing.Pipe firstPipe = (Autodesk.Revit.DB.Plumbing.Pipe)supportEnds[0].Owner;
-                    Autodesk.Revit.DB.Plumbing.Pipe secondPipe = (Autodesk.Revit.DB.Plumbing.Pipe)supportEnds[1].Owner;
+                    Autodesk.Revit.DB.Plumbing.Pipe firstPipe = (Autodesk.Revit.DB.Plumbing.Pipe)pipeEnds[0].Owner;
+                    Autodesk.Revit.DB.Plumbing.Pipe secondPipe = (Autodesk.Revit.DB.Plumbing.Pipe)pipeEnds[1].Owner;
                     // Pipes joined by a support must share pipe type, piping system and attribute
                     // signature, because the group is written as one PIPE with a single set of
                     // attributes.
@@ -309,7 +309,7 @@ namespace SOLRONIX.Export.Pcf
                         continue;
                     }
 
-                    bridges.Add(new SupportBridge { Support = support, SupportEnds = connectors, PipeEnds = supportEnds });
+                    bridges.Add(new SupportBridge { Support = support, SupportEnds = connectors, PipeEnds = pipeEnds });
                 }
                 catch (Exception ex)
                 {

@@ -107,18 +107,18 @@ namespace SOLRONIX.Revit.Elements
                     // A family whose type is named "SPLIT-POINT" is looked through to its other
                     // connectors, one level deep only; a split point behind a split point is not
                     // followed further.
-                    if (owner is FamilyInstance fam && fam.Symbol != null && fam.Symbol.Name.Equals("SPLIT-POINT", StringComparison.OrdinalIgnoreCase))
+                    if (owner is FamilyInstance splitPoint && splitPoint.Symbol != null && splitPoint.Symbol.Name.Equals("SPLIT-POINT", StringComparison.OrdinalIgnoreCase))
                     {
-                        ConnectorSet? famConnectors = GetConnectorSet(fam);
-                        if (famConnectors != null)
+                        ConnectorSet? splitPointConnectors = GetConnectorSet(splitPoint);
+                        if (splitPointConnectors != null)
                         {
-                            foreach (Connector itorConnector in famConnectors)
+                            foreach (Connector splitPointConnector in splitPointConnectors)
                             {
                                 // The split point's connector that leads back toward the starting
                                 // element is skipped.
-                                if (itorConnector.Id != subconnector.Id)
+                                if (splitPointConnector.Id != subconnector.Id)
                                 {
-                                    foreach (Connector allRef in FilterPipingConnectors(itorConnector.AllRefs)!)
+                                    foreach (Connector allRef in FilterPipingConnectors(splitPointConnector.AllRefs)!)
                                     {
                                         if (allRef.IsConnected && 
                                             allRef.ConnectorType != ConnectorType.Reference && 

@@ -108,13 +108,11 @@ namespace SOLRONIX.Revit.Parameters
                 // Entries split on semicolon-space, and each one splits only at its first
                 // comma-space. So A, 1; B, 2, 3 gives A=1 and B="2, 3", and an entry without
                 // comma-space is dropped.
-                var dictionary = value
+                return value
                     .Split(new string[] { "; " }, StringSplitOptions.RemoveEmptyEntries)
                     .Select(entry => entry.Split(new string[] { ", " }, 2, StringSplitOptions.None))
                     .Where(parts => parts.Length == 2)
                     .ToDictionary(parts => parts[0], parts => parts[1]);
-
-                return dictionary;
             }
             catch (Exception ex)
             {
@@ -133,8 +131,7 @@ namespace SOLRONIX.Revit.Parameters
             // Semicolons and commas are stripped from keys and values so the text splits back
             // cleanly. A key a,b with value 1;2 becomes ab, 12, so keys that differ only by those
             // characters collide when parsed.
-            var value = string.Join("; ", dict.Select(entry => $"{entry.Key.Replace(";", "").Replace(",", "")}, {entry.Value.Replace(";", "").Replace(",", "")}"));
-            return value;
+            return string.Join("; ", dict.Select(entry => $"{entry.Key.Replace(";", "").Replace(",", "")}, {entry.Value.Replace(";", "").Replace(",", "")}"));
         }
     }
 }

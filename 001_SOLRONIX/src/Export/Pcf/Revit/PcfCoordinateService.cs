@@ -34,7 +34,7 @@ namespace SOLRONIX.Export.Pcf.Revit
             try
             {
                 var projectLocation = _context.Document.ActiveProjectLocation;
-                var totalTransformation = ((Instance)projectLocation).GetTotalTransform();
+                var totalTransformation = projectLocation.GetTotalTransform();
                 // The inverse of the active location's total transform maps internal coordinates
                 // to shared ones.
                 _context.InternalToShared = totalTransformation.Inverse;
@@ -71,14 +71,14 @@ namespace SOLRONIX.Export.Pcf.Revit
 
             // Any value other than "INCH", including an empty BoreUnits, gives millimetres.
             // Positions are always in millimetres.
-            var boreUnit = _context.BoreUnits switch
+            var boreDiameter = _context.BoreUnits switch
             {
                 "MM" => UnitUtils.ConvertFromInternalUnits(outerDiameter, UnitTypeId.Millimeters),
                 "INCH" => UnitUtils.ConvertFromInternalUnits(outerDiameter, UnitTypeId.Inches),
                 _ => UnitUtils.ConvertFromInternalUnits(outerDiameter, UnitTypeId.Millimeters),
             };
 
-            return new PcfPointData(positionX, positionY, positionZ, boreUnit);
+            return new PcfPointData(positionX, positionY, positionZ, boreDiameter);
         }
 
         internal XYZ ToOutputSpace(XYZ point)

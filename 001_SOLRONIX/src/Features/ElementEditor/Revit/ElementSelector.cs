@@ -109,7 +109,7 @@ namespace SOLRONIX.Features.ElementEditor.Revit
 
             try
             {
-                View view = _useGraphicalView ? (View)_uidoc.ActiveGraphicalView : _uidoc.ActiveView;
+                View view = _useGraphicalView ? _uidoc.ActiveGraphicalView : _uidoc.ActiveView;
                 if (view == null)
                 {
                     Logger.Write("No active view is available. Nothing to process.", LogLevel.Warning, nameof(Select), "ElementSelector.cs");

@@ -326,14 +326,14 @@ namespace SOLRONIX.Features.Isometrics.Revit
             }
 
             var results = request.ElementGroups.SelectMany(PcfBuilder.CheckElements).ToList();
-            var parsingResult = ParsingResult.GetWorstResult(results);
+            var worstResult = ParsingResult.GetWorstResult(results);
             request.ValidationMessage = IsoValidationMessageFormatter.Format(results);
             request.ValidationIssues = IsoValidationMessageFormatter.CreateIssues(results);
 
-            if (parsingResult == PcfBuilder.ParsingErrorType.Error && !request.OpenViewer)
+            if (worstResult == PcfBuilder.ParsingErrorType.Error && !request.OpenViewer)
             {
                 PcfBuilder.VisualizeValidationResults(results);
-                _pane.OnPcfCompleted(request, parsingResult);
+                _pane.OnPcfCompleted(request, worstResult);
                 return;
             }
 
@@ -358,7 +358,7 @@ namespace SOLRONIX.Features.Isometrics.Revit
             // an Error write is reported as Error.
             var completedResult = request.PcfWriteFailed
                 ? PcfBuilder.ParsingErrorType.Error
-                : parsingResult;
+                : worstResult;
 
             _pane.OnPcfCompleted(request, completedResult);
         }
@@ -391,11 +391,11 @@ namespace SOLRONIX.Features.Isometrics.Revit
             }
 
             var results = request.ElementGroups.SelectMany(PcfBuilder.CheckElements).ToList();
-            var parsingResult = ParsingResult.GetWorstResult(results);
+            var worstResult = ParsingResult.GetWorstResult(results);
             request.ValidationMessage = IsoValidationMessageFormatter.Format(results);
             request.ValidationIssues = IsoValidationMessageFormatter.CreateIssues(results);
             PcfBuilder.VisualizeValidationResults(results);
-            _pane.OnPcfValidated(request, parsingResult);
+            _pane.OnPcfValidated(request, worstResult);
         }
 
         /// <summary>

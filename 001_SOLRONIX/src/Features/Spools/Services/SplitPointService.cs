@@ -218,7 +218,7 @@ internal static class SplitPointService
 					transGroup.RollBack(); return null;
 				}
 
-				FamilyInstance spView = null;
+				FamilyInstance splitPoint = null;
 				try
 				{
 #pragma warning disable SOLRONIX0006 // Constructor mutations belong in one Revit-owning task layer.
@@ -237,7 +237,7 @@ internal static class SplitPointService
 						// connector1's origin is the former joint, so the split point is placed
 						// exactly where the two pipes met.
 						XYZ origin = connector1.Origin;
-						spView = doc.Create.NewFamilyInstance(origin, symbol, StructuralType.NonStructural);
+						splitPoint = doc.Create.NewFamilyInstance(origin, symbol, StructuralType.NonStructural);
 
 						// A failed commit throws, so the catch below rolls back the whole group
 						// instead of leaving a half-built split.
@@ -245,12 +245,12 @@ internal static class SplitPointService
 						Infrastructure.Logging.Logger.Write("Transaction 1 committed.", Infrastructure.Logging.LogLevel.Debug, nameof(Place));
 					}
 
-					if (spView != null)
+					if (splitPoint != null)
 					{
 						// Rotation runs in its own transaction after the instance exists, because
 						// its connectors are needed to find its current direction.
-						AdjustSplitPointRotation(connector1, spView);
-						var spConnectors = SOLRONIX.Revit.Elements.ElementConnectorAccess.FilterPipingConnectors(spView.MEPModel.ConnectorManager.Connectors)
+						AdjustSplitPointRotation(connector1, splitPoint);
+						var spConnectors = SOLRONIX.Revit.Elements.ElementConnectorAccess.FilterPipingConnectors(splitPoint.MEPModel.ConnectorManager.Connectors)
 							.Cast<Connector>().ToArray();
 						// Exactly two piping connectors are required for the through-pass mapping
 						// below; anything else aborts and rolls back the group.
@@ -280,18 +280,18 @@ internal static class SplitPointService
 						{
 							tx.Start(); Infrastructure.Logging.Logger.Write("Transaction 2 started.", Infrastructure.Logging.LogLevel.Debug, nameof(Place));
 
-							// Despite the name this is a diameter: a connector radius of 0.05
+							// The connector diameter (twice the radius): a connector radius of 0.05
 							// gives 0.1, and the first writable Double parameter whose value lies
 							// within 0.0001 of it is taken as the size parameter.
-							double radiusDouble = spConn1.Radius * 2;
+							double diameter = spConn1.Radius * 2;
 							Parameter sizeParam = null;
-							Parameter diamParam = spView.get_Parameter(BuiltInParameter.RBS_PIPE_DIAMETER_PARAM);
-							foreach (Parameter p in spView.Parameters)
+							Parameter diamParam = splitPoint.get_Parameter(BuiltInParameter.RBS_PIPE_DIAMETER_PARAM);
+							foreach (Parameter p in splitPoint.Parameters)
 							{
 								if (p.StorageType == StorageType.Double)
 								{
 									double val = p.AsDouble();
-									if (Math.Abs(val - radiusDouble) < 0.0001 && !p.IsReadOnly)
+									if (Math.Abs(val - diameter) < 0.0001 && !p.IsReadOnly)
 									{
 										sizeParam = p;
 										break;
@@ -314,7 +314,7 @@ internal static class SplitPointService
 
 					// The id is taken only after Assimilate succeeds, so a thrown exception leaves
 					// resultId null.
-					transGroup.Assimilate(); resultId = spView?.Id;
+					transGroup.Assimilate(); resultId = splitPoint?.Id;
 					Infrastructure.Logging.Logger.Write("TransactionGroup assimilated.", Infrastructure.Logging.LogLevel.Debug, nameof(Place));
 				}
 				catch (Exception ex)

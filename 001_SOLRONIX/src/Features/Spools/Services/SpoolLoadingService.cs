@@ -228,7 +228,7 @@ namespace SOLRONIX.Features.Spools.Services
         }
 
         /// <summary>
-        /// Despite the variable name, the returned dictionary maps a piping system id to the ids of
+        /// The returned dictionary maps a piping system id to the ids of
         /// its visible elements. The out map holds only elements that belong to at least one piping
         /// system. For example, a pipe in system A and a tee whose connectors report systems A and
         /// B give A → {pipe, tee} and B → {tee}.
@@ -237,10 +237,10 @@ namespace SOLRONIX.Features.Spools.Services
             IEnumerable<Element> visibleElements,
             out Dictionary<ElementId, Element> visibleElementsById)
         {
-            var systemIdsByElement = new Dictionary<ElementId, HashSet<ElementId>>();
+            var elementIdsBySystem = new Dictionary<ElementId, HashSet<ElementId>>();
             visibleElementsById = new Dictionary<ElementId, Element>();
             if (visibleElements == null)
-                return systemIdsByElement;
+                return elementIdsBySystem;
 
             var stopwatch = Stopwatch.StartNew();
             int visibleElementCount = 0;
@@ -263,9 +263,9 @@ namespace SOLRONIX.Features.Spools.Services
                 if (element is MEPCurve mepCurve) {
                     AddSystem(mepCurve.MEPSystem, elementSystemIds);
                     foreach (var systemId in elementSystemIds) {
-                        if (!systemIdsByElement.TryGetValue(systemId, out var elementIds)) {
+                        if (!elementIdsBySystem.TryGetValue(systemId, out var elementIds)) {
                             elementIds = new HashSet<ElementId>();
-                            systemIdsByElement[systemId] = elementIds;
+                            elementIdsBySystem[systemId] = elementIds;
                         }
                         elementIds.Add(element.Id);
                         visibleElementsById[element.Id] = element;
@@ -295,9 +295,9 @@ namespace SOLRONIX.Features.Spools.Services
                 }
 
                 foreach (var systemId in elementSystemIds) {
-                    if (!systemIdsByElement.TryGetValue(systemId, out var elementIds)) {
+                    if (!elementIdsBySystem.TryGetValue(systemId, out var elementIds)) {
                         elementIds = new HashSet<ElementId>();
-                        systemIdsByElement[systemId] = elementIds;
+                        elementIdsBySystem[systemId] = elementIds;
                     }
                     elementIds.Add(element.Id);
                     visibleElementsById[element.Id] = element;
@@ -305,13 +305,13 @@ namespace SOLRONIX.Features.Spools.Services
             }
             stopwatch.Stop();
             Logger.Write($"Visible piping system index completed in {stopwatch.ElapsedMilliseconds} ms. " +
-                         $"{systemIdsByElement.Count} systems found from {visibleElementCount} visible elements.");
+                         $"{elementIdsBySystem.Count} systems found from {visibleElementCount} visible elements.");
             if (unresolvedSystemConnectorCount > 0) {
                 Logger.Write(
                     $"Could not resolve MEPSystem for {unresolvedSystemConnectorCount} visible connectors.",
                     LogLevel.Debug);
             }
-            return systemIdsByElement;
+            return elementIdsBySystem;
         }
 
         /// <summary>

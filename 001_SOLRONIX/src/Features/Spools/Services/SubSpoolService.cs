@@ -126,11 +126,11 @@ namespace SOLRONIX.Features.Spools.Services
                         foreach (Connector other in connector.AllRefs.FilterPipingConnectors())
                         {
                             // Get the next elements
-                            var else_element = other.Owner;
-                            if (else_element == null || visited.Contains(else_element.Id) || splitPointIds.Contains(else_element.Id)) continue;
-                            if (!spoolElementIds.Contains(else_element.Id)) continue;
+                            var neighbor = other.Owner;
+                            if (neighbor == null || visited.Contains(neighbor.Id) || splitPointIds.Contains(neighbor.Id)) continue;
+                            if (!spoolElementIds.Contains(neighbor.Id)) continue;
 
-                            queue.Enqueue(else_element);
+                            queue.Enqueue(neighbor);
                         }
                     }
                 }

@@ -37,8 +37,7 @@ namespace SOLRONIX.Revit.WorkingViews.State
 
             // The key is rebuilt from PathName and Title on every call, so a state is found only
             // while both keep the values they had when it was stored.
-            string key = $"{path} - {title}";
-            return key;
+            return $"{path} - {title}";
         }
 
         /// <summary>

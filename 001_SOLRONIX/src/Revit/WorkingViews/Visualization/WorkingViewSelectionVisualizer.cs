@@ -106,10 +106,8 @@ namespace SOLRONIX.Revit.WorkingViews.Visualization
                 return;
             }
 
-            // Revit surface transparency runs from 0 to 100: 0 shows the element fully opaque and
-            // 85 leaves it faded.
-            const int unhideTransparency = 0;
-            const int hideTransparency = 85;
+            // Revit surface transparency runs from 0 to 100: SelectedElementTransparency (0) shows
+            // the element fully opaque and HiddenElementTransparency (85) leaves it faded.
             Color unhideLineColor = WorkingViewVisualSettings.SelectedElementLineColor;
             Color hideLineColor = WorkingViewVisualSettings.HiddenElementLineColor;
 
@@ -125,14 +123,14 @@ namespace SOLRONIX.Revit.WorkingViews.Visualization
                 view,
                 docInfo,
                 elementsToUnhide,
-                unhideTransparency,
+                WorkingViewVisualSettings.SelectedElementTransparency,
                 unhideLineColor,
                 pendingOverrides);
             CollectPendingOverrides(
                 view,
                 docInfo,
                 elementsToHide,
-                hideTransparency,
+                WorkingViewVisualSettings.HiddenElementTransparency,
                 hideLineColor,
                 pendingOverrides);
 

@@ -62,10 +62,10 @@ namespace SOLRONIX.Features.ElementEditor.Services
 
             // On a parse failure TryParseCache has already logged the error, and the existing map
             // is kept.
-            if (TryParseCache(json, out var c))
+            if (TryParseCache(json, out var loadedCache))
             {
-                FamilyCache = c;
-                Logger.Write($"Cache loaded with {c.Count} entries.");
+                FamilyCache = loadedCache;
+                Logger.Write($"Cache loaded with {loadedCache.Count} entries.");
             }
         }
 
@@ -177,9 +177,9 @@ namespace SOLRONIX.Features.ElementEditor.Services
         /// The public overloads only resolve the key and hand off to the private overloads of the
         /// same name.
         /// </summary>
-        public static void LoadCache(Element element, IElementEditorHost el)
+        public static void LoadCache(Element element, IElementEditorHost host)
         {
-            LoadCache(GetCacheKey(element), el);
+            LoadCache(GetCacheKey(element), host);
         }
         public static string LoadCache(Element element)
         {
@@ -195,13 +195,13 @@ namespace SOLRONIX.Features.ElementEditor.Services
         /// Otherwise ParameterHelper turns the stored text back into a dictionary, which is pushed
         /// into the host model.
         /// </summary>
-        private static void LoadCache(string cacheKey, IElementEditorHost el)
+        private static void LoadCache(string cacheKey, IElementEditorHost host)
         {
             if (string.IsNullOrWhiteSpace(cacheKey) || !FamilyCache.TryGetValue(cacheKey, out var cachedValue))
                 return;
 
             var dict = ParameterHelper.ParseStringToDictionary(cachedValue);
-            el.ReadDictionaryToModel(dict);
+            host.ReadDictionaryToModel(dict);
             Logger.Write("Family cache entry loaded.", LogLevel.Debug);
         }
 

@@ -113,7 +113,7 @@ namespace SOLRONIX.Features.ElementEditor.Views
                     Instance.EnsureDocument(app);
 
                 var isWorkingView = accessAvailable && ElementEditorContext.IsWorkingView(app);
-                var viewChanged = isWorkingView && !Instance._wasWorkingView;
+                var workingViewActivated = isWorkingView && !Instance._wasWorkingView;
                 Instance._wasWorkingView = isWorkingView;
 
                 var pane = app.GetDockablePane(PaneId);
@@ -128,7 +128,7 @@ namespace SOLRONIX.Features.ElementEditor.Views
 
                 // The pane is shown again only on the transition into the working view, so a pane
                 // the user closed there stays closed.
-                if (viewChanged && Instance._requestedOpen)
+                if (workingViewActivated && Instance._requestedOpen)
                     ShowPane(app);
             }
             catch (Exception ex)
