@@ -832,10 +832,10 @@ namespace telretia.Modules.DocumentEditHistory
             // Pages are read by offset. With 250 versions the offsets 0, 100 and 200 return 100,
             // 100 and 50 entries, and the short page ends the loop. With exactly 200 versions, an
             // empty third page ends it.
-            for (int page = 0; ; page += HistoryPageSize)
+            for (int offset = 0; ; offset += HistoryPageSize)
             {
                 // The query criteria are constructed from the order, the offset and the page size.
-                object criteria = Activator.CreateInstance(criteriaType, order, page, HistoryPageSize);
+                object criteria = Activator.CreateInstance(criteriaType, order, offset, HistoryPageSize);
                 var task = (Task)getHistory.Invoke(null, new object[] { versioning, job.ProjectGuid, job.ModelGuid, criteria, TelretiaRuntime.Cancellation });
                 // The asynchronous call is waited for synchronously; LoadTargets runs this method
                 // on a background task.
@@ -1903,11 +1903,11 @@ namespace telretia.Modules.DocumentEditHistory
                 File.Delete(job.FailedPath(version));
                 File.Move(path, job.FailedPath(version));
             }
-            catch (Exception exception2) when (exception2 is IOException || exception2 is UnauthorizedAccessException)
+            catch (Exception moveException) when (moveException is IOException || moveException is UnauthorizedAccessException)
             {
-                Logger.Write(string.Format("Cloud version {0} file not kept after its failure. {1}", version, exception2.Message), LogLevel.Warning);
+                Logger.Write(string.Format("Cloud version {0} file not kept after its failure. {1}", version, moveException.Message), LogLevel.Warning);
             }
-            RecordFailure(job, version, step, exception, exception is DocumentEditHistoryFileReader.MissingCategoryException ? 2 : 1, reader: ReaderStamp);
+            RecordFailure(job, version, step, exception, exception is DocumentEditHistoryFileReader.MissingCategoryException ? MaxAttempts : 1, reader: ReaderStamp);
         }
 
         /// Versions kept after a failure of another reader build return to the pool, because that failure no longer applies.

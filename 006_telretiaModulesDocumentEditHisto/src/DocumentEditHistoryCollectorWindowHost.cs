@@ -433,7 +433,8 @@ namespace telretia.Modules.DocumentEditHistory
                 _instanceInput = AddInput(inputs, 3, "DocumentEditHistoryCollector_Instances",
                     "TextBoxForRightButton", 44,
                     "DocumentEditHistoryCollector_LimitHint".Translate(
-                        "DocumentEditHistoryCollector_InstancesHint".Translate(), 1, 32),
+                        "DocumentEditHistoryCollector_InstancesHint".Translate(),
+                        DocumentEditHistoryCollectorSettings.MinInstances, DocumentEditHistoryCollectorSettings.MaxInstances),
                     out StackPanel instanceItem);
                 _instanceInput.HorizontalContentAlignment = HorizontalAlignment.Center;
                 // Written in the current culture; the parsers in ReadInstances and StepInstances
@@ -765,7 +766,8 @@ namespace telretia.Modules.DocumentEditHistory
                     : 1;
                 // Writing the text raises TextChanged, which calls ApplyInstances, but only when
                 // the text actually changes.
-                _instanceInput.Text = Math.Max(1, Math.Min(32, value))
+                _instanceInput.Text = Math.Max(DocumentEditHistoryCollectorSettings.MinInstances,
+                        Math.Min(DocumentEditHistoryCollectorSettings.MaxInstances, value))
                     .ToString(CultureInfo.CurrentCulture);
                 // This call also covers the case where the clamped text equals the old text and
                 // TextChanged does not fire.
@@ -805,14 +807,16 @@ namespace telretia.Modules.DocumentEditHistory
                 // fails.
                 if (int.TryParse(_instanceInput.Text, NumberStyles.None, CultureInfo.CurrentCulture,
                         out instances) &&
-                    instances >= 1 && instances <= 32)
+                    instances >= DocumentEditHistoryCollectorSettings.MinInstances &&
+                    instances <= DocumentEditHistoryCollectorSettings.MaxInstances)
                 {
                     return null;
                 }
                 // The same limits appear in the tooltip, in StepInstances and in the error
                 // message.
                 return "DocumentEditHistoryCollector_InvalidLimit".Translate(
-                    "DocumentEditHistoryCollector_Instances".Translate(), 1, 32);
+                    "DocumentEditHistoryCollector_Instances".Translate(),
+                    DocumentEditHistoryCollectorSettings.MinInstances, DocumentEditHistoryCollectorSettings.MaxInstances);
             }
 
             /// <summary>

@@ -105,7 +105,7 @@ namespace telretia.Modules.DocumentEditHistory
             List<(int Index, byte[] Data)> partitions;
             string[] hashes;
             List<int> unknown;
-            StreamCache[] owners;
+            StreamCache[] newCaches;
             Dictionary<long, History> histories;
             List<(StreamCache Cache, long Id)> wanted;
             HashSet<long> seen;
@@ -179,15 +179,15 @@ namespace telretia.Modules.DocumentEditHistory
                                 .Select((group) => group.First())
                                 .ToList();
 
-            owners = new StreamCache[unknown.Count];
+            newCaches = new StreamCache[unknown.Count];
             // At this point a StreamCache only records the owner ids of the partition's bodies;
             // headers and bodies are indexed later, and only for partitions that need decoding.
-            Parallel.For(0, unknown.Count, parallel, (j) => owners[j] = new StreamCache(RevitFileCoding.ReadPartition(partitions[unknown[j]].Item2)));
+            Parallel.For(0, unknown.Count, parallel, (j) => newCaches[j] = new StreamCache(RevitFileCoding.ReadPartition(partitions[unknown[j]].Item2)));
 
             // Added after the parallel loop because the shared dictionary is not written from
             // several threads.
             for (int j = 0; j < unknown.Count; j++)
-                _streams[hashes[unknown[j]]] = owners[j];
+                _streams[hashes[unknown[j]]] = newCaches[j];
 
             // Blocks until the histories are ready; an exception from ReadHistories is rethrown
             // here.
@@ -372,7 +372,7 @@ namespace telretia.Modules.DocumentEditHistory
                 string builtIn = string.Empty;
                 DocumentEditHistoryLocationSnapshot location;
                 double[] point;
-                long typeId, ownerViewId;
+                long typeId, assemblyInstanceId;
                 ElementData viewer;
                 History current;
 
@@ -466,7 +466,7 @@ namespace telretia.Modules.DocumentEditHistory
 
                 // The owner id is the containing group only when that group is in the table and is
                 // an AssemblyInstance; otherwise it is -1.
-                ownerViewId = element.Group != -1 && byId.TryGetValue(element.Group, out ElementData containing) && containing.Class == "AssemblyInstance" ? element.Group : -1;
+                assemblyInstanceId = element.Group != -1 && byId.TryGetValue(element.Group, out ElementData containing) && containing.Class == "AssemblyInstance" ? element.Group : -1;
                 // Every wanted element has a history entry, so this lookup always finds one.
                 current = history[element.Id];
 
@@ -475,7 +475,7 @@ namespace telretia.Modules.DocumentEditHistory
                     ElementId = element.Id,
                     UniqueId = current.UniqueId,
                     VersionGuid = current.VersionGuid,
-                    GeometryDependencyVersion = Unique(typeId) + "|" + Unique(ownerViewId),
+                    GeometryDependencyVersion = Unique(typeId) + "|" + Unique(assemblyInstanceId),
                     CategoryId = element.CategoryId,
                     CategoryName = category,
                     BuiltInCategory = builtIn,
@@ -519,8 +519,8 @@ namespace telretia.Modules.DocumentEditHistory
             string[] ancestry;
             RevitFileSchema.ClassDef classDef;
             RevitFileWalker.Node headNode;
-            RevitFileWalker.Node flags;
-            bool isElement, isType;
+            RevitFileWalker.Node minMax;
+            bool isElement, isView;
             RevitFileWalker.Node bodyNode;
             RevitFileWalker.Node elevation, subCategory, viewType;
             RevitFileWalker.Node field;
@@ -551,13 +551,13 @@ namespace telretia.Modules.DocumentEditHistory
             // -1.
             result.CategoryId = Id(headNode?.Find("m_categroryId"));
 
-            flags = headNode?.Find("m_minmax");
+            minMax = headNode?.Find("m_minmax");
 
             // The box is read only when the node has exactly two corners.
-            if (flags != null && flags.Children.Count == 2)
+            if (minMax != null && minMax.Children.Count == 2)
             {
-                result.Min = Vector(flags.Children[0].Children[0]);
-                result.Max = Vector(flags.Children[1].Children[0]);
+                result.Min = Vector(minMax.Children[0].Children[0]);
+                result.Max = Vector(minMax.Children[1].Children[0]);
             }
 
             // A candidate needs a header and must not be a Symbol, a NestedFamSymRefElem, or have
@@ -578,13 +578,13 @@ namespace telretia.Modules.DocumentEditHistory
 
             // Views are decoded only for their view type, which Build uses as a fallback type for
             // elements shown in them.
-            isType = ancestry.Contains("DBView");
+            isView = ancestry.Contains("DBView");
 
             // A level is never a candidate; its body is read only for its elevation,
             // which decides the placement of the rooms it hosts.
             // A category element's body holds the name and type of a subcategory.
 
-            if (!isElement && result.Class != "Level" && result.Class != "CategoryElem" && !isType)
+            if (!isElement && result.Class != "Level" && result.Class != "CategoryElem" && !isView)
                 return result;
 
             try
@@ -618,7 +618,7 @@ namespace telretia.Modules.DocumentEditHistory
                     result.SubCategory = ((string)Leaf(subCategory.Find("m_name")), Int(subCategory.Find("m_categoryType")));
             }
 
-            if (isType)
+            if (isView)
             {
                 viewType = bodyNode.Find("m_dbViewTypeId");
 

@@ -127,7 +127,7 @@ namespace telretia.Modules.DocumentEditHistory
             // begin with.
             ushort marker = BitConverter.ToUInt16(p, o);
             MemoryStream current = null;
-            uint date = 0;
+            uint groupType = 0;
             // Segment layout: marker (2), flags (4), total (4), stored (4), check (4), the value
             // at +18 (4), and 4 more bytes. Then come stored-8 bytes of gzip data and a footer
             // whose 32-bit word at +2 repeats stored. The next segment starts 6 bytes after the
@@ -137,14 +137,14 @@ namespace telretia.Modules.DocumentEditHistory
                 if (BitConverter.ToUInt16(p, o) != marker) throw new InvalidDataException($"Segment marker expected at 0x{o:X}.");
                 uint flags = BitConverter.ToUInt32(p, o + 2), total = BitConverter.ToUInt32(p, o + 6), stored = BitConverter.ToUInt32(p, o + 10), check = BitConverter.ToUInt32(p, o + 14);
                 if (flags == 0 && total == 0 && stored == 0 && check == 0) break;
-                uint segmentDate = BitConverter.ToUInt32(p, o + 18);
+                uint segmentGroupType = BitConverter.ToUInt32(p, o + 18);
                 // The gzip data starts 26 bytes into the segment, and the low two bits of flags
                 // give the kind.
                 int payload = o + 26, kind = (int)flags & 3;
                 // Kinds 0 and 2 open a new group. The value at +18 decides whether the group is
                 // kept (101 or 102); for any other value, current stays null and the group's
                 // segments are passed over.
-                if (kind == 0 || kind == 2) { date = segmentDate; current = segmentDate == 101 || segmentDate == 102 ? new MemoryStream() : null; }
+                if (kind == 0 || kind == 2) { groupType = segmentGroupType; current = segmentGroupType == 101 || segmentGroupType == 102 ? new MemoryStream() : null; }
                 // Each segment in a kept group is a complete gzip member, and its inflated bytes
                 // are appended, so one group's records may span several segments.
                 if (current != null) { byte[] part = Inflate(p, payload, (int)stored - 8); current.Write(part, 0, part.Length); }
@@ -159,7 +159,7 @@ namespace telretia.Modules.DocumentEditHistory
                     {
                         // Records of value 101 carry no 4-byte field before their length; those of
                         // value 102 do, and it is skipped.
-                        ReadRecords(current.ToArray(), idWidth, date != 101, date == 101 ? read.Headers : read.Bodies);
+                        ReadRecords(current.ToArray(), idWidth, groupType != 101, groupType == 101 ? read.Headers : read.Bodies);
                         current = null;
                     }
             }
@@ -292,8 +292,8 @@ namespace telretia.Modules.DocumentEditHistory
             uint count = U32(); if (count > 2000) throw new InvalidDataException($"Bad field count {count} at 0x{_p - 4:X}.");
             for (int n = 0; n < count; n++)
             {
-                uint nameCount = U32(); if (nameCount < 1 || nameCount > 250) throw new InvalidDataException($"Bad field name length {nameCount} at 0x{_p - 4:X} in {item.Name}.");
-                string name = System.Text.Encoding.ASCII.GetString(_d, _p, (int)nameCount); _p += (int)nameCount;
+                uint nameLength = U32(); if (nameLength < 1 || nameLength > 250) throw new InvalidDataException($"Bad field name length {nameLength} at 0x{_p - 4:X} in {item.Name}.");
+                string name = System.Text.Encoding.ASCII.GetString(_d, _p, (int)nameLength); _p += (int)nameLength;
                 // The flag byte is the third byte of the field's type header and is read ahead of
                 // ReadType. Fields with flag value 2 are parsed but not added, so the walker never
                 // reads data for them.
@@ -418,9 +418,9 @@ namespace telretia.Modules.DocumentEditHistory
             for (int i = 0; i < _queue.Count; i++)
             {
                 var holder = _queue[i].holder;
-                int owner = _queue[i].tag;
+                int queuedTag = _queue[i].tag;
                 // Pointed-to class nodes are named after the holder with a '*' appended.
-                holder.Children.Add(owner == EsBodyTag ? DecodeEsBody(holder) : DecodeFields(owner, holder.Name + "*"));
+                holder.Children.Add(queuedTag == EsBodyTag ? DecodeEsBody(holder) : DecodeFields(queuedTag, holder.Name + "*"));
             }
             return root;
         }
