@@ -282,7 +282,7 @@ namespace telretia.Modules.LRPS
             IEnumerable<telretia.Modules.LRPS.ParameterDefinition> groupParameters,
             bool overwriteExistingValues = true)
         {
-            var groupElementIds = new List<Group>();
+            var groupsToDissolve = new List<Group>();
             var queuedGroupElementIds = new HashSet<ElementId>();
 
             foreach (var assignment in assignments)
@@ -324,23 +324,23 @@ namespace telretia.Modules.LRPS
                     element = containingGroup;
                 }
 
-                groupElementIds.AddRange(groupsFromHighestParent);
+                groupsToDissolve.AddRange(groupsFromHighestParent);
             }
 
-            if (!groupElementIds.Any())
+            if (!groupsToDissolve.Any())
                 return new List<LrpsGroupEditSession>();
 
             reporter.Report(
                 LrpsStatusMessageKind.Info,
                 "LRPS_ApplyStatusDissolveGroups",
-                groupElementIds.Count);
+                groupsToDissolve.Count);
 
             var groupEditSessions = new List<LrpsGroupEditSession>();
 
             // Sessions start in list order, outer groups before inner ones. Ungrouping an outer
             // group therefore releases the inner group instance before that inner group is
             // ungrouped in turn.
-            foreach (var group in groupElementIds)
+            foreach (var group in groupsToDissolve)
             {
                 // The session captures the group's current values for the reference parameters
                 // before StartEditing destroys the group, so they can be restored on the rebuilt

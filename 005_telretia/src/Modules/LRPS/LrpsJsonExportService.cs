@@ -170,7 +170,7 @@ namespace telretia.Modules.LRPS
                 .Select(category => CreateModelCategoryDefinition(category.Category))
                 .ToList();
 
-            List<VolumeElementInfo> isoeObjects = new List<VolumeElementInfo>();
+            List<VolumeElementInfo> volumeElementInfos = new List<VolumeElementInfo>();
             int skippedElementsCount = 0;
 
             Logger.Write($"JSON generation started with coordinate system: {coordinateSystem}", LogLevel.Info);
@@ -331,21 +331,21 @@ namespace telretia.Modules.LRPS
                 };
 
                 volumeElementInfo.UpdateBoundsFromFaces();
-                isoeObjects.Add(volumeElementInfo);
+                volumeElementInfos.Add(volumeElementInfo);
             }
 
             // If no element produced a volume, the collected warnings are still shown. Having
             // warnings downgrades the result from Failed to Cancelled.
-            if (isoeObjects.Count == 0)
+            if (volumeElementInfos.Count == 0)
             {
                 ShowExportWarnings(exportWarnings);
                 Logger.Write("No valid volume element infos created.", LogLevel.Warning);
                 return exportWarnings.Count > 0 ? Result.Cancelled : Result.Failed;
             }
 
-            int totalElementInfos = isoeObjects.Count;
-            int totalFacesCount = isoeObjects.Sum(x => x.Faces.Count);
-            int totalParamsCount = isoeObjects.Sum(x => x.ParameterCount);
+            int totalElementInfos = volumeElementInfos.Count;
+            int totalFacesCount = volumeElementInfos.Sum(x => x.Faces.Count);
+            int totalParamsCount = volumeElementInfos.Sum(x => x.ParameterCount);
 
             // The model name comes from the document path, so an unsaved document gives an empty
             // name. The totals are summed over the exported volumes only.
@@ -366,7 +366,7 @@ namespace telretia.Modules.LRPS
                 SkippedElements = skippedElementsCount,
                 ParameterDefinitions = parameterDefinitions,
                 ModelCategoryDefinitions = modelCategoryDefinitions,
-                VolumeElementInfo = isoeObjects
+                VolumeElementInfo = volumeElementInfos
             };
 
             try
