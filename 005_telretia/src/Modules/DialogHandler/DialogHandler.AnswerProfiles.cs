@@ -572,8 +572,8 @@ namespace telretia.Modules.DialogHandler
                     // When the file was absent at load and is still absent, the store a fresh load
                     // would build from the legacy file must still equal the last saved JSON. A
                     // difference there also counts as a conflict.
-                    var stored = current == null && dialogAnswerProfilesBaseline == null && JsonConvert.SerializeObject(LoadDialogAnswerProfiles(out _, out _), Formatting.Indented) != dialogAnswerProfilesSavedJson;
-                    if (current != dialogAnswerProfilesBaseline || stored)
+                    var legacyStoreChanged = current == null && dialogAnswerProfilesBaseline == null && JsonConvert.SerializeObject(LoadDialogAnswerProfiles(out _, out _), Formatting.Indented) != dialogAnswerProfilesSavedJson;
+                    if (current != dialogAnswerProfilesBaseline || legacyStoreChanged)
                     {
                         conflict = true;
                         throw new IOException("Dialog profiles changed after loading. Existing changes were retained; the current store must be reloaded.");

@@ -218,7 +218,7 @@ namespace telretia.Modules.DialogHandler
                     Message = messageBox.Message;
                     // The style value is stored as an int so that GetDialogAnswers can read the
                     // button set from it.
-                    WindowsDialogType = (int)messageBox.DialogType;
+                    WindowsDialogType = messageBox.DialogType;
                     break;
                 default:
                     DialogType = DialogType.DialogBox;

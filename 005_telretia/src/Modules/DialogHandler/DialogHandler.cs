@@ -85,11 +85,11 @@ namespace telretia.Modules.DialogHandler
                 // Must run before the override lookup. It can replace the answers with stored ones
                 // that carry automation IDs, which TryApplyDialogAnswerOverride then chooses from,
                 // and it returns whether the dialog is displayable.
-                var storedSnapshot = TryUseStoredSnapshot(snapshot);
+                var displayable = TryUseStoredSnapshot(snapshot);
                 var overrideApplied = TryApplyDialogAnswerOverride(e, snapshot);
 
                 // Learn dialogs with a catalogue preview and automatically answered displayable dialogs.
-                if (snapshot.HasCatalogPreview || (overrideApplied && storedSnapshot))
+                if (snapshot.HasCatalogPreview || (overrideApplied && displayable))
                     AddDialogSnapshot(snapshot);
 
                 // A screenshot is queued only when no answer was applied automatically, so it is
