@@ -702,8 +702,8 @@ namespace telretia.Modules.Chat
                             }
                             // Only a timestamped comment line is searched for an embedded Jrn.
                             // call; other comment lines take the diagnostic path.
-                            int evenIndex = timestamp.Success ? line.IndexOf("Jrn.", StringComparison.Ordinal) : -1;
-                            if (evenIndex < 0)
+                            int callIndex = timestamp.Success ? line.IndexOf("Jrn.", StringComparison.Ordinal) : -1;
+                            if (callIndex < 0)
                             {
                                 if (pending != null)
                                 {
@@ -731,7 +731,7 @@ namespace telretia.Modules.Chat
                             }
                             // The Jrn. call embedded after the timestamp is treated like an
                             // ordinary record line.
-                            record = line.Substring(evenIndex);
+                            record = line.Substring(callIndex);
                         }
                         else record = line;
                         // Continuation lines are trimmed and joined with single spaces.

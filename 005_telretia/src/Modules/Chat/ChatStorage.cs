@@ -77,8 +77,7 @@ namespace telretia.Modules.Chat
                     IntPtr.Zero,
                     out path));
                 // The buffer is copied into a managed string before it is freed below.
-                string result = Marshal.PtrToStringUni(path);
-                return result;
+                return Marshal.PtrToStringUni(path);
             }
             finally
             {
