@@ -858,12 +858,12 @@ namespace telretia.Modules.AssemblyDrawingGenerator
                     }
                     // Each available end point reference is stored twice, once for each axis,
                     // since a point fixes both coordinates.
-                    for (var end1 = 0; end1 < 2; end1++)
+                    for (var endIndex = 0; endIndex < 2; endIndex++)
                     {
-                        var reference = edge.GetEndPointReference(end1);
+                        var reference = edge.GetEndPointReference(endIndex);
                         if (reference == null)
                             continue;
-                        var point = end1 == 0 ? start : end;
+                        var point = endIndex == 0 ? start : end;
                         references.Add(new DimensionReference { Reference = reference, Horizontal = true, Coordinate = point.X, Priority = 2 });
                         references.Add(new DimensionReference { Reference = reference, Horizontal = false, Coordinate = point.Y, Priority = 2 });
                     }
@@ -923,12 +923,12 @@ namespace telretia.Modules.AssemblyDrawingGenerator
         private static DimensionReference FindOverallDimensionReference(IEnumerable<DimensionPart> parts,
             bool horizontal, double coordinate, double tolerance)
         {
-            var parts0 = parts.ToList();
-            var reference = parts0.SelectMany(part => part.References)
+            var partList = parts.ToList();
+            var reference = partList.SelectMany(part => part.References)
                 .Where(face => face.Horizontal == horizontal && Math.Abs(face.Coordinate - coordinate) <= tolerance)
                 .OrderBy(face => face.Priority).ThenByDescending(face => face.Area).FirstOrDefault();
             return reference ?? throw new InvalidOperationException(
-                $"No physical outer face, edge or vertex reference exists at {(horizontal ? "X" : "Y")} = {coordinate}; elements {string.Join(", ", parts0.Where(part => Math.Abs((horizontal ? part.Minimum.X : part.Minimum.Y) - coordinate) <= tolerance || Math.Abs((horizontal ? part.Maximum.X : part.Maximum.Y) - coordinate) <= tolerance).Select(part => part.ElementId))}.");
+                $"No physical outer face, edge or vertex reference exists at {(horizontal ? "X" : "Y")} = {coordinate}; elements {string.Join(", ", partList.Where(part => Math.Abs((horizontal ? part.Minimum.X : part.Minimum.Y) - coordinate) <= tolerance || Math.Abs((horizontal ? part.Maximum.X : part.Maximum.Y) - coordinate) <= tolerance).Select(part => part.ElementId))}.");
         }
 
         /// <summary>
@@ -2082,7 +2082,7 @@ namespace telretia.Modules.AssemblyDrawingGenerator
             if (tags.Count == 0)
                 return rowHeight;
 
-            var document = ((Element)view).Document;
+            var document = view.Document;
             using (var measurement = new SubTransaction(document))
             {
                 measurement.Start();

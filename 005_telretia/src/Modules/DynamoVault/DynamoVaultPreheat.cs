@@ -101,7 +101,7 @@ namespace telretia.Modules.DynamoVault
             var initializeDocuments = RequireInstanceMethod(modelType, "InitializeDocumentManager");
             var postInitialize = RequireInstanceMethod(modelType, "HandlePostInitialization");
 
-            var commandField = dynamoType.GetField("extCommandData", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic) ??
+            var commandField = dynamoType.GetField("extCommandData", PrivateStatic) ??
                 throw new MissingFieldException(dynamoType.FullName, "extCommandData");
             // The state setter may be a static one on DynamoRevit or an instance one on the model,
             // depending on which property GetStateProperty finds; its parameter type supplies the
@@ -391,7 +391,7 @@ namespace telretia.Modules.DynamoVault
         /// failure throws MissingMethodException.
         /// </summary>
         private static System.Reflection.MethodInfo RequireMethod(Type type, string name, params Type[] parameters) =>
-            type.GetMethod(name, System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic, null, parameters, null) ??
+            type.GetMethod(name, PrivateStatic, null, parameters, null) ??
             throw new MissingMethodException(type.FullName, name);
 
         /// <summary>
