@@ -270,7 +270,8 @@ namespace Modules.LrpsMep.Tests
 
         /// <summary>
         /// Stored reference files: where two files give one element a value, the first in the saved
-        /// order wins; an inactive file is left out of the apply.
+        /// order wins; an inactive file is left out of the apply. Each file is matched in the
+        /// coordinate system it was exported in.
         /// </summary>
         [Fact]
         public void Saved_order_decides_which_file_wins_and_inactive_files_are_skipped()
@@ -279,14 +280,16 @@ namespace Modules.LrpsMep.Tests
             {
                 var document = Fixture.NewDocument();
                 var (_, _, inside, _, _) = StoreZones(document, fixture.Root);
-                Element overlay;
+                Element overlay, insideA;
                 using (var transaction = new Transaction(document, "model"))
                 {
                     transaction.Start();
+                    document.AddElement(new BasePoint { Category = new Category("Project Base Point", BuiltInCategory.OST_ProjectBasePoint), Position = new XYZ(100, 0, 0) });
                     overlay = AddMass(document, Box(new XYZ(24, 4, 4), new XYZ(26, 6, 6)), "C");
+                    insideA = AddTarget(document, new XYZ(5, 5, 5));
                     transaction.Commit();
                 }
-                var path = Write(fixture.Root, Export(document, new[] { overlay }, CoordinateSystemOption.Internal), "overlay.json");
+                var path = Write(fixture.Root, Export(document, new[] { overlay }, CoordinateSystemOption.Project), "overlay.json");
                 Assert.Equal(UIResult.Succeeded, LrpsJsonApplyService.AddReferenceFiles(document, new[] { path }));
 
                 void ApplyWith(params (string Name, bool Active)[] states)
@@ -298,6 +301,7 @@ namespace Modules.LrpsMep.Tests
 
                 ApplyWith(("overlay.json", true), ("zones.json", true));
                 Assert.Equal("C", inside.LookupParameter("Zone").AsString());
+                Assert.Equal("A", insideA.LookupParameter("Zone").AsString());
                 Assert.Equal(new[] { "overlay.json", "zones.json" }, LrpsJsonApplyService.GetReferenceFiles(document).Select(file => file.FileName));
 
                 ApplyWith(("zones.json", true), ("overlay.json", true));

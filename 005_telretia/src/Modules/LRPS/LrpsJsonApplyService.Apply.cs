@@ -395,7 +395,7 @@ namespace telretia.Modules.LRPS
         }
 
         /// <summary>
-        /// Computes one point per element in the coordinate system of the reference data and moves
+        /// Computes one point per element in the coordinate system of each reference file and moves
         /// progress linearly from startProgress to endProgress. Elements without a usable location
         /// are dropped, so they are neither matched nor counted as unmatched later. Example: with 4
         /// elements between 10 and 30, progress after the second element is 10 + 20 * 2 / 4 = 20.
@@ -418,20 +418,20 @@ namespace telretia.Modules.LRPS
                 return locations;
             }
 
-            // The first reference file's coordinate option is applied to every element, with
-            // Internal when the list is empty.
-            var coordinateSystemOption = GetCoordinateSystemOption(referenceDataList);
-
             for (int index = 0; index < elements.Count; index++)
             {
                 var element = elements[index];
 
-                if (TryGetElementLocation(doc, element, coordinateSystemOption, out var point))
+                // The model point is converted once for each reference file, into the coordinate
+                // option that file was exported with.
+                if (TryGetElementLocation(doc, element, CoordinateSystemOption.Internal, out var point))
                 {
                     locations.Add(new LrpsElementLocation
                     {
                         ElementId = element.Id,
-                        Point = point
+                        Points = referenceDataList
+                            .Select(referenceData => ConvertPoint(doc, point, referenceData.CoordinateSystemOption))
+                            .ToArray()
                     });
                 }
 
@@ -529,17 +529,21 @@ namespace telretia.Modules.LRPS
             long processedWorkload = 0;
             var hasDuplicateAssignments = false;
 
-            var points = elementLocations
-                .Select(location => new LrpsSpatialPoint(location.Point.X, location.Point.Y, location.Point.Z))
+            // One array of points per reference file, each in that file's coordinate system.
+            var points = referenceDataList
+                .Select((referenceData, referenceIndex) => elementLocations
+                    .Select(location => location.Points[referenceIndex])
+                    .Select(point => new LrpsSpatialPoint(point.X, point.Y, point.Z))
+                    .ToArray())
                 .ToArray();
             // LrpsMatchingProgress receives the total number of volumes and the number of
             // file-point pairs. Its Fraction drives the first 95% of this step's progress range.
             var progress = new LrpsMatchingProgress(
                 referenceDataList.Sum(reference => (long)(reference.VolumeElementInfo?.Count ?? 0)),
-                (long)referenceDataList.Count * points.Length);
+                (long)referenceDataList.Count * elementLocations.Count);
 
             Logger.Write(
-                $"LRPS spatial matching started. Elements: {points.Length}; " +
+                $"LRPS spatial matching started. Elements: {elementLocations.Count}; " +
                 $"reference files: {referenceDataList.Count}; available workers: {Environment.ProcessorCount}.");
 
             // A linked source lets the finally block stop the matcher on its own without
@@ -2818,12 +2822,13 @@ namespace telretia.Modules.LRPS
         }
 
         /// <summary>
-        /// An element id together with its point in the reference coordinate system.
+        /// An element id together with its point in each reference file's coordinate system, in
+        /// the order of the reference list.
         /// </summary>
         private sealed class LrpsElementLocation
         {
             internal ElementId ElementId { get; set; }
-            internal XYZ Point { get; set; }
+            internal XYZ[] Points { get; set; }
         }
 
         /// <summary>

@@ -97,14 +97,14 @@ namespace telretia.Modules.LRPS
 
         internal static LrpsSpatialMatchResult Match(
             IReadOnlyList<ReferenceData> referenceDataList,
-            LrpsSpatialPoint[] points,
+            LrpsSpatialPoint[][] points,
             LrpsMatchingProgress progress,
             CancellationToken cancellation)
         {
             var result = new LrpsSpatialMatchResult
             {
                 VolumeIndexes = new int[referenceDataList.Count][],
-                WorkerCount = Math.Max(1, Math.Min(Environment.ProcessorCount, Math.Max(points.Length, 1)))
+                WorkerCount = Math.Max(1, Math.Min(Environment.ProcessorCount, Math.Max(points.FirstOrDefault()?.Length ?? 0, 1)))
             };
 
             var stopwatch = Stopwatch.StartNew();
@@ -144,11 +144,12 @@ namespace telretia.Modules.LRPS
             for (int fileIndex = 0; fileIndex < prepared.Length; fileIndex++)
             {
                 var reference = prepared[fileIndex];
-                var indexes = new int[points.Length];
+                var filePoints = points[fileIndex];
+                var indexes = new int[filePoints.Length];
 
-                Parallel.For(0, points.Length, options, pointIndex =>
+                Parallel.For(0, filePoints.Length, options, pointIndex =>
                 {
-                    indexes[pointIndex] = reference.FindVolume(points[pointIndex]);
+                    indexes[pointIndex] = reference.FindVolume(filePoints[pointIndex]);
                     progress?.AddMatchedPairs(1);
                 });
 
