@@ -447,18 +447,6 @@ namespace telretia.Modules.LRPS
         }
 
         /// <summary>
-        /// Returns the CoordinateSystemOption of the first reference file in list order.
-        /// DefaultIfEmpty makes an empty list yield Internal instead of throwing.
-        /// </summary>
-        private static CoordinateSystemOption GetCoordinateSystemOption(IReadOnlyList<ReferenceData> referenceDataList)
-        {
-            return referenceDataList
-                .Select(referenceData => referenceData.CoordinateSystemOption)
-                .DefaultIfEmpty(CoordinateSystemOption.Internal)
-                .First();
-        }
-
-        /// <summary>
         /// Groups and assemblies use their insertion point when they have a LocationPoint. Every
         /// other element, and those two kinds without one, use the centre of the model bounding
         /// box; Min (0,0,0) and Max (10,4,3) give (5,2,1.5) before conversion. Returns false for
